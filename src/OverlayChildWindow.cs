@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Empty marker component, found by its type.
+/// </summary>
+public class OverlayChildWindow : MonoBehaviour
+{
+}
