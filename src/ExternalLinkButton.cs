@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 using XSOverlay;
-using XSOverlay.Websockets.API.Objects;
+using static XSOverlay.Websockets.API.Objects;
 
 /// <summary>
 /// Opens a help or community link in the desktop browser and confirms it with a small notification.

@@ -238,7 +238,7 @@ public class KeyboardKey : MonoBehaviour
         }
     }
 
-    public void UpdateKeyUIState(bool forceUpdate)
+    public void UpdateKeyUIState(bool forceUpdate = false)
     {
         // Until the input manager exists, no key state can be read, so the visuals stay as they
         // are.

@@ -11,7 +11,6 @@ using uWindowCapture;
 using XSOverlay;
 using System.Text;
 using System.Diagnostics;
-using UnityEngine.Serialization;
 using Debug = UnityEngine.Debug;
 
 /// <summary>

@@ -7,9 +7,8 @@ using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UI;
 using XSOverlay;
-using XSOverlay.Websockets.API.Objects;
+using static XSOverlay.Websockets.API.Objects;
 using XSOverlay.WebApp;
-using XSOverlay.WindowsManager.App;
 
 
 /// <summary>

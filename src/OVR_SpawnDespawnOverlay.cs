@@ -1,7 +1,6 @@
 using DG.Tweening;
 using UnityEngine;
 using XSOverlay;
-using XSOverlay.WindowsManager.App;
 
 /// <summary>
 /// Animates an overlay in and out by scaling its width and fading its opacity, and remembers the

@@ -1,9 +1,7 @@
 using System.Collections;
 using DG.Tweening;
 using XSOverlay;
-using XSOverlay.WindowsManager.App;
 using UnityEngine;
-using XSOverlay.Local_Helpers;
 
 
 /// <summary>

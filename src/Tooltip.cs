@@ -3,7 +3,6 @@ using TMPro;
 using UnityEngine;
 using XSOverlay;
 using XSOverlay.WebApp;
-using XSOverlay.WindowsManager.App;
 
 
 /// <summary>

@@ -2,7 +2,6 @@ using DG.Tweening;
 using TMPro;
 using UnityEngine;
 using XSOverlay;
-using XSOverlay.WindowsManager.App;
 
 /// <summary>
 /// Turns its child tooltip overlay on or off to follow the HideTooltips setting.

@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
 using XSOverlay;
-using XSOverlay.WindowsManager.App;
 
 /// <summary>
 /// Wires a UI button to one overlay-manager action picked in the inspector; None adds no listener.

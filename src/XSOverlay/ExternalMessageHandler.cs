@@ -3,11 +3,11 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Threading;
-using XSOverlay.Websockets.API.Objects;
+using static XSOverlay.Websockets.API.Objects;
 using UnityEngine;
 using System.Net;
 using System.Net.Sockets;
-using XSOverlay.Websockets.API.Enums;
+using static XSOverlay.Websockets.API.Enums;
 using uOSC;
 
 namespace XSOverlay

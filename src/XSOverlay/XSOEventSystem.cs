@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using XSOverlay.Websockets.API.Objects;
+using static XSOverlay.Websockets.API.Objects;
 using Valve.VR;
 using UnityEngine;
 

@@ -10,7 +10,7 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using UnityEngine;
 using Valve.VR;
-using XSOverlay.Websockets.API.Objects;
+using static XSOverlay.Websockets.API.Objects;
 using Application = UnityEngine.Application;
 using Formatting = Newtonsoft.Json.Formatting;
 using Random = UnityEngine.Random;

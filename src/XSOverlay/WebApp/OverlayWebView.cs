@@ -2,7 +2,6 @@ using UnityEngine;
 using Vuplex.WebView;
 using System.Threading.Tasks;
 using UnityEngine.UI;
-using UnityEngine.Windows.WebCam;
 using TMPro;
 using System;
 

@@ -4,11 +4,9 @@ using System.Linq;
 
 using UnityEngine;
 
-using WindowManagement;
 
 using XSOverlay.Websockets.API;
 using static XSOverlay.Websockets.API.Enums;
-using XSOverlay.Websockets.API.Interfaces;
 using static XSOverlay.Websockets.API.Objects;
 
 using WebSocketSharp;

@@ -11,7 +11,6 @@ using Newtonsoft.Json;
 using static XSOverlay.Websockets.API.Objects;
 using XSOverlay.Websockets.API;
 using static XSOverlay.Websockets.API.Enums;
-using XSOverlay.Websockets.API.Interfaces;
 using System.Linq;
 using System.Text;
 
@@ -30,16 +29,17 @@ namespace XSOverlay.WebApp
         {
             OriginValidator = origin =>
             {
-                WebsocketOriginsMap.Add(Socket, origin);
+                WebsocketOriginsMap.Add(Context.WebSocket, origin);
                 return true;
             };
         }
 
-        protected override void OnOpen(WebSocket ws, EventArgs e)
+        protected override void OnOpen()
         {
+            WebSocket ws = Context.WebSocket;
             XSTools.ExecuteOnMainThread(() =>
             {
-                string clientName = QueryString["client"];
+                string clientName = Context.QueryString["client"];
                 DetermineConnectionLevel(ws, clientName);
 
                 string url = WebsocketOriginsMap[ws];
@@ -67,23 +67,24 @@ namespace XSOverlay.WebApp
             });
         }
 
-        protected override void OnClose(WebSocket ws, CloseEventArgs e)
+        protected override void OnClose(CloseEventArgs e)
         {
-            string clientName = QueryString["client"];
+            string clientName = Context.QueryString["client"];
 
             Log($"Client Disconnected '{clientName}'");
         }
 
-        protected override void OnError(WebSocket ws, WebSocketSharp.ErrorEventArgs e)
+        protected override void OnError(WebSocketSharp.ErrorEventArgs e)
         {
-            string clientName = QueryString["client"];
+            string clientName = Context.QueryString["client"];
 
             Log($"Error in websocket '{clientName}': {e.Message} \n{e.Exception}", true);
         }
 
-        protected override void OnMessage(WebSocket ws, MessageEventArgs e)
+        protected override void OnMessage(MessageEventArgs e)
         {
-            string clientName = QueryString["client"];
+            WebSocket ws = Context.WebSocket;
+            string clientName = Context.QueryString["client"];
             string data = e.IsBinary ? Encoding.UTF8.GetString(e.RawData) : e.Data;
             ApiObject dataBuffer = JsonConvert.DeserializeObject<ApiObject>(data);
 

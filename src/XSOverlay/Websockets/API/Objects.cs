@@ -3,9 +3,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using WindowManagement;
 using static XSOverlay.Websockets.API.Enums;
-using XSOverlay.Websockets.API.Interfaces;
 
 namespace XSOverlay.Websockets.API {
     public class Objects

@@ -1,0 +1,237 @@
+using UnityEngine;
+using Valve.VR;
+using XSOverlay;
+
+// Per-pointer input on each Raycaster's object. A hand pointer reads its hand's SteamVR actions;
+// the head pointer (InputSource Head) takes simulation mode's keys from XInputManager instead.
+// A press of the interact button raises EventUIClickDown/Up at once and, for the desktop, a
+// click on release, or, when held past HoldSeconds, a held button that is let go on release.
+public class MouseInputDevice : MonoBehaviour
+{
+    public enum ActivationAxis
+    {
+        None,
+        LeftTrigger,
+        RightTrigger,
+        SimulationModeButton
+    }
+
+    // The actions read, all in one action set; a binding maps them to the controller's buttons.
+    private const string ActionSetName = "default";
+    private static readonly SteamVR_Action_Boolean InteractAction = SteamVR_Input.GetAction<SteamVR_Action_Boolean>(ActionSetName, "InteractUI");
+    private static readonly SteamVR_Action_Boolean RightClickAction = SteamVR_Input.GetAction<SteamVR_Action_Boolean>(ActionSetName, "RightClick");
+    private static readonly SteamVR_Action_Boolean MiddleClickAction = SteamVR_Input.GetAction<SteamVR_Action_Boolean>(ActionSetName, "MiddleClick");
+    private static readonly SteamVR_Action_Boolean GrabAction = SteamVR_Input.GetAction<SteamVR_Action_Boolean>(ActionSetName, "GrabGrip");
+    private static readonly SteamVR_Action_Boolean ConfigureWindowAction = SteamVR_Input.GetAction<SteamVR_Action_Boolean>(ActionSetName, "ConfigureWindow");
+    private static readonly SteamVR_Action_Vector2 ScrollAction = SteamVR_Input.GetAction<SteamVR_Action_Vector2>(ActionSetName, "Scroll");
+    private static readonly SteamVR_Action_Vector2 PushPullAction = SteamVR_Input.GetAction<SteamVR_Action_Vector2>(ActionSetName, "PushPull");
+    private static readonly SteamVR_Action_Single TriggerDepthAction = SteamVR_Input.GetAction<SteamVR_Action_Single>(ActionSetName, "TriggerDepth");
+
+    private const int LeftButton = 0;
+    private const int RightButton = 1;
+    private const int MiddleButton = 2;
+
+    private const float HoldSeconds = 0.35f;
+    private const float ScaleGraceSeconds = 0.3f;
+    private const float ScrollDeadZone = 0.2f;
+
+    public SteamVR_Input_Sources InputSource = SteamVR_Input_Sources.RightHand;
+
+    public Vector2 NormalizedScrollAxis;
+
+    public SteamVR_Action_Vector2_Source PushPull { get { return PushPullAction[InputSource]; } }
+    public SteamVR_Action_Single_Source TriggerDepth { get { return TriggerDepthAction[InputSource]; } }
+
+    // Clicks are ignored while a held window is (or was just) being scaled.
+    public bool ScaleGracePeriodActive { get { return scaleGraceRemaining > 0f; } }
+    // The desktop cursor stays where it is after a click, so that a second click lands there too.
+    public bool ClickFreezeActive { get { return clickFreezeRemaining > 0f; } }
+
+    private Raycaster raycaster;
+    private float scaleGraceRemaining;
+    private float clickFreezeRemaining;
+    private readonly bool[] pressed = new bool[3];
+    private readonly bool[] holding = new bool[3];
+    private readonly float[] pressedSeconds = new float[3];
+    private bool grabbing;
+    private bool configurePressed;
+
+    private bool IsSimulationDevice { get { return InputSource == SteamVR_Input_Sources.Head; } }
+
+    private void OnEnable()
+    {
+        XInputManager.UIClickSimulationMode += OnSimulationClickDown;
+        XInputManager.UIClickSimulationModeUp += OnSimulationClickUp;
+    }
+
+    private void OnDisable()
+    {
+        XInputManager.UIClickSimulationMode -= OnSimulationClickDown;
+        XInputManager.UIClickSimulationModeUp -= OnSimulationClickUp;
+        ReleaseAll();
+    }
+
+    private void Update()
+    {
+        scaleGraceRemaining -= Time.deltaTime;
+        clickFreezeRemaining -= Time.deltaTime;
+
+        bool simulationMode = XInputManager.Instance != null && XInputManager.Instance.IsSimulationMode;
+
+        // Only the head pointer works in simulation mode, and only there.
+        if (simulationMode != IsSimulationDevice)
+        {
+            ReleaseAll();
+            return;
+        }
+
+        if (IsSimulationDevice)
+        {
+            SetGrab(XInputManager.Instance.Sim_GrabbingWindow);
+        }
+        else
+        {
+            ReadHandActions();
+        }
+
+        UpdateHolds();
+    }
+
+    public void StartScalingGracePeriod()
+    {
+        scaleGraceRemaining = ScaleGraceSeconds;
+    }
+
+    public void StartClickFreezePeriod(float seconds)
+    {
+        clickFreezeRemaining = seconds;
+    }
+
+    private void ReadHandActions()
+    {
+        SetButton(LeftButton, InteractAction.GetState(InputSource));
+        SetButton(RightButton, RightClickAction.GetState(InputSource));
+        SetButton(MiddleButton, MiddleClickAction.GetState(InputSource));
+        SetGrab(GrabAction.GetState(InputSource));
+
+        bool configure = ConfigureWindowAction.GetState(InputSource);
+        if (configure && !configurePressed && XSOEventSystem.Current != null)
+        {
+            XSOEventSystem.Current.EventConfigureWindow(InputSource, GetRaycaster() != null ? raycaster.HoveringOverlay : null);
+        }
+        configurePressed = configure;
+
+        NormalizedScrollAxis = ScrollAction.GetAxis(InputSource);
+        if (Mathf.Abs(NormalizedScrollAxis.y) > ScrollDeadZone && XSOEventSystem.Current != null)
+        {
+            XSOEventSystem.Current.EventDesktopScroll();
+        }
+    }
+
+    private void OnSimulationClickDown()
+    {
+        if (IsSimulationDevice && isActiveAndEnabled)
+        {
+            SetButton(LeftButton, true);
+        }
+    }
+
+    private void OnSimulationClickUp()
+    {
+        if (IsSimulationDevice)
+        {
+            SetButton(LeftButton, false);
+        }
+    }
+
+    private void SetButton(int button, bool down)
+    {
+        if (down == pressed[button] || XSOEventSystem.Current == null)
+        {
+            return;
+        }
+
+        pressed[button] = down;
+        if (down)
+        {
+            holding[button] = false;
+            pressedSeconds[button] = 0f;
+            if (button == LeftButton)
+            {
+                XSOEventSystem.Current.EventUIClickDown(InputSource);
+            }
+            return;
+        }
+
+        if (button == LeftButton)
+        {
+            XSOEventSystem.Current.EventUIClickUp(InputSource);
+        }
+        // A short press is one click; a held button is let go.
+        RaiseDesktopClick(button, holding[button], holding[button]);
+        holding[button] = false;
+    }
+
+    private void UpdateHolds()
+    {
+        for (int button = 0; button < pressed.Length; button++)
+        {
+            if (!pressed[button] || holding[button])
+            {
+                continue;
+            }
+
+            pressedSeconds[button] += Time.deltaTime;
+            if (pressedSeconds[button] >= HoldSeconds)
+            {
+                holding[button] = true;
+                RaiseDesktopClick(button, true, false);
+            }
+        }
+    }
+
+    private void RaiseDesktopClick(int button, bool isHolding, bool release)
+    {
+        bool touch = XSettingsManager.Instance != null && XSettingsManager.Instance.Settings.InputMethod == InputMethods.FakeTouch;
+
+        XSOEventSystem.Current.EventDesktopClick(new ClickActions
+        {
+            InputSource = InputSource,
+            IsTouch = touch,
+            IsHoldingMouseClick = isHolding,
+            ShouldRelease = release,
+            ActionIndex = button
+        });
+    }
+
+    private void SetGrab(bool grab)
+    {
+        if (grab == grabbing || XSOEventSystem.Current == null)
+        {
+            return;
+        }
+
+        grabbing = grab;
+        XSOEventSystem.Current.EventInputGrabDrop(InputSource, grab);
+    }
+
+    private void ReleaseAll()
+    {
+        for (int button = 0; button < pressed.Length; button++)
+        {
+            SetButton(button, false);
+        }
+        SetGrab(false);
+        configurePressed = false;
+        NormalizedScrollAxis = Vector2.zero;
+    }
+
+    private Raycaster GetRaycaster()
+    {
+        if (raycaster == null)
+        {
+            raycaster = GetComponent<Raycaster>();
+        }
+        return raycaster;
+    }
+}

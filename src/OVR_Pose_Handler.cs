@@ -1,0 +1,58 @@
+using UnityEngine;
+using Valve.VR;
+
+// Reads the device poses from OpenVR once a frame and keeps the indices of the headset and the
+// two hands. Unity_SteamVR_Handler drives it and moves its tracker objects from the poses.
+public class OVR_Pose_Handler : MonoBehaviour
+{
+    public static OVR_Pose_Handler instance;
+
+    public ETrackingUniverseOrigin trackingSpace = ETrackingUniverseOrigin.TrackingUniverseStanding;
+
+    public uint hmdIndex = OpenVR.k_unTrackedDeviceIndex_Hmd;
+    public uint leftIndex = OpenVR.k_unTrackedDeviceIndexInvalid;
+    public uint rightIndex = OpenVR.k_unTrackedDeviceIndexInvalid;
+
+    TrackedDevicePose_t[] poses = new TrackedDevicePose_t[OpenVR.k_unMaxTrackedDeviceCount];
+
+    void Awake()
+    {
+        instance = this;
+    }
+
+    void OnDestroy()
+    {
+        if (instance == this)
+        {
+            instance = null;
+        }
+    }
+
+    // The hand indices follow the controller roles; a role with no connected device gives
+    // OpenVR's invalid index.
+    public void UpdatePoses()
+    {
+        if (OpenVR.System == null)
+        {
+            return;
+        }
+
+        leftIndex = OpenVR.System.GetTrackedDeviceIndexForControllerRole(ETrackedControllerRole.LeftHand);
+        rightIndex = OpenVR.System.GetTrackedDeviceIndexForControllerRole(ETrackedControllerRole.RightHand);
+        OpenVR.System.GetDeviceToAbsoluteTrackingPose(trackingSpace, 0, poses);
+    }
+
+    // Moves the target to the pose of the device; a missing target, an invalid index or a
+    // device without a valid pose leaves it where it is.
+    public void ApplyPose(uint deviceIndex, GameObject target)
+    {
+        if (target == null || deviceIndex >= poses.Length || !poses[deviceIndex].bPoseIsValid)
+        {
+            return;
+        }
+
+        var pose = new SteamVR_Utils.RigidTransform(poses[deviceIndex].mDeviceToAbsoluteTracking);
+        target.transform.localPosition = pose.pos;
+        target.transform.localRotation = pose.rot;
+    }
+}

@@ -1,0 +1,45 @@
+// Stand-in for the game engine's event data: BaseEventData, PointerEventData and RaycastResult.
+namespace UnityEngine.EventSystems
+{
+    public class BaseEventData
+    {
+        public BaseEventData(EventSystem eventSystem)
+        {
+            this.eventSystem = eventSystem;
+        }
+
+        public EventSystem eventSystem { get; private set; }
+        public bool used { get; private set; }
+
+        public void Use()
+        {
+            used = true;
+        }
+
+        public virtual void Reset()
+        {
+            used = false;
+        }
+    }
+
+    public class PointerEventData : BaseEventData
+    {
+        public PointerEventData(EventSystem eventSystem) : base(eventSystem)
+        {
+        }
+
+        // In the pixel space of the canvas being raycast: (0,0) at the bottom-left corner of the
+        // root canvas's rectangle, one unit per canvas unit (see GraphicRaycaster).
+        public Vector2 position { get; set; }
+        public bool dragging { get; set; }
+        public GameObject pointerDrag { get; set; }
+        public RaycastResult pointerPressRaycast { get; set; }
+    }
+
+    public struct RaycastResult
+    {
+        public GameObject gameObject;
+        public int depth;
+        public Vector3 worldPosition;
+    }
+}
