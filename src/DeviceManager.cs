@@ -277,7 +277,8 @@ public class DeviceManager : MonoBehaviour
                         break;
                 }
                 
-                lowBatteryNotificationMessage.title = tmp.friendlyName + " battery is low!";
+                XSOverlay.Websockets.API.Objects.NotificationObject lowBatteryNotification = Newtonsoft.Json.JsonConvert.DeserializeObject<XSOverlay.Websockets.API.Objects.NotificationObject>(Newtonsoft.Json.JsonConvert.SerializeObject(lowBatteryNotificationMessage));
+                lowBatteryNotification.title = tmp.friendlyName + " battery is low!";
                 
                 tmp.deviceDidPingLowBattery = true;
                 
@@ -285,7 +286,7 @@ public class DeviceManager : MonoBehaviour
                 // thread.
                 XSOverlay.XSTools.ExecuteOnMainThread(() => 
                 {
-                    XSOverlay.XSOEventSystem.Current.EventQueueNotification(lowBatteryNotificationMessage);
+                    XSOverlay.XSOEventSystem.Current.EventQueueNotification(lowBatteryNotification);
                 });
             }
 

@@ -3,20 +3,11 @@ using UnityEngine;
 using UnityEngine.UI;
 
 /// <summary>
-/// Forwards this button's click to one of the static events below, chosen by ButtonType.
+/// Forwards this button's click to the XSOEventSystem event chosen by ButtonType.
 /// </summary>
 public class UI_2_WindowToolbar : MonoBehaviour
 {
     public MoveWindowToolbars ToolbarMover;
-
-    /// <summary>
-    /// Each event starts with an empty delegate, so it can be raised without a null check when
-    /// nobody is subscribed.
-    /// </summary>
-    public static event Action OnSettingsClick = delegate { };
-    public static event Action OnWindowSelectClick = delegate { };
-    public static event Action OnMonitorSelectClick = delegate { };
-    public static event Action<Unity_Overlay> OnDeleteWindowClick = delegate (Unity_Overlay a) { };
 
     private Button _Button;
 
@@ -34,23 +25,23 @@ public class UI_2_WindowToolbar : MonoBehaviour
         switch (ButtonType)
         {
             case _ButtonType.Settings:
-                _Button.onClick.AddListener(delegate { OnSettingsClick(); });
+                _Button.onClick.AddListener(delegate { XSOverlay.XSOEventSystem.Current.EventShowWindowSettings(0); });
                 break;
             case _ButtonType.WindowSelect:
                 _Button.onClick.AddListener(() => {
-                    OnWindowSelectClick();
+                    XSOverlay.XSOEventSystem.Current.EventShowWindowSettings(1);
                 });
                 break;
             case _ButtonType.MonitorSelect:
                 _Button.onClick.AddListener(() => {
-                    OnMonitorSelectClick();
+                    XSOverlay.XSOEventSystem.Current.EventShowWindowSettings(1);
                 });
                 break;
             case _ButtonType.DeleteWindow:
                 _Button.onClick.AddListener(() => {
                     // ParentOverlay is read at click time, so the delete event carries whatever
                     // overlay the mover holds at that moment.
-                    OnDeleteWindowClick(ToolbarMover.ParentOverlay);
+                    XSOverlay.XSOEventSystem.Current.EventDeleteWindowClick(ToolbarMover.ParentOverlay);
                 });
                 break;
         }

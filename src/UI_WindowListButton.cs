@@ -215,8 +215,8 @@ public class UI_WindowListButton : MonoBehaviour
                     ForceDesktop = IsDesktop
                 };
 
-                // At least one listener must be subscribed, since invoking an event with none
-                // throws.
+                // Every WindowComponentManager listens; the one showing this overlay binds the
+                // target.
                 SetUWCTexture(UWCOpts);
             }
         }

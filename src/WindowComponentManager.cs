@@ -215,7 +215,7 @@ public class WindowComponentManager : MonoBehaviour
     }
 
     /// <summary>
-    /// Both overloads handle a global event seen by every instance. The ThisOverlay check makes
+    /// These overloads handle a global event seen by every instance. The ThisOverlay check makes
     /// only the addressed overlay act.
     /// </summary>
     public void SetOverlayCaptureTarget(Unity_Overlay overlay, int windowTargetId)
@@ -232,6 +232,14 @@ public class WindowComponentManager : MonoBehaviour
         UwcWindow targetWindow = window;
 
         SetupWindow(targetWindow);
+    }
+
+    public void SetOverlayCaptureTarget(UI_WindowListButton.WCOpts opts)
+    {
+        if (ThisOverlay != opts.Overlay) return;
+        CurrentOpts = opts;
+
+        SetupWindow(CurrentOpts.ForceDesktop ? UwcManager.FindDesktop(CurrentOpts.DesktopIndex) : UwcManager.Find(CurrentOpts.WindowTitle));
     }
 
     /// <summary>
@@ -374,6 +382,7 @@ public class WindowComponentManager : MonoBehaviour
         XSOEventSystem.OnPullWindowToFront += BringWindowToForegroundFromEvent;
         XSOEventSystem.OnSetOverlayCaptureTarget += SetOverlayCaptureTarget;
         XSOEventSystem.OnSwitchHoveringOverlay += OnSwitchHoveringOverlay;
+        UI_WindowListButton.SetUWCTexture += SetOverlayCaptureTarget;
     }
     
     /// <summary>

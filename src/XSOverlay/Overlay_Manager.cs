@@ -191,6 +191,7 @@ namespace XSOverlay
             XSOEventSystem.OnConfigureWindow += RecieveOpenWindowSettings;
 
             XSOEventSystem.OnDeleteWindowClick += DeleteWindowGlobalOverlayMenu;
+            XSOEventSystem.OnDeleteOverlay += (overlay) => DeleteSpecificOverlayWindow(overlay, overlay.overlayRootObject);
 
             XSOEventSystem.OnShowWindowSettings += OnToggleWindowSettings;
             XSOEventSystem.OnGrabbedInteractedOverlay += OnHideWindowSettings;
@@ -684,12 +685,10 @@ namespace XSOverlay
 
         public void PinKeyboard()
         {
-            // Only the local copy and the button colour change. Keyboard_Overlay.isPinned itself
-            // is not written here.
             bool prevIsPinned = Keyboard_Overlay.isPinned;
 
 
-            prevIsPinned = !prevIsPinned;
+            Keyboard_Overlay.isPinned = prevIsPinned = !prevIsPinned;
             
             var button = Keyboard.GetComponentInChildren<PinWindowButton>(true).gameObject.GetComponent<Button>();
 
