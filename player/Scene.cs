@@ -28,10 +28,11 @@ namespace Player
         public static OverlayWindows Prefabs;
 
         // The engine's data paths: dataPath is the player's folder (StreamingAssets is copied
-        // there by the build); persistentDataPath may be given, else the engine's default.
-        public static void SetPaths(string persistentDataPath)
+        // there by the build) unless given; persistentDataPath may be given, else the engine's
+        // default.
+        public static void SetPaths(string persistentDataPath, string dataPath = null)
         {
-            Application.dataPath = AppContext.BaseDirectory.TrimEnd('/');
+            Application.dataPath = Path.GetFullPath(dataPath ?? AppContext.BaseDirectory).TrimEnd('/');
             if (!string.IsNullOrEmpty(persistentDataPath))
             {
                 Application.persistentDataPath = Path.GetFullPath(persistentDataPath);

@@ -51,6 +51,7 @@ public class AnalyticsManager : MonoBehaviour
 			    TimeLeftUntilNextHeartbeat = 60f;
 			    UpdateTypingAnalytics();
 			    PushAnalyticsEventQueue();
+			    XSOEventSystem.Current.EventAnalyticsHeartbeat();
 		    }
 		    else
 		    {

@@ -9,7 +9,7 @@ using XSOverlay;
 /// </summary>
 public class WPMTracker
 {
-    private KeyboardTypingSession currentSession;
+    private KeyboardTypingSession currentSession = new KeyboardTypingSession();
     private List<KeyboardTypingSession> typingSessions = new List<KeyboardTypingSession>();
     private float timeSpentTypingAcrossAllSessions;
     private VirtualKeyCode[] lastKeysPressed;
@@ -34,7 +34,7 @@ public class WPMTracker
         { TypingRank.MASTER, 60 }
     };
 
-    public struct KeyboardTypingSession
+    public class KeyboardTypingSession
     {
         public bool isSessionActive;
         public int wordsPerMinute;
@@ -126,6 +126,7 @@ public class WPMTracker
         if (!currentSession.isSessionActive)
             return;
 
+        float timeSinceLastKey = Time.time - currentSession.sessionLastInteractionTime;
         currentSession.sessionLastInteractionTime = Time.time;
 
         lastKeysPressed[currentKeyIndex] = keyCode;
@@ -159,7 +160,7 @@ public class WPMTracker
             // tier's threshold.
             if (currentSession.wordsPerMinute >= tier.Value && currentSession.sessionLength > sessionLengthNeededToUnlockAchievements)
             {
-                currentSession.typingTierTimes[tierIndex] += Time.time;
+                currentSession.typingTierTimes[tierIndex] += timeSinceLastKey;
                 if (currentSession.typingTierTimes[tierIndex] > timeNeededToUnlockAchievementTier)
                 {
                     AchievementHandler.Instance.UnlockTypistAchievement(tier.Key);
@@ -192,14 +193,14 @@ public class WPMTracker
     }
 
     /// <summary>
-    /// With no sessions recorded the averages divide by zero.
+    /// With no sessions recorded the averages are zero.
     /// </summary>
     public KeyboardTypingSessionAnalytics GetTypingAnalytics()
     {
         KeyboardTypingSessionAnalytics analytics = new KeyboardTypingSessionAnalytics();
         analytics.typingSessions = typingSessions;
         analytics.timeSpentTypingTotal = timeSpentTypingAcrossAllSessions;
-        analytics.averageSessionLength = timeSpentTypingAcrossAllSessions / typingSessions.Count;
+        analytics.averageSessionLength = timeSpentTypingAcrossAllSessions / Mathf.Max(1, typingSessions.Count);
 
         int totalWPM = 0;
         int totalCPM = 0;
@@ -209,8 +210,8 @@ public class WPMTracker
             totalCPM += session.charactersPerMinute;
         }
 
-        analytics.averageWPM = totalWPM / typingSessions.Count;
-        analytics.averageCPM = totalCPM / typingSessions.Count;
+        analytics.averageWPM = totalWPM / Mathf.Max(1, typingSessions.Count);
+        analytics.averageCPM = totalCPM / Mathf.Max(1, typingSessions.Count);
         return analytics;
     }
 }

@@ -13,7 +13,6 @@ namespace Tests
     // A WebSocket client of the program's API, as another program or a web UI would be.
     public sealed class ApiClient : IDisposable
     {
-        public const int Port = 42070;
         readonly ClientWebSocket Socket = new ClientWebSocket();
         readonly ConcurrentQueue<JObject> Received = new ConcurrentQueue<JObject>();
         readonly List<JObject> Seen = new List<JObject>();
@@ -28,7 +27,7 @@ namespace Tests
             {
                 Socket.Options.SetRequestHeader("Origin", origin);
             }
-            Socket.ConnectAsync(new Uri($"ws://127.0.0.1:{Port}/?client={name}"), CancellationToken.None).Wait(5000);
+            Socket.ConnectAsync(new Uri($"ws://127.0.0.1:{scene.WebSocketPort}/?client={name}"), CancellationToken.None).Wait(5000);
             new Thread(ReceiveLoop) { IsBackground = true }.Start();
             scene.Frames(5);
         }

@@ -1,22 +1,42 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
 
 namespace Tests
 {
-    // One scene per test process, built by the player's own code on a fresh persistentDataPath.
+    // One scene per test process, built by the player's own code on fresh data folders: a copy of
+    // the shipped StreamingAssets whose config names free ports on this machine, so that test runs
+    // and a running player do not meet.
     public sealed class SceneFixture
     {
         public readonly string DataPath = Path.Combine(Path.GetTempPath(), "overlay-tests-" + Guid.NewGuid().ToString("N"));
+        public readonly string GameDataPath;
+        public readonly JObject Config;
 
         public SceneFixture()
         {
-            Player.Scene.SetPaths(DataPath);
+            GameDataPath = Path.Combine(DataPath, "Data");
+            CopyFolder(Path.Combine(AppContext.BaseDirectory, "StreamingAssets"), Path.Combine(GameDataPath, "StreamingAssets"));
+            string configPath = Path.Combine(GameDataPath, "StreamingAssets", "Plugins", "Config", "ExternalMessageAPIConfig.json");
+            Config = JObject.Parse(File.ReadAllText(configPath));
+            int websocket = FreeTcpPortPair();
+            Config["WebSocketPort"] = websocket;
+            Config["UdpPort"] = FreeUdpPort();
+            Config["OscSendPort"] = FreeUdpPort();
+            Config["OscListenPort"] = FreeUdpPort();
+            File.WriteAllText(configPath, Config.ToString());
+
+            Player.Scene.SetPaths(Path.Combine(DataPath, "persistent"), GameDataPath);
             Player.Scene.Build();
             Frames(30);
         }
+
+        public int WebSocketPort => (int)Config["WebSocketPort"];
 
         // Runs engine frames of 1/60 s, in real time so that the program's threads and servers keep up.
         public void Frames(int count)
@@ -41,6 +61,47 @@ namespace Tests
                 Frames(1);
             }
             return true;
+        }
+
+        static void CopyFolder(string from, string to)
+        {
+            foreach (string dir in Directory.GetDirectories(from, "*", SearchOption.AllDirectories))
+            {
+                Directory.CreateDirectory(dir.Replace(from, to));
+            }
+            Directory.CreateDirectory(to);
+            foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            {
+                File.Copy(file, file.Replace(from, to), true);
+            }
+        }
+
+        // A free TCP port whose next port (the HTTP server's) is free too.
+        static int FreeTcpPortPair()
+        {
+            while (true)
+            {
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+                try
+                {
+                    var next = new TcpListener(IPAddress.Loopback, port + 1);
+                    next.Start();
+                    next.Stop();
+                    return port;
+                }
+                catch (SocketException)
+                {
+                }
+            }
+        }
+
+        static int FreeUdpPort()
+        {
+            using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            return ((IPEndPoint)udp.Client.LocalEndPoint).Port;
         }
     }
 

@@ -16,7 +16,7 @@ namespace Tests
         [Fact]
         public void StartCreatesTheSettingsFile()
         {
-            Assert.True(File.Exists(Path.Combine(Scene.DataPath, "config", "overlaySettings.json")));
+            Assert.True(File.Exists(Path.Combine(UnityEngine.Application.persistentDataPath, "config", "overlaySettings.json")));
         }
     }
 }
