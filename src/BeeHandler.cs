@@ -159,7 +159,7 @@ public class BeeHandler : MonoBehaviour
             // point, both scaled by deltaTime.
             MovementTargetPos = Vector3.Lerp(MovementTargetPos, Overlay.transform.position + RandomDir, Time.deltaTime * MovementSpeed);
         }
-        else if (Target != null && Target != BlackHoleToy)
+        else if (Target != null && Target != BlackHoleToy.gameObject.transform)
         {
             MovementTargetPos = Vector3.Lerp(MovementTargetPos, Target.transform.position + RandomDir, Time.deltaTime * MovementSpeed);
         }

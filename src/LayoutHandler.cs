@@ -450,10 +450,9 @@ public class LayoutHandler : MonoBehaviour
 
                     if (window1 == null)
                     {
-                        // With no monitor found, this returns from the whole load: later entries
-                        // are not set up, flagged overlays are not deleted, and EnableWindows
-                        // never starts.
-                        return;
+                        // With no monitor found, the entry is deleted below like a missing window.
+                        ol.LayoutFlaggedForDeletion = true;
+                        continue;
                     }
 
                     monitorComponentManager.SetOverlayCaptureTarget(ol, window1);
@@ -461,11 +460,14 @@ public class LayoutHandler : MonoBehaviour
                 }
             }
 
-            // Deletion happens after the setup loop so the list indices used above stay in line.
-            for (int i = 0; i < overlays.Count; i++)
+            // Deletion happens after the setup loop so the list indices used above stay in line,
+            // and walks backwards because each delete removes from these same lists.
+            for (int i = overlays.Count - 1; i >= 0; i--)
             {
                 if (overlays[i].LayoutFlaggedForDeletion)
                 {
+                    LastLoadedLayoutOverlayComponents.Remove(overlays[i].gameObject);
+                    LastLoadedLayoutWindows.Remove(overlays[i].overlayRootObject);
                     Overlay_Manager.Instance.DeleteSpecificOverlayWindow(overlays[i], windows[i]);
                 }
             }

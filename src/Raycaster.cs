@@ -414,6 +414,10 @@ public class Raycaster : MonoBehaviour
         if(!IsActiveInSimulationMode && IsSimulationMode) {
             IsActiveRaycaster = false;
         }
+
+        if(!IsActiveInSimulationMode && !IsSimulationMode) {
+            IsActiveRaycaster = true;
+        }
     }
 
     #region Raycast Logic

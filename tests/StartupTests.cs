@@ -1,4 +1,8 @@
 using System.IO;
+using System.Net.Sockets;
+using System.Text;
+using UnityEngine;
+using Valve.VR;
 using Xunit;
 
 namespace Tests
@@ -13,10 +17,34 @@ namespace Tests
             Scene = scene;
         }
 
+        // Job 1: the start leaves the settings file, the log file, the bindings file, the servers
+        // listening and the wrist and start-up bubble overlays.
         [Fact]
-        public void StartCreatesTheSettingsFile()
+        public void StartLeavesFilesServersAndOverlays()
         {
-            Assert.True(File.Exists(Path.Combine(UnityEngine.Application.persistentDataPath, "config", "overlaySettings.json")));
+            Assert.True(File.Exists(Path.Combine(Application.persistentDataPath, "config", "overlaySettings.json")));
+            string[] logs = Directory.GetFiles(Path.Combine(Application.persistentDataPath, "output_logs"), "output_log_*.txt");
+            Assert.Contains(logs, log => ReadShared(log).Contains("Connected to SteamVR"));
+            Assert.True(File.Exists(Path.Combine(Application.dataPath, "StreamingAssets", "Etc", "SimControlBindings.json")));
+
+            using (var tcp = new TcpClient())
+            {
+                tcp.Connect("127.0.0.1", Scene.WebSocketPort);
+            }
+            using (var tcp = new TcpClient())
+            {
+                tcp.Connect("127.0.0.1", Scene.WebSocketPort + 1);
+            }
+            Assert.Throws<SocketException>(() => new UdpClient((int)Scene.Config["UdpPort"]));
+
+            Assert.True(Scene.FramesUntil(() => VRRuntime.FindOverlay("wrist") != null && VRRuntime.FindOverlay("startupbubble") != null));
+            Assert.True(VRRuntime.FindOverlay("wrist").IsDeviceRelative);
+        }
+
+        static string ReadShared(string path)
+        {
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            return new StreamReader(stream, Encoding.UTF8).ReadToEnd();
         }
     }
 }
