@@ -53,7 +53,7 @@ namespace Player
             XSettingsManager settings = Root("XSettingsManager").AddComponent<XSettingsManager>();
 
             GameObject external = Root("ExternalMessageHandler");
-            external.AddComponent<uOscClient>();
+            external.AddComponent<uOscClient>().address = "127.0.0.1";
             external.AddComponent<ExternalMessageHandler>();
 
             Root("ProcessHandler").AddComponent<XSOverlayProcessHandler>();
@@ -62,11 +62,13 @@ namespace Player
             GameObject managers = Root("Managers");
             managers.AddComponent<XSOverlay.Logger>();
             managers.AddComponent<UIThemeHandler>();
-            managers.AddComponent<LocalizationLoader>();
+            // The engine's serializer gives the loader's label list empty.
+            managers.AddComponent<LocalizationLoader>().LocalizedTexts = new List<GameObject>();
             managers.AddComponent<PluginManager>();
             managers.AddComponent<AudioManager>();
+            SoundPackLoader soundPacks = managers.AddComponent<SoundPackLoader>();
+            soundPacks.settings = new SoundPackLoader.Settings();
             managers.AddComponent<HapticsManager>();
-            managers.AddComponent<SystemMonitor>();
             managers.AddComponent<UpdateDateTime>();
             managers.AddComponent<SteamManager>();
             Set(managers.AddComponent<AchievementHandler>(), "BeeTexture", Blank());
@@ -76,9 +78,10 @@ namespace Player
             managers.AddComponent<LayoutHandler>();
             managers.AddComponent<UwcWindowList>();
             managers.AddComponent<OverlaySwitcher>();
+            managers.AddComponent<WindowMovementManager>();
             managers.AddComponent<Startup>();
             managers.AddComponent<DesktopCursorManager>();
-            Child(managers, "ButtonGlobalAudio").AddComponent<AudioSource>();
+            soundPacks.GlobalButtonAudioSource = Child(managers, "ButtonGlobalAudio").AddComponent<AudioSource>();
 
             GameObject vr = Root("SteamVR");
             DeviceManager deviceManager = Root("DeviceManager").AddComponent<DeviceManager>();
@@ -91,11 +94,14 @@ namespace Player
             SteamVRHandler.hmdObject = Head;
             SteamVRHandler.leftTrackerObj = LeftHand;
             SteamVRHandler.rightTrackerObj = RightHand;
+            // The performance monitor finds the SteamVR handler when it wakes.
+            Root("SystemMonitor").AddComponent<SystemMonitor>();
+            BuildBee();
 
             GameObject input = Root("XInputManager");
             XInputManager inputManager = input.AddComponent<XInputManager>();
             Set(inputManager, "ActionSet", SteamVR_Input.GetActionSet("xsoverlay"));
-            InputPriorityManager priority = input.AddComponent<InputPriorityManager>();
+            input.AddComponent<InputPriorityManager>();
 
             GameObject managerObject = Root("Overlay_Manager");
             Overlay_Manager manager = managerObject.AddComponent<Overlay_Manager>();
@@ -120,6 +126,7 @@ namespace Player
             GameObject wrist = Child(wristSpace, "Wrist");
             Unity_Overlay wristOverlay = WebPanel(wrist, "wrist", 0.17f, Page.Wrist, 1024, 512);
             wristOverlay.IsWristOverlay = true;
+            wristOverlay.IsAttachedToDevice = true;
             wrist.AddComponent<Overlay_TrackDevice>();
             wrist.AddComponent<WristOverlay>().overlay = wristOverlay;
             manager.WristOverlay = wrist;
@@ -128,11 +135,18 @@ namespace Player
 
             GameObject bubble = Root("StartupBubble");
             Panel(bubble, "startupbubble", 0.3f, Blank(256, 256));
-            Set(bubble.AddComponent<Startup_Helper>(), "AnimInOutHandler", SpawnDespawn(bubble, false));
+            Set(bubble.AddComponent<Startup_Helper>(), "AnimInOutHandler", SpawnDespawn(bubble, true));
 
-            // Layout mode: the global toolbar, and the toolbar of the window that is hovered.
+            // Layout mode: the global toolbar, and the toolbar of the window that is hovered. The
+            // global toolbar sits in the window space, low in front of the head; new windows, the
+            // keyboard and the settings panel are placed against it.
             GameObject editMode = Root("EditModeOverlay");
-            WebPanel(Child(editMode, "GlobalToolbar"), "globaltoolbar", 0.5f, Page.WindowToolbar, 1024, 160);
+            editMode.transform.SetParent(manager.windowHolder.transform, false);
+            editMode.transform.localPosition = new Vector3(0f, -0.4f, 0.8f);
+            // The toolbar page loads at start, then hides itself until layout mode shows it.
+            Unity_Overlay globalToolbar = WebPanel(editMode, "globaltoolbar", 0.5f, Page.WindowToolbar, 1024, 160);
+            globalToolbar.overlayRootObject = editMode;
+            editMode.GetComponent<OverlayWebView>().DisableOnStart = true;
             SpawnDespawn(editMode, true);
             manager.EditModeOverlay = editMode;
 
@@ -145,7 +159,17 @@ namespace Player
             manager.GlobalSettingsMenuOverlay = WebPanel(dashboard, "settings", 0.6f, Page.Settings, 1280, 960);
             SpawnDespawn(dashboard, false);
             manager.DashboardSettingsOverlay = dashboard;
-            manager.AppDrawerOverlay = Root("AppDrawer", false);
+            // The app drawer: its list makes one tile per plugin app folder each time it opens.
+            GameObject appDrawer = Root("AppDrawer", false);
+            Panel(appDrawer, "appdrawer", 0.5f, Blank(1024, 768));
+            GameObject appCanvas = Child(appDrawer, "AppCanvas");
+            appCanvas.AddComponent<RectTransform>().sizeDelta = new Vector2(1024, 768);
+            appCanvas.AddComponent<Canvas>();
+            appCanvas.AddComponent<GraphicRaycaster>();
+            PopulateAppList appList = appDrawer.AddComponent<PopulateAppList>();
+            Set(appList, "ApplicationPrefab", AppTilePrefab());
+            Set(appList, "ApplicationContainer", Child(appCanvas, "ApplicationContainer").AddComponent<RectTransform>());
+            manager.AppDrawerOverlay = appDrawer;
 
             GameObject windowSettings = Root("WindowSettings", false);
             WebPanel(windowSettings, "windowsettings", 0.4f, Page.WindowSettings, 1024, 768);
@@ -156,10 +180,12 @@ namespace Player
             SpawnDespawn(performance, false);
             manager.SystemPerformanceOverlay = performance;
 
-            GameObject tooltip = Root("Tooltip");
+            // The tooltip overlay sits under its parent, which turns it off while HideTooltips is set.
+            GameObject tooltip = Child(Root("TooltipParent"), "Tooltip");
             Unity_Overlay tooltipOverlay = WebPanel(tooltip, "tooltip", 0.3f, Page.Tooltip, 512, 128);
             tooltipOverlay.IsValidRaycastTarget = false;
             tooltip.AddComponent<Tooltip>();
+            tooltip.transform.parent.gameObject.AddComponent<TooltipParent>();
 
             GameObject notification = Root("Notification");
             Unity_Overlay notificationOverlay = WebPanel(notification, "notification", 0.4f, Page.Notification, 800, 350);
@@ -174,61 +200,230 @@ namespace Player
             Set(notifications, "NotificationImageWARNING", Blank(64, 64));
             Set(notifications, "NotificationImageERROR", Blank(64, 64));
 
-            BuildKeyboard(manager, settings);
+            BuildKeyboard(manager, settings, soundPacks);
 
             Prefabs = ScriptableObject.CreateInstance<OverlayWindows>();
             Prefabs.Window = WindowPrefab();
             Prefabs.PluginApplication = PluginApplicationPrefab();
             manager.OverlayWindowList = Prefabs;
 
-            GameObject cursorCanvas = Root("DefaultCursorCanvas");
-            cursorCanvas.AddComponent<RectTransform>().sizeDelta = new Vector2(64, 64);
+            // Each pointer makes its own canvas cursor element under this canvas.
+            Root("DefaultCursorCanvas").AddComponent<RectTransform>().sizeDelta = new Vector2(64, 64);
             GameObject cursorPrefab = CursorPrefab();
-            LeftPointer = Pointer(LeftHand, "LeftPointer", SteamVR_Input_Sources.LeftHand, MouseInputDevice.ActivationAxis.LeftTrigger, Raycaster.HapticDevice.Left, cursorPrefab, cursorCanvas);
-            RightPointer = Pointer(RightHand, "RightPointer", SteamVR_Input_Sources.RightHand, MouseInputDevice.ActivationAxis.RightTrigger, Raycaster.HapticDevice.Right, cursorPrefab, cursorCanvas);
-            HeadPointer = Pointer(Head, "HeadPointer", SteamVR_Input_Sources.Head, MouseInputDevice.ActivationAxis.SimulationModeButton, Raycaster.HapticDevice.None, cursorPrefab, cursorCanvas);
+            LeftPointer = Pointer(LeftHand, "LeftPointer", SteamVR_Input_Sources.LeftHand, MouseInputDevice.ActivationAxis.LeftTrigger, Raycaster.HapticDevice.Left, cursorPrefab);
+            RightPointer = Pointer(RightHand, "RightPointer", SteamVR_Input_Sources.RightHand, MouseInputDevice.ActivationAxis.RightTrigger, Raycaster.HapticDevice.Right, cursorPrefab);
+            HeadPointer = Pointer(Head, "HeadPointer", SteamVR_Input_Sources.Head, MouseInputDevice.ActivationAxis.SimulationModeButton, Raycaster.HapticDevice.None, cursorPrefab);
+            LeftPointer.DeviceIdx = Raycaster.DeviceIdxFetch.LeftHand;
+            RightPointer.DeviceIdx = Raycaster.DeviceIdxFetch.RightHand;
+            HeadPointer.DeviceIdx = Raycaster.DeviceIdxFetch.Head;
             HeadPointer.IsActiveInSimulationMode = true;
-            priority.Raycasters.AddRange(new[] { LeftPointer, RightPointer, HeadPointer });
             inputManager.XEventSystems = new[] { LeftPointer.GetComponent<XEventSystem>(), RightPointer.GetComponent<XEventSystem>(), HeadPointer.GetComponent<XEventSystem>() };
+            Laser("LeftLaser", Unity_Overlay.OverlayTrackedDevice.LeftHand, LeftPointer);
+            Laser("RightLaser", Unity_Overlay.OverlayTrackedDevice.RightHand, RightPointer);
+
+            // The joystick shown at the hand while a held window is scaled.
+            GameObject joystick = Root("VirtualJoystick");
+            VirtualJoystickHandler joystickHandler = joystick.AddComponent<VirtualJoystickHandler>();
+            Unity_Overlay joystickBase = Panel(Child(joystick, "JoystickBase"), "joystickbase", 0.1f, Blank(64, 64));
+            Unity_Overlay joystickCursor = Panel(Child(joystick, "JoystickCursor"), "joystickcursor", 0.05f, Blank(64, 64));
+            joystickBase.IsValidRaycastTarget = joystickCursor.IsValidRaycastTarget = false;
+            Set(joystickHandler, "JoystickOverlay", joystickBase.gameObject);
+            Set(joystickHandler, "JoystickOverlayCursor", joystickCursor.gameObject);
+            Set(joystickHandler, "LeftHandTarget", LeftPointer.transform);
+            Set(joystickHandler, "RightHandTarget", RightPointer.transform);
+            Set(joystickHandler, "Plus", Blank(64, 64));
+            Set(joystickHandler, "Minus", Blank(64, 64));
 
             foreach (GameObject root in Roots)
             {
-                if (root.name != "DashboardSettings" && root.name != "WindowSettings" && root.name != "SystemPerformance" && root.name != "AppDrawer" && root.name != "Keyboard")
-                {
-                    root.SetActive(true);
-                }
+                root.SetActive(true);
             }
         }
 
-        // The keyboard panel: hidden until API Keyboard shows it.
-        static void BuildKeyboard(Overlay_Manager manager, XSettingsManager settings)
+        // The easter egg: the bee overlay, hidden until the EasterEggBee setting lets it out, and the
+        // black hole toy it flies to while the toy shows; both wait inactive under the handler.
+        static void BuildBee()
         {
+            GameObject eggs = Root("EasterEggs");
+            EasterEggHandler handler = eggs.AddComponent<EasterEggHandler>();
+            GameObject bee = Child(eggs, "Bee");
+            bee.SetActive(false);
+            Panel(bee, "bee", 0.05f, Blank(64, 64)).IsValidRaycastTarget = false;
+            BeeHandler beeHandler = bee.AddComponent<BeeHandler>();
+            GameObject toy = Child(eggs, "BlackHoleToy");
+            toy.SetActive(false);
+            Unity_Overlay toyOverlay = Panel(toy, "blackholetoy", 0.3f, Blank(64, 64));
+            toyOverlay.IsValidRaycastTarget = false;
+            toyOverlay.opacity = 0f;
+            foreach (string field in new[] { "BeeIdle", "BeeWingsOut", "BeeWingsOutApex" })
+            {
+                Set(beeHandler, field, Blank(64, 64));
+            }
+            Set(beeHandler, "IsMoving", true);
+            Set(beeHandler, "Head", Head.transform);
+            Set(beeHandler, "LeftHand", LeftHand.transform);
+            Set(beeHandler, "RightHand", RightHand.transform);
+            Set(beeHandler, "BlackHoleToy", toyOverlay);
+            Set(handler, "Bee", bee);
+            Set(handler, "BeeToggle", Child(eggs, "BeeToggle").AddComponent<Toggle>());
+            Set(handler, "NothingFoundYetText", Child(eggs, "NothingFoundYetText"));
+            Set(handler, "EasterEggPageContents", Child(eggs, "EasterEggPageContents"));
+        }
+
+        // The keyboard panel: hidden until API Keyboard shows it. Its canvas holds the keys that
+        // KeyboardLoader builds from the key prefab when the panel first opens. The input handler
+        // lives outside the panel, so it exists from the start.
+        static void BuildKeyboard(Overlay_Manager manager, XSettingsManager settings, SoundPackLoader soundPacks)
+        {
+            Root("KeyboardInput").AddComponent<KeyboardInputHandler>();
             GameObject keyboard = Root("Keyboard", false);
-            Unity_Overlay overlay = Panel(keyboard, "keyboard", 0.6f, Blank(1024, 384));
+            Unity_Overlay overlay = Panel(keyboard, "keyboard", 0.6f, Blank(1312, 520));
+            overlay.overlayRootObject = keyboard;
+            // Its texture is the canvas rendered by a camera, bottom row first.
+            overlay.isTextureSpaceFlipped = true;
+            KeyboardLoader loader = keyboard.AddComponent<KeyboardLoader>();
             keyboard.AddComponent<KeyboardGlobalManager>();
             SpawnDespawn(keyboard, true);
+            GameObject canvas = Child(keyboard, "KeyboardCanvas");
+            canvas.AddComponent<RectTransform>().sizeDelta = new Vector2(1312, 520);
+            canvas.AddComponent<Canvas>();
+            canvas.AddComponent<GraphicRaycaster>();
+            loader.KeyParent = canvas.transform;
+            loader.KeyPrefab = KeyPrefab();
+            Image background = KeyPart<Image>(canvas, "Background", Vector2.zero);
+            Themed(background.gameObject, UI_ThemedObject._ColorPriority.DarkTone);
             GameObject pin = Child(keyboard, "PinButton");
             pin.AddComponent<PinWindowButton>();
-            pin.AddComponent<Button>();
+            pin.AddComponent<Button>().onClick.AddListener(manager.PinKeyboard);
+            pin.AddComponent<UIAccentColor>();
+            Label(pin, "Pin");
+            GameObject lockButton = Child(keyboard, "LockButton");
+            lockButton.AddComponent<LockKeyboardButton>();
+            lockButton.AddComponent<Button>().onClick.AddListener(manager.LockKeyboard);
+            lockButton.AddComponent<UIAccentColor>();
+            Label(lockButton, "Lock");
             manager.Keyboard = keyboard;
             manager.Keyboard_Overlay = overlay;
             Set(settings, "KeyboardOverlay", overlay);
-            Set(settings, "KeyboardOpacity", Child(keyboard, "KeyboardOpacity").AddComponent<Slider>());
-            Set(settings, "KeyboardAudioToggle", Child(keyboard, "KeyboardAudio").AddComponent<Toggle>());
-            Set(settings, "KeyboardJISToggle", Child(keyboard, "KeyboardJIS").AddComponent<Toggle>());
+
+            // The settings page, shown in place of the keys by the settings button: the sound-pack
+            // list (filled while the page is open), opacity, typing sounds and the JIS layout.
+            GameObject page = Child(keyboard, "KeyboardSettings");
+            page.SetActive(false);
+            page.AddComponent<RectTransform>().sizeDelta = new Vector2(1312, 520);
+            page.AddComponent<Canvas>();
+            page.AddComponent<GraphicRaycaster>();
+            page.AddComponent<KeyboardSettingsRefresh>();
+            Label(page, "Settings");
+            KeyboardSettingsManager pages = keyboard.AddComponent<KeyboardSettingsManager>();
+            Set(pages, "KeyboardLayoutHolder", canvas);
+            Set(pages, "KeyboardSettings", page);
+            GameObject settingsButton = Child(keyboard, "SettingsButton");
+            settingsButton.AddComponent<Button>().onClick.AddListener(pages.ToggleShowSettings);
+            settingsButton.AddComponent<UIAccentColor>();
+            GameObject packList = Child(page, "SoundPack");
+            Set(soundPacks, "PackDropdownList", packList.AddComponent<TMPro.TMP_Dropdown>());
+            packList.AddComponent<UIAccentColor>();
+            Themed(packList, UI_ThemedObject._ColorPriority.MidTone).ColorDropdown = true;
+            GameObject opacity = Child(page, "KeyboardOpacity");
+            Set(settings, "KeyboardOpacity", opacity.AddComponent<Slider>());
+            Label(opacity, "Opacity");
+            // Saved on, as typing sounds are by default.
+            Toggle typingSounds = Child(page, "KeyboardAudio").AddComponent<Toggle>();
+            typingSounds.isOn = true;
+            AnimatedToggle(typingSounds);
+            Set(settings, "KeyboardAudioToggle", typingSounds);
+            soundPacks.SoundToggle = typingSounds;
+            Set(settings, "KeyboardJISToggle", Child(page, "KeyboardJIS").AddComponent<Toggle>());
+        }
+
+        // A UI element coloured from the theme's tones.
+        static UI_ThemedObject Themed(GameObject go, UI_ThemedObject._ColorPriority tone)
+        {
+            UI_ThemedObject themed = go.AddComponent<UI_ThemedObject>();
+            themed.ColorPriority = tone;
+            return themed;
+        }
+
+        // A text label that takes its string from the language pack, in the theme's contrasting tone.
+        static void Label(GameObject parent, string key)
+        {
+            GameObject label = KeyPart<TMPro.TextMeshProUGUI>(parent, "Label", Vector2.zero).gameObject;
+            Set(label.AddComponent<LocalizedText>(), "stringID", key);
+            Themed(label, UI_ThemedObject._ColorPriority.ContrastingTone).ColorText = true;
+        }
+
+        // A switch: its handle slides across the bounds, whose theme gives the handle's off colour.
+        static void AnimatedToggle(Toggle toggle)
+        {
+            RectTransform bounds = KeyPart<Image>(toggle.gameObject, "HandleBounds", Vector2.zero).rectTransform;
+            bounds.sizeDelta = new Vector2(60, 30);
+            UI_ThemedObject boundsTheme = Themed(bounds.gameObject, UI_ThemedObject._ColorPriority.DarkTone);
+            Image handle = KeyPart<Image>(bounds.gameObject, "Handle", Vector2.zero);
+            UI_AnimatedToggle animated = toggle.gameObject.AddComponent<UI_AnimatedToggle>();
+            Set(animated, "_Toggle", toggle);
+            Set(animated, "HandleImage", handle);
+            Set(animated, "Handle", handle.rectTransform);
+            Set(animated, "HandleBounds", bounds);
+            Set(animated, "PrimaryColor", boundsTheme);
+            toggle.onValueChanged.AddListener(on => animated.SetToggleFromCallback());
+        }
+
+        // The key prefab: a button whose background is the pointer's target, with its icon and
+        // the four label texts (centre, Shift top left, secondary top right, AltGr bottom right).
+        static GameObject KeyPrefab()
+        {
+            GameObject key = Template("Key");
+            key.AddComponent<RectTransform>();
+            key.AddComponent<Image>();
+            KeyboardKey keyboardKey = key.AddComponent<KeyboardKey>();
+            Set(keyboardKey, "KeyButton", key.AddComponent<Button>());
+            Image icon = KeyPart<Image>(key, "Icon", Vector2.zero);
+            icon.gameObject.SetActive(false);
+            Set(keyboardKey, "Icon", icon);
+            Set(keyboardKey, "MainText", KeyPart<TMPro.TextMeshProUGUI>(key, "MainText", Vector2.zero));
+            Set(keyboardKey, "ShiftText", KeyPart<TMPro.TextMeshProUGUI>(key, "ShiftText", new Vector2(-22, 22)));
+            Set(keyboardKey, "SecondaryText", KeyPart<TMPro.TextMeshProUGUI>(key, "SecondaryText", new Vector2(22, 22)));
+            Set(keyboardKey, "AltText", KeyPart<TMPro.TextMeshProUGUI>(key, "AltText", new Vector2(22, -22)));
+            return key;
+        }
+
+        static T KeyPart<T>(GameObject key, string name, Vector2 position) where T : Graphic
+        {
+            GameObject part = Child(key, name);
+            part.AddComponent<RectTransform>().anchoredPosition = position;
+            T graphic = part.AddComponent<T>();
+            graphic.raycastTarget = false;
+            return graphic;
         }
 
         // The window prefab: the window root keeps the capture manager; its overlay (moved under
-        // the window holder when created) carries the capture texture object.
+        // the window holder when created) carries the capture texture object. The prefab is
+        // active, so its components wake when it is instantiated, before its overlay is moved
+        // out; it waits under an inactive holder.
         static GameObject WindowPrefab()
         {
-            GameObject window = Template("Window");
+            GameObject window = Child(Template("WindowPrefab"), "Window");
+            window.AddComponent<RectTransform>();
+            window.AddComponent<OverlayTopLevelObject>();
+            window.AddComponent<WindowAttachementManager>();
             GameObject overlayObject = Child(window, "Overlay");
             Unity_Overlay overlay = Panel(overlayObject, "", 1f, null);
             overlay.overlayRootObject = window;
+            overlayObject.AddComponent<OverlayIdentifier>().OverlayTopLevelObject = window;
+            overlayObject.AddComponent<Overlay_TrackDevice>();
             overlay.IsDesktopCapture = true;
+            overlay.renderTexWidthOverride = 1920;
+            overlay.renderTexHeightOverride = 1080;
             overlayObject.AddComponent<OVR_SpawnDespawnOverlay>();
-            GameObject capture = Child(overlayObject, "Capture");
+            overlayObject.AddComponent<NightLight>();
+            // The capture stays with the window (LayoutHandler looks for it there) and fills its
+            // canvas, on which each pointer's cursor element is placed.
+            GameObject capture = Child(window, "Capture");
+            RectTransform captureRect = capture.AddComponent<RectTransform>();
+            captureRect.anchorMin = Vector2.zero;
+            captureRect.anchorMax = Vector2.one;
+            captureRect.sizeDelta = Vector2.zero;
             capture.AddComponent<MeshRenderer>();
             overlay.WindowCaptureAPI = capture.AddComponent<UwcWindowTexture>();
             capture.AddComponent<RequestSyncedCapture>();
@@ -245,7 +440,24 @@ namespace Player
             overlay.IsPluginApplication = true;
             app.AddComponent<OverlayWebView>().UserInterfaceSelection = Page.URL;
             app.AddComponent<OVR_SpawnDespawnOverlay>();
+            app.AddComponent<NightLight>();
             return app;
+        }
+
+        // An app drawer tile: its button with the app's colour, icon and name. The tile is active
+        // and waits under an inactive holder, so each copy is active.
+        static GameObject AppTilePrefab()
+        {
+            GameObject tile = Child(Template("AppTilePrefab"), "AppTile");
+            tile.AddComponent<RectTransform>().sizeDelta = new Vector2(160, 160);
+            PluginApp app = tile.AddComponent<PluginApp>();
+            Set(app, "Background", tile.AddComponent<Image>());
+            tile.AddComponent<Button>();
+            Set(app, "DisplayIcon", KeyPart<RawImage>(tile, "Icon", new Vector2(0, 15)));
+            Set(app, "DisplayName", KeyPart<TMPro.TextMeshProUGUI>(tile, "Name", new Vector2(0, -60)));
+            Set(app, "BrokenIconImage", Blank(100, 100));
+            Set(app, "DefaultSplashScreen", Blank(256, 256));
+            return tile;
         }
 
         // The cursor overlay each pointer instantiates twice (cursor and click sprite).
@@ -259,7 +471,7 @@ namespace Player
         }
 
         static Raycaster Pointer(GameObject hand, string name, SteamVR_Input_Sources source, MouseInputDevice.ActivationAxis axis,
-            Raycaster.HapticDevice haptic, GameObject cursorPrefab, GameObject cursorCanvas)
+            Raycaster.HapticDevice haptic, GameObject cursorPrefab)
         {
             GameObject pointer = Child(hand, name);
             pointer.AddComponent<XEventSystem>();
@@ -269,9 +481,6 @@ namespace Player
             raycaster.ScaleAxis = axis;
             raycaster.HapticDeviceName = haptic;
             raycaster.VisualCursorElementPrefab = cursorPrefab;
-            GameObject cursorElement = Child(cursorCanvas, name + "Cursor");
-            cursorElement.AddComponent<RectTransform>();
-            raycaster.CursorCanvasElement = cursorElement;
             Set(raycaster, "CursorIcon", Blank(64, 64));
             Set(raycaster, "GrabIcon", Blank(64, 64));
             Set(raycaster, "DropIcon", Blank(64, 64));
@@ -279,6 +488,21 @@ namespace Player
             Set(raycaster, "RaycastLayerMask", (LayerMask)(~0));
             Set(raycaster, "DesktopCursorCastMask", (LayerMask)(~0));
             return raycaster;
+        }
+
+        // A hand's laser: an overlay on the hand whose image the pointer clips at its hit distance.
+        static void Laser(string name, Unity_Overlay.OverlayTrackedDevice hand, Raycaster caster)
+        {
+            GameObject laser = Root(name);
+            Unity_Overlay overlay = Panel(laser, name.ToLower(), 0.005f, Blank(4, 256));
+            overlay.IsValidRaycastTarget = false;
+            overlay.IsAttachedToDevice = true;
+            laser.AddComponent<Overlay_TrackDevice>().TrackedDevice = hand;
+            Image image = Child(laser, "LaserImage").AddComponent<Image>();
+            image.material = new Material(Shader.Find("UI/Laser"));
+            LaserHandler handler = laser.AddComponent<LaserHandler>();
+            Set(handler, "LaserImg", image);
+            Set(handler, "Caster", caster);
         }
 
         // A panel overlay with a canvas root holding its UI.
@@ -298,6 +522,9 @@ namespace Player
         {
             Unity_Overlay overlay = Panel(go, key, width, null);
             overlay.IsInternalUI = true;
+            // The page's canvas: pointers measure their hit point on the page against it.
+            overlay.overlayRootObject = go;
+            Child(go, "Canvas").AddComponent<RectTransform>().sizeDelta = new Vector2(pixelsWide, pixelsHigh);
             OverlayWebView web = go.AddComponent<OverlayWebView>();
             web.UserInterfaceSelection = page;
             web.Width = pixelsWide;
@@ -316,7 +543,10 @@ namespace Player
         {
             var go = new GameObject(name);
             go.SetActive(false);
-            Roots.Add(go);
+            if (activeAtStart)
+            {
+                Roots.Add(go);
+            }
             return go;
         }
 

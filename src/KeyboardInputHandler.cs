@@ -18,7 +18,6 @@ public class KeyboardInputHandler : MonoBehaviour
         // The last instance to start replaces the static Instance.
         Instance = this;
         Input = XSOverlay.XInputManager.sim;
-        WPMTracker = new WPMTracker();
     }
 
     private void OnEnable()

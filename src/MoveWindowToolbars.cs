@@ -1,10 +1,8 @@
 using UnityEngine;
 using XSOverlay;
 
-/// <summary>
-/// Knows which window the window toolbar and window settings belong to: the last capture or plugin
-/// window a pointer hovered (XSOEventSystem.OnTransferOwnershipOfWindowSettings).
-/// </summary>
+// Knows which window the window toolbar and window settings belong to: the last capture or plugin
+// window a pointer hovered (XSOEventSystem.OnTransferOwnershipOfWindowSettings).
 public class MoveWindowToolbars : MonoBehaviour
 {
     public static MoveWindowToolbars Instance;

@@ -117,7 +117,9 @@ public class NightLight : MonoBehaviour
         {
             if (Settings.NightLightSchedule == true)
             {
-                int hour = int.Parse(UpdateDateTime.Instance._TimeInformation.Hour);
+                // Before the clock's first tick the hour is empty; that tick's hour event applies
+                // the schedule then.
+                if (!int.TryParse(UpdateDateTime.Instance._TimeInformation.Hour, out int hour)) return;
                 bool startsAtAM = Settings.NightLightStartAMPM;
                 bool endsAtAM = Settings.NightLightEndAMPM;
                 bool isAM = UpdateDateTime.Instance._TimeInformation.AM;
@@ -188,18 +190,20 @@ public class NightLight : MonoBehaviour
 
     /// <summary>
     /// Checks run in order and each may start a shift that kills the one before, so the last
-    /// matching check decides the result.
+    /// matching check decides the result. Hours are on the 12-hour clock, where 12 counts as 0
+    /// (12 noon comes before 1 PM).
     /// </summary>
     private void DoLight(bool isAM, bool startsAtAM, bool endsAtAM, int hour, bool noTransition)
     {
+        hour %= 12;
         if (isAM && startsAtAM | endsAtAM)// is AM && starts at AM or ends at AM
         {
-            if (startsAtAM && hour >= Settings.NightLightStartHour) // starts at AM, and hour is >= start hour
+            if (startsAtAM && hour >= Settings.NightLightStartHour % 12) // starts at AM, and hour is >= start hour
             {
                 StartColorShiftPeriod(true, noTransition);
             }
 
-            if (endsAtAM && hour >= Settings.NightLightStartHour) // ends at AM and hour is >= start hour
+            if (endsAtAM && hour >= Settings.NightLightEndHour % 12) // ends at AM and hour is >= end hour
             {
                 StartColorShiftPeriod(false, noTransition);
             }
@@ -209,12 +213,12 @@ public class NightLight : MonoBehaviour
         {
             if (!startsAtAM || !endsAtAM)
             {
-                if (!startsAtAM && hour >= Settings.NightLightStartHour) // not startsAtAM (starts at PM)
+                if (!startsAtAM && hour >= Settings.NightLightStartHour % 12) // not startsAtAM (starts at PM)
                 {
                     StartColorShiftPeriod(true, noTransition);
                 }
 
-                if (!endsAtAM && hour >= Settings.NightLightStartHour) // not endsAtAM (ends at PM)
+                if (!endsAtAM && hour >= Settings.NightLightEndHour % 12) // not endsAtAM (ends at PM)
                 {
                     StartColorShiftPeriod(false, noTransition);
                 }
@@ -226,7 +230,7 @@ public class NightLight : MonoBehaviour
             StartColorShiftPeriod(true, noTransition);
         }
 
-        if (isAM && endsAtAM && hour >= Settings.NightLightEndHour) // is AM && ends at AM && hour is >= end hour
+        if (isAM && endsAtAM && hour >= Settings.NightLightEndHour % 12) // is AM && ends at AM && hour is >= end hour
         {
             StartColorShiftPeriod(false, noTransition);
         }

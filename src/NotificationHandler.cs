@@ -71,7 +71,7 @@ public class NotificationHandler : MonoBehaviour
             if (string.IsNullOrEmpty(msg.icon) || msg.icon.ToLower() == "default")
                 image = NotificationImageDEFAULT;
             else if (msg.icon.ToLower() == "warning")
-                image = NotificationImageERROR;
+                image = NotificationImageWARNING;
             else if (msg.icon.ToLower() == "error")
                 image = NotificationImageERROR;
             else

@@ -4,6 +4,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using XSOverlay;
+using XSOverlay.WebApp;
 
 /// <summary>
 /// Shape of each app folder's app.json. Newtonsoft matches the JSON keys to these property names.
@@ -30,6 +31,7 @@ public class AppInfo
 public class PluginApp : MonoBehaviour
 {
     Button _Button = null;
+    GameObject AppWindow = null;
 
     [SerializeField] string AppName;
     [SerializeField] string AppDescription;
@@ -136,6 +138,24 @@ public class PluginApp : MonoBehaviour
     private void CreateApplicationWindow(AppInfo appInfo)
     {
         if (Overlay_Manager.Instance == null) return;
+        if (!CanOpenMultiple && AppWindow != null) return;
+
+        AppWindow = Instantiate(Overlay_Manager.Instance.OverlayWindowList.PluginApplication);
+        OverlayWebView webView = AppWindow.GetComponentInChildren<OverlayWebView>(true);
+        webView.URL = AppURL;
+        webView.Width = AppResolution.x;
+        webView.Height = AppResolution.y;
+
+        Unity_Overlay overlay = AppWindow.GetComponentInChildren<Unity_Overlay>(true);
+        overlay.overlayKey = AppName;
+        overlay.IsPluginApplication = true;
+        overlay.renderTexWidthOverride = (int)AppResolution.x;
+        overlay.renderTexHeightOverride = (int)AppResolution.y;
+        overlay.transform.SetParent(Overlay_Manager.Instance.windowHolder.transform);
+        WindowMovementManager.MoveToEdgeOfWindowAndInheritRotation(overlay, Overlay_Manager.Instance.EditModeOverlay.GetComponentInChildren<Unity_Overlay>(), -0.2f, 0, 1);
+        WindowMovementManager.PointTowardsTargetInstant(Overlay_Manager.Instance.head.position, overlay.transform);
+
+        AppWindow.SetActive(true);
     }
   
 }

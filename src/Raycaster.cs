@@ -1899,6 +1899,7 @@ public class Raycaster : MonoBehaviour
             switch (TouchState)
             {
                 case TouchInputState.ReleaseOrInactive:
+                case TouchInputState.Hover:
                     {
                         TouchState = TouchInputState.Touch;
 
@@ -1921,6 +1922,7 @@ public class Raycaster : MonoBehaviour
                 switch (TouchState)
                 {
                     case TouchInputState.ReleaseOrInactive:
+                    case TouchInputState.Hover:
                         {
                             TouchState = TouchInputState.Touch;
 

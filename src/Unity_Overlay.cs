@@ -233,6 +233,11 @@ public class Unity_Overlay : MonoBehaviour
             return;
         }
 
+        // A device-attached overlay is grabbed, aimed at and measured through its impostor.
+        if (IsAttachedToDevice && WorldSpaceSceneImpostor == null)
+        {
+            SetUpWorldSpaceAttachedDummy();
+        }
         UpdateVisionClipping();
         UpdateImpostor();
 
@@ -253,7 +258,9 @@ public class Unity_Overlay : MonoBehaviour
             if (SubmitTexture())
             {
                 timeSinceSubmit = 0f;
-                if (XSOEventSystem.Current != null)
+                // Pointers move the desktop cursor and scroll on each frame this announces, for
+                // whichever overlay they hover, so only a hovered overlay announces its frames.
+                if (IsActive && XSOEventSystem.Current != null)
                 {
                     XSOEventSystem.Current.EventUpdatedOverlay(this);
                 }

@@ -27,7 +27,9 @@ namespace Tests
             {
                 Socket.Options.SetRequestHeader("Origin", origin);
             }
-            Socket.ConnectAsync(new Uri($"ws://127.0.0.1:{scene.WebSocketPort}/?client={name}"), CancellationToken.None).Wait(5000);
+            // A null name connects without ?client= and signs its messages with an empty sender.
+            string query = name == null ? "" : $"?client={name}";
+            Socket.ConnectAsync(new Uri($"ws://127.0.0.1:{scene.WebSocketPort}/{query}"), CancellationToken.None).Wait(5000);
             new Thread(ReceiveLoop) { IsBackground = true }.Start();
             scene.Frames(5);
         }
@@ -56,7 +58,7 @@ namespace Tests
 
         public void Send(string command, string jsonData = "", string rawData = "", string target = "xsoverlay")
         {
-            string json = JsonConvert.SerializeObject(new { sender = Name, target, command, jsonData, rawData });
+            string json = JsonConvert.SerializeObject(new { sender = Name ?? "", target, command, jsonData, rawData });
             Socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(json)), WebSocketMessageType.Text, true, CancellationToken.None).Wait(5000);
         }
 

@@ -1,7 +1,9 @@
 using System;
+using System.Buffers.Binary;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -63,7 +65,49 @@ namespace Tests
             return true;
         }
 
-        static void CopyFolder(string from, string to)
+        // Runs frames until an OSC message for the address arrives and returns its one argument,
+        // decoded as OSC 1.0: padded address and type tags, then big-endian int32/float32 or T/F.
+        public object ReceiveOsc(UdpClient osc, string address)
+        {
+            object value = null;
+            Assert.True(FramesUntil(() =>
+            {
+                while (osc.Available > 0)
+                {
+                    IPEndPoint from = null;
+                    byte[] packet = osc.Receive(ref from);
+                    int offset = 0;
+                    if (OscString(packet, ref offset) != address)
+                    {
+                        continue;
+                    }
+                    string tags = OscString(packet, ref offset);
+                    Assert.Equal(2, tags.Length);
+                    value = tags[1] switch
+                    {
+                        'T' => true,
+                        'F' => false,
+                        'i' => BinaryPrimitives.ReadInt32BigEndian(packet.AsSpan(offset)),
+                        'f' => BinaryPrimitives.ReadSingleBigEndian(packet.AsSpan(offset)),
+                        _ => throw new InvalidDataException(tags)
+                    };
+                    Assert.Equal(offset + (tags[1] == 'i' || tags[1] == 'f' ? 4 : 0), packet.Length);
+                    return true;
+                }
+                return false;
+            }, 3));
+            return value;
+        }
+
+        static string OscString(byte[] packet, ref int offset)
+        {
+            int end = Array.IndexOf(packet, (byte)0, offset);
+            string text = Encoding.ASCII.GetString(packet, offset, end - offset);
+            offset = (end / 4 + 1) * 4;
+            return text;
+        }
+
+        internal static void CopyFolder(string from, string to)
         {
             foreach (string dir in Directory.GetDirectories(from, "*", SearchOption.AllDirectories))
             {
@@ -77,7 +121,7 @@ namespace Tests
         }
 
         // A free TCP port whose next port (the HTTP server's) is free too.
-        static int FreeTcpPortPair()
+        internal static int FreeTcpPortPair()
         {
             while (true)
             {
@@ -98,7 +142,7 @@ namespace Tests
             }
         }
 
-        static int FreeUdpPort()
+        internal static int FreeUdpPort()
         {
             using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
             return ((IPEndPoint)udp.Client.LocalEndPoint).Port;

@@ -26,6 +26,7 @@ namespace XSOverlay
 		readonly object NotificationQueueLock = new object();
 
 		Thread UDPListener;
+		UdpClient client;
 
 		bool Initialized = false;
 
@@ -80,7 +81,7 @@ namespace XSOverlay
 		{
 			if (UDPListener.IsAlive)
 	        {
-				UDPListener.Abort();
+				client?.Close();
 				XSTools.log(string.Format("Killing UDP port {0} as the application is shutting down.", Config.UdpPort));
 			}
 		}
@@ -102,13 +103,21 @@ namespace XSOverlay
 	    private void ParseMesssages()
 	    {
 			XSTools.log("UDP Listener Initialized!");
-			// Receive blocks, so this thread only ends through Abort on quit.
-			UdpClient client = new UdpClient(Config.UdpPort);
+			// Receive blocks, so this thread only ends when quit closes the socket.
+			client = new UdpClient(Config.UdpPort);
 			IPEndPoint endpoint = new IPEndPoint(IPAddress.Parse("127.0.0.1"), Config.UdpPort);
 
 			while (true)
 			{
-				byte[] array = client.Receive(ref endpoint);
+				byte[] array;
+				try
+				{
+					array = client.Receive(ref endpoint);
+				}
+				catch (Exception)
+				{
+					break;
+				}
 
 				// Empty datagrams are skipped before parsing.
 				if (array.Length == 0)

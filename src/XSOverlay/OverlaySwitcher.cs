@@ -3,12 +3,10 @@ using UnityEngine;
 
 namespace XSOverlay
 {
-    /// <summary>
-    /// The window switcher (API command WindowSwitcher). The first call brings the active windows
-    /// up in a small grid in front of the head, each marked for the switcher grab: Raycaster takes
-    /// the window a pointer grabs to that hand, and the other windows go back where they were. A
-    /// second call puts every window back.
-    /// </summary>
+    // The window switcher (API command WindowSwitcher). The first call brings the active windows
+    // up in a small grid in front of the head, each marked for the switcher grab: Raycaster takes
+    // the window a pointer grabs to that hand, and the other windows go back where they were. A
+    // second call puts every window back.
     public class OverlaySwitcher : MonoBehaviour
     {
         public static OverlaySwitcher Instance;
@@ -87,11 +85,9 @@ namespace XSOverlay
             }
         }
 
-        /// <summary>
-        /// A grabbed switcher window stays marked until Raycaster has taken it to the hand (it
-        /// reads the marks right after this event); the others go back. Dropping it clears its
-        /// marks.
-        /// </summary>
+        // A grabbed switcher window stays marked until Raycaster has taken it to the hand (it
+        // reads the marks right after this event); the others go back. Dropping it clears its
+        // marks.
         private void OnGrabbedOrDroppedOverlay(Unity_Overlay overlay, Raycaster.DeviceIdxFetch device, bool grabbed)
         {
             if (!grabbed)

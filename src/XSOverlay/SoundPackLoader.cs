@@ -21,6 +21,7 @@ namespace XSOverlay
         public Toggle SoundToggle;
 
         private string PathToSoundpackSettings;
+        private bool PlaySampleOnLoad;
 
         [System.Serializable]
         public class Settings//soundpackSettings.json file structure
@@ -59,7 +60,7 @@ namespace XSOverlay
         {
             PopulateDropdownOpts();
             // Disable clears every listener, so each Enable adds exactly one again.
-            PackDropdownList.onValueChanged.AddListener(delegate (int value) { CallLoadSoundPack(value); });
+            PackDropdownList.onValueChanged.AddListener(delegate (int value) { PlaySampleOnLoad = true; CallLoadSoundPack(value); });
             if (PackDropdownList.value != XSettingsManager.Instance.Settings.KeyboardSoundpackIndex)
             {
                 // Assigning value fires onValueChanged, which reloads the saved pack; the check
@@ -167,6 +168,7 @@ namespace XSOverlay
                 }
             }
             XSTools.log("<b>[XSOVR PLUGIN MANAGER]</b> Loaded keyboard sound pack: " + PluginManager.pluginInstance.KeyboardSoundPacksNames[packIndex]);
+            if (PlaySampleOnLoad) PlaySampleAudio();
         }
 
         private void PlaySampleAudio()

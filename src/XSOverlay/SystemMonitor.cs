@@ -178,13 +178,13 @@ namespace XSOverlay
         }
         private void OnDisable()
         {
-            // Abort ends the thread whether or not it was started.
-            PerformanceThread.Abort();
+            // The thread ends after its current pass, whether or not it was started.
+            PerformanceThreadPollingActive = false;
         }
 
         private void OnApplicationQuit()
         {
-            PerformanceThread.Abort();
+            PerformanceThreadPollingActive = false;
         }
 
         /// <summary>
@@ -193,20 +193,23 @@ namespace XSOverlay
         /// <param name="start"></param>
         void OnStartStopPerformanceMonitor(bool start)
         {
-            // A false value is ignored, so this handler never stops polling.
+            // A false value ends the polling loop after its current pass.
             if(start)
             {
                 StartSnapshotThread();
             }
+            else PerformanceThreadPollingActive = false;
         }
 
         public void StartSnapshotThread()
         {
             XSTools.log("Starting System Performance Snapshot Thread");
-            // A Thread object can only be started once. After it finishes or is aborted, IsAlive
-            // is false and a second Start throws.
+            PerformanceThreadPollingActive = true;
+            // A Thread object can only be started once, so a thread that has finished is replaced
+            // by a new one; a running one simply keeps polling.
             if(!PerformanceThread.IsAlive)
             {
+                PerformanceThread = new System.Threading.Thread(PollHardwareOnThread) { Name = PerformanceThread.Name };
                 PerformanceThread.Start();
             }
         }
@@ -219,8 +222,8 @@ namespace XSOverlay
             // Opening the computer must come before the first poll, or Hardware is empty and
             // nothing is gathered.
             InitHardwareMonitor();
-            // Runs until the thread is aborted; there is no exit condition.
-            while (true)
+            // Runs until polling is switched off.
+            while (PerformanceThreadPollingActive)
             {
                 ProfilerOpenHardwareMonitor();
                 SnapshotFrametime();

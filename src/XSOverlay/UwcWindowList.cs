@@ -5,11 +5,9 @@ using UnityEngine;
 
 namespace XSOverlay
 {
-    /// <summary>
-    /// The displays and windows that can be captured, as the API sends them in UpdateWindowList.
-    /// Raises XSOEventSystem's EventWindowListUpdated when the capture library reports a window or
-    /// display added or removed.
-    /// </summary>
+    // The displays and windows that can be captured, as the API sends them in UpdateWindowList.
+    // Raises XSOEventSystem's EventWindowListUpdated when the capture library reports a window or
+    // display added or removed.
     public class UwcWindowList : MonoBehaviour
     {
         public static UwcWindowList Instance;
@@ -53,10 +51,8 @@ namespace XSOverlay
             }
         }
 
-        /// <summary>
-        /// Rebuilds CurrentWindowList from the library's current windows and asks it to refresh
-        /// their titles. A display without a title is named by its place in the list.
-        /// </summary>
+        // Rebuilds CurrentWindowList from the library's current windows and asks it to refresh
+        // their titles. A display without a title is named by its place in the list.
         public void UpdateWindowTitles()
         {
             CurrentWindowList.Clear();

@@ -114,7 +114,15 @@ namespace XSOverlay
         public static async Task ExecuteOnMainThread(System.Action action)
         {
             await UniTask.SwitchToMainThread();
-            action();
+            // The returned task is never awaited, so a throw would vanish in it unlogged.
+            try
+            {
+                action();
+            }
+            catch (System.Exception e)
+            {
+                Debug.LogException(e);
+            }
         }
 
     }

@@ -414,7 +414,7 @@ namespace XSOverlay
                     Settings.InputMethod = (InputMethods) int.Parse(finalvalue);
 
                     //PostEvents for any input system changed listeners, Mouse Controller for instance to handle input method changes
-                    OnSwitchInputMethod?.Invoke();
+                    XSOEventSystem.Current.EventSwitchInputMethod();
 
                     break;
                 case "AutomaticMouseControl":
@@ -693,6 +693,8 @@ namespace XSOverlay
                     break;
             }
 
+            // Any NightLight setting re-applies the night light to the overlays that carry it.
+            if (name.StartsWith("NightLight")) SetNightLight(Settings.NightLight);
             // Runs for every name, including the link and test cases that change no stored value.
             SendAnalyticsChangedSetting(name, value, value1, sendAnalytics, false);
             XSOEventSystem.Current.EventChangedSetting();

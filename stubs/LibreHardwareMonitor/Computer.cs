@@ -64,9 +64,13 @@ namespace LibreHardwareMonitor.Hardware
 
         public IList<IHardware> Hardware { get; } = new List<IHardware>();
 
+        // Opening a computer that is already open keeps its hardware and sensors.
         public void Open()
         {
-            Hardware.Clear();
+            if (Hardware.Count > 0)
+            {
+                return;
+            }
             if (IsCpuEnabled)
             {
                 Hardware.Add(new CpuHardware());

@@ -89,6 +89,8 @@ namespace UnityEngine
         // OnApplicationQuit on every component of an active object, then OnDisable/OnDestroy of everything.
         public static void Quit()
         {
+            // The player is leaving play: callbacks that ask isPlaying during quit see false.
+            Application.isPlaying = false;
             foreach (Component c in s_Components.ToArray())
             {
                 if (!c.m_Destroyed && c.m_GameObject.activeInHierarchy)
@@ -96,7 +98,6 @@ namespace UnityEngine
                     Message(c, "OnApplicationQuit");
                 }
             }
-            Application.isPlaying = false;
             foreach (Transform root in s_Roots.ToArray())
             {
                 DestroyNow(root.m_GameObject);

@@ -1,4 +1,4 @@
-// Stand-in for the Vuplex embedded browser: the prefab that holds a web view, 1300 pixels per unit, initialised on the engine's next frame.
+// Stand-in for the Vuplex embedded browser: the prefab that holds a web view, 1300 pixels per unit, initialised at its second frame's Update, as the browser takes frames to start.
 using System.Threading.Tasks;
 using UnityEngine;
 
@@ -16,6 +16,7 @@ namespace Vuplex.WebView
         private StandaloneWebView webView;
         private Vector2 sizeInUnits;
         private Transform view;
+        private int updates;
 
         public IWebView WebView
         {
@@ -32,7 +33,6 @@ namespace Vuplex.WebView
             viewObject.AddComponent<BoxCollider>();
             prefab.view = viewObject.transform;
             prefab.SetSize(width, height);
-            EngineLoop.RunOnMainThread(prefab.Initialize);
             return prefab;
         }
 
@@ -62,9 +62,9 @@ namespace Vuplex.WebView
             return new Vector2Int(Mathf.RoundToInt(sizeInUnits.x * PixelsPerUnit * PixelDensity), Mathf.RoundToInt(sizeInUnits.y * PixelsPerUnit * PixelDensity));
         }
 
-        private void Initialize()
+        private void Update()
         {
-            if (this == null)
+            if (webView != null || ++updates < 2)
             {
                 return;
             }

@@ -6,10 +6,8 @@ using System.Threading;
 
 namespace XSOverlay.WebApp
 {
-    /// <summary>
-    /// Serves the files under a root folder (the web UIs and plugin apps) on 127.0.0.1 at a port,
-    /// on its own background thread, until stopped.
-    /// </summary>
+    // Serves the files under a root folder (the web UIs and plugin apps) on 127.0.0.1 at a port,
+    // on its own background thread, until stopped.
     public static class HttpServer
     {
         private static readonly Dictionary<string, string> ContentTypes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
@@ -29,9 +27,7 @@ namespace XSOverlay.WebApp
         private static string RootDirectory;
         private static Action<string> Log;
 
-        /// <summary>
-        /// log receives the server's log lines (start, 404s, errors); when null they go to XSTools.log.
-        /// </summary>
+        // log receives the server's log lines (start, 404s, errors); when null they go to XSTools.log.
         public static void StartHttpServerOnThread(string rootDirectory, int port, Action<string> log = null)
         {
             StopHttpServerOnThread();
@@ -41,6 +37,8 @@ namespace XSOverlay.WebApp
 
             Listener = new HttpListener();
             Listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            // The web UIs are loaded from http://localhost:<port>/, and the listener matches the Host header.
+            Listener.Prefixes.Add($"http://localhost:{port}/");
             try
             {
                 Listener.Start();

@@ -39,7 +39,7 @@ namespace XSOverlay.WebApp
             WebSocket ws = Context.WebSocket;
             XSTools.ExecuteOnMainThread(() =>
             {
-                string clientName = Context.QueryString["client"];
+                string clientName = Context.QueryString["client"] ?? "";
                 DetermineConnectionLevel(ws, clientName);
 
                 string url = WebsocketOriginsMap[ws];
@@ -69,9 +69,23 @@ namespace XSOverlay.WebApp
 
         protected override void OnClose(CloseEventArgs e)
         {
-            string clientName = Context.QueryString["client"];
+            WebSocket ws = Context.WebSocket;
+            string clientName = Context.QueryString["client"] ?? "";
 
             Log($"Client Disconnected '{clientName}'");
+
+            XSTools.ExecuteOnMainThread(() =>
+            {
+                RemoveFromSystemClientList(clientName, ws);
+                RemoveFromAppClientList(clientName, ws);
+                // Subscriptions are kept by name, so they go with the last connection of that name.
+                bool stillConnected = ServerClientBridge.Instance.Api.SystemClients.TryGetValue(clientName, out List<WebSocket> system) && system.Count > 0
+                    || ServerClientBridge.Instance.Api.AppClients.TryGetValue(clientName, out List<WebSocket> app) && app.Count > 0;
+                if (!stillConnected)
+                {
+                    ServerClientBridge.Instance.Api.RemoveSubscriber(clientName);
+                }
+            });
         }
 
         protected override void OnError(WebSocketSharp.ErrorEventArgs e)
@@ -168,7 +182,7 @@ namespace XSOverlay.WebApp
             string host = ws.Url.Host;
             string url = WebsocketOriginsMap[ws];
 
-            if (url != null || !url.IsNullOrEmpty())
+            if (url != null && !url.IsNullOrEmpty())
             {
                 if (!Uri.TryCreate(url, UriKind.Absolute, out Uri uri))
                 {

@@ -376,8 +376,7 @@ namespace XSOverlay.Websockets.API
             List<string> subscriptions = JsonConvert.DeserializeObject<List<string>>(jsonData);
             foreach (string subscription in subscriptions)
             {
-                Enum.TryParse(subscription, true, out SubscriptionTag subscriptionTag);
-                if (Enum.IsDefined(typeof(SubscriptionTag), subscriptionTag))
+                if (Enum.TryParse(subscription, true, out SubscriptionTag subscriptionTag) && Enum.IsDefined(typeof(SubscriptionTag), subscriptionTag))
                 {
                     Log($"{sender} subscribed to event: {subscriptionTag}");
                     AddSubscriber(sender, subscriptionTag);
@@ -404,8 +403,7 @@ namespace XSOverlay.Websockets.API
             List<string> subscriptions = JsonConvert.DeserializeObject<List<string>>(jsonData);
             foreach (string subscription in subscriptions)
             {
-                Enum.TryParse(subscription, true, out SubscriptionTag subscriptionTag);
-                if (Enum.IsDefined(typeof(SubscriptionTag), subscriptionTag))
+                if (Enum.TryParse(subscription, true, out SubscriptionTag subscriptionTag) && Enum.IsDefined(typeof(SubscriptionTag), subscriptionTag))
                 {
                     Log($"{sender} unsubscribed from event: {subscriptionTag}");
                     RemoveSubscriber(sender, subscriptionTag);
@@ -785,6 +783,16 @@ namespace XSOverlay.Websockets.API
             {
                 if (Subscribers.ContainsKey(sender)) Subscribers[sender].Remove(type);
             }
+        }
+
+        // Drops every subscription of a client that has gone, stopping the performance monitor if it was the last.
+        public void RemoveSubscriber(string sender)
+        {
+            lock (Subscribers)
+            {
+                Subscribers.Remove(sender);
+            }
+            if (PerformanceSubscribers.RemoveAll(s => s == sender) > 0) CheckStartStopPerformanceMonitorLoop();
         }
 
         #endregion

@@ -1,0 +1,128 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using WindowsInput;
+using WindowsInput.Native;
+using XSOverlay;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("Scene")]
+    public class KeyboardTests
+    {
+        readonly SceneFixture Scene;
+        readonly GameObject Keyboard = Overlay_Manager.Instance.Keyboard;
+
+        public KeyboardTests(SceneFixture scene)
+        {
+            Scene = scene;
+        }
+
+        // Job 12: API Keyboard shows the keyboard with keys labelled from the OS layout, a click
+        // on a key presses its key, and a second Keyboard hides it.
+        [Fact]
+        public void KeyboardShowsLabelledKeysThatTypeAndHides()
+        {
+            using var osc = new UdpClient(new IPEndPoint(IPAddress.Loopback, (int)Scene.Config["OscSendPort"]));
+            using var client = new ApiClient(Scene, "keys-job");
+            string path = (string)Scene.Config["OscOutputPath"];
+            Show(client, false);
+
+            client.Send("Keyboard");
+            Assert.Equal(true, Scene.ReceiveOsc(osc, path + "isKeyboardOpen"));
+            Show(client, true);
+            Assert.Equal(new[] { ";", ":" }, Labels(VirtualKeyCode.OEM_1));
+            Assert.Equal(new[] { "1", "!" }, Labels(VirtualKeyCode.VK_1));
+            Assert.Equal(new[] { "a", "" }, Labels(VirtualKeyCode.VK_A));
+            Assert.Equal(new[] { "Shift", "" }, Labels(VirtualKeyCode.SHIFT));
+            Assert.Equal(new[] { "KeyDown VK_A", "KeyUp VK_A" }, Click(VirtualKeyCode.VK_A));
+
+            client.Send("Keyboard");
+            Assert.Equal(false, Scene.ReceiveOsc(osc, path + "isKeyboardOpen"));
+            Assert.True(Scene.FramesUntil(() => !Keyboard.activeSelf));
+        }
+
+        // A sticky key goes down and comes up after the next key; a double tap locks it down past
+        // the next key until it is tapped again.
+        [Fact]
+        public void StickyKeyReleasesAfterNextKeyAndLocksOnDoubleTap()
+        {
+            using var client = new ApiClient(Scene, "keys-sticky");
+            Show(client, true);
+
+            Assert.Equal(new[] { "KeyDown SHIFT", "KeyDown VK_A", "KeyUp VK_A", "KeyUp SHIFT" }, Click(VirtualKeyCode.SHIFT, VirtualKeyCode.VK_A));
+            Scene.Frames(20);
+            Assert.Equal(new[] { "KeyDown SHIFT", "KeyDown SHIFT", "KeyDown VK_A", "KeyUp VK_A" }, Click(VirtualKeyCode.SHIFT, VirtualKeyCode.SHIFT, VirtualKeyCode.VK_A));
+            Assert.True(XInputManager.sim.InputDeviceState.IsKeyDown(VirtualKeyCode.SHIFT));
+            Scene.Frames(20);
+            Assert.Equal(new[] { "KeyDown VK_A", "KeyUp VK_A" }, Click(VirtualKeyCode.VK_A));
+            Assert.Equal(new[] { "KeyUp SHIFT" }, Click(VirtualKeyCode.SHIFT));
+            Assert.False(XInputManager.sim.InputDeviceState.IsKeyDown(VirtualKeyCode.SHIFT));
+
+            Scene.Frames(20);
+            Show(client, false);
+        }
+
+        // A key the pointer holds repeats every 0.05 s until it is let go.
+        [Fact]
+        public void HeldKeyRepeatsUntilLetGo()
+        {
+            using var client = new ApiClient(Scene, "keys-hold");
+            Show(client, true);
+            GameObject key = Key(VirtualKeyCode.VK_A).gameObject;
+            int start = InputSimulator.Record.Count;
+
+            XSOEventSystem.Current.EventHoldingButton(key, true);
+            Scene.Frames(30);
+            XSOEventSystem.Current.EventHoldingButton(key, false);
+            Scene.Frames(5);
+            List<string> sent = InputSimulator.Record.Skip(start).ToList();
+            Assert.InRange(sent.Count / 2, 9, 11);
+            Assert.All(sent, e => Assert.EndsWith(" VK_A", e));
+            Scene.Frames(10);
+            Assert.Equal(start + sent.Count, InputSimulator.Record.Count);
+
+            Show(client, false);
+        }
+
+        // Shows or hides the keyboard through API Keyboard and waits until its keys are ready or
+        // it is gone.
+        void Show(ApiClient client, bool shown)
+        {
+            if (Keyboard.activeSelf != shown)
+            {
+                client.Send("Keyboard");
+            }
+            Assert.True(Scene.FramesUntil(() => Keyboard.activeSelf == shown && (!shown || Keyboard.GetComponentInChildren<KeyboardKey>() != null)));
+            Scene.Frames(2);
+        }
+
+        KeyboardKey Key(VirtualKeyCode code)
+        {
+            return Keyboard.GetComponentsInChildren<KeyboardKey>().First(k => k.Key.SequenceEqual(new[] { code }));
+        }
+
+        // The centre and Shift labels.
+        string[] Labels(VirtualKeyCode code)
+        {
+            return Key(code).GetComponentsInChildren<TMP_Text>().Take(2).Select(t => t.text).ToArray();
+        }
+
+        // Clicks the keys' buttons in turn and returns the key events they send.
+        List<string> Click(params VirtualKeyCode[] codes)
+        {
+            int start = InputSimulator.Record.Count;
+            foreach (VirtualKeyCode code in codes)
+            {
+                Key(code).GetComponent<Button>().onClick.Invoke();
+                Scene.Frames(1);
+            }
+            return InputSimulator.Record.Skip(start).ToList();
+        }
+    }
+}

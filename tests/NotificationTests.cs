@@ -1,0 +1,185 @@
+using System;
+using System.Buffers.Binary;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using StbImageWriteSharp;
+using UnityEngine;
+using XSOverlay;
+using XSOverlay.WebApp;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("Scene")]
+    public class NotificationTests
+    {
+        readonly SceneFixture Scene;
+
+        public NotificationTests(SceneFixture scene)
+        {
+            Scene = scene;
+        }
+
+        // Job 5: a UDP datagram and an API SendNotification reach a Notifications subscriber with
+        // the icon packed as PNG: the built-in default, an image file, the warning image, base64
+        // passed through, and the default for a path that cannot be read.
+        [Fact]
+        public void UdpAndApiNotificationsReachSubscriberWithPngIcon()
+        {
+            using var client = Subscribe("notify-icons");
+            Texture2D defaultImage = Image("NotificationImageDEFAULT");
+            Texture2D warningImage = Image("NotificationImageWARNING");
+            warningImage.SetPixel(0, 0, Color.red);
+            warningImage.Apply();
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".jpg");
+            using (var stream = File.Create(file))
+            {
+                new ImageWriter().WriteJpg(new byte[5 * 3 * 3], 5, 3, ColorComponents.RedGreenBlue, stream, 90);
+            }
+            var fileImage = new Texture2D(2, 2);
+            fileImage.LoadImage(File.ReadAllBytes(file));
+
+            SendUdp("{\"messageType\":1,\"title\":\"T\",\"content\":\"C\"}");
+            AssertPng(defaultImage, Icon(client, "T"));
+            SendUdp(JsonConvert.SerializeObject(new { messageType = 1, title = "file", icon = file }));
+            AssertPng(fileImage, Icon(client, "file"));
+            File.Delete(file);
+            client.Send("SendNotification", JsonConvert.SerializeObject(new { title = "warning", icon = "warning" }));
+            AssertPng(warningImage, Icon(client, "warning"));
+            client.Send("SendNotification", JsonConvert.SerializeObject(new { title = "missing", icon = file + ".missing" }));
+            AssertPng(defaultImage, Icon(client, "missing"));
+            client.Send("SendNotification", JsonConvert.SerializeObject(new { title = "b64", icon = "AAAA", useBase64Icon = true }));
+            Assert.Equal("AAAA", Icon(client, "b64"));
+        }
+
+        // A datagram of messageType 0 or one that is not JSON is logged and skipped; the listener
+        // keeps going.
+        [Fact]
+        public void BadDatagramsAreLoggedAndListenerGoesOn()
+        {
+            var log = new ConcurrentQueue<string>();
+            Application.LogCallback record = (message, stack, type) => log.Enqueue(message);
+            Application.logMessageReceivedThreaded += record;
+            using var client = Subscribe("notify-errors");
+            SendUdp("not json");
+            SendUdp("{\"messageType\":0,\"title\":\"none\"}");
+            SendUdp("{\"messageType\":1,\"title\":\"after\"}");
+            Assert.NotNull(Icon(client, "after"));
+            Application.logMessageReceivedThreaded -= record;
+            Assert.Null(client.WaitFor("Notification", 0, m => Title(m) == "none"));
+            Assert.Contains(log, line => line.Contains("| RECEIVE_EVENT_ERROR"));
+            Assert.Contains(log, line => line.EndsWith("| RECEIVE_EVENT_NONE"));
+        }
+
+        // Job 6: OSC messages on the config's send port when layout mode toggles and when a window
+        // is created.
+        [Fact]
+        public void LayoutModeAndWindowCountGoOutOverOsc()
+        {
+            using var osc = new UdpClient(new IPEndPoint(IPAddress.Loopback, (int)Scene.Config["OscSendPort"]));
+            using var client = new ApiClient(Scene, "notify-osc");
+            string path = (string)Scene.Config["OscOutputPath"];
+            Overlay_Manager.Instance.ClearOverlays();
+            bool layoutMode = Overlay_Manager.Instance.editMode;
+
+            client.Send("ToggleLayoutMode");
+            Assert.Equal(!layoutMode, ReceiveOsc(osc, path + "isOverlayOpen"));
+            client.Send("ToggleLayoutMode");
+            Assert.Equal(layoutMode, ReceiveOsc(osc, path + "isOverlayOpen"));
+            client.Send("Create");
+            Assert.Equal(1, ReceiveOsc(osc, path + "openOverlayCount"));
+            Overlay_Manager.Instance.ClearOverlays();
+        }
+
+        ApiClient Subscribe(string name)
+        {
+            var client = new ApiClient(Scene, name);
+            client.Send("SubscribeToEvents", "[\"Notifications\"]");
+            Assert.True(Scene.FramesUntil(() => ServerClientBridge.Instance.Api.Subscribers.ContainsKey(name)));
+            return client;
+        }
+
+        void SendUdp(string json)
+        {
+            using var udp = new UdpClient();
+            byte[] bytes = Encoding.UTF8.GetBytes(json);
+            udp.Send(bytes, bytes.Length, "127.0.0.1", (int)Scene.Config["UdpPort"]);
+        }
+
+        static string Title(JObject message)
+        {
+            return (string)JObject.Parse((string)message["jsonData"])["title"];
+        }
+
+        static string Icon(ApiClient client, string title)
+        {
+            JObject message = client.WaitFor("Notification", 5, m => Title(m) == title);
+            Assert.NotNull(message);
+            return (string)JObject.Parse((string)message["jsonData"])["icon"];
+        }
+
+        static Texture2D Image(string field)
+        {
+            return (Texture2D)typeof(NotificationHandler).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(NotificationHandler.Instance);
+        }
+
+        // The icon is a PNG of the expected image's size and first pixel.
+        static void AssertPng(Texture2D expected, string icon)
+        {
+            byte[] png = Convert.FromBase64String(icon);
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png[..4]);
+            var decoded = new Texture2D(2, 2);
+            Assert.True(decoded.LoadImage(png));
+            Assert.Equal((expected.width, expected.height), (decoded.width, decoded.height));
+            Assert.Equal(expected.GetPixel(0, 0), decoded.GetPixel(0, 0));
+        }
+
+        // Runs frames until an OSC message for the address arrives and returns its one argument,
+        // decoded as OSC 1.0: padded address and type tags, then big-endian int32/float32 or T/F.
+        object ReceiveOsc(UdpClient osc, string address)
+        {
+            object value = null;
+            Assert.True(Scene.FramesUntil(() =>
+            {
+                while (osc.Available > 0)
+                {
+                    IPEndPoint from = null;
+                    byte[] packet = osc.Receive(ref from);
+                    int offset = 0;
+                    if (OscString(packet, ref offset) != address)
+                    {
+                        continue;
+                    }
+                    string tags = OscString(packet, ref offset);
+                    Assert.Equal(2, tags.Length);
+                    value = tags[1] switch
+                    {
+                        'T' => true,
+                        'F' => false,
+                        'i' => BinaryPrimitives.ReadInt32BigEndian(packet.AsSpan(offset)),
+                        'f' => BinaryPrimitives.ReadSingleBigEndian(packet.AsSpan(offset)),
+                        _ => throw new InvalidDataException(tags)
+                    };
+                    Assert.Equal(offset + (tags[1] == 'i' || tags[1] == 'f' ? 4 : 0), packet.Length);
+                    return true;
+                }
+                return false;
+            }, 3));
+            return value;
+        }
+
+        static string OscString(byte[] packet, ref int offset)
+        {
+            int end = Array.IndexOf(packet, (byte)0, offset);
+            string text = Encoding.ASCII.GetString(packet, offset, end - offset);
+            offset = (end / 4 + 1) * 4;
+            return text;
+        }
+    }
+}
