@@ -62,12 +62,10 @@ namespace Player
             GameObject managers = Root("Managers");
             managers.AddComponent<XSOverlay.Logger>();
             managers.AddComponent<UIThemeHandler>();
-            // The engine's serializer gives the loader's label list empty.
-            managers.AddComponent<LocalizationLoader>().LocalizedTexts = new List<GameObject>();
+            managers.AddComponent<LocalizationLoader>();
             managers.AddComponent<PluginManager>();
             managers.AddComponent<AudioManager>();
             SoundPackLoader soundPacks = managers.AddComponent<SoundPackLoader>();
-            soundPacks.settings = new SoundPackLoader.Settings();
             managers.AddComponent<HapticsManager>();
             managers.AddComponent<UpdateDateTime>();
             managers.AddComponent<SteamManager>();

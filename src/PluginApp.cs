@@ -147,7 +147,9 @@ public class PluginApp : MonoBehaviour
         webView.Height = AppResolution.y;
 
         Unity_Overlay overlay = AppWindow.GetComponentInChildren<Unity_Overlay>(true);
-        overlay.overlayKey = AppName;
+        // OpenVR keys are unique, so each window of an app that can open several gets its own.
+        overlay.overlayKey = AppName + " " + System.Guid.NewGuid();
+        overlay.overlayName = AppName;
         overlay.IsPluginApplication = true;
         overlay.renderTexWidthOverride = (int)AppResolution.x;
         overlay.renderTexHeightOverride = (int)AppResolution.y;

@@ -490,6 +490,15 @@ public class Raycaster : MonoBehaviour
         {
             VisualCursorElement.SetActive(false);
             CursorLocked = false;
+
+            // A pointer switched off leaves what it hovered, as one whose ray hits nothing does.
+            if (HoveringOverlay != null)
+            {
+                XSOEventSystem.Current.EventSwitchHoveringOverlay(this, null);
+                HoveringOverlay = null;
+                CachedHoveringOverlay = null;
+                ResetCursorStates();
+            }
         }
     }
 
@@ -523,8 +532,8 @@ public class Raycaster : MonoBehaviour
             else
             {
                 // The switch-to-null event fires only once, on the frame the pointer leaves an
-                // overlay.
-                if(CachedHoveringOverlay != null)
+                // overlay, also one destroyed under it (which compares equal to null).
+                if(!ReferenceEquals(CachedHoveringOverlay, null))
                 {
                     XSOEventSystem.Current.EventSwitchHoveringOverlay(this, null);
                 }

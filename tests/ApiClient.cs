@@ -7,6 +7,8 @@ using System.Text;
 using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using XSOverlay;
+using Xunit;
 
 namespace Tests
 {
@@ -60,6 +62,44 @@ namespace Tests
         {
             string json = JsonConvert.SerializeObject(new { sender = Name ?? "", target, command, jsonData, rawData });
             Socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(json)), WebSocketMessageType.Text, true, CancellationToken.None).Wait(5000);
+        }
+
+        public void SetSetting(string name, string value)
+        {
+            Send($"Set{nameof(XSOverlay)}SystemSetting", JsonConvert.SerializeObject(new { internalName = name, value }));
+        }
+
+        // A setting of the window whose toolbar is shown (see SceneFixture.Hover).
+        public void SetActiveOverlaySetting(string name, object value)
+        {
+            Send("SetActiveOverlaySetting", JsonConvert.SerializeObject(new { internalName = name, value = Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) }));
+            Scene.Frames(2);
+        }
+
+        // DeleteAll deletes the windows on its second call only.
+        public void DeleteAll()
+        {
+            Send("DeleteAll");
+            Send("DeleteAll");
+            Assert.True(Scene.FramesUntil(() => Overlay_Manager.Instance.ActiveOverlayWindows.Count == 0));
+        }
+
+        // Shows or hides the keyboard through API Keyboard and waits until its keys are ready or
+        // it is gone.
+        public void ShowKeyboard(bool shown)
+        {
+            UnityEngine.GameObject keyboard = Overlay_Manager.Instance.Keyboard;
+            if (keyboard.activeSelf != shown)
+            {
+                Send("Keyboard");
+            }
+            Assert.True(Scene.FramesUntil(() => keyboard.activeSelf == shown && (!shown || keyboard.GetComponentInChildren<KeyboardKey>() != null)));
+            Scene.Frames(2);
+        }
+
+        public static JObject Json(JObject message)
+        {
+            return JObject.Parse((string)message["jsonData"]);
         }
 
         // Runs engine frames until a message with this command arrives (one not taken before).

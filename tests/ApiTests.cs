@@ -1,16 +1,15 @@
 using System;
-using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using XSOverlay;
 using XSOverlay.WebApp;
 using Xunit;
+using static Tests.ApiClient;
 using static XSOverlay.Websockets.API.Enums;
 
 namespace Tests
@@ -18,34 +17,17 @@ namespace Tests
     [Collection("Scene")]
     public class ApiTests : IDisposable
     {
-        static readonly string SetSystemSetting = $"Set{nameof(XSOverlay)}SystemSetting";
         readonly SceneFixture Scene;
-        readonly ConcurrentQueue<string> Log = new ConcurrentQueue<string>();
+        readonly LogRecorder Log = new LogRecorder();
 
         public ApiTests(SceneFixture scene)
         {
             Scene = scene;
-            Application.logMessageReceivedThreaded += Record;
         }
 
         public void Dispose()
         {
-            Application.logMessageReceivedThreaded -= Record;
-        }
-
-        void Record(string message, string stackTrace, LogType type)
-        {
-            Log.Enqueue(message);
-        }
-
-        static JObject Json(JObject message)
-        {
-            return JObject.Parse((string)message["jsonData"]);
-        }
-
-        void SetSetting(ApiClient client, string name, string value)
-        {
-            client.Send(SetSystemSetting, JsonConvert.SerializeObject(new { internalName = name, value }));
+            Log.Dispose();
         }
 
         // Job 2: a setting change through the API is applied, pushed to Settings subscribers and
@@ -62,12 +44,12 @@ namespace Tests
             client.Send("RequestGetSettings");
             Assert.Equal(before, (float)Json(client.WaitFor("UpdateSettings"))["ScrollSpeed"]);
 
-            SetSetting(client, "ScrollSpeed", "0.5");
+            client.SetSetting("ScrollSpeed", "0.5");
             Assert.NotNull(client.WaitFor("UpdateSettings", 5, m => (float)Json(m)["ScrollSpeed"] == 0.5f));
             string file = Path.Combine(Application.persistentDataPath, "config", "overlaySettings.json");
             Assert.Equal(0.5f, (float)JObject.Parse(File.ReadAllText(file))["ScrollSpeed"]);
 
-            SetSetting(client, "ScrollSpeed", "fast");
+            client.SetSetting("ScrollSpeed", "fast");
             Assert.True(Scene.FramesUntil(() => Log.Any(line => line.StartsWith("FormatException")), 3));
             client.Send("RequestGetSettings");
             Assert.Equal(0.5f, (float)Json(client.WaitFor("UpdateSettings"))["ScrollSpeed"]);
@@ -76,12 +58,12 @@ namespace Tests
             int switches = 0;
             Action count = () => switches++;
             XSOEventSystem.OnSwitchInputMethod += count;
-            SetSetting(client, "InputMethod", ((int)settings.InputMethod).ToString());
+            client.SetSetting("InputMethod", ((int)settings.InputMethod).ToString());
             Scene.FramesUntil(() => switches > 0, 3);
             XSOEventSystem.OnSwitchInputMethod -= count;
             Assert.Equal(1, switches);
 
-            SetSetting(client, "ScrollSpeed", before.ToString(CultureInfo.InvariantCulture));
+            client.SetSetting("ScrollSpeed", before.ToString(CultureInfo.InvariantCulture));
             Assert.NotNull(client.WaitFor("UpdateSettings", 5, m => (float)Json(m)["ScrollSpeed"] == before));
         }
 

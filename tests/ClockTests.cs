@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Valve.VR;
 using XSOverlay;
@@ -126,7 +125,7 @@ namespace Tests
         // Sets a setting through the API and waits until the program has applied it.
         static void SetSetting(ApiClient client, string name, string value)
         {
-            client.Send("SetXSOverlaySystemSetting", JsonConvert.SerializeObject(new { internalName = name, value }));
+            client.SetSetting(name, value);
             client.Send("RequestGetSettings");
             Assert.NotNull(client.WaitFor("UpdateSettings"));
         }

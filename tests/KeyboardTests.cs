@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -28,14 +26,13 @@ namespace Tests
         [Fact]
         public void KeyboardShowsLabelledKeysThatTypeAndHides()
         {
-            using var osc = new UdpClient(new IPEndPoint(IPAddress.Loopback, (int)Scene.Config["OscSendPort"]));
+            using var osc = Scene.Osc();
             using var client = new ApiClient(Scene, "keys-job");
-            string path = (string)Scene.Config["OscOutputPath"];
-            Show(client, false);
+            client.ShowKeyboard(false);
 
             client.Send("Keyboard");
-            Assert.Equal(true, Scene.ReceiveOsc(osc, path + "isKeyboardOpen"));
-            Show(client, true);
+            Assert.Equal(true, Scene.ReceiveOsc(osc, Scene.OscPath + "isKeyboardOpen"));
+            client.ShowKeyboard(true);
             Assert.Equal(new[] { ";", ":" }, Labels(VirtualKeyCode.OEM_1));
             Assert.Equal(new[] { "1", "!" }, Labels(VirtualKeyCode.VK_1));
             Assert.Equal(new[] { "a", "" }, Labels(VirtualKeyCode.VK_A));
@@ -43,7 +40,7 @@ namespace Tests
             Assert.Equal(new[] { "KeyDown VK_A", "KeyUp VK_A" }, Click(VirtualKeyCode.VK_A));
 
             client.Send("Keyboard");
-            Assert.Equal(false, Scene.ReceiveOsc(osc, path + "isKeyboardOpen"));
+            Assert.Equal(false, Scene.ReceiveOsc(osc, Scene.OscPath + "isKeyboardOpen"));
             Assert.True(Scene.FramesUntil(() => !Keyboard.activeSelf));
         }
 
@@ -53,7 +50,7 @@ namespace Tests
         public void StickyKeyReleasesAfterNextKeyAndLocksOnDoubleTap()
         {
             using var client = new ApiClient(Scene, "keys-sticky");
-            Show(client, true);
+            client.ShowKeyboard(true);
 
             Assert.Equal(new[] { "KeyDown SHIFT", "KeyDown VK_A", "KeyUp VK_A", "KeyUp SHIFT" }, Click(VirtualKeyCode.SHIFT, VirtualKeyCode.VK_A));
             Scene.Frames(20);
@@ -65,7 +62,7 @@ namespace Tests
             Assert.False(XInputManager.sim.InputDeviceState.IsKeyDown(VirtualKeyCode.SHIFT));
 
             Scene.Frames(20);
-            Show(client, false);
+            client.ShowKeyboard(false);
         }
 
         // A key the pointer holds repeats every 0.05 s until it is let go.
@@ -73,7 +70,7 @@ namespace Tests
         public void HeldKeyRepeatsUntilLetGo()
         {
             using var client = new ApiClient(Scene, "keys-hold");
-            Show(client, true);
+            client.ShowKeyboard(true);
             GameObject key = Key(VirtualKeyCode.VK_A).gameObject;
             int start = InputSimulator.Record.Count;
 
@@ -87,19 +84,7 @@ namespace Tests
             Scene.Frames(10);
             Assert.Equal(start + sent.Count, InputSimulator.Record.Count);
 
-            Show(client, false);
-        }
-
-        // Shows or hides the keyboard through API Keyboard and waits until its keys are ready or
-        // it is gone.
-        void Show(ApiClient client, bool shown)
-        {
-            if (Keyboard.activeSelf != shown)
-            {
-                client.Send("Keyboard");
-            }
-            Assert.True(Scene.FramesUntil(() => Keyboard.activeSelf == shown && (!shown || Keyboard.GetComponentInChildren<KeyboardKey>() != null)));
-            Scene.Frames(2);
+            client.ShowKeyboard(false);
         }
 
         KeyboardKey Key(VirtualKeyCode code)

@@ -1,8 +1,5 @@
 using System;
-using System.Buffers.Binary;
-using System.Collections.Concurrent;
 using System.IO;
-using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
@@ -63,15 +60,12 @@ namespace Tests
         [Fact]
         public void BadDatagramsAreLoggedAndListenerGoesOn()
         {
-            var log = new ConcurrentQueue<string>();
-            Application.LogCallback record = (message, stack, type) => log.Enqueue(message);
-            Application.logMessageReceivedThreaded += record;
+            using var log = new LogRecorder();
             using var client = Subscribe("notify-errors");
             SendUdp("not json");
             SendUdp("{\"messageType\":0,\"title\":\"none\"}");
             SendUdp("{\"messageType\":1,\"title\":\"after\"}");
             Assert.NotNull(Icon(client, "after"));
-            Application.logMessageReceivedThreaded -= record;
             Assert.Null(client.WaitFor("Notification", 0, m => Title(m) == "none"));
             Assert.Contains(log, line => line.Contains("| RECEIVE_EVENT_ERROR"));
             Assert.Contains(log, line => line.EndsWith("| RECEIVE_EVENT_NONE"));
@@ -82,19 +76,20 @@ namespace Tests
         [Fact]
         public void LayoutModeAndWindowCountGoOutOverOsc()
         {
-            using var osc = new UdpClient(new IPEndPoint(IPAddress.Loopback, (int)Scene.Config["OscSendPort"]));
+            using var osc = Scene.Osc();
             using var client = new ApiClient(Scene, "notify-osc");
-            string path = (string)Scene.Config["OscOutputPath"];
+            string path = Scene.OscPath;
             Overlay_Manager.Instance.ClearOverlays();
             bool layoutMode = Overlay_Manager.Instance.editMode;
 
             client.Send("ToggleLayoutMode");
-            Assert.Equal(!layoutMode, ReceiveOsc(osc, path + "isOverlayOpen"));
+            Assert.Equal(!layoutMode, Scene.ReceiveOsc(osc, path + "isOverlayOpen"));
             client.Send("ToggleLayoutMode");
-            Assert.Equal(layoutMode, ReceiveOsc(osc, path + "isOverlayOpen"));
+            Assert.Equal(layoutMode, Scene.ReceiveOsc(osc, path + "isOverlayOpen"));
             client.Send("Create");
-            Assert.Equal(1, ReceiveOsc(osc, path + "openOverlayCount"));
+            Assert.Equal(1, Scene.ReceiveOsc(osc, path + "openOverlayCount"));
             Overlay_Manager.Instance.ClearOverlays();
+            Scene.SetLayoutMode(layoutMode);
         }
 
         ApiClient Subscribe(string name)
@@ -138,48 +133,6 @@ namespace Tests
             Assert.True(decoded.LoadImage(png));
             Assert.Equal((expected.width, expected.height), (decoded.width, decoded.height));
             Assert.Equal(expected.GetPixel(0, 0), decoded.GetPixel(0, 0));
-        }
-
-        // Runs frames until an OSC message for the address arrives and returns its one argument,
-        // decoded as OSC 1.0: padded address and type tags, then big-endian int32/float32 or T/F.
-        object ReceiveOsc(UdpClient osc, string address)
-        {
-            object value = null;
-            Assert.True(Scene.FramesUntil(() =>
-            {
-                while (osc.Available > 0)
-                {
-                    IPEndPoint from = null;
-                    byte[] packet = osc.Receive(ref from);
-                    int offset = 0;
-                    if (OscString(packet, ref offset) != address)
-                    {
-                        continue;
-                    }
-                    string tags = OscString(packet, ref offset);
-                    Assert.Equal(2, tags.Length);
-                    value = tags[1] switch
-                    {
-                        'T' => true,
-                        'F' => false,
-                        'i' => BinaryPrimitives.ReadInt32BigEndian(packet.AsSpan(offset)),
-                        'f' => BinaryPrimitives.ReadSingleBigEndian(packet.AsSpan(offset)),
-                        _ => throw new InvalidDataException(tags)
-                    };
-                    Assert.Equal(offset + (tags[1] == 'i' || tags[1] == 'f' ? 4 : 0), packet.Length);
-                    return true;
-                }
-                return false;
-            }, 3));
-            return value;
-        }
-
-        static string OscString(byte[] packet, ref int offset)
-        {
-            int end = Array.IndexOf(packet, (byte)0, offset);
-            string text = Encoding.ASCII.GetString(packet, offset, end - offset);
-            offset = (end / 4 + 1) * 4;
-            return text;
         }
     }
 }

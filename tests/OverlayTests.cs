@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -16,22 +15,10 @@ namespace Tests
     public class OverlayTests
     {
         readonly SceneFixture Scene;
-        readonly string OscPath;
 
         public OverlayTests(SceneFixture scene)
         {
             Scene = scene;
-            OscPath = (string)scene.Config["OscOutputPath"];
-        }
-
-        UdpClient Osc()
-        {
-            return new UdpClient(new IPEndPoint(IPAddress.Loopback, (int)Scene.Config["OscSendPort"]));
-        }
-
-        static string Setting(string name, object value)
-        {
-            return JsonConvert.SerializeObject(new { internalName = name, value = value.ToString() });
         }
 
         // Job 7: layout mode toggled by the API and by the SteamVR action flips the flag, spawns
@@ -43,7 +30,7 @@ namespace Tests
             Overlay_Manager manager = Overlay_Manager.Instance;
             bool initial = manager.editMode;
             var action = SteamVR_Input.GetAction<SteamVR_Action_Boolean>("xsoverlay", "ToggleEditMode");
-            using UdpClient osc = Osc();
+            using UdpClient osc = Scene.Osc();
             using var api = new ApiClient(Scene, "overlaytests_layout");
             api.Send("SubscribeToEvents", "[\"LayoutMode\"]");
             Assert.NotNull(api.WaitFor("UpdateLayoutModeState"));
@@ -63,7 +50,7 @@ namespace Tests
                 bool on = byAction ? initial : !initial;
                 Assert.NotNull(api.WaitFor("UpdateLayoutModeState", 3, m => (string)m["rawData"] == on.ToString()));
                 Assert.Equal(on, manager.editMode);
-                Assert.Equal(on, Scene.ReceiveOsc(osc, OscPath + "isOverlayOpen"));
+                Assert.Equal(on, Scene.ReceiveOsc(osc, Scene.OscPath + "isOverlayOpen"));
 
                 Unity_Overlay toolbar = manager.EditModeOverlay.GetComponentInChildren<Unity_Overlay>(true);
                 if (on)
@@ -91,10 +78,9 @@ namespace Tests
         {
             Unity_Overlay wrist = Overlay_Manager.Instance.WristOverlaySteamVROverlay;
             XSSettings settings = XSettingsManager.Instance.Settings;
-            VRDevice head = VRRuntime.Device(0);
-            Vector3 headPosition = head.Position;
-            Quaternion headRotation = head.Rotation;
-            using UdpClient osc = Osc();
+            VRDevice[] poses = SceneFixture.SavePoses();
+            Vector3 headPosition = poses[0].Position;
+            using UdpClient osc = Scene.Osc();
             using var api = new ApiClient(Scene, "overlaytests_wrist");
 
             Vector3 position = wrist.transform.localPosition;
@@ -103,7 +89,7 @@ namespace Tests
             Handedness initial = settings.DominantHand;
             foreach (Handedness dominant in new[] { initial == Handedness.Left ? Handedness.Right : Handedness.Left, initial })
             {
-                api.Send("SetXSOverlaySystemSetting", Setting("DominantHand", (int)dominant));
+                api.SetSetting("DominantHand", ((int)dominant).ToString());
                 uint hand = dominant == Handedness.Left ? VRRuntime.RightHand : VRRuntime.LeftHand;
                 Assert.True(Scene.FramesUntil(() => VRRuntime.FindOverlay("wrist").DeviceIndex == hand, 2));
             }
@@ -112,9 +98,9 @@ namespace Tests
             Assert.Equal(-wrist.transform.localPosition.z, state.Transform.m11, 4);
 
             float opacity = settings.WristOpacity;
-            api.Send("SetXSOverlaySystemSetting", Setting("WristOpacity", 0.5f));
+            api.SetSetting("WristOpacity", "0.5");
             Assert.True(Scene.FramesUntil(() => state.Alpha == 0.5f, 2));
-            api.Send("SetXSOverlaySystemSetting", Setting("WristOpacity", opacity));
+            api.SetSetting("WristOpacity", opacity.ToString());
 
             // What a grab leaves before the drop: a new pose near the wrist point and a new scale.
             wrist.transform.localPosition += new Vector3(0.01f, 0.02f, 0f);
@@ -128,14 +114,14 @@ namespace Tests
 
             // Hidden while the head looks away from it, shown again when the head looks at it.
             bool hide = settings.HideWristOverlay;
-            api.Send("SetXSOverlaySystemSetting", Setting("HideWristOverlay", true));
+            api.SetSetting("HideWristOverlay", "True");
             Vector3 toWrist = wrist.WorldSpaceSceneImpostor.transform.position - Player.Scene.Head.transform.position;
             VRRuntime.SetPose(0, headPosition, Quaternion.LookRotation(-toWrist));
-            Assert.Equal(false, Scene.ReceiveOsc(osc, OscPath + "isWristVisible"));
+            Assert.Equal(false, Scene.ReceiveOsc(osc, Scene.OscPath + "isWristVisible"));
             VRRuntime.SetPose(0, headPosition, Quaternion.LookRotation(toWrist));
-            Assert.Equal(true, Scene.ReceiveOsc(osc, OscPath + "isWristVisible"));
-            api.Send("SetXSOverlaySystemSetting", Setting("HideWristOverlay", hide));
-            VRRuntime.SetPose(0, headPosition, headRotation);
+            Assert.Equal(true, Scene.ReceiveOsc(osc, Scene.OscPath + "isWristVisible"));
+            api.SetSetting("HideWristOverlay", hide.ToString());
+            SceneFixture.RestorePoses(poses);
             wrist.transform.localPosition = position;
             wrist.transform.localRotation = rotation;
             wrist.savedWidthInMeters = wrist.widthInMeters = width;
@@ -180,38 +166,29 @@ namespace Tests
         [Fact]
         public void DevicesAreRegisteredListedAndPulsed()
         {
-            var log = new List<string>();
-            Application.LogCallback onLog = (message, stack, type) => { lock (log) log.Add(message); };
-            Application.logMessageReceivedThreaded += onLog;
+            using var log = new LogRecorder();
             using var api = new ApiClient(Scene, "overlaytests_devices");
-            try
-            {
-                Dictionary<uint, DeviceManager.Device> devices = DeviceManager.Instance.Devices;
-                Assert.Equal(DeviceManager.DeviceClass.HMD, devices[0].classification);
-                Assert.Equal(DeviceManager.DeviceClass.Controller, devices[VRRuntime.LeftHand].classification);
-                Assert.Equal(DeviceManager.DeviceClass.Controller, devices[VRRuntime.RightHand].classification);
+            Dictionary<uint, DeviceManager.Device> devices = DeviceManager.Instance.Devices;
+            Assert.Equal(DeviceManager.DeviceClass.HMD, devices[0].classification);
+            Assert.Equal(DeviceManager.DeviceClass.Controller, devices[VRRuntime.LeftHand].classification);
+            Assert.Equal(DeviceManager.DeviceClass.Controller, devices[VRRuntime.RightHand].classification);
 
-                VRRuntime.Connect(7, ETrackedDeviceClass.GenericTracker).Serial = "TRK-0007";
-                Assert.True(Scene.FramesUntil(() => { lock (log) return log.Any(l => l.Contains("[Device Manager] Registered Device: Tracker")); }, 2));
-                api.Send("RequestDeviceInformation");
-                JArray listed = JArray.Parse((string)api.WaitFor("UpdateDeviceInformation")["jsonData"]);
-                Assert.Contains(listed, d => (uint)d["id"] == 7 && (string)d["fingerprint"] == "tracker_trk-0007");
-                Assert.Contains(listed, d => (uint)d["id"] == 0 && (string)d["label"] == "hmd");
-                VRRuntime.Disconnect(7);
-                Assert.True(Scene.FramesUntil(() => !DeviceManager.Instance.Devices.ContainsKey(7), 2));
+            VRRuntime.Connect(7, ETrackedDeviceClass.GenericTracker).Serial = "TRK-0007";
+            Assert.True(Scene.FramesUntil(() => log.Has("[Device Manager] Registered Device: Tracker"), 2));
+            api.Send("RequestDeviceInformation");
+            JArray listed = JArray.Parse((string)api.WaitFor("UpdateDeviceInformation")["jsonData"]);
+            Assert.Contains(listed, d => (uint)d["id"] == 7 && (string)d["fingerprint"] == "tracker_trk-0007");
+            Assert.Contains(listed, d => (uint)d["id"] == 0 && (string)d["label"] == "hmd");
+            VRRuntime.Disconnect(7);
+            Assert.True(Scene.FramesUntil(() => !DeviceManager.Instance.Devices.ContainsKey(7), 2));
 
-                lock (VRRuntime.HapticPulses)
-                {
-                    VRRuntime.HapticPulses.Clear();
-                }
-                api.Send("PlayDeviceHaptics", JsonConvert.SerializeObject(new { deviceId = "leftcontroller", duration = 800 }));
-                ushort expected = (ushort)(Mathf.Clamp01(XSettingsManager.Instance.Settings.HapticsStrength) * 800);
-                Assert.True(Scene.FramesUntil(() => { lock (VRRuntime.HapticPulses) return VRRuntime.HapticPulses.Any(p => p.DeviceIndex == VRRuntime.LeftHand && p.DurationMicroSec == expected); }, 2));
-            }
-            finally
+            lock (VRRuntime.HapticPulses)
             {
-                Application.logMessageReceivedThreaded -= onLog;
+                VRRuntime.HapticPulses.Clear();
             }
+            api.Send("PlayDeviceHaptics", JsonConvert.SerializeObject(new { deviceId = "leftcontroller", duration = 800 }));
+            ushort expected = (ushort)(Mathf.Clamp01(XSettingsManager.Instance.Settings.HapticsStrength) * 800);
+            Assert.True(Scene.FramesUntil(() => { lock (VRRuntime.HapticPulses) return VRRuntime.HapticPulses.Any(p => p.DeviceIndex == VRRuntime.LeftHand && p.DurationMicroSec == expected); }, 2));
         }
 
         // The battery rule: every controller at or under LowBatteryWarningPercent in one poll gets

@@ -1,12 +1,18 @@
 using System;
 using System.Buffers.Binary;
+using System.Collections;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
+using Valve.VR;
+using XSOverlay;
 using Xunit;
 
 namespace Tests
@@ -63,6 +69,58 @@ namespace Tests
                 Frames(1);
             }
             return true;
+        }
+
+        // The program's log file of this run, which it keeps open.
+        public static string StartLog()
+        {
+            string path = Directory.GetFiles(Path.Combine(Application.persistentDataPath, "output_logs"), "output_log_*.txt").Max();
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            return new StreamReader(stream).ReadToEnd();
+        }
+
+        // A receiver of the OSC messages the program sends, on the config's send port.
+        public UdpClient Osc()
+        {
+            return new UdpClient(new IPEndPoint(IPAddress.Loopback, (int)Config["OscSendPort"]));
+        }
+
+        public string OscPath => (string)Config["OscOutputPath"];
+
+        // Turns layout mode on or off and waits until the global toolbar has come in full or gone.
+        // A toggle while the toolbar still goes would see it go, so that is waited out first.
+        public void SetLayoutMode(bool on)
+        {
+            Overlay_Manager manager = Overlay_Manager.Instance;
+            Func<Unity_Overlay> toolbar = () => manager.EditModeOverlay.GetComponentInChildren<Unity_Overlay>();
+            if (manager.editMode != on)
+            {
+                Assert.True(FramesUntil(() => !on || toolbar() == null));
+                manager.ToggleEditMode();
+            }
+            Assert.True(FramesUntil(() => on ? toolbar()?.opacity == 1f : toolbar() == null));
+        }
+
+        // A pointer hovering a window gives it the window toolbar, as Raycaster raises it.
+        public void Hover(Unity_Overlay window)
+        {
+            XSOEventSystem.Current.EventTransferOwnershipOfWindowSettings(window);
+            Frames(1);
+            Assert.Same(window, Overlay_Manager.Instance.WindowSettingsMenuParentOverlay);
+        }
+
+        // The poses of the head and both hands, to put back with RestorePoses.
+        public static VRDevice[] SavePoses()
+        {
+            return Enumerable.Range(0, 3).Select(i => new VRDevice { Position = VRRuntime.Devices[i].Position, Rotation = VRRuntime.Devices[i].Rotation }).ToArray();
+        }
+
+        public static void RestorePoses(VRDevice[] poses)
+        {
+            for (uint i = 0; i < poses.Length; i++)
+            {
+                VRRuntime.SetPose(i, poses[i].Position, poses[i].Rotation);
+            }
         }
 
         // Runs frames until an OSC message for the address arrives and returns its one argument,
@@ -146,6 +204,42 @@ namespace Tests
         {
             using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
             return ((IPEndPoint)udp.Client.LocalEndPoint).Port;
+        }
+    }
+
+    // The lines the program logs, from any thread, until disposed.
+    public sealed class LogRecorder : IEnumerable<string>, IDisposable
+    {
+        readonly ConcurrentQueue<string> Lines = new ConcurrentQueue<string>();
+
+        public LogRecorder()
+        {
+            Application.logMessageReceivedThreaded += Record;
+        }
+
+        void Record(string message, string stackTrace, LogType type)
+        {
+            Lines.Enqueue(message);
+        }
+
+        public bool Has(string text)
+        {
+            return Lines.Any(line => line.Contains(text));
+        }
+
+        public IEnumerator<string> GetEnumerator()
+        {
+            return Lines.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+
+        public void Dispose()
+        {
+            Application.logMessageReceivedThreaded -= Record;
         }
     }
 

@@ -17,7 +17,7 @@ namespace Tests
     public class SimulationTests : IDisposable
     {
         readonly SceneFixture Scene;
-        readonly List<string> Log = new List<string>();
+        readonly LogRecorder Log = new LogRecorder();
         readonly string BindingsPath = Path.Combine(Application.dataPath, "StreamingAssets", "Etc", "SimControlBindings.json");
         readonly string OriginalBindings;
 
@@ -25,30 +25,13 @@ namespace Tests
         {
             Scene = scene;
             OriginalBindings = File.ReadAllText(BindingsPath);
-            Application.logMessageReceivedThreaded += OnLog;
         }
 
         public void Dispose()
         {
-            Application.logMessageReceivedThreaded -= OnLog;
+            Log.Dispose();
             File.WriteAllText(BindingsPath, OriginalBindings);
             XSettingsManager.Instance.SetupSimulatorControlFiles();
-        }
-
-        void OnLog(string condition, string stackTrace, LogType type)
-        {
-            lock (Log)
-            {
-                Log.Add(condition);
-            }
-        }
-
-        bool Logged(string text)
-        {
-            lock (Log)
-            {
-                return Log.Any(line => line.Contains(text));
-            }
         }
 
         // Job 24: the bindings file is read on the runtime's start; the action toggles simulation
@@ -60,29 +43,26 @@ namespace Tests
             var manager = Overlay_Manager.Instance;
             manager.ClearOverlays();
             bool layoutMode = manager.editMode;
+            VRDevice[] poses = SceneFixture.SavePoses();
             // New windows are placed against the global toolbar, whose page loads on the first
             // layout mode.
             Unity_Overlay toolbar = manager.EditModeOverlay.GetComponentInChildren<Unity_Overlay>(true);
             if (toolbar.overlayTexture == null)
             {
-                manager.ToggleEditMode();
+                Scene.SetLayoutMode(true);
                 Assert.True(Scene.FramesUntil(() => toolbar.overlayTexture != null));
             }
-            if (manager.editMode)
-            {
-                manager.ToggleEditMode();
-                Scene.Frames(15);
-            }
+            Scene.SetLayoutMode(false);
             VRRuntime.SetPose(0, new Vector3(0f, 1.7f, 0f), Quaternion.identity);
 
             try
             {
                 StartWithBindings(new { Sim_GrabWindow = "F10", Sim_PushWindow = "F11", Sim_PullWindow = "F12", Sim_ScaleWindowUp = "F13", Sim_ScaleWindowDown = "F14", Sim_Interact = "F15", Sim_CreateWindow = "F16" });
-                Assert.True(Logged("Loaded a Simulation Mode Binding for Grab Window"));
-                Assert.True(Logged("Loaded a Simulation Mode Binding for Create Window"));
+                Assert.True(Log.Has("Loaded a Simulation Mode Binding for Grab Window"));
+                Assert.True(Log.Has("Loaded a Simulation Mode Binding for Create Window"));
 
                 ToggleSimulationMode();
-                Assert.True(Logged("Simulation Mode Inputs Enabled: True"));
+                Assert.True(Log.Has("Simulation Mode Inputs Enabled: True"));
                 Assert.True(Player.Scene.HeadPointer.IsActiveRaycaster);
                 Assert.False(Player.Scene.LeftPointer.IsActiveRaycaster || Player.Scene.RightPointer.IsActiveRaycaster);
 
@@ -123,7 +103,7 @@ namespace Tests
                 Assert.Null(Player.Scene.HeadPointer.HeldOverlay);
 
                 ToggleSimulationMode();
-                Assert.True(Logged("Simulation Mode Inputs Enabled: False"));
+                Assert.True(Log.Has("Simulation Mode Inputs Enabled: False"));
                 Assert.True(Player.Scene.LeftPointer.IsActiveRaycaster && Player.Scene.RightPointer.IsActiveRaycaster);
                 Assert.False(Player.Scene.HeadPointer.IsActiveRaycaster);
             }
@@ -133,13 +113,9 @@ namespace Tests
                 {
                     ToggleSimulationMode();
                 }
-                VRRuntime.SetPose(0, new Vector3(0f, 1.7f, 0f), Quaternion.identity);
+                SceneFixture.RestorePoses(poses);
                 manager.ClearOverlays();
-                if (manager.editMode != layoutMode)
-                {
-                    manager.ToggleEditMode();
-                }
-                Scene.Frames(2);
+                Scene.SetLayoutMode(layoutMode);
             }
         }
 
@@ -150,9 +126,9 @@ namespace Tests
         {
             StartWithBindings(new { Sim_GrabWindow = "F10", Sim_PushWindow = "NOT_A_KEY", Sim_PullWindow = "F12" });
 
-            Assert.True(Logged("Loaded a Simulation Mode Binding for Grab Window"));
-            Assert.True(Logged("ArgumentException: Requested value 'NOT_A_KEY' was not found."));
-            Assert.False(Logged("Loaded a Simulation Mode Binding for Pull Window"));
+            Assert.True(Log.Has("Loaded a Simulation Mode Binding for Grab Window"));
+            Assert.True(Log.Has("ArgumentException: Requested value 'NOT_A_KEY' was not found."));
+            Assert.False(Log.Has("Loaded a Simulation Mode Binding for Pull Window"));
         }
 
         // Job 24: with blocking on, layout mode (or a hovering pointer) takes the action set's
@@ -165,10 +141,8 @@ namespace Tests
             var manager = Overlay_Manager.Instance;
             SteamVR_ActionSet actionSet = SteamVR_Input.GetActionSet("xsoverlay");
             bool layoutMode = manager.editMode;
-            if (layoutMode)
-            {
-                manager.ToggleEditMode();
-            }
+            VRDevice[] poses = SceneFixture.SavePoses();
+            Scene.SetLayoutMode(false);
 
             SetSetting(client, "InputBlockingBehavior", "0");
             SetSetting(client, "BlockInputToBackgroundApplication", "True");
@@ -187,25 +161,21 @@ namespace Tests
             // the floor.
             SetSetting(client, "InputBlockingBehavior", "1");
             PointHandsAtFloor();
-            manager.ToggleEditMode();
-            Scene.Frames(3);
+            Scene.SetLayoutMode(true);
             Assert.Equal(0, actionSet.ActivePriority);
             Transform toolbar = manager.EditModeOverlay.GetComponentInChildren<Unity_Overlay>().transform;
             VRRuntime.SetPose(VRRuntime.RightHand, toolbar.position - toolbar.forward * 0.5f, toolbar.rotation);
             Assert.True(Scene.FramesUntil(() => actionSet.ActivePriority == 0x1FFFFFF));
             PointHandsAtFloor();
             Assert.True(Scene.FramesUntil(() => actionSet.ActivePriority == 0));
-            manager.ToggleEditMode();
+            Scene.SetLayoutMode(false);
 
             SetSetting(client, "InputBlockingBehavior", "0");
             SetSetting(client, "BlockInputToBackgroundApplication", "False");
             Assert.True(Scene.FramesUntil(() => VRRuntime.Settings.GetValueOrDefault("steamvr/globalActionSetPriority") is false));
-            Assert.True(Logged("SteamVR Settings has been overridden to disallow Overlay Global Inputs."));
-            if (manager.editMode != layoutMode)
-            {
-                manager.ToggleEditMode();
-            }
-            Scene.Frames(2);
+            Assert.True(Log.Has("SteamVR Settings has been overridden to disallow Overlay Global Inputs."));
+            SceneFixture.RestorePoses(poses);
+            Scene.SetLayoutMode(layoutMode);
         }
 
         // Job 24: with ForceHigherQualityOverlays on, the setting change and the runtime's start
@@ -218,8 +188,8 @@ namespace Tests
 
             SetSetting(client, "ForceHigherQualityOverlays", "True");
             Assert.True(Scene.FramesUntil(() => VRRuntime.Settings.ContainsKey("GpuSpeed/gpuSpeedRenderTargetScale")));
-            Assert.True(Logged("Attempting to overwrite SteamVR vrsettings to force higher quality overlays..."));
-            Assert.True(Logged("System VRAM Total:"));
+            Assert.True(Log.Has("Attempting to overwrite SteamVR vrsettings to force higher quality overlays..."));
+            Assert.True(Log.Has("System VRAM Total:"));
             Assert.Equal(1f, VRRuntime.Settings["steamvr/supersampleScale"]);
             Assert.Equal(true, VRRuntime.Settings["steamvr/supersampleManualOverride"]);
             Assert.Equal(2.5f, VRRuntime.Settings["steamvr/supersampleScaleCompositor"]);
@@ -245,9 +215,9 @@ namespace Tests
         // Through the API, as the settings page does; each change is saved once applied.
         void SetSetting(ApiClient client, string name, string value)
         {
-            Func<int> saves = () => { lock (Log) return Log.Count(line => line.Contains("Saved config to:")); };
+            Func<int> saves = () => Log.Count(line => line.Contains("Saved config to:"));
             int saved = saves();
-            client.Send("SetXSOverlaySystemSetting", JsonConvert.SerializeObject(new { internalName = name, value }));
+            client.SetSetting(name, value);
             Assert.True(Scene.FramesUntil(() => saves() > saved));
         }
 

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Net.Sockets;
-using System.Text;
 using UnityEngine;
 using Valve.VR;
 using Xunit;
@@ -23,8 +22,7 @@ namespace Tests
         public void StartLeavesFilesServersAndOverlays()
         {
             Assert.True(File.Exists(Path.Combine(Application.persistentDataPath, "config", "overlaySettings.json")));
-            string[] logs = Directory.GetFiles(Path.Combine(Application.persistentDataPath, "output_logs"), "output_log_*.txt");
-            Assert.Contains(logs, log => ReadShared(log).Contains("Connected to SteamVR"));
+            Assert.Contains("Connected to SteamVR", SceneFixture.StartLog());
             Assert.True(File.Exists(Path.Combine(Application.dataPath, "StreamingAssets", "Etc", "SimControlBindings.json")));
 
             using (var tcp = new TcpClient())
@@ -39,12 +37,6 @@ namespace Tests
 
             Assert.True(Scene.FramesUntil(() => VRRuntime.FindOverlay("wrist") != null && VRRuntime.FindOverlay("startupbubble") != null));
             Assert.True(VRRuntime.FindOverlay("wrist").IsDeviceRelative);
-        }
-
-        static string ReadShared(string path)
-        {
-            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            return new StreamReader(stream, Encoding.UTF8).ReadToEnd();
         }
     }
 }

@@ -1,9 +1,5 @@
 using System;
-using System.Collections.Concurrent;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using uWindowCapture;
@@ -22,7 +18,7 @@ namespace Tests
         readonly ApiClient Api;
         readonly Overlay_Manager Manager = Overlay_Manager.Instance;
         readonly bool WasInLayoutMode = Overlay_Manager.Instance.editMode;
-        readonly VRDevice[] Poses = Enumerable.Range(0, 3).Select(i => new VRDevice { Position = VRRuntime.Devices[i].Position, Rotation = VRRuntime.Devices[i].Rotation }).ToArray();
+        readonly VRDevice[] Poses = SceneFixture.SavePoses();
 
         public WindowTests(SceneFixture scene)
         {
@@ -31,28 +27,16 @@ namespace Tests
             VRRuntime.SetPose(2, Poses[2].Position, Quaternion.Euler(90, 0, 0));
             Api = new ApiClient(scene, "windowtests");
             // New windows are placed against the layout toolbar, which shows in layout mode.
-            if (!WasInLayoutMode)
-            {
-                Api.Send("ToggleLayoutMode");
-            }
-            Assert.True(Scene.FramesUntil(() => Manager.EditModeOverlay.GetComponentInChildren<Unity_Overlay>() != null));
-            DeleteAll();
+            Scene.SetLayoutMode(true);
+            Api.DeleteAll();
         }
 
         public void Dispose()
         {
-            DeleteAll();
-            if (!WasInLayoutMode)
-            {
-                // Until the toolbar has gone, a new layout mode would see it go.
-                Api.Send("ToggleLayoutMode");
-                Scene.FramesUntil(() => Manager.EditModeOverlay.GetComponentInChildren<Unity_Overlay>() == null);
-            }
+            Api.DeleteAll();
+            Scene.SetLayoutMode(WasInLayoutMode);
             Api.Dispose();
-            for (uint i = 0; i < 3; i++)
-            {
-                VRRuntime.SetPose(i, Poses[i].Position, Poses[i].Rotation);
-            }
+            SceneFixture.RestorePoses(Poses);
         }
 
         // Job 8: three windows on the primary display with their ids and OSC count; the window
@@ -66,12 +50,12 @@ namespace Tests
             UwcWindow second = null;
             try
             {
-                using (var osc = new UdpClient(new IPEndPoint(IPAddress.Loopback, (int)Scene.Config["OscSendPort"])))
+                using (var osc = Scene.Osc())
                 {
                     for (int i = 1; i <= 3; i++)
                     {
                         Api.Send("Create");
-                        Assert.Equal(i, Scene.ReceiveOsc(osc, Scene.Config["OscOutputPath"] + "openOverlayCount"));
+                        Assert.Equal(i, Scene.ReceiveOsc(osc, Scene.OscPath + "openOverlayCount"));
                     }
                 }
                 Scene.Frames(20);
@@ -100,8 +84,8 @@ namespace Tests
                 }
 
                 Unity_Overlay target = Manager.ActiveOverlayComponents[1];
-                Hover(target);
-                SetActiveOverlaySetting("CaptureSelect", second.id);
+                Scene.Hover(target);
+                Api.SetActiveOverlaySetting("CaptureSelect", second.id);
                 Assert.True(Scene.FramesUntil(() => VRRuntime.FindOverlay(target.overlayKey).TextureWidth == second.width));
                 Assert.Same(second, target.WindowCaptureAPI.window);
                 Assert.Equal((1280, 1024), (target.renderTexWidthOverride, target.renderTexHeightOverride));
@@ -151,15 +135,15 @@ namespace Tests
             Assert.True(Vector3.Dot(head.forward, window.transform.position - head.position) > 0.5f);
             AssertSent(window);
 
-            Hover(window);
-            SetActiveOverlaySetting("Pin", true);
-            SetActiveOverlaySetting("Lock", true);
-            SetActiveOverlaySetting("BlockInput", true);
-            SetActiveOverlaySetting("AutoHide", true);
-            SetActiveOverlaySetting("Opacity", 0.5f);
-            SetActiveOverlaySetting("Brightness", 0.8f);
-            SetActiveOverlaySetting("MaxFPS", 30);
-            SetActiveOverlaySetting("MinFPS", 10);
+            Scene.Hover(window);
+            Api.SetActiveOverlaySetting("Pin", true);
+            Api.SetActiveOverlaySetting("Lock", true);
+            Api.SetActiveOverlaySetting("BlockInput", true);
+            Api.SetActiveOverlaySetting("AutoHide", true);
+            Api.SetActiveOverlaySetting("Opacity", 0.5f);
+            Api.SetActiveOverlaySetting("Brightness", 0.8f);
+            Api.SetActiveOverlaySetting("MaxFPS", 30);
+            Api.SetActiveOverlaySetting("MinFPS", 10);
             Api.Send("RequestActiveOverlayInformation");
             JObject info = JObject.Parse((string)Api.WaitFor("UpdateActiveOverlayInformation", 5, m => (string)JObject.Parse((string)m["jsonData"])["key"] == window.overlayKey)["jsonData"]);
             Assert.Equal((true, true, true, true, 0.8f, 0.5f, 30, 10), ((bool)info["isPinned"], (bool)info["isAutoHide"], (bool)info["isLocked"],
@@ -167,12 +151,12 @@ namespace Tests
             Assert.Equal(0.8f, VRRuntime.FindOverlay(window.overlayKey).R, 3);
             AssertSent(window);
             // Auto-hide would fade the window out on a hand held outside the head's view.
-            SetActiveOverlaySetting("AutoHide", false);
+            Api.SetActiveOverlaySetting("AutoHide", false);
 
             // 1 head, 2 right hand, 0 world; each move shrinks the window out and grows it back.
             foreach ((int space, uint device) in new[] { (1, 0u), (2, VRRuntime.RightHand), (0, OpenVR.k_unTrackedDeviceIndexInvalid) })
             {
-                SetActiveOverlaySetting("TrackingSpace", space);
+                Api.SetActiveOverlaySetting("TrackingSpace", space);
                 Assert.True(Scene.FramesUntil(() => VRRuntime.FindOverlay(window.overlayKey).DeviceIndex == device));
                 Assert.True(Scene.FramesUntil(() => Mathf.Approximately(window.widthInMeters, 1f) && Mathf.Approximately(window.opacity, 0.5f)));
                 Assert.Equal(space != 0, window.IsAttachedToDevice);
@@ -190,15 +174,12 @@ namespace Tests
         [Fact]
         public void FifteenWindowsAtMost()
         {
-            var log = new ConcurrentQueue<string>();
-            Application.LogCallback record = (message, stack, type) => log.Enqueue(message);
-            Application.logMessageReceivedThreaded += record;
+            using var log = new LogRecorder();
             for (int i = 0; i < 16; i++)
             {
                 Api.Send("Create");
             }
             Assert.True(Scene.FramesUntil(() => log.Any(line => line.EndsWith("You cannot have more that 15 active windows."))));
-            Application.logMessageReceivedThreaded -= record;
             Assert.Equal(15, Manager.ActiveOverlayWindows.Count);
             Assert.Equal(15, Manager.OverlayIds.Count);
         }
@@ -215,36 +196,15 @@ namespace Tests
             Unity_Overlay first = Manager.ActiveOverlayComponents[0];
             Unity_Overlay other = Manager.ActiveOverlayComponents[1];
 
-            Hover(first);
-            SetActiveOverlaySetting("CaptureSelect", 999999);
+            Scene.Hover(first);
+            Api.SetActiveOverlaySetting("CaptureSelect", 999999);
             Assert.True(Scene.FramesUntil(() => first == null));
 
-            Hover(other);
-            SetActiveOverlaySetting("CaptureSelect", second.id);
+            Scene.Hover(other);
+            Api.SetActiveOverlaySetting("CaptureSelect", second.id);
             Assert.True(Scene.FramesUntil(() => other.WindowCaptureAPI.window == second));
             UwcManager.Remove(second);
             Assert.True(Scene.FramesUntil(() => other == null && Manager.ActiveOverlayWindows.Count == 0));
-        }
-
-        void DeleteAll()
-        {
-            Api.Send("DeleteAll");
-            Api.Send("DeleteAll");
-            Assert.True(Scene.FramesUntil(() => Manager.ActiveOverlayWindows.Count == 0));
-        }
-
-        // A pointer hovering a window gives it the window toolbar, as Raycaster raises it.
-        void Hover(Unity_Overlay window)
-        {
-            XSOEventSystem.Current.EventTransferOwnershipOfWindowSettings(window);
-            Scene.Frames(1);
-            Assert.Same(window, Manager.WindowSettingsMenuParentOverlay);
-        }
-
-        void SetActiveOverlaySetting(string name, object value)
-        {
-            Api.Send("SetActiveOverlaySetting", JsonConvert.SerializeObject(new { internalName = name, value = Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) }));
-            Scene.Frames(2);
         }
 
         // The runtime's overlay carries the width, opacity and pose the program computed: its

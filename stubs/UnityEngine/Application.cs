@@ -126,7 +126,10 @@ namespace UnityEngine
 
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float time { get; private set; }
+        // The engine keeps its clock in double and hands out a float, so a long session does not round
+        // every frame's step of time.
+        public static float time { get { return (float)timeAsDouble; } }
+        internal static double timeAsDouble { get; private set; }
         public static float unscaledTime { get; private set; }
         public static int frameCount { get; private set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
@@ -142,7 +145,7 @@ namespace UnityEngine
             unscaledDeltaTime = dt;
             unscaledTime += dt;
             deltaTime = Math.Min(dt, MaximumDeltaTime);
-            time += deltaTime;
+            timeAsDouble += deltaTime;
             s_FrameDeltaTime = deltaTime;
         }
 

@@ -747,7 +747,7 @@ namespace UnityEngine
         internal IEnumerator m_Routine;
         internal bool m_Done;
         private object m_Wait;
-        private float m_ResumeTime;
+        private double m_ResumeTime;
         private int m_LastStepFrame = -1;
         private Coroutine m_Waiter;
         private bool m_Stepping;
@@ -784,7 +784,7 @@ namespace UnityEngine
             }
             if (m_Wait is WaitForSeconds)
             {
-                return Time.time >= m_ResumeTime;
+                return Time.timeAsDouble >= m_ResumeTime;
             }
             if (m_Wait is Coroutine c)
             {
@@ -837,7 +837,7 @@ namespace UnityEngine
                 m_Wait = m_Routine.Current;
                 if (m_Wait is WaitForSeconds w)
                 {
-                    m_ResumeTime = Time.time + w.m_Seconds;
+                    m_ResumeTime = Time.timeAsDouble + w.m_Seconds;
                 }
                 else if (m_Wait is IEnumerator nested)
                 {

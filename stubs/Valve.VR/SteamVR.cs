@@ -33,7 +33,7 @@ namespace Valve.VR
             public RigidTransform(HmdMatrix34_t pose)
             {
                 pos = new Vector3(pose.m3, pose.m7, -pose.m11);
-                rot = FromMatrix(pose.m0, pose.m1, -pose.m2, pose.m4, pose.m5, -pose.m6, -pose.m8, -pose.m9, pose.m10);
+                rot = Quaternion.FromBasis(new Vector3(pose.m0, pose.m4, -pose.m8), new Vector3(pose.m1, pose.m5, -pose.m9), new Vector3(-pose.m2, -pose.m6, pose.m10));
             }
 
             public HmdMatrix34_t ToHmdMatrix34()
@@ -57,34 +57,6 @@ namespace Valve.VR
                     m10 = 1f - 2f * (x * x + y * y),
                     m11 = -pos.z
                 };
-            }
-
-            // The quaternion of a rotation matrix given by rows.
-            static Quaternion FromMatrix(float r00, float r01, float r02, float r10, float r11, float r12, float r20, float r21, float r22)
-            {
-                float trace = r00 + r11 + r22;
-                Quaternion q;
-                if (trace > 0f)
-                {
-                    float s = Mathf.Sqrt(trace + 1f) * 2f;
-                    q = new Quaternion((r21 - r12) / s, (r02 - r20) / s, (r10 - r01) / s, 0.25f * s);
-                }
-                else if (r00 > r11 && r00 > r22)
-                {
-                    float s = Mathf.Sqrt(1f + r00 - r11 - r22) * 2f;
-                    q = new Quaternion(0.25f * s, (r01 + r10) / s, (r02 + r20) / s, (r21 - r12) / s);
-                }
-                else if (r11 > r22)
-                {
-                    float s = Mathf.Sqrt(1f + r11 - r00 - r22) * 2f;
-                    q = new Quaternion((r01 + r10) / s, 0.25f * s, (r12 + r21) / s, (r02 - r20) / s);
-                }
-                else
-                {
-                    float s = Mathf.Sqrt(1f + r22 - r00 - r11) * 2f;
-                    q = new Quaternion((r02 + r20) / s, (r12 + r21) / s, 0.25f * s, (r10 - r01) / s);
-                }
-                return q.normalized;
             }
         }
     }

@@ -1,0 +1,176 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using XSOverlay;
+using Xunit;
+using static Tests.ApiClient;
+
+namespace Tests
+{
+    [Collection("Scene")]
+    public class ThemeTests : IDisposable
+    {
+        readonly SceneFixture Scene;
+        readonly GameObject Keyboard = Overlay_Manager.Instance.Keyboard;
+        readonly LogRecorder Log = new LogRecorder();
+
+        public ThemeTests(SceneFixture scene)
+        {
+            Scene = scene;
+        }
+
+        public void Dispose()
+        {
+            Log.Dispose();
+        }
+
+        // Job 15: the theme settings recompute the palette from the accent's hue (AdaptiveColor as
+        // saturation, light values 1/0.93/0.84), recolour the keyboard's themed UI and push
+        // UpdateTheme to Theme subscribers; a media theme set through the API is what
+        // RequestThemeUpdate answers, a colour without '#' falling back to the standard tone.
+        [Fact]
+        public void ThemeSettingsRecolourUiAndPushTheme()
+        {
+            XSSettings settings = XSettingsManager.Instance.Settings;
+            Color accent = settings.AccentColor;
+            string adaptive = settings.AdaptiveColor.ToString("R", CultureInfo.InvariantCulture);
+            string dark = settings.UseDarkTheme.ToString();
+            using var client = new ApiClient(Scene, "theme-palette");
+            using var other = new ApiClient(Scene, "theme-request");
+            client.Send("SubscribeToEvents", "[\"Theme\"]");
+            Assert.NotNull(client.WaitFor("UpdateTheme"));
+            client.ShowKeyboard(true);
+            Part<Button>("SettingsButton").onClick.Invoke();
+
+            client.SetSetting("AccentColorR", "1");
+            client.SetSetting("AccentColorG", "0");
+            client.SetSetting("AccentColorB", "0");
+            client.SetSetting("AdaptiveColor", "0.5");
+            client.SetSetting("UseDarkTheme", "false");
+            JObject theme = Json(client.WaitFor("UpdateTheme", 5, m => (string)Json(m)["Hi"] == "FF8080FF"));
+            Assert.Equal(("ED7777FF", "D66B6BFF", "FF0000FF", "FF2E00FF"), ((string)theme["Mid"], (string)theme["Dark"], (string)theme["Accent"], (string)theme["AccentBright"]));
+            TMP_Text pinLabel = Part<Transform>("PinButton").GetComponentInChildren<TMP_Text>();
+            Image handle = Part<Image>("Handle");
+            Assert.True(Scene.FramesUntil(() => Near(pinLabel.color, Color.black) && Near(handle.color, Color.red), 2));
+            TMP_Dropdown packs = Keyboard.GetComponentInChildren<TMP_Dropdown>();
+            Assert.True(Near(packs.colors.normalColor, new Color(0.93f, 0.465f, 0.465f)) && packs.colors.highlightedColor == Color.red);
+            Assert.Equal(Color.red, Part<Button>("PinButton").colors.highlightedColor);
+
+            other.Send("RequestSetTheme", JsonConvert.SerializeObject(new { ThemeType = 2, UseMediaTheme = true, Hi = "#102030", Mid = "405060", Accent = "#0F0" }));
+            other.Send("RequestThemeUpdate");
+            theme = Json(other.WaitFor("UpdateTheme"));
+            Assert.Equal((2, "102030FF", "ED7777FF", "00FF00FF"), ((int)theme["ThemeType"], (string)theme["Hi"], (string)theme["Mid"], (string)theme["Accent"]));
+
+            other.Send("RequestSetTheme", "{\"UseMediaTheme\":false}");
+            client.SetSetting("AccentColorR", accent.r.ToString("R", CultureInfo.InvariantCulture));
+            client.SetSetting("AccentColorG", accent.g.ToString("R", CultureInfo.InvariantCulture));
+            client.SetSetting("AccentColorB", accent.b.ToString("R", CultureInfo.InvariantCulture));
+            client.SetSetting("AdaptiveColor", adaptive);
+            client.SetSetting("UseDarkTheme", dark);
+            Assert.True(Scene.FramesUntil(() => settings.UseDarkTheme.ToString() == dark && !UIThemeHandler.Instance.IsUsingMediaTheme));
+            Part<Button>("SettingsButton").onClick.Invoke();
+            client.ShowKeyboard(false);
+        }
+
+        // Job 16: the start loaded the en-US pack, the keyboard's labels take its strings and the API
+        // lists the languages and the map; a LanguageURL folder holding a ui.json loads that pack,
+        // pushes the map (English where it has no string) and the labels take it when shown again.
+        [Fact]
+        public void LanguagePackLoadsListsAndSwitchesToFolder()
+        {
+            XSSettings settings = XSettingsManager.Instance.Settings;
+            (int language, string url) = (settings.Language, settings.LanguageURL);
+            string folder = Path.Combine(Scene.DataPath, "language-test");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "ui.json"), "{\"DisplayName\":\"Test\",\"Pin\":\"Anheften\"}");
+            using var client = new ApiClient(Scene, "theme-language");
+            client.Send("RequestUpdatedLanguageList");
+            Assert.Equal(Application.streamingAssetsPath + "/localization/en-US", (string)Json(client.WaitFor("UpdateLanguageList"))["English"]);
+            client.Send("RequestUpdatedLanguageMap");
+            Assert.Equal("Pin", (string)Json(client.WaitFor("UpdateLanguageMap"))["Pin"]);
+            client.ShowKeyboard(true);
+            Assert.True(Scene.FramesUntil(() => Label("PinButton") == "Pin" && Label("LockButton") == "Lock", 2));
+
+            client.Send("SubscribeToEvents", "[\"LanguageMap\"]");
+            Assert.NotNull(client.WaitFor("UpdateLanguageMap"));
+            client.Send($"Set{nameof(XSOverlay)}SystemSetting", "{\"internalName\":\"Language\",\"value\":\"1\"}", folder);
+            JObject map = Json(client.WaitFor("UpdateLanguageMap"));
+            Assert.Equal(("Anheften", "Lock"), ((string)map["Pin"], (string)map["Lock"]));
+            client.ShowKeyboard(false);
+            client.ShowKeyboard(true);
+            Assert.True(Scene.FramesUntil(() => Label("PinButton") == "Anheften" && Label("LockButton") == "Lock", 2));
+
+            client.Send($"Set{nameof(XSOverlay)}SystemSetting", $"{{\"internalName\":\"Language\",\"value\":\"{language}\"}}", url);
+            Assert.True(Scene.FramesUntil(() => LocalizationLoader.Instance.LocalizedDictionary["Pin"] == "Pin"));
+            client.ShowKeyboard(false);
+        }
+
+        // Job 17: the saved pack (Default) loaded at start; choosing a pack in the keyboard
+        // settings' dropdown loads it and plays its sample on the button audio source; API
+        // PlayAudio plays a file on a pooled source, and a missing file logs the request's error.
+        [Fact]
+        public void SoundPacksLoadAndPlayAndApiPlaysFiles()
+        {
+            PluginManager plugins = PluginManager.pluginInstance;
+            Assert.Contains("Loaded keyboard sound pack: Default", SceneFixture.StartLog());
+            Assert.All(plugins.KeyboardSounds, Assert.NotNull);
+            string pack = Path.Combine(plugins.KeyboardSoundPacksPath, "Clicky");
+            Directory.CreateDirectory(pack);
+            foreach (string name in plugins.KeyboardSoundNames)
+            {
+                File.Copy(Path.Combine(plugins.DefaultKeyboardSoundPackPath, name), Path.Combine(pack, name), true);
+            }
+            // The program lists the pack folders when it starts; its own refresh lists the new one.
+            plugins.RefreshSoundPacks();
+            using var client = new ApiClient(Scene, "theme-audio");
+            client.ShowKeyboard(true);
+            Part<Button>("SettingsButton").onClick.Invoke();
+            TMP_Dropdown list = Keyboard.GetComponentInChildren<TMP_Dropdown>();
+            Assert.Equal(plugins.KeyboardSoundPacksNames, list.options.Select(o => o.text));
+
+            // Packs are listed in folder order; the one not shown is chosen, then Default again.
+            string chosen = list.options[1 - list.value].text;
+            float since = Time.time;
+            list.value = 1 - list.value;
+            Assert.True(Scene.FramesUntil(() => Log.Any(l => l.Contains("Loaded keyboard sound pack: " + chosen)), 2));
+            Assert.Contains(AudioSource.PlayLog, r => r.Time >= since && r.OneShot && r.Source == SoundPackLoader.SPL_Instance.GlobalButtonAudioSource && r.Clip == plugins.KeyboardSounds[0]);
+            Assert.Equal(chosen, XSettingsManager.Instance.Settings.KeyboardSoundpackName);
+            list.value = Array.IndexOf(plugins.KeyboardSoundPacksNames, "Default");
+            Assert.True(Scene.FramesUntil(() => XSettingsManager.Instance.Settings.KeyboardSoundpackName == "Default" && plugins.KeyboardSounds.All(c => c != null), 2));
+            Part<Button>("SettingsButton").onClick.Invoke();
+            client.ShowKeyboard(false);
+
+            string file = Path.Combine(Scene.DataPath, "made.ogg");
+            File.Copy(Path.Combine(plugins.DefaultKeyboardSoundPackPath, "enter.ogg"), file, true);
+            client.Send("PlayAudio", JsonConvert.SerializeObject(new { audioPath = file, volume = 0.4f, spatial = true, minDistance = 2f, maxDistance = 9f, spatialPosition = new[] { 1f, 2f, 3f } }));
+            AudioSource.PlayRecord play = null;
+            Assert.True(Scene.FramesUntil(() => (play = AudioSource.PlayLog.LastOrDefault(r => r.Clip.name == "made")) != null, 2));
+            Assert.StartsWith("PooledAudioSource_", play.Source.name);
+            Assert.Equal((0.4f, 1f, 9f), (play.Volume, play.Source.spatialBlend, play.Source.maxDistance));
+            Assert.Equal(new Vector3(1f, 2f, 3f), play.Source.transform.position);
+            client.Send("PlayAudio", JsonConvert.SerializeObject(new { audioPath = file + ".missing", volume = 1f }));
+            Assert.True(Scene.FramesUntil(() => Log.Any(l => l.Contains("Cannot connect to destination host")), 2));
+        }
+
+        string Label(string button)
+        {
+            return Part<Transform>(button).GetComponentInChildren<TMP_Text>().text;
+        }
+
+        T Part<T>(string name)
+        {
+            return Keyboard.GetComponentsInChildren<Transform>(true).First(t => t.name == name).GetComponent<T>();
+        }
+
+        static bool Near(Color a, Color b)
+        {
+            return Mathf.Abs(a.r - b.r) < 0.01f && Mathf.Abs(a.g - b.g) < 0.01f && Mathf.Abs(a.b - b.b) < 0.01f;
+        }
+    }
+}
