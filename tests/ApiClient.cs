@@ -76,11 +76,14 @@ namespace Tests
             Scene.Frames(2);
         }
 
-        // DeleteAll deletes the windows on its second call only.
+        // DeleteAll deletes the windows on its second call only. The answer to a request sent after
+        // both shows they were handled, also when there was no window to see go.
         public void DeleteAll()
         {
             Send("DeleteAll");
             Send("DeleteAll");
+            Send("RequestLayoutModeState");
+            Assert.NotNull(WaitFor("UpdateLayoutModeState"));
             Assert.True(Scene.FramesUntil(() => Overlay_Manager.Instance.ActiveOverlayWindows.Count == 0));
         }
 

@@ -28,6 +28,12 @@ namespace Tests
 
         public SceneFixture()
         {
+            // The tests run the engine's frames on a thread-pool thread for the whole run, which on a
+            // two-core machine leaves the pool one thread short: pool work such as the websocket
+            // library's pong then waits 0.5-1 s for a new thread, and the program's IsAlive ping
+            // before it routes an API message gives up after 1 s and drops the message.
+            ThreadPool.GetMinThreads(out int workers, out int io);
+            ThreadPool.SetMinThreads(Math.Max(workers, 16), io);
             GameDataPath = Path.Combine(DataPath, "Data");
             CopyFolder(Path.Combine(AppContext.BaseDirectory, "StreamingAssets"), Path.Combine(GameDataPath, "StreamingAssets"));
             string configPath = Path.Combine(GameDataPath, "StreamingAssets", "Plugins", "Config", "ExternalMessageAPIConfig.json");
