@@ -15,22 +15,12 @@ namespace UnityEngine
         Exception = 4
     }
 
-    public enum RuntimePlatform
-    {
-        OSXPlayer = 1,
-        WindowsPlayer = 2,
-        WindowsEditor = 7,
-        LinuxPlayer = 13,
-        LinuxEditor = 16
-    }
-
     public static class Application
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
 
         private static string s_DataPath = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
 
-        public static event LogCallback logMessageReceived;
         public static event LogCallback logMessageReceivedThreaded;
 
         // Raised by Application.Quit(); the host watches it (or IsQuitRequested) and stops its loop.
@@ -65,18 +55,6 @@ namespace UnityEngine
 
         public static int targetFrameRate { get; set; } = -1;
 
-        public static RuntimePlatform platform
-        {
-            get
-            {
-                if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
-                {
-                    return RuntimePlatform.WindowsPlayer;
-                }
-                return RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
-            }
-        }
-
         public static void Quit()
         {
             Quit(0);
@@ -103,17 +81,6 @@ namespace UnityEngine
             catch (Exception e)
             {
                 Console.Error.WriteLine("Exception in a log handler: " + e);
-            }
-            if (logMessageReceived != null)
-            {
-                if (EngineLoop.IsMainThread)
-                {
-                    logMessageReceived(condition, stackTrace, type);
-                }
-                else
-                {
-                    EngineLoop.RunOnMainThread(() => logMessageReceived?.Invoke(condition, stackTrace, type));
-                }
             }
         }
     }
@@ -167,11 +134,6 @@ namespace UnityEngine
         public static void Log(object message)
         {
             Write(LogType.Log, Format(message), null);
-        }
-
-        public static void LogFormat(string format, params object[] args)
-        {
-            Write(LogType.Log, string.Format(format, args), null);
         }
 
         public static void LogWarning(object message)
@@ -316,16 +278,6 @@ namespace UnityEngine
     public static class Random
     {
         private static System.Random s_Random = new System.Random();
-
-        public static void InitState(int seed)
-        {
-            s_Random = new System.Random(seed);
-        }
-
-        public static float value
-        {
-            get { return (float)s_Random.NextDouble(); }
-        }
 
         // Inclusive of both ends.
         public static float Range(float minInclusive, float maxInclusive)

@@ -662,11 +662,6 @@ namespace UnityEngine
             s_Invokes.RemoveAll(e => e.Owner == (object)owner && (methodName == null || e.MethodName == methodName));
         }
 
-        internal static bool IsInvoking(MonoBehaviour owner, string methodName)
-        {
-            return s_Invokes.Exists(e => e.Owner == (object)owner && (methodName == null || e.MethodName == methodName));
-        }
-
         // Brings a freshly cloned hierarchy to life: registers it, then Awake/OnEnable where active.
         internal static void ClonedHierarchyReady(Transform root)
         {
@@ -889,9 +884,6 @@ namespace UnityEngine.SceneManagement
     // The player builds one scene, build index 0; there are no others.
     public static class SceneManager
     {
-        // Stand-in only: raised after LoadScene(0) has unloaded the scene, for the host to build it again.
-        public static event Action SceneReloadRequested;
-
         public static Scene GetActiveScene()
         {
             return new Scene();
@@ -905,7 +897,6 @@ namespace UnityEngine.SceneManagement
                 return;
             }
             EngineLoop.UnloadScene();
-            EngineLoop.RunOnMainThread(() => SceneReloadRequested?.Invoke());
         }
     }
 }

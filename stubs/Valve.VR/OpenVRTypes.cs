@@ -181,7 +181,6 @@ namespace Valve.VR
     [StructLayout(LayoutKind.Sequential)]
     public struct VRNativeDevice_t
     {
-        public IntPtr handle;
     }
 
     [StructLayout(LayoutKind.Sequential)]

@@ -52,36 +52,17 @@ namespace Valve.VR
             Debug.Log("[SteamVR] Opening the binding UI for " + (actionSetToEdit != null ? actionSetToEdit.fullPath : "all action sets") + ", source " + deviceBindingToEdit);
         }
 
-        // A state change is seen as "down" or "up" during the frame after it was set.
-        internal static int ChangeFrame => Time.frameCount + 1;
     }
 
     public class SteamVR_ActionSet
     {
         public string fullPath { get; internal set; }
         public int ActivePriority { get; private set; }
-        public bool DisablesOtherActionSets { get; private set; }
-        bool active;
-        SteamVR_Input_Sources activeSource;
 
         public void Activate(SteamVR_Input_Sources activateForSource = SteamVR_Input_Sources.Any, int priority = 0, bool disableAllOtherActionSets = false)
         {
-            active = true;
-            activeSource = activateForSource;
             ActivePriority = priority;
-            DisablesOtherActionSets = disableAllOtherActionSets;
             Debug.Log("[SteamVR] Action set " + fullPath + " active for " + activateForSource + " with priority " + priority);
-        }
-
-        public void Deactivate(SteamVR_Input_Sources forSource = SteamVR_Input_Sources.Any)
-        {
-            active = false;
-            ActivePriority = 0;
-        }
-
-        public bool IsActive(SteamVR_Input_Sources source = SteamVR_Input_Sources.Any)
-        {
-            return active && (activeSource == SteamVR_Input_Sources.Any || activeSource == source);
         }
     }
 
@@ -126,51 +107,21 @@ namespace Valve.VR
     public class SteamVR_Action_Boolean_Source
     {
         public bool state { get; internal set; }
-        internal int changeFrame = -1;
         internal SteamVR_Action_Boolean.StateDownHandler onStateDown;
-        internal SteamVR_Action_Boolean.StateUpHandler onStateUp;
     }
 
     public class SteamVR_Action_Boolean : SteamVR_Action<SteamVR_Action_Boolean_Source>
     {
         public delegate void StateDownHandler(SteamVR_Action_Boolean fromAction, SteamVR_Input_Sources fromSource);
-        public delegate void StateUpHandler(SteamVR_Action_Boolean fromAction, SteamVR_Input_Sources fromSource);
 
         public bool GetState(SteamVR_Input_Sources inputSource)
         {
             return this[inputSource].state;
         }
 
-        public bool GetStateDown(SteamVR_Input_Sources inputSource)
-        {
-            SteamVR_Action_Boolean_Source source = this[inputSource];
-            return source.state && source.changeFrame == Time.frameCount;
-        }
-
-        public bool GetStateUp(SteamVR_Input_Sources inputSource)
-        {
-            SteamVR_Action_Boolean_Source source = this[inputSource];
-            return !source.state && source.changeFrame == Time.frameCount;
-        }
-
         public void AddOnStateDownListener(StateDownHandler functionToCall, SteamVR_Input_Sources inputSource)
         {
             this[inputSource].onStateDown += functionToCall;
-        }
-
-        public void RemoveOnStateDownListener(StateDownHandler functionToStopCalling, SteamVR_Input_Sources inputSource)
-        {
-            this[inputSource].onStateDown -= functionToStopCalling;
-        }
-
-        public void AddOnStateUpListener(StateUpHandler functionToCall, SteamVR_Input_Sources inputSource)
-        {
-            this[inputSource].onStateUp += functionToCall;
-        }
-
-        public void RemoveOnStateUpListener(StateUpHandler functionToStopCalling, SteamVR_Input_Sources inputSource)
-        {
-            this[inputSource].onStateUp -= functionToStopCalling;
         }
 
         // Set from outside (player or tests): fires the listeners of the source, and of Any when
@@ -197,11 +148,8 @@ namespace Valve.VR
                 return;
 
             source.state = state;
-            source.changeFrame = SteamVR_Input.ChangeFrame;
             if (state)
                 source.onStateDown?.Invoke(this, inputSource);
-            else
-                source.onStateUp?.Invoke(this, inputSource);
         }
     }
 
@@ -212,11 +160,6 @@ namespace Valve.VR
 
     public class SteamVR_Action_Single : SteamVR_Action<SteamVR_Action_Single_Source>
     {
-        public float GetAxis(SteamVR_Input_Sources inputSource)
-        {
-            return this[inputSource].axis;
-        }
-
         public void SetAxis(SteamVR_Input_Sources inputSource, float axis)
         {
             this[inputSource].axis = axis;

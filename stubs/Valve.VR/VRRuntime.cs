@@ -147,13 +147,6 @@ namespace Valve.VR
             QueueEvent(EVREventType.VREvent_TrackedDeviceDeactivated, index);
         }
 
-        public static void SetRoles(uint left, uint right)
-        {
-            LeftHand = left;
-            RightHand = right;
-            QueueEvent(EVREventType.VREvent_TrackedDeviceRoleChanged, OpenVR.k_unTrackedDeviceIndexInvalid);
-        }
-
         public static void OpenDashboard()
         {
             QueueEvent(EVREventType.VREvent_DashboardActivated, OpenVR.k_unTrackedDeviceIndexInvalid);
@@ -162,11 +155,6 @@ namespace Valve.VR
         public static void CloseDashboard()
         {
             QueueEvent(EVREventType.VREvent_DashboardDeactivated, OpenVR.k_unTrackedDeviceIndexInvalid);
-        }
-
-        public static void RequestQuit()
-        {
-            QueueEvent(EVREventType.VREvent_Quit, OpenVR.k_unTrackedDeviceIndexInvalid);
         }
 
         public static void QueueEvent(EVREventType type, uint deviceIndex)

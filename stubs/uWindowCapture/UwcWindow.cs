@@ -64,16 +64,6 @@ namespace uWindowCapture
             captureCount++;
         }
 
-        // Stand-in API: the window or display takes a new size; its texture is replaced by a blank one of that size.
-        public void SetSize(int width, int height)
-        {
-            this.width = width;
-            this.height = height;
-            texture = NewTexture();
-            Debug.Log($"[uWindowCapture] {title} resized to {width}x{height}");
-            onSizeChanged.Invoke();
-        }
-
         internal void DropTexture()
         {
             texture = null;
