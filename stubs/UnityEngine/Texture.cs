@@ -248,29 +248,6 @@ namespace UnityEngine
             LoadRawTextureData(MemoryMarshal.AsBytes(new ReadOnlySpan<T>(data.m_Items)).ToArray());
         }
 
-        public byte[] GetRawTextureData()
-        {
-            byte[] data = new byte[m_Pixels.Length * 4];
-            for (int i = 0; i < m_Pixels.Length; i++)
-            {
-                Color32 c = m_Pixels[i];
-                int o = i * 4;
-                if (format == TextureFormat.BGRA32)
-                {
-                    data[o] = c.b; data[o + 1] = c.g; data[o + 2] = c.r; data[o + 3] = c.a;
-                }
-                else if (format == TextureFormat.ARGB32)
-                {
-                    data[o] = c.a; data[o + 1] = c.r; data[o + 2] = c.g; data[o + 3] = c.b;
-                }
-                else
-                {
-                    data[o] = c.r; data[o + 1] = c.g; data[o + 2] = c.b; data[o + 3] = c.a;
-                }
-            }
-            return data;
-        }
-
         // Copies from the active render target (RenderTexture.active) into this texture.
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
         {

@@ -5,20 +5,10 @@ namespace UnityEngine.EventSystems
     {
         public BaseEventData(EventSystem eventSystem)
         {
-            this.eventSystem = eventSystem;
-        }
-
-        public EventSystem eventSystem { get; private set; }
-        public bool used { get; private set; }
-
-        public void Use()
-        {
-            used = true;
         }
 
         public virtual void Reset()
         {
-            used = false;
         }
     }
 
