@@ -43,12 +43,13 @@ namespace Player
 
         public static void Build()
         {
-            // Activated in this order: the event system, settings, the message handler and the
-            // process handler come before the server bridge; the theme before themed UI; the
-            // overlay manager before any pointer; the device list before device events.
+            // Activated in this order: the event system and the log, settings, the message handler
+            // and the process handler come before the server bridge; the theme before themed UI;
+            // the overlay manager before any pointer; the device list before device events.
             GameObject events = Root("XSOEventSystem");
             events.AddComponent<XSOEventSystem>();
             events.AddComponent<XSTools>();
+            events.AddComponent<XSOverlay.Logger>();
 
             XSettingsManager settings = Root("XSettingsManager").AddComponent<XSettingsManager>();
 
@@ -60,7 +61,6 @@ namespace Player
             Root("ServerClientBridge").AddComponent<ServerClientBridge>();
 
             GameObject managers = Root("Managers");
-            managers.AddComponent<XSOverlay.Logger>();
             managers.AddComponent<UIThemeHandler>();
             managers.AddComponent<LocalizationLoader>();
             managers.AddComponent<PluginManager>();

@@ -25,6 +25,7 @@ namespace Tests
         public readonly string DataPath = Path.Combine(Path.GetTempPath(), "overlay-tests-" + Guid.NewGuid().ToString("N"));
         public readonly string GameDataPath;
         public readonly JObject Config;
+        public readonly string StartupLog;
 
         public SceneFixture()
         {
@@ -48,6 +49,7 @@ namespace Tests
             Player.Scene.SetPaths(Path.Combine(DataPath, "persistent"), GameDataPath);
             Player.Scene.Build();
             Frames(30);
+            StartupLog = StartLog();
         }
 
         public int WebSocketPort => (int)Config["WebSocketPort"];

@@ -163,8 +163,7 @@ namespace Tests
         }
 
         // Job 26: the player started with -launcher asks the engine for scene 1, which the engine
-        // does not hold; on the way the absent media helper fails to start, as the program's client
-        // logs. Without the argument (this process) Startup asks for nothing.
+        // does not hold. Without the argument (this process) Startup asks for nothing.
         [Fact]
         public void LauncherArgumentAsksForSceneOne()
         {
@@ -198,8 +197,6 @@ namespace Tests
             }
             Directory.Delete(folder, true);
             Assert.Contains("[Error] Scene with build index: 1 couldn't be loaded because it has not been added to the build settings.", lines);
-            Assert.Contains(lines, l => l != null && l.EndsWith("[WEBSOCKET CLIENT][ERR]</b> An error has occurred during the OnOpen event."));
-            Assert.Contains(lines, l => l != null && l.StartsWith("System.ComponentModel.Win32Exception") && l.Contains("Media Manager.exe'"));
 
             var startup = new GameObject("Startup").AddComponent<Startup>();
             UnityEngine.Object.Destroy(startup.gameObject);

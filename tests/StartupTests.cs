@@ -16,13 +16,17 @@ namespace Tests
             Scene = scene;
         }
 
-        // Job 1: the start leaves the settings file, the log file, the bindings file, the servers
-        // listening and the wrist and start-up bubble overlays.
+        // Jobs 1 and 23: the start leaves the settings file, the log file from the first line on
+        // and without an exception, the media helper, the bindings file, the servers listening and
+        // the wrist and start-up bubble overlays.
         [Fact]
         public void StartLeavesFilesServersAndOverlays()
         {
             Assert.True(File.Exists(Path.Combine(Application.persistentDataPath, "config", "overlaySettings.json")));
             Assert.Contains("Connected to SteamVR", SceneFixture.StartLog());
+            Assert.EndsWith("Starting up...", Scene.StartupLog.Split('\n')[0]);
+            Assert.Contains("Media Handler Process Started.", Scene.StartupLog);
+            Assert.DoesNotContain("Exception", Scene.StartupLog);
             Assert.True(File.Exists(Path.Combine(Application.dataPath, "StreamingAssets", "Etc", "SimControlBindings.json")));
 
             using (var tcp = new TcpClient())
