@@ -367,8 +367,9 @@ namespace Player
             toggle.onValueChanged.AddListener(on => animated.SetToggleFromCallback());
         }
 
-        // The key prefab: a button whose background is the pointer's target, with its icon and
-        // the four label texts (centre, Shift top left, secondary top right, AltGr bottom right).
+        // The key prefab: a button whose background is the pointer's target, with hover and click
+        // haptics, its icon and the four label texts (centre, Shift top left, secondary top
+        // right, AltGr bottom right).
         static GameObject KeyPrefab()
         {
             GameObject key = Template("Key");
@@ -376,6 +377,8 @@ namespace Player
             key.AddComponent<Image>();
             KeyboardKey keyboardKey = key.AddComponent<KeyboardKey>();
             Set(keyboardKey, "KeyButton", key.AddComponent<Button>());
+            key.AddComponent<HoverHaptic>();
+            key.AddComponent<HapticButton>();
             Image icon = KeyPart<Image>(key, "Icon", Vector2.zero);
             icon.gameObject.SetActive(false);
             Set(keyboardKey, "Icon", icon);
@@ -442,7 +445,8 @@ namespace Player
             return app;
         }
 
-        // An app drawer tile: its button with the app's colour, icon and name. The tile is active
+        // An app drawer tile: its button, with hover and click haptics, and the app's colour, icon
+        // and name. The tile is active
         // and waits under an inactive holder, so each copy is active.
         static GameObject AppTilePrefab()
         {
@@ -451,6 +455,8 @@ namespace Player
             PluginApp app = tile.AddComponent<PluginApp>();
             Set(app, "Background", tile.AddComponent<Image>());
             tile.AddComponent<Button>();
+            tile.AddComponent<HoverHaptic>();
+            tile.AddComponent<HapticButton>();
             Set(app, "DisplayIcon", KeyPart<RawImage>(tile, "Icon", new Vector2(0, 15)));
             Set(app, "DisplayName", KeyPart<TMPro.TextMeshProUGUI>(tile, "Name", new Vector2(0, -60)));
             Set(app, "BrokenIconImage", Blank(100, 100));

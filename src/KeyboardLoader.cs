@@ -189,6 +189,7 @@ public class KeyboardLoader : MonoBehaviour
         rect.anchoredPosition = position;
         rect.sizeDelta = size;
 
+        obj.GetComponent<HapticButton>().HapticClickDuration = (ushort)Definitions.keyHaptic;
         KeyboardKey key = obj.GetComponent<KeyboardKey>();
         key.Key = codes;
         key.ScanCode = new List<uint>();

@@ -16,8 +16,9 @@ public class MouseInputDevice : MonoBehaviour
         SimulationModeButton
     }
 
-    // The actions read, all in one action set; a binding maps them to the controller's buttons.
-    private const string ActionSetName = "default";
+    // The actions read, all in the program's action set, which XInputManager activates; a binding
+    // maps them to the controller's buttons.
+    private const string ActionSetName = "xsoverlay";
     private static readonly SteamVR_Action_Boolean InteractAction = SteamVR_Input.GetAction<SteamVR_Action_Boolean>(ActionSetName, "InteractUI");
     private static readonly SteamVR_Action_Boolean RightClickAction = SteamVR_Input.GetAction<SteamVR_Action_Boolean>(ActionSetName, "RightClick");
     private static readonly SteamVR_Action_Boolean MiddleClickAction = SteamVR_Input.GetAction<SteamVR_Action_Boolean>(ActionSetName, "MiddleClick");

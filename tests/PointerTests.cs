@@ -18,9 +18,9 @@ namespace Tests
     public class PointerTests : IDisposable
     {
         static readonly Vector3 Hand = new Vector3(0.2f, 1.2f, 0.3f);
-        static SteamVR_Action_Boolean Interact => SteamVR_Input.GetAction<SteamVR_Action_Boolean>("default", "InteractUI");
-        static SteamVR_Action_Boolean Grip => SteamVR_Input.GetAction<SteamVR_Action_Boolean>("default", "GrabGrip");
-        static SteamVR_Action_Vector2 PushPull => SteamVR_Input.GetAction<SteamVR_Action_Vector2>("default", "PushPull");
+        static SteamVR_Action_Boolean Interact => SteamVR_Input.GetAction<SteamVR_Action_Boolean>("xsoverlay", "InteractUI");
+        static SteamVR_Action_Boolean Grip => SteamVR_Input.GetAction<SteamVR_Action_Boolean>("xsoverlay", "GrabGrip");
+        static SteamVR_Action_Vector2 PushPull => SteamVR_Input.GetAction<SteamVR_Action_Vector2>("xsoverlay", "PushPull");
         static SteamVR_Action_Boolean SimulationMode => SteamVR_Input.GetAction<SteamVR_Action_Boolean>("xsoverlay", "ToggleSimulationMode");
 
         readonly SceneFixture Scene;
@@ -72,6 +72,15 @@ namespace Tests
             Scene.Frames(5);
         }
 
+        // Aims the right hand at the keyboard's key, at its place on the panel.
+        RectTransform AimAtKey(GameObject keyboard, VirtualKeyCode code)
+        {
+            RectTransform key = (RectTransform)keyboard.GetComponentsInChildren<KeyboardKey>().First(k => k.Key.SequenceEqual(new[] { code })).transform;
+            Vector3 onCanvas = key.parent.InverseTransformPoint(key.TransformPoint(key.rect.center));
+            Aim(keyboard.transform.TransformPoint(onCanvas * (Manager.Keyboard_Overlay.widthInMeters / 1312f)));
+            return key;
+        }
+
         void Press(SteamVR_Action_Boolean button, SteamVR_Input_Sources source = SteamVR_Input_Sources.RightHand)
         {
             button.SetState(source, true);
@@ -81,7 +90,7 @@ namespace Tests
         }
 
         // Job 10: aiming hovers a window (events, cursor at the hit point, clipped laser); a trigger
-        // press on a keyboard key runs its button; in layout mode the grip grabs the window, which
+        // press on a keyboard key runs its button, with hover and click pulses; in layout mode the grip grabs the window, which
         // follows the hand, the push/pull axis and the trigger's scale gesture, until it is dropped.
         [Fact]
         public void ControllerHoversPressesAndGrabs()
@@ -103,14 +112,25 @@ namespace Tests
                 Scene.Frames(20);
                 keyboard.transform.position = new Vector3(0f, 1.2f, 0.8f);
                 keyboard.transform.rotation = Quaternion.identity;
-                RectTransform key = (RectTransform)keyboard.GetComponentsInChildren<KeyboardKey>().First(k => k.Key.SequenceEqual(new[] { VirtualKeyCode.VK_A })).transform;
-                Vector3 onCanvas = key.parent.InverseTransformPoint(key.TransformPoint(key.rect.center));
-                Aim(keyboard.transform.TransformPoint(onCanvas * (Manager.Keyboard_Overlay.widthInMeters / 1312f)));
+                lock (VRRuntime.HapticPulses)
+                {
+                    VRRuntime.HapticPulses.Clear();
+                }
+                RectTransform key = AimAtKey(keyboard, VirtualKeyCode.VK_A);
                 Assert.Equal(Manager.Keyboard_Overlay, Pointer.HoveringOverlay);
                 Assert.Equal(key.gameObject, Pointer.GetComponent<XEventSystem>().currentSelectedGameObject);
                 int recorded = InputSimulator.Record.Count;
                 Press(Interact);
                 Assert.Equal(new[] { "KeyDown VK_A", "KeyUp VK_A" }, InputSimulator.Record.Skip(recorded));
+                // A hover pulse on the key, a click pulse of the definition's keyHaptic, and a
+                // hover pulse again on the next key, all on the right hand.
+                AimAtKey(keyboard, VirtualKeyCode.VK_S);
+                float strength = Mathf.Clamp01(XSettingsManager.Instance.Settings.HapticsStrength);
+                lock (VRRuntime.HapticPulses)
+                {
+                    Assert.Equal(new[] { (ushort)(strength * 500), (ushort)(strength * 1000), (ushort)(strength * 500) }, VRRuntime.HapticPulses.Select(p => p.DurationMicroSec));
+                    Assert.All(VRRuntime.HapticPulses, p => Assert.Equal(VRRuntime.RightHand, p.DeviceIndex));
+                }
                 Manager.EnableKeyboard();
                 Scene.Frames(15);
 
@@ -142,7 +162,7 @@ namespace Tests
                 Assert.True(Scene.FramesUntil(() => Vector3.Distance(window.transform.position, pushed) < 0.02f, 1));
 
                 float width = window.widthInMeters;
-                var trigger = SteamVR_Input.GetAction<SteamVR_Action_Single>("default", "TriggerDepth");
+                var trigger = SteamVR_Input.GetAction<SteamVR_Action_Single>("xsoverlay", "TriggerDepth");
                 trigger.SetAxis(SteamVR_Input_Sources.RightHand, 1f);
                 Scene.Frames(2);
                 VRRuntime.SetPose(2, Hand + new Vector3(0.2f, 0f, -0.2f), VRRuntime.Devices[2].Rotation);
@@ -185,7 +205,7 @@ namespace Tests
                 Assert.Equal((1440, 348), InputSimulator.CursorPosition);
                 int recorded = InputSimulator.Record.Count;
                 Press(Interact);
-                var scroll = SteamVR_Input.GetAction<SteamVR_Action_Vector2>("default", "Scroll");
+                var scroll = SteamVR_Input.GetAction<SteamVR_Action_Vector2>("xsoverlay", "Scroll");
                 scroll.SetAxis(SteamVR_Input_Sources.RightHand, new Vector2(0f, 1f));
                 Scene.Frames(30);
                 scroll.SetAxis(SteamVR_Input_Sources.RightHand, Vector2.zero);

@@ -222,7 +222,7 @@ namespace Tests
             window.transform.position = position + new Vector3(0f, 0f, distance);
             window.transform.rotation = Quaternion.identity;
             Scene.Frames(5);
-            var grip = SteamVR_Input.GetAction<SteamVR_Action_Boolean>("default", "GrabGrip");
+            var grip = SteamVR_Input.GetAction<SteamVR_Action_Boolean>("xsoverlay", "GrabGrip");
             grip.SetState(SteamVR_Input_Sources.RightHand, true);
             Assert.True(Scene.FramesUntil(() => window.IsHeld));
             grip.SetState(SteamVR_Input_Sources.RightHand, false);
