@@ -9,7 +9,9 @@ using UnityEngine;
 using WindowsInput.Native;
 using XSOverlay;
 
-// Builds the keyboard's keys from the keyboard definition JSON and follows the OS keyboard layout.
+/// <summary>
+/// Builds the keyboard's keys from the keyboard definition JSON and follows the OS keyboard layout.
+/// </summary>
 public class KeyboardLoader : MonoBehaviour
 {
     public static KeyboardLoader Instance;

@@ -2,10 +2,12 @@ using UnityEngine;
 using Valve.VR;
 using XSOverlay;
 
-// Per-pointer input on each Raycaster's object. A hand pointer reads its hand's SteamVR actions;
-// the head pointer (InputSource Head) takes simulation mode's keys from XInputManager instead.
-// A press of the interact button raises EventUIClickDown/Up at once and, for the desktop, a
-// click on release, or, when held past HoldSeconds, a held button that is let go on release.
+/// <summary>
+/// Per-pointer input on each Raycaster's object. A hand pointer reads its hand's SteamVR actions;
+/// the head pointer (InputSource Head) takes simulation mode's keys from XInputManager instead.
+/// A press of the interact button raises EventUIClickDown/Up at once and, for the desktop, a
+/// click on release, or, when held past HoldSeconds, a held button that is let go on release.
+/// </summary>
 public class MouseInputDevice : MonoBehaviour
 {
     public enum ActivationAxis
@@ -43,18 +45,18 @@ public class MouseInputDevice : MonoBehaviour
     public SteamVR_Action_Single_Source TriggerDepth { get { return TriggerDepthAction[InputSource]; } }
 
     // Clicks are ignored while a held window is (or was just) being scaled.
-    public bool ScaleGracePeriodActive { get { return scaleGraceRemaining > 0f; } }
+    public bool ScaleGracePeriodActive { get { return ScaleGraceRemaining > 0f; } }
     // The desktop cursor stays where it is after a click, so that a second click lands there too.
-    public bool ClickFreezeActive { get { return clickFreezeRemaining > 0f; } }
+    public bool ClickFreezeActive { get { return ClickFreezeRemaining > 0f; } }
 
-    private Raycaster raycaster;
-    private float scaleGraceRemaining;
-    private float clickFreezeRemaining;
-    private readonly bool[] pressed = new bool[3];
-    private readonly bool[] holding = new bool[3];
-    private readonly float[] pressedSeconds = new float[3];
-    private bool grabbing;
-    private bool configurePressed;
+    private Raycaster Raycaster;
+    private float ScaleGraceRemaining;
+    private float ClickFreezeRemaining;
+    private readonly bool[] Pressed = new bool[3];
+    private readonly bool[] Holding = new bool[3];
+    private readonly float[] PressedSeconds = new float[3];
+    private bool Grabbing;
+    private bool ConfigurePressed;
 
     private bool IsSimulationDevice { get { return InputSource == SteamVR_Input_Sources.Head; } }
 
@@ -73,8 +75,8 @@ public class MouseInputDevice : MonoBehaviour
 
     private void Update()
     {
-        scaleGraceRemaining -= Time.deltaTime;
-        clickFreezeRemaining -= Time.deltaTime;
+        ScaleGraceRemaining -= Time.deltaTime;
+        ClickFreezeRemaining -= Time.deltaTime;
 
         bool simulationMode = XInputManager.Instance != null && XInputManager.Instance.IsSimulationMode;
 
@@ -99,12 +101,12 @@ public class MouseInputDevice : MonoBehaviour
 
     public void StartScalingGracePeriod()
     {
-        scaleGraceRemaining = ScaleGraceSeconds;
+        ScaleGraceRemaining = ScaleGraceSeconds;
     }
 
     public void StartClickFreezePeriod(float seconds)
     {
-        clickFreezeRemaining = seconds;
+        ClickFreezeRemaining = seconds;
     }
 
     private void ReadHandActions()
@@ -115,11 +117,11 @@ public class MouseInputDevice : MonoBehaviour
         SetGrab(GrabAction.GetState(InputSource));
 
         bool configure = ConfigureWindowAction.GetState(InputSource);
-        if (configure && !configurePressed && XSOEventSystem.Current != null)
+        if (configure && !ConfigurePressed && XSOEventSystem.Current != null)
         {
-            XSOEventSystem.Current.EventConfigureWindow(InputSource, GetRaycaster() != null ? raycaster.HoveringOverlay : null);
+            XSOEventSystem.Current.EventConfigureWindow(InputSource, GetRaycaster() != null ? Raycaster.HoveringOverlay : null);
         }
-        configurePressed = configure;
+        ConfigurePressed = configure;
 
         NormalizedScrollAxis = ScrollAction.GetAxis(InputSource);
         if (Mathf.Abs(NormalizedScrollAxis.y) > ScrollDeadZone && XSOEventSystem.Current != null)
@@ -146,16 +148,16 @@ public class MouseInputDevice : MonoBehaviour
 
     private void SetButton(int button, bool down)
     {
-        if (down == pressed[button] || XSOEventSystem.Current == null)
+        if (down == Pressed[button] || XSOEventSystem.Current == null)
         {
             return;
         }
 
-        pressed[button] = down;
+        Pressed[button] = down;
         if (down)
         {
-            holding[button] = false;
-            pressedSeconds[button] = 0f;
+            Holding[button] = false;
+            PressedSeconds[button] = 0f;
             if (button == LeftButton)
             {
                 XSOEventSystem.Current.EventUIClickDown(InputSource);
@@ -168,23 +170,23 @@ public class MouseInputDevice : MonoBehaviour
             XSOEventSystem.Current.EventUIClickUp(InputSource);
         }
         // A short press is one click; a held button is let go.
-        RaiseDesktopClick(button, holding[button], holding[button]);
-        holding[button] = false;
+        RaiseDesktopClick(button, Holding[button], Holding[button]);
+        Holding[button] = false;
     }
 
     private void UpdateHolds()
     {
-        for (int button = 0; button < pressed.Length; button++)
+        for (int button = 0; button < Pressed.Length; button++)
         {
-            if (!pressed[button] || holding[button])
+            if (!Pressed[button] || Holding[button])
             {
                 continue;
             }
 
-            pressedSeconds[button] += Time.deltaTime;
-            if (pressedSeconds[button] >= HoldSeconds)
+            PressedSeconds[button] += Time.deltaTime;
+            if (PressedSeconds[button] >= HoldSeconds)
             {
-                holding[button] = true;
+                Holding[button] = true;
                 RaiseDesktopClick(button, true, false);
             }
         }
@@ -206,32 +208,32 @@ public class MouseInputDevice : MonoBehaviour
 
     private void SetGrab(bool grab)
     {
-        if (grab == grabbing || XSOEventSystem.Current == null)
+        if (grab == Grabbing || XSOEventSystem.Current == null)
         {
             return;
         }
 
-        grabbing = grab;
+        Grabbing = grab;
         XSOEventSystem.Current.EventInputGrabDrop(InputSource, grab);
     }
 
     private void ReleaseAll()
     {
-        for (int button = 0; button < pressed.Length; button++)
+        for (int button = 0; button < Pressed.Length; button++)
         {
             SetButton(button, false);
         }
         SetGrab(false);
-        configurePressed = false;
+        ConfigurePressed = false;
         NormalizedScrollAxis = Vector2.zero;
     }
 
     private Raycaster GetRaycaster()
     {
-        if (raycaster == null)
+        if (Raycaster == null)
         {
-            raycaster = GetComponent<Raycaster>();
+            Raycaster = GetComponent<Raycaster>();
         }
-        return raycaster;
+        return Raycaster;
     }
 }

@@ -1,8 +1,10 @@
 using System.Runtime.InteropServices;
 using WindowsInput;
 
-// Mouse clicks, presses, releases and scrolls through the input simulator, and cursor moves to
-// absolute virtual-desktop pixels.
+/// <summary>
+/// Mouse clicks, presses, releases and scrolls through the input simulator, and cursor moves to
+/// absolute virtual-desktop pixels.
+/// </summary>
 public static class MouseOperations
 {
     [DllImport("user32.dll")]

@@ -1,8 +1,10 @@
 using UnityEngine;
 using XSOverlay;
 
-// Knows which window the window toolbar and window settings belong to: the last capture or plugin
-// window a pointer hovered (XSOEventSystem.OnTransferOwnershipOfWindowSettings).
+/// <summary>
+/// Knows which window the window toolbar and window settings belong to: the last capture or plugin
+/// window a pointer hovered (XSOEventSystem.OnTransferOwnershipOfWindowSettings).
+/// </summary>
 public class MoveWindowToolbars : MonoBehaviour
 {
     public static MoveWindowToolbars Instance;

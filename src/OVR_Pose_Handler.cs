@@ -1,8 +1,10 @@
 using UnityEngine;
 using Valve.VR;
 
-// Reads the device poses from OpenVR once a frame and keeps the indices of the headset and the
-// two hands. Unity_SteamVR_Handler drives it and moves its tracker objects from the poses.
+/// <summary>
+/// Reads the device Poses from OpenVR once a frame and keeps the indices of the headset and the
+/// two hands. Unity_SteamVR_Handler drives it and moves its tracker objects from the Poses.
+/// </summary>
 public class OVR_Pose_Handler : MonoBehaviour
 {
     public static OVR_Pose_Handler instance;
@@ -13,7 +15,7 @@ public class OVR_Pose_Handler : MonoBehaviour
     public uint leftIndex = OpenVR.k_unTrackedDeviceIndexInvalid;
     public uint rightIndex = OpenVR.k_unTrackedDeviceIndexInvalid;
 
-    TrackedDevicePose_t[] poses = new TrackedDevicePose_t[OpenVR.k_unMaxTrackedDeviceCount];
+    TrackedDevicePose_t[] Poses = new TrackedDevicePose_t[OpenVR.k_unMaxTrackedDeviceCount];
 
     void Awake()
     {
@@ -39,19 +41,19 @@ public class OVR_Pose_Handler : MonoBehaviour
 
         leftIndex = OpenVR.System.GetTrackedDeviceIndexForControllerRole(ETrackedControllerRole.LeftHand);
         rightIndex = OpenVR.System.GetTrackedDeviceIndexForControllerRole(ETrackedControllerRole.RightHand);
-        OpenVR.System.GetDeviceToAbsoluteTrackingPose(trackingSpace, 0, poses);
+        OpenVR.System.GetDeviceToAbsoluteTrackingPose(trackingSpace, 0, Poses);
     }
 
     // Moves the target to the pose of the device; a missing target, an invalid index or a
     // device without a valid pose leaves it where it is.
     public void ApplyPose(uint deviceIndex, GameObject target)
     {
-        if (target == null || deviceIndex >= poses.Length || !poses[deviceIndex].bPoseIsValid)
+        if (target == null || deviceIndex >= Poses.Length || !Poses[deviceIndex].bPoseIsValid)
         {
             return;
         }
 
-        var pose = new SteamVR_Utils.RigidTransform(poses[deviceIndex].mDeviceToAbsoluteTracking);
+        var pose = new SteamVR_Utils.RigidTransform(Poses[deviceIndex].mDeviceToAbsoluteTracking);
         target.transform.localPosition = pose.pos;
         target.transform.localRotation = pose.rot;
     }

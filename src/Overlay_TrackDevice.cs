@@ -1,37 +1,39 @@
 using UnityEngine;
 using Valve.VR;
 
-// Names the tracked device that the Unity_Overlay on this object follows: one of the roles, or,
-// with TrackedDevice None, a raw device index (CustomTrackedDeviceIndex, 0 for none). While a
-// device is tracked the overlay is placed relative to it.
+/// <summary>
+/// Names the tracked device that the Unity_Overlay on this object follows: one of the roles, or,
+/// with TrackedDevice None, a raw device index (CustomTrackedDeviceIndex, 0 for none). While a
+/// device is tracked the overlay is placed relative to it.
+/// </summary>
 public class Overlay_TrackDevice : MonoBehaviour
 {
-    [SerializeField] private Unity_Overlay.OverlayTrackedDevice trackedDevice;
-    [SerializeField] private uint customTrackedDeviceIndex;
+    [SerializeField] private Unity_Overlay.OverlayTrackedDevice _TrackedDevice;
+    [SerializeField] private uint _CustomTrackedDeviceIndex;
 
     public Unity_Overlay.OverlayTrackedDevice TrackedDevice
     {
-        get { return trackedDevice; }
+        get { return _TrackedDevice; }
         set
         {
-            trackedDevice = value;
+            _TrackedDevice = value;
             QueueParentUpdate();
         }
     }
 
     public uint CustomTrackedDeviceIndex
     {
-        get { return customTrackedDeviceIndex; }
+        get { return _CustomTrackedDeviceIndex; }
         set
         {
-            customTrackedDeviceIndex = value;
+            _CustomTrackedDeviceIndex = value;
             QueueParentUpdate();
         }
     }
 
     public bool IsTrackingDevice
     {
-        get { return trackedDevice != Unity_Overlay.OverlayTrackedDevice.None || customTrackedDeviceIndex != 0; }
+        get { return _TrackedDevice != Unity_Overlay.OverlayTrackedDevice.None || _CustomTrackedDeviceIndex != 0; }
     }
 
     // The OpenVR index of the followed device; invalid while it is unknown or not connected.
@@ -40,7 +42,7 @@ public class Overlay_TrackDevice : MonoBehaviour
         get
         {
             OVR_Pose_Handler poses = OVR_Pose_Handler.instance;
-            switch (trackedDevice)
+            switch (_TrackedDevice)
             {
                 case Unity_Overlay.OverlayTrackedDevice.HMD:
                     return poses != null ? poses.hmdIndex : OpenVR.k_unTrackedDeviceIndex_Hmd;
@@ -49,7 +51,7 @@ public class Overlay_TrackDevice : MonoBehaviour
                 case Unity_Overlay.OverlayTrackedDevice.RightHand:
                     return poses != null ? poses.rightIndex : OpenVR.k_unTrackedDeviceIndexInvalid;
             }
-            return customTrackedDeviceIndex != 0 ? customTrackedDeviceIndex : OpenVR.k_unTrackedDeviceIndexInvalid;
+            return _CustomTrackedDeviceIndex != 0 ? _CustomTrackedDeviceIndex : OpenVR.k_unTrackedDeviceIndexInvalid;
         }
     }
 

@@ -5,11 +5,13 @@ using Valve.VR;
 using Vuplex.WebView;
 using XSOverlay;
 
-// The overlay component: one OpenVR overlay (overlayKey, overlayName -> handle) that shows
-// overlayTexture at this object's pose, or relative to a tracked device when its
-// Overlay_TrackDevice names one. Properties and the pose are sent every frame; the texture is
-// submitted at ActiveUpdateRateFPS while a pointer hovers or holds the overlay and at
-// InactiveUpdateFPS otherwise.
+/// <summary>
+/// The overlay component: one OpenVR overlay (overlayKey, overlayName -> handle) that shows
+/// overlayTexture at this object's pose, or relative to a tracked device when its
+/// Overlay_TrackDevice names one. Properties and the pose are sent every frame; the texture is
+/// submitted at ActiveUpdateRateFPS while a pointer hovers or holds the overlay and at
+/// InactiveUpdateFPS otherwise.
+/// </summary>
 public class Unity_Overlay : MonoBehaviour
 {
     public enum OverlayTrackedDevice
@@ -137,28 +139,28 @@ public class Unity_Overlay : MonoBehaviour
     private const int SortOrderBase = 100;
     private const float VisionFadeSeconds = 0.25f;
 
-    private static Unity_SteamVR_Handler steamVRHandler;
+    private static Unity_SteamVR_Handler SteamVRHandler;
 
-    private bool useInvertedBounds;
-    private bool registered;
-    private bool fadingIn;
-    private string failedKey;
-    private float timeSinceSubmit = float.MaxValue;
-    private readonly List<Raycaster> hoveringRaycasters = new List<Raycaster>();
+    private bool UseInvertedBounds;
+    private bool Registered;
+    private bool FadingIn;
+    private string FailedKey;
+    private float TimeSinceSubmit = float.MaxValue;
+    private readonly List<Raycaster> HoveringRaycasters = new List<Raycaster>();
 
     // True while a pointer hovers the overlay.
-    public bool IsActive { get { return hoveringRaycasters.Count > 0; } }
+    public bool IsActive { get { return HoveringRaycasters.Count > 0; } }
 
     // The canvas cursor of the last pointer that hovered the overlay.
     public GameObject CurrentPrimaryCursor
     {
         get
         {
-            if (hoveringRaycasters.Count == 0)
+            if (HoveringRaycasters.Count == 0)
             {
                 return null;
             }
-            return hoveringRaycasters[hoveringRaycasters.Count - 1].CursorCanvasElement;
+            return HoveringRaycasters[HoveringRaycasters.Count - 1].CursorCanvasElement;
         }
     }
 
@@ -182,7 +184,7 @@ public class Unity_Overlay : MonoBehaviour
     {
         XSOEventSystem.OnSwitchHoveringOverlay += OnSwitchHoveringOverlay;
         Register();
-        timeSinceSubmit = float.MaxValue;
+        TimeSinceSubmit = float.MaxValue;
 
         if (QueuedToForceLayoutOpacityLoad)
         {
@@ -194,13 +196,13 @@ public class Unity_Overlay : MonoBehaviour
     private void OnDisable()
     {
         XSOEventSystem.OnSwitchHoveringOverlay -= OnSwitchHoveringOverlay;
-        hoveringRaycasters.Clear();
+        HoveringRaycasters.Clear();
 
-        if (registered && Overlay_Manager.Instance != null && Overlay_Manager.Instance.AllSceneOverlays != null)
+        if (Registered && Overlay_Manager.Instance != null && Overlay_Manager.Instance.AllSceneOverlays != null)
         {
             Overlay_Manager.Instance.AllSceneOverlays.Remove(this);
         }
-        registered = false;
+        Registered = false;
 
         if (handle != 0 && OpenVR.Overlay != null)
         {
@@ -247,8 +249,8 @@ public class Unity_Overlay : MonoBehaviour
         SendProperties();
         SendTransform();
 
-        timeSinceSubmit += Time.deltaTime;
-        bool due = SyncUpdateRateToHMDRefreshRate || UpdateRateFPS <= 0 || timeSinceSubmit >= 1f / UpdateRateFPS;
+        TimeSinceSubmit += Time.deltaTime;
+        bool due = SyncUpdateRateToHMDRefreshRate || UpdateRateFPS <= 0 || TimeSinceSubmit >= 1f / UpdateRateFPS;
 
         if (due || QueuedToForcePositionUpdate || QueuedToForceParentUpdate)
         {
@@ -257,7 +259,7 @@ public class Unity_Overlay : MonoBehaviour
 
             if (SubmitTexture())
             {
-                timeSinceSubmit = 0f;
+                TimeSinceSubmit = 0f;
                 // Pointers move the desktop cursor and scroll on each frame this announces, for
                 // whichever overlay they hover, so only a hovered overlay announces its frames.
                 if (IsActive && XSOEventSystem.Current != null)
@@ -278,7 +280,7 @@ public class Unity_Overlay : MonoBehaviour
 
     public void SetTextureBoundsToInvertedBounds()
     {
-        useInvertedBounds = true;
+        UseInvertedBounds = true;
     }
 
     public void SetUpWorldSpaceAttachedDummy()
@@ -293,11 +295,11 @@ public class Unity_Overlay : MonoBehaviour
     // The scene object that follows the device, or null when there is none.
     public Transform GetTransformLocationForSteamVRDevice(OverlayTrackedDevice device)
     {
-        if (steamVRHandler == null)
+        if (SteamVRHandler == null)
         {
-            steamVRHandler = Overlay_Manager.svr != null ? Overlay_Manager.svr : FindObjectOfType<Unity_SteamVR_Handler>();
+            SteamVRHandler = Overlay_Manager.svr != null ? Overlay_Manager.svr : FindObjectOfType<Unity_SteamVR_Handler>();
         }
-        if (steamVRHandler == null)
+        if (SteamVRHandler == null)
         {
             return null;
         }
@@ -306,13 +308,13 @@ public class Unity_Overlay : MonoBehaviour
         switch (device)
         {
             case OverlayTrackedDevice.HMD:
-                deviceObject = steamVRHandler.hmdObject;
+                deviceObject = SteamVRHandler.hmdObject;
                 break;
             case OverlayTrackedDevice.LeftHand:
-                deviceObject = steamVRHandler.leftTrackerObj;
+                deviceObject = SteamVRHandler.leftTrackerObj;
                 break;
             case OverlayTrackedDevice.RightHand:
-                deviceObject = steamVRHandler.rightTrackerObj;
+                deviceObject = SteamVRHandler.rightTrackerObj;
                 break;
         }
         return deviceObject != null ? deviceObject.transform : null;
@@ -320,7 +322,7 @@ public class Unity_Overlay : MonoBehaviour
 
     private void Register()
     {
-        if (registered || Overlay_Manager.Instance == null)
+        if (Registered || Overlay_Manager.Instance == null)
         {
             return;
         }
@@ -333,7 +335,7 @@ public class Unity_Overlay : MonoBehaviour
         {
             Overlay_Manager.Instance.AllSceneOverlays.Add(this);
         }
-        registered = true;
+        Registered = true;
     }
 
     // Creates the OpenVR overlay once the runtime is up; a key that is refused is not tried again.
@@ -349,7 +351,7 @@ public class Unity_Overlay : MonoBehaviour
         }
 
         string key = string.IsNullOrEmpty(overlayKey) ? gameObject.name : overlayKey;
-        if (key == failedKey)
+        if (key == FailedKey)
         {
             return false;
         }
@@ -359,7 +361,7 @@ public class Unity_Overlay : MonoBehaviour
         if (error != EVROverlayError.None)
         {
             handle = 0;
-            failedKey = key;
+            FailedKey = key;
             XSTools.logErr($"Could not create overlay {key}: {error}");
             return false;
         }
@@ -381,7 +383,7 @@ public class Unity_Overlay : MonoBehaviour
         }
 
         VRTextureBounds_t bounds = new VRTextureBounds_t { uMin = 0f, uMax = 1f, vMin = 0f, vMax = 1f };
-        if (useInvertedBounds || isTextureSpaceFlipped)
+        if (UseInvertedBounds || isTextureSpaceFlipped)
         {
             bounds.vMin = 1f;
             bounds.vMax = 0f;
@@ -498,12 +500,12 @@ public class Unity_Overlay : MonoBehaviour
         {
             if (!IsHidden)
             {
-                if (!fadingIn)
+                if (!FadingIn)
                 {
                     CachedTransitionAlpha = opacity;
                 }
                 IsHidden = true;
-                fadingIn = false;
+                FadingIn = false;
             }
             // The wrist comes back at the opacity last asked for (WristOverlay.SetOpacity).
             if (IsWristOverlay && UntouchedOpacity > 0f)
@@ -512,11 +514,11 @@ public class Unity_Overlay : MonoBehaviour
             }
             opacity = Mathf.MoveTowards(opacity, 0f, Time.deltaTime / VisionFadeSeconds);
         }
-        else if (IsHidden || fadingIn)
+        else if (IsHidden || FadingIn)
         {
             IsHidden = false;
             opacity = Mathf.MoveTowards(opacity, CachedTransitionAlpha, Time.deltaTime / VisionFadeSeconds);
-            fadingIn = opacity != CachedTransitionAlpha;
+            FadingIn = opacity != CachedTransitionAlpha;
         }
         else
         {
@@ -526,10 +528,10 @@ public class Unity_Overlay : MonoBehaviour
 
     private void OnSwitchHoveringOverlay(Raycaster raycaster, Unity_Overlay overlay)
     {
-        hoveringRaycasters.Remove(raycaster);
+        HoveringRaycasters.Remove(raycaster);
         if (overlay == this && raycaster != null)
         {
-            hoveringRaycasters.Add(raycaster);
+            HoveringRaycasters.Add(raycaster);
         }
     }
 }

@@ -5,9 +5,11 @@ using UnityEngine.Events;
 using Valve.VR;
 using XSOverlay;
 
-// Connects to SteamVR as an overlay application, moves the head and hand objects to the device
-// poses each frame and turns the runtime's events into the program's events. While SteamVR is not
-// running it tries again every ConnectRetrySeconds.
+/// <summary>
+/// Connects to SteamVR as an overlay application, moves the head and hand objects to the device
+/// poses each frame and turns the runtime's events into the program's events. While SteamVR is not
+/// running it tries again every ConnectRetrySeconds.
+/// </summary>
 public class Unity_SteamVR_Handler : MonoBehaviour
 {
     public bool isSteamVRConnected = false;
@@ -23,11 +25,11 @@ public class Unity_SteamVR_Handler : MonoBehaviour
 
     public float ConnectRetrySeconds = 5f;
 
-    float nextConnectAttempt = 0f;
-    bool loggedConnectFailure = false;
-    bool devicesAnnounced = false;
-    uint announcedLeftIndex = OpenVR.k_unTrackedDeviceIndexInvalid;
-    uint announcedRightIndex = OpenVR.k_unTrackedDeviceIndexInvalid;
+    float NextConnectAttempt = 0f;
+    bool LoggedConnectFailure = false;
+    bool DevicesAnnounced = false;
+    uint AnnouncedLeftIndex = OpenVR.k_unTrackedDeviceIndexInvalid;
+    uint AnnouncedRightIndex = OpenVR.k_unTrackedDeviceIndexInvalid;
 
     void Awake()
     {
@@ -48,7 +50,7 @@ public class Unity_SteamVR_Handler : MonoBehaviour
     {
         if (!isSteamVRConnected)
         {
-            if (Time.realtimeSinceStartup < nextConnectAttempt || !ConnectToSteamVR())
+            if (Time.realtimeSinceStartup < NextConnectAttempt || !ConnectToSteamVR())
             {
                 return;
             }
@@ -60,7 +62,7 @@ public class Unity_SteamVR_Handler : MonoBehaviour
         poseHandler.ApplyPose(poseHandler.rightIndex, rightTrackerObj);
 
         // Device events wait until DeviceManager has created its Devices list in its Start.
-        if (!devicesAnnounced)
+        if (!DevicesAnnounced)
         {
             if (XSOEventSystem.Current == null || (DeviceManager.Instance != null && DeviceManager.Instance.Devices == null))
             {
@@ -83,12 +85,12 @@ public class Unity_SteamVR_Handler : MonoBehaviour
 
         if (error != EVRInitError.None)
         {
-            nextConnectAttempt = Time.realtimeSinceStartup + ConnectRetrySeconds;
+            NextConnectAttempt = Time.realtimeSinceStartup + ConnectRetrySeconds;
 
-            if (!loggedConnectFailure)
+            if (!LoggedConnectFailure)
             {
                 XSTools.log("Could not connect to SteamVR (" + error + "), retrying every " + ConnectRetrySeconds + " s.");
-                loggedConnectFailure = true;
+                LoggedConnectFailure = true;
             }
 
             return false;
@@ -110,9 +112,9 @@ public class Unity_SteamVR_Handler : MonoBehaviour
             }
         }
 
-        announcedLeftIndex = poseHandler.leftIndex;
-        announcedRightIndex = poseHandler.rightIndex;
-        devicesAnnounced = true;
+        AnnouncedLeftIndex = poseHandler.leftIndex;
+        AnnouncedRightIndex = poseHandler.rightIndex;
+        DevicesAnnounced = true;
     }
 
     void PollEvents()
@@ -165,7 +167,7 @@ public class Unity_SteamVR_Handler : MonoBehaviour
     {
         poseHandler.UpdatePoses();
 
-        var affected = new HashSet<uint> { announcedLeftIndex, announcedRightIndex, poseHandler.leftIndex, poseHandler.rightIndex };
+        var affected = new HashSet<uint> { AnnouncedLeftIndex, AnnouncedRightIndex, poseHandler.leftIndex, poseHandler.rightIndex };
         foreach (uint deviceIndex in affected)
         {
             if (deviceIndex != OpenVR.k_unTrackedDeviceIndexInvalid && OpenVR.System.IsTrackedDeviceConnected(deviceIndex))
@@ -174,8 +176,8 @@ public class Unity_SteamVR_Handler : MonoBehaviour
             }
         }
 
-        announcedLeftIndex = poseHandler.leftIndex;
-        announcedRightIndex = poseHandler.rightIndex;
+        AnnouncedLeftIndex = poseHandler.leftIndex;
+        AnnouncedRightIndex = poseHandler.rightIndex;
     }
 
     void Disconnect()

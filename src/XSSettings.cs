@@ -15,7 +15,7 @@ public class XSSettings : ScriptableObject
     public int Language = 0;
     // Folder of the language pack (holding ui.json); empty means the system language.
     public string LanguageURL = "";
-    public bool SendAnalytics = true;
+    public bool SendAnalytics = false;
     public bool DiscordRichPresence = true;
     public string FavoriteLayout = "";
 

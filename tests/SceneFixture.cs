@@ -47,6 +47,8 @@ namespace Tests
 
             Player.Scene.SetPaths(Path.Combine(DataPath, "persistent"), GameDataPath);
             Player.Scene.Build();
+            // Analytics are opt-in; the services tests check the heartbeats from the start.
+            XSettingsManager.Instance.Settings.SendAnalytics = true;
             Frames(30);
         }
 

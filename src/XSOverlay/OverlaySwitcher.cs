@@ -3,10 +3,12 @@ using UnityEngine;
 
 namespace XSOverlay
 {
-    // The window switcher (API command WindowSwitcher). The first call brings the active windows
-    // up in a small grid in front of the head, each marked for the switcher grab: Raycaster takes
-    // the window a pointer grabs to that hand, and the other windows go back where they were. A
-    // second call puts every window back.
+    /// <summary>
+    /// The window switcher (API command WindowSwitcher). The first call brings the active windows
+    /// up in a small grid in front of the head, each marked for the switcher grab: Raycaster takes
+    /// the window a pointer grabs to that hand, and the other windows go back where they were. A
+    /// second call puts every window back.
+    /// </summary>
     public class OverlaySwitcher : MonoBehaviour
     {
         public static OverlaySwitcher Instance;

@@ -5,9 +5,11 @@ using UnityEngine;
 
 namespace XSOverlay
 {
-    // The displays and windows that can be captured, as the API sends them in UpdateWindowList.
-    // Raises XSOEventSystem's EventWindowListUpdated when the capture library reports a window or
-    // display added or removed.
+    /// <summary>
+    /// The displays and windows that can be captured, as the API sends them in UpdateWindowList.
+    /// Raises XSOEventSystem's EventWindowListUpdated when the capture library reports a window or
+    /// display added or removed.
+    /// </summary>
     public class UwcWindowList : MonoBehaviour
     {
         public static UwcWindowList Instance;

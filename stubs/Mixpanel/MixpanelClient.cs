@@ -38,7 +38,7 @@ namespace Mixpanel
                 Tracked.Add(new KeyValuePair<string, string>(@event, json));
             }
             Debug.Log("Mixpanel (not sent, token " + token + "): " + @event + " " + json);
-            return Task.FromResult(true);
+            return Task.FromResult(false);
         }
     }
 }

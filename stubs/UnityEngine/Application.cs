@@ -92,12 +92,10 @@ namespace UnityEngine
         private static float s_FrameDeltaTime;
 
         public static float deltaTime { get; private set; }
-        public static float unscaledDeltaTime { get; private set; }
         // The engine keeps its clock in double and hands out a float, so a long session does not round
         // every frame's step of time.
         public static float time { get { return (float)timeAsDouble; } }
         internal static double timeAsDouble { get; private set; }
-        public static float unscaledTime { get; private set; }
         public static int frameCount { get; private set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
 
@@ -109,8 +107,6 @@ namespace UnityEngine
         internal static void Advance(float dt)
         {
             frameCount++;
-            unscaledDeltaTime = dt;
-            unscaledTime += dt;
             deltaTime = Math.Min(dt, MaximumDeltaTime);
             timeAsDouble += deltaTime;
             s_FrameDeltaTime = deltaTime;

@@ -44,7 +44,6 @@ namespace Valve.VR
                 return EVROverlayError.InvalidHandle;
 
             overlay.Texture = pTexture;
-            overlay.TextureSubmissions++;
             Texture texture = Texture.FromNativePtr(pTexture.handle);
             overlay.TextureWidth = texture != null ? texture.width : 0;
             overlay.TextureHeight = texture != null ? texture.height : 0;

@@ -18,7 +18,6 @@ namespace Valve.VR
         public static CVRApplications Applications { get; private set; }
         public static CVRHeadsetView HeadsetView { get; private set; }
         public static CVROverlayView OverlayView { get; private set; }
-        public static EVRApplicationType ApplicationType { get; private set; }
 
         public static CVRSystem Init(ref EVRInitError error, EVRApplicationType applicationType)
         {
@@ -31,7 +30,6 @@ namespace Valve.VR
             error = EVRInitError.None;
             if (System == null)
             {
-                ApplicationType = applicationType;
                 System = new CVRSystem();
                 Overlay = new CVROverlay();
                 Compositor = new CVRCompositor();
@@ -99,7 +97,7 @@ namespace Valve.VR
         {
             lock (VRRuntime.Sync)
             {
-                VRRuntime.HapticPulses.Add(new HapticPulse { DeviceIndex = unControllerDeviceIndex, AxisId = unAxisId, DurationMicroSec = usDurationMicroSec });
+                VRRuntime.HapticPulses.Add(new HapticPulse { DeviceIndex = unControllerDeviceIndex, DurationMicroSec = usDurationMicroSec });
             }
         }
 
@@ -269,33 +267,20 @@ namespace Valve.VR
 
     public class CVRHeadsetView
     {
-        public uint Width { get; private set; }
-        public uint Height { get; private set; }
-        public bool Cropped { get; private set; }
-        public uint Mode { get; private set; }
-        public float BlendStart { get; private set; }
-        public float BlendEnd { get; private set; }
-
         public void SetHeadsetViewSize(uint nWidth, uint nHeight)
         {
-            Width = nWidth;
-            Height = nHeight;
         }
 
         public void SetHeadsetViewCropped(bool bCropped)
         {
-            Cropped = bCropped;
         }
 
         public void SetHeadsetViewMode(uint eHeadsetViewMode)
         {
-            Mode = eHeadsetViewMode;
         }
 
         public void SetHeadsetViewBlendRange(float flStartPct, float flEndPct)
         {
-            BlendStart = flStartPct;
-            BlendEnd = flEndPct;
         }
     }
 

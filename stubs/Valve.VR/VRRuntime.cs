@@ -30,7 +30,6 @@ namespace Valve.VR
         public Texture_t Texture;
         public int TextureWidth;
         public int TextureHeight;
-        public int TextureSubmissions;
         public float Width = 1f;
         public float Alpha = 1f;
         public float R = 1f, G = 1f, B = 1f;
@@ -47,7 +46,6 @@ namespace Valve.VR
     public struct HapticPulse
     {
         public uint DeviceIndex;
-        public uint AxisId;
         public ushort DurationMicroSec;
     }
 

@@ -26,7 +26,6 @@ namespace Vuplex.WebView
         public string Url { get; private set; }
         public bool IsDisposed { get; private set; }
         public bool IsFocused { get; private set; }
-        public bool RenderingEnabled { get; private set; } = true;
 
         public event EventHandler<ProgressChangedEventArgs> LoadProgressChanged;
         public event EventHandler<EventArgs<bool>> FocusChanged;
@@ -138,7 +137,6 @@ namespace Vuplex.WebView
 
         public void SetRenderingEnabled(bool enabled)
         {
-            RenderingEnabled = enabled;
         }
 
         public void Click(Vector2 normalizedPoint, bool preventStealingFocus)

@@ -23,7 +23,6 @@ namespace uWindowCapture
         public Texture2D texture { get; private set; }
         public Texture2D iconTexture { get; set; }
         public bool hasIconTexture { get { return iconTexture != null; } }
-        public int captureCount { get; private set; }
         public UnityEvent onSizeChanged = new UnityEvent();
 
         internal string devicePath { get; }
@@ -61,7 +60,6 @@ namespace uWindowCapture
             {
                 texture = NewTexture();
             }
-            captureCount++;
         }
 
         internal void DropTexture()

@@ -6,8 +6,10 @@ using System.Threading;
 
 namespace XSOverlay.WebApp
 {
-    // Serves the files under a root folder (the web UIs and plugin apps) on 127.0.0.1 at a port,
-    // on its own background thread, until stopped.
+    /// <summary>
+    /// Serves the files under a root folder (the web UIs and plugin apps) on 127.0.0.1 at a port,
+    /// on its own background thread, until stopped.
+    /// </summary>
     public static class HttpServer
     {
         private static readonly Dictionary<string, string> ContentTypes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)

@@ -30,6 +30,5 @@ namespace UnityEngine.EventSystems
     {
         public GameObject gameObject;
         public int depth;
-        public Vector3 worldPosition;
     }
 }

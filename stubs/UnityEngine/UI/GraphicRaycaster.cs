@@ -27,7 +27,7 @@ namespace UnityEngine.UI
                 {
                     continue;
                 }
-                if (!CanvasPoint.ToLocal(g.rectTransform, eventData.position, out Vector2 local, out Vector3 world))
+                if (!CanvasPoint.ToLocal(g.rectTransform, eventData.position, out Vector2 local, out _))
                 {
                     continue;
                 }
@@ -38,8 +38,7 @@ namespace UnityEngine.UI
                 hits.Add(new RaycastResult
                 {
                     gameObject = g.gameObject,
-                    depth = depth,
-                    worldPosition = world
+                    depth = depth
                 });
             }
             hits.Sort((a, b) => b.depth.CompareTo(a.depth));

@@ -14,8 +14,6 @@ namespace UnityEngine.UI
         public Color pressedColor;
         public Color selectedColor;
         public Color disabledColor;
-        public float colorMultiplier;
-        public float fadeDuration;
 
         // The engine's defaults for a new control.
         public static ColorBlock defaultColorBlock
@@ -28,9 +26,7 @@ namespace UnityEngine.UI
                     highlightedColor = new Color(0.9607843f, 0.9607843f, 0.9607843f, 1f),
                     pressedColor = new Color(0.7843137f, 0.7843137f, 0.7843137f, 1f),
                     selectedColor = new Color(0.9607843f, 0.9607843f, 0.9607843f, 1f),
-                    disabledColor = new Color(0.7843137f, 0.7843137f, 0.7843137f, 0.5019608f),
-                    colorMultiplier = 1f,
-                    fadeDuration = 0.1f
+                    disabledColor = new Color(0.7843137f, 0.7843137f, 0.7843137f, 0.5019608f)
                 };
             }
         }
