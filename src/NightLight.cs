@@ -225,7 +225,7 @@ public class NightLight : MonoBehaviour
             }
         }
 
-        if (isAM && !startsAtAM) // is AM && doesn't start at AM (starts at PM)
+        if (isAM && !startsAtAM && endsAtAM) // is AM && starts at PM && ends at AM (runs past midnight)
         {
             StartColorShiftPeriod(true, noTransition);
         }

@@ -128,6 +128,7 @@ public class OVR_SpawnDespawnOverlay : MonoBehaviour
             return;
         }
 
+        KillAllTweens();
         Overlay.IsPaused = false;
         Overlay.gameObject.SetActive(true);
 

@@ -78,12 +78,16 @@ namespace Tests
         }
 
         // The schedule as the clock's hour event hands it on: 1 AM to 5 AM is on at 3 AM and off
-        // at 6 AM; 9 PM to 7 AM stays off at 12 noon; a night light enabled before the clock's
-        // first tick with the schedule on does not throw and follows the next hour event.
+        // at 6 AM; 9 PM to 7 AM stays off at 12 noon; 6 PM to 11 PM is off at 3 AM; 9 PM to 2 AM
+        // is on at 1 AM and off at 3 AM; a night light enabled before the clock's first tick
+        // with the schedule on does not throw and follows the next hour event.
         [Theory]
         [InlineData(1, true, 5, true, "3", true, true)]
         [InlineData(1, true, 5, true, "6", true, false)]
         [InlineData(9, false, 7, true, "12", false, false)]
+        [InlineData(6, false, 11, false, "3", true, false)]
+        [InlineData(9, false, 2, true, "1", true, true)]
+        [InlineData(9, false, 2, true, "3", true, false)]
         [InlineData(9, false, 7, true, "", true, true)]
         public void ScheduleFollowsTheHour(int start, bool startAM, int end, bool endAM, string hour, bool isAM, bool tinted)
         {

@@ -121,6 +121,31 @@ namespace Tests
             }
         }
 
+        // A layout loaded with layout mode off leaves its windows inactive; loading a
+        // three-window layout over a two-window one still clears the two first.
+        [Fact]
+        public void LoadOverLayoutLoadedOutsideLayoutMode()
+        {
+            using var log = new LogRecorder();
+            Api.Send("Create");
+            Api.Send("Create");
+            Assert.True(Scene.FramesUntil(() => Manager.ActiveOverlayComponents.Count == 2));
+            Api.Send("SaveLayout", "", "0");
+            Api.Send("Create");
+            Assert.True(Scene.FramesUntil(() => Manager.ActiveOverlayComponents.Count == 3));
+            Api.Send("SaveLayout", "", "1");
+            Api.DeleteAll();
+            Scene.SetLayoutMode(false);
+            Api.Send("LoadLayout", "", "0");
+            Assert.True(Scene.FramesUntil(() => Manager.ActiveOverlayComponents.Count == 2));
+            Scene.Frames(10);
+            Api.Send("LoadLayout", "", "1");
+            Assert.True(Scene.FramesUntil(() => log.Has("Loading layout 1")));
+            Scene.Frames(10);
+            Assert.Equal(3, Manager.ActiveOverlayComponents.Count);
+            Assert.False(log.Has("Exception"));
+        }
+
         // Load rules: saved entries whose display was unplugged or whose window was closed are
         // deleted (two in a row here), and the load goes on to show the rest.
         [Fact]

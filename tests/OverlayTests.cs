@@ -69,6 +69,16 @@ namespace Tests
                 Assert.Equal(on, state.Visible);
                 Assert.True(!on || state.Width == 0.5f);
             }
+
+            // Turned back on while the toolbar still fades out, it comes in and stays.
+            Scene.SetLayoutMode(true);
+            manager.ToggleEditMode();
+            Scene.Frames(3);
+            manager.ToggleEditMode();
+            Scene.Frames(30);
+            Assert.True(manager.EditModeOverlay.activeSelf);
+            Assert.Equal(1f, manager.EditModeOverlay.GetComponentInChildren<Unity_Overlay>().opacity);
+            Scene.SetLayoutMode(initial);
         }
 
         // Job 14: the wrist panel is sent relative to the hand opposite the dominant one, takes the

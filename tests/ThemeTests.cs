@@ -111,6 +111,28 @@ namespace Tests
             client.ShowKeyboard(false);
         }
 
+        // A change of language relabels the shown keyboard; back to the built-in language
+        // (no LanguageURL) it shows English again and subscribers get the English map.
+        [Fact]
+        public void LanguageChangeRelabelsShownPanelsAndPushesBuiltInMap()
+        {
+            int language = XSettingsManager.Instance.Settings.Language;
+            string folder = Path.Combine(Scene.DataPath, "language-relabel");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "ui.json"), "{\"DisplayName\":\"Test\",\"Pin\":\"Anheften\"}");
+            using var client = new ApiClient(Scene, "theme-relabel");
+            client.ShowKeyboard(true);
+            client.Send("SubscribeToEvents", "[\"LanguageMap\"]");
+            Assert.NotNull(client.WaitFor("UpdateLanguageMap"));
+            client.Send($"Set{nameof(XSOverlay)}SystemSetting", "{\"internalName\":\"Language\",\"value\":\"1\"}", folder);
+            Assert.True(Scene.FramesUntil(() => Label("PinButton") == "Anheften", 3));
+
+            client.Send($"Set{nameof(XSOverlay)}SystemSetting", $"{{\"internalName\":\"Language\",\"value\":\"{language}\"}}", "");
+            Assert.NotNull(client.WaitFor("UpdateLanguageMap", 3, m => (string)Json(m)["Pin"] == "Pin"));
+            Assert.True(Scene.FramesUntil(() => Label("PinButton") == "Pin", 3));
+            client.ShowKeyboard(false);
+        }
+
         // Job 17: the saved pack (Default) loaded at start; choosing a pack in the keyboard
         // settings' dropdown loads it and plays its sample on the button audio source; API
         // PlayAudio plays a file on a pooled source, and a missing file logs the request's error.

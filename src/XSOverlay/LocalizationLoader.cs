@@ -95,6 +95,8 @@ namespace XSOverlay
                         LocalizedDictionary = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(PathToLocaleFolder + "en-US/ui.json"));
                     }
                     LanguagePackLoaded = true;
+                    XSOEventSystem.Current.EventLanguageMapUpdated();
+                    FireTextSetEvent();
                 }
             }
         }
@@ -200,6 +202,7 @@ namespace XSOverlay
             }
             LanguagePackLoaded = true;
             XSOEventSystem.Current.EventLanguageMapUpdated();
+            FireTextSetEvent();
         }
 
         //Due to some weird Object Lifetime and Singleton timing thing this needs to be done when the Text is being set, Not when it is being instantiated

@@ -614,9 +614,9 @@ namespace XSOverlay
             // ActiveOverlayWindows and ActiveOverlayComponents stay parallel.
             for (int i = ActiveOverlayWindows.Count - 1; i >= 0; i--)
             {
-                var WindowManager = ActiveOverlayComponents[i].overlayRootObject.GetComponentInChildren<WindowComponentManager>();
-                // A missing capture component returns out of the whole loop, skipping the list
-                // clearing below.
+                // Looked up including inactive children, as a layout loaded outside layout mode
+                // leaves the window roots inactive; a missing one still skips the clearing below.
+                var WindowManager = ActiveOverlayComponents[i].overlayRootObject.GetComponentInChildren<WindowComponentManager>(true);
                 if (WindowManager == null) return;
 
                 if (WindowManager.WindowAPI.window != null)
