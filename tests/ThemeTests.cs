@@ -7,6 +7,7 @@ using Newtonsoft.Json.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using WindowsInput.Native;
 using XSOverlay;
 using Xunit;
 using static Tests.ApiClient;
@@ -133,7 +134,8 @@ namespace Tests
             client.ShowKeyboard(false);
         }
 
-        // Job 17: the saved pack (Default) loaded at start; choosing a pack in the keyboard
+        // Job 17: the saved pack (Default) loaded at start; the packs are listed by name, so that a
+        // saved index names the same pack at the next start; choosing a pack in the keyboard
         // settings' dropdown loads it and plays its sample on the button audio source; API
         // PlayAudio plays a file on a pooled source, and a missing file logs the request's error.
         [Fact]
@@ -142,21 +144,16 @@ namespace Tests
             PluginManager plugins = PluginManager.pluginInstance;
             Assert.Contains("Loaded keyboard sound pack: Default", SceneFixture.StartLog());
             Assert.All(plugins.KeyboardSounds, Assert.NotNull);
-            string pack = Path.Combine(plugins.KeyboardSoundPacksPath, "Clicky");
-            Directory.CreateDirectory(pack);
-            foreach (string name in plugins.KeyboardSoundNames)
-            {
-                File.Copy(Path.Combine(plugins.DefaultKeyboardSoundPackPath, name), Path.Combine(pack, name), true);
-            }
+            AddPack("Classic");
             // The program lists the pack folders when it starts; its own refresh lists the new one.
             plugins.RefreshSoundPacks();
             using var client = new ApiClient(Scene, "theme-audio");
             client.ShowKeyboard(true);
             Part<Button>("SettingsButton").onClick.Invoke();
             TMP_Dropdown list = Keyboard.GetComponentInChildren<TMP_Dropdown>();
-            Assert.Equal(plugins.KeyboardSoundPacksNames, list.options.Select(o => o.text));
+            Assert.Equal(plugins.KeyboardSoundPacksNames.OrderBy(n => n, StringComparer.Ordinal), list.options.Select(o => o.text));
 
-            // Packs are listed in folder order; the one not shown is chosen, then Default again.
+            // The one not shown is chosen, then Default again.
             string chosen = list.options[1 - list.value].text;
             float since = Time.time;
             list.value = 1 - list.value;
@@ -178,6 +175,60 @@ namespace Tests
             Assert.Equal(new Vector3(1f, 2f, 3f), play.Source.transform.position);
             client.Send("PlayAudio", JsonConvert.SerializeObject(new { audioPath = file + ".missing", volume = 1f }));
             Assert.True(Scene.FramesUntil(() => Log.Any(l => l.Contains("Cannot connect to destination host")), 2));
+        }
+
+        // Job 17: with typing sounds on, a key plays its sound from the pack (Back, Space and Return
+        // their own, any other the tap) at the pack's volume with a pitch in its range; off, none.
+        [Fact]
+        public void TypingPlaysThePackKeySoundsWhenOn()
+        {
+            PluginManager plugins = PluginManager.pluginInstance;
+            string pack = AddPack("Soft");
+            File.WriteAllText(Path.Combine(pack, "soundpackSettings.json"), "{\"settings\":[{\"maximumPitchRange\":1.2,\"minimumPitchRange\":0.8,\"volume\":0.5}]}");
+            plugins.RefreshSoundPacks();
+            using var client = new ApiClient(Scene, "theme-typing");
+            client.ShowKeyboard(true);
+            Part<Button>("SettingsButton").onClick.Invoke();
+            TMP_Dropdown list = Keyboard.GetComponentInChildren<TMP_Dropdown>();
+            list.value = Array.IndexOf(plugins.KeyboardSoundPacksNames, "Soft");
+            Assert.True(Scene.FramesUntil(() => Log.Any(l => l.Contains("Loaded keyboard sound pack: Soft")), 2));
+            Part<Button>("SettingsButton").onClick.Invoke();
+            Scene.Frames(2);
+
+            float since = Time.time;
+            var keys = new[] { VirtualKeyCode.VK_A, VirtualKeyCode.BACK, VirtualKeyCode.SPACE, VirtualKeyCode.RETURN };
+            foreach (VirtualKeyCode code in keys)
+            {
+                Keyboard.GetComponentsInChildren<KeyboardKey>().First(k => k.Key.SequenceEqual(new[] { code })).GetComponent<Button>().onClick.Invoke();
+                Scene.Frames(1);
+            }
+            XSettingsManager.Instance.Settings.KeyboardTypingSounds = false;
+            Keyboard.GetComponentsInChildren<KeyboardKey>().First(k => k.Key.SequenceEqual(keys.Take(1))).GetComponent<Button>().onClick.Invoke();
+            Scene.Frames(1);
+            XSettingsManager.Instance.Settings.KeyboardTypingSounds = true;
+            var plays = AudioSource.PlayLog.Where(r => r.Time >= since && r.Source == SoundPackLoader.SPL_Instance.GlobalButtonAudioSource).ToList();
+            Assert.Equal(new[] { "tap", "backspace", "spacebar", "enter" }, plays.Select(r => r.Clip.name));
+            Assert.All(plays, r => Assert.Equal(0.5f, r.Volume));
+            Assert.All(plays, r => Assert.InRange(r.Pitch, 0.8f, 1.2f));
+
+            Part<Button>("SettingsButton").onClick.Invoke();
+            list.value = Array.IndexOf(plugins.KeyboardSoundPacksNames, "Default");
+            Assert.True(Scene.FramesUntil(() => XSettingsManager.Instance.Settings.KeyboardSoundpackName == "Default" && plugins.KeyboardSounds.All(c => c != null), 2));
+            Part<Button>("SettingsButton").onClick.Invoke();
+            client.ShowKeyboard(false);
+        }
+
+        // A pack folder with copies of the Default pack's sounds.
+        static string AddPack(string name)
+        {
+            PluginManager plugins = PluginManager.pluginInstance;
+            string pack = Path.Combine(plugins.KeyboardSoundPacksPath, name);
+            Directory.CreateDirectory(pack);
+            foreach (string sound in plugins.KeyboardSoundNames)
+            {
+                File.Copy(Path.Combine(plugins.DefaultKeyboardSoundPackPath, sound), Path.Combine(pack, sound), true);
+            }
+            return pack;
         }
 
         string Label(string button)

@@ -53,7 +53,9 @@ namespace XSOverlay
 
         public void RefreshSoundPacks()
         {
+            // Sorted, so that the saved pack index names the same folder from start to start.
             KeyboardSoundPacksPaths = Directory.GetDirectories(KeyboardSoundPacksPath);
+            System.Array.Sort(KeyboardSoundPacksPaths, System.StringComparer.Ordinal);
 
             // Reallocating discards any clips already loaded, so a refresh leaves every slot null
             // until sounds are loaded again.

@@ -4,6 +4,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UI;
+using WindowsInput.Native;
 
 
 namespace XSOverlay
@@ -54,6 +55,26 @@ namespace XSOverlay
         private void Start()
         {
             CallLoadSoundPack(XSettingsManager.Instance.Settings.KeyboardSoundpackIndex);
+        }
+
+        private void OnEnable()
+        {
+            XSOEventSystem.OnKeyboardEvent += PlayKeySound;
+        }
+
+        private void OnDisable()
+        {
+            XSOEventSystem.OnKeyboardEvent -= PlayKeySound;
+        }
+
+        // A virtual key's sound from the loaded pack, at the pack's volume and a pitch in its range.
+        // A sticky key let go by the next key (DoNotModifyStickyKeys) is no key-down.
+        private void PlayKeySound(KeyboardKey.VirtualKeyEventData keyEventData)
+        {
+            if (!XSettingsManager.Instance.Settings.KeyboardTypingSounds || keyEventData.DoNotModifyStickyKeys) return;
+            int sound = keyEventData.KeyCode.Contains(VirtualKeyCode.BACK) ? 1 : keyEventData.KeyCode.Contains(VirtualKeyCode.SPACE) ? 2 : keyEventData.KeyCode.Contains(VirtualKeyCode.RETURN) ? 3 : 0;
+            GlobalButtonAudioSource.pitch = Random.Range(settings.minimumPitchRange, settings.maximumPitchRange);
+            GlobalButtonAudioSource.PlayOneShot(PluginManager.pluginInstance.KeyboardSounds[sound], settings.volume);
         }
 
         public void Enable()

@@ -90,6 +90,7 @@ namespace UnityEngine
             public AudioSource Source;
             public AudioClip Clip;
             public float Volume;
+            public float Pitch;
             public bool OneShot;
             public float Time;
         }
@@ -101,6 +102,7 @@ namespace UnityEngine
 
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
+        public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
@@ -181,7 +183,7 @@ namespace UnityEngine
         {
             lock (s_PlayLog)
             {
-                s_PlayLog.Add(new PlayRecord { Source = this, Clip = c, Volume = v, OneShot = oneShot, Time = Time.time });
+                s_PlayLog.Add(new PlayRecord { Source = this, Clip = c, Volume = v, Pitch = pitch, OneShot = oneShot, Time = Time.time });
                 if (s_PlayLog.Count > 200)
                 {
                     s_PlayLog.RemoveAt(0);
