@@ -147,9 +147,11 @@ public class PluginApp : MonoBehaviour
         webView.Height = AppResolution.y;
 
         Unity_Overlay overlay = AppWindow.GetComponentInChildren<Unity_Overlay>(true);
-        // OpenVR keys are unique, so each window of an app that can open several gets its own.
-        overlay.overlayKey = AppName + " " + System.Guid.NewGuid();
+        // Joined to the manager's windows with an id of its own, as the delete paths expect.
+        Overlay_Manager.Instance.AddOverlayWindow(AppWindow, overlay);
         overlay.overlayName = AppName;
+        overlay.UntouchedWidthInMeters = overlay.widthInMeters = overlay.OriginalWidthInMeters = appInfo.DefaultScale;
+        overlay.OverlayCanBeCurved = appInfo.CanCurve;
         overlay.IsPluginApplication = true;
         overlay.renderTexWidthOverride = (int)AppResolution.x;
         overlay.renderTexHeightOverride = (int)AppResolution.y;

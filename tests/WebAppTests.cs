@@ -31,7 +31,8 @@ namespace Tests
 
         // Job 22: the six built-in pages load in their overlays and RequestOverlayIDs lists them;
         // a plugin app folder shows as a tile and a click opens its window, once, as it cannot
-        // open several; the tooltip shows the localized string beside the pointer's cursor, goes
+        // open several, at the app's scale; WindowDelete on the hovered app window closes it, and
+        // DeleteAll closes a new one with the other windows; the tooltip shows the localized string beside the pointer's cursor, goes
         // on "false", and stays off while HideTooltips is set.
         [Fact]
         public void PagesLoadAppTileOpensWindowAndTooltipShowsAndGoes()
@@ -50,7 +51,7 @@ namespace Tests
 
             string folder = Path.Combine(Scene.GameDataPath, "StreamingAssets", "Plugins", "Applications", "WebAppsTest");
             Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "app.json"), JsonConvert.SerializeObject(new { Name = "WebApps Test", URL = "localhost", ResWidth = 800, ResHeight = 600, IconColor = new[] { 0.2f, 0.4f, 0.6f } }));
+            File.WriteAllText(Path.Combine(folder, "app.json"), JsonConvert.SerializeObject(new { Name = "WebApps Test", URL = "localhost", ResWidth = 800, ResHeight = 600, DefaultScale = 0.6f, IconColor = new[] { 0.2f, 0.4f, 0.6f } }));
             File.WriteAllText(Path.Combine(folder, "index.html"), "<p>app</p>");
             File.WriteAllBytes(Path.Combine(folder, "icon.png"), new Texture2D(200, 100).EncodeToPNG());
             Manager.AppDrawerOverlay.SetActive(true);
@@ -64,6 +65,7 @@ namespace Tests
             Assert.Equal("WebApps Test", VRRuntime.Overlays[app.handle].Name);
             Assert.Equal(folder + "/index.html", app.WebViewHandler.WebView.Url);
             Assert.Equal(new Vector2Int(800, 600), app.WebViewHandler.WebView.Size);
+            Assert.True(Scene.FramesUntil(() => Mathf.Abs(VRRuntime.Overlays[app.handle].Width - 0.6f) < 0.001f, 1));
 
             // The right pointer alone hovers the app window, so its cursor becomes the tooltip's
             // parent.
@@ -91,9 +93,17 @@ namespace Tests
             client.SetSetting("HideTooltips", "False");
             Assert.True(Scene.FramesUntil(() => tooltip.gameObject.activeInHierarchy && tooltip.opacity == 0f));
 
+            ulong handle = app.handle;
+            client.Send("WindowDelete");
+            Assert.True(Scene.FramesUntil(() => app == null && !VRRuntime.Overlays.ContainsKey(handle)));
+            Assert.Empty(Manager.ActiveOverlayComponents);
+            tile.GetComponent<Button>().onClick.Invoke();
+            Manager.CreateNewOverlayWindow(false);
+            Assert.Equal(2, Manager.ActiveOverlayWindows.Count);
+            client.Send("DeleteAll");
+            client.Send("DeleteAll");
+            Assert.True(Scene.FramesUntil(() => Manager.ActiveOverlayWindows.Count == 0 && !Manager.AllSceneOverlays.Any(o => o.IsPluginApplication)));
             SceneFixture.RestorePoses(poses);
-            Assert.True(Scene.FramesUntil(() => Player.Scene.RightPointer.HoveringOverlay != app));
-            Object.Destroy(app.overlayRootObject);
             Manager.AppDrawerOverlay.SetActive(false);
             Directory.Delete(folder, true);
             Scene.Frames(5);

@@ -390,6 +390,17 @@ namespace XSOverlay
             GetIDForWindow();
         }
 
+        // Joins a window made elsewhere (a plugin app's) to the lists and ids, as
+        // CreateNewOverlayWindow does.
+        public void AddOverlayWindow(GameObject newWindow, Unity_Overlay overlay)
+        {
+            window = newWindow;
+            currOverlay = overlay;
+            ActiveOverlayWindows.Add(window);
+            ActiveOverlayComponents.Add(currOverlay);
+            GetIDForWindow();
+        }
+
         private bool CheckFor15Windows()
         {
             if (ActiveOverlayWindows.Count >= 15)
@@ -525,12 +536,9 @@ namespace XSOverlay
 
             XSTools.log("Destroying overlay: " + window.name);
 
+            // A window without a capture component (a plugin app's) has no capture texture.
             var WindowManager = overlay.overlayRootObject.GetComponentInChildren<WindowComponentManager>();
-            // If no capture component is found, the window is already out of the lists but its
-            // objects are not destroyed.
-            if (WindowManager == null) return;
-
-            if (WindowManager.WindowAPI.window != null)
+            if (WindowManager != null && WindowManager.WindowAPI.window != null)
             {
                 var id = WindowManager.WindowAPI.window.id;
                 TexturesToBeDeleted[id] = overlay.overlayTexture;
@@ -555,10 +563,7 @@ namespace XSOverlay
 
             OverlayIds.Remove(int.Parse(overlay.overlayKey));
             var WindowManager = overlay.overlayRootObject.GetComponentInChildren<WindowComponentManager>();
-            if (WindowManager == null) return;
-
-
-            if (WindowManager.WindowAPI.window != null)
+            if (WindowManager != null && WindowManager.WindowAPI.window != null)
             {
                 var id = WindowManager.WindowAPI.window.id;
                 TexturesToBeDeleted[id] = overlay.overlayTexture;
@@ -615,11 +620,9 @@ namespace XSOverlay
             for (int i = ActiveOverlayWindows.Count - 1; i >= 0; i--)
             {
                 // Looked up including inactive children, as a layout loaded outside layout mode
-                // leaves the window roots inactive; a missing one still skips the clearing below.
+                // leaves the window roots inactive; a plugin app's window has none.
                 var WindowManager = ActiveOverlayComponents[i].overlayRootObject.GetComponentInChildren<WindowComponentManager>(true);
-                if (WindowManager == null) return;
-
-                if (WindowManager.WindowAPI.window != null)
+                if (WindowManager != null && WindowManager.WindowAPI.window != null)
                 {
                     var id = WindowManager.WindowAPI.window.id;
                     TexturesToBeDeleted[id] = ActiveOverlayComponents[i].overlayTexture;
