@@ -148,7 +148,6 @@ public class LayoutHandler : MonoBehaviour
             // slot.
             var toLoadLayout = Layouts[SelectedLayout];
             toLoadLayout.version = LayoutsVersion;
-            toLoadLayout.count = overlays.Count;
             toLoadLayout.name = $"Layout {SelectedLayout}";
             var localList = new List<LayoutObject>();
             // Overlay components and windows are paired by index, so both lists must have the same
@@ -158,6 +157,8 @@ public class LayoutHandler : MonoBehaviour
                 LayoutObject window = new LayoutObject();
                 Unity_Overlay ol = overlays[i];
                 UwcWindowTexture tex = windows[i].GetComponentInChildren<UwcWindowTexture>(true);
+                // A plugin app's window has no capture to describe, so it has no entry.
+                if (tex == null) continue;
                 Overlay_TrackDevice tracker = overlays[i].GetComponentInChildren<Overlay_TrackDevice>(true);
 
                 window.position = new[]{ol.transform.localPosition.x, ol.transform.localPosition.y, ol.transform.localPosition.z};
@@ -229,6 +230,7 @@ public class LayoutHandler : MonoBehaviour
             }
 
             toLoadLayout.windows = localList;
+            toLoadLayout.count = localList.Count;
             Layouts[SelectedLayout] = toLoadLayout;
 
             string layoutName = $"Layout_{SelectedLayout}.json";

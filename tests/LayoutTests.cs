@@ -5,6 +5,7 @@ using System.Reflection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
+using UnityEngine.UI;
 using uWindowCapture;
 using Valve.VR;
 using XSOverlay;
@@ -35,7 +36,7 @@ namespace Tests
         public void Dispose()
         {
             Api.DeleteAll();
-            string[] slots = { "0", "1", "5" };
+            string[] slots = { "0", "1", "3", "5" };
             foreach (string slot in slots)
             {
                 Api.Send("DeleteLayout", "", slot);
@@ -144,6 +145,36 @@ namespace Tests
             Scene.Frames(10);
             Assert.Equal(3, Manager.ActiveOverlayComponents.Count);
             Assert.False(log.Has("Exception"));
+        }
+
+        // A plugin app's window open beside a capture window has no entry in the saved layout, and
+        // the count is that of the entries, so the load brings back the capture window alone.
+        [Fact]
+        public void SaveLeavesOutAppWindows()
+        {
+            using var log = new LogRecorder();
+            string folder = Path.Combine(Scene.GameDataPath, "StreamingAssets", "Plugins", "Applications", "LayoutApp");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "app.json"), JsonConvert.SerializeObject(new { Name = "Layout App", URL = "localhost", ResWidth = 800, ResHeight = 600, DefaultScale = 0.6f, IconColor = new[] { 0.2f, 0.4f, 0.6f } }));
+            File.WriteAllText(Path.Combine(folder, "index.html"), "<p>app</p>");
+            Manager.AppDrawerOverlay.SetActive(true);
+            Manager.AppDrawerOverlay.GetComponentInChildren<PluginApp>().GetComponent<Button>().onClick.Invoke();
+            Api.Send("Create");
+            Assert.True(Scene.FramesUntil(() => Manager.ActiveOverlayWindows.Count == 2));
+            Api.Send("SaveLayout", "", "3");
+            string path = Path.Combine(Folder, "Layout_3.json");
+            Assert.True(Scene.FramesUntil(() => File.Exists(path)));
+            JObject file = JObject.Parse(File.ReadAllText(path));
+            Assert.Equal((1, 1), ((int)file["count"], ((JArray)file["windows"]).Count));
+
+            Api.DeleteAll();
+            Api.Send("LoadLayout", "", "3");
+            Assert.True(Scene.FramesUntil(() => Manager.ActiveOverlayComponents.Count == 1));
+            Scene.Frames(10);
+            Assert.False(Manager.ActiveOverlayComponents.Single().IsPluginApplication);
+            Assert.False(log.Has("Exception"));
+            Manager.AppDrawerOverlay.SetActive(false);
+            Directory.Delete(folder, true);
         }
 
         // Load rules: saved entries whose display was unplugged or whose window was closed are
