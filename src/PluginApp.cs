@@ -20,7 +20,8 @@ public class AppInfo
     public int ResWidth { get; set; }
     /// <summary>
     /// Only the first three entries are read, as red, green and blue, and alpha is always 1. A list
-    /// with fewer than three entries throws during ConstructApp.
+    /// with fewer than three entries throws during ConstructApp; without the entry the tile keeps
+    /// its background color.
     /// </summary>
     public List<float> IconColor { get; set; }
     public bool CanOpenMultiple { get; set; }
@@ -68,7 +69,7 @@ public class PluginApp : MonoBehaviour
             AppResolution.x = appInfo.ResWidth;
             AppResolution.y = appInfo.ResHeight;
             CanOpenMultiple = appInfo.CanOpenMultiple;
-            Background.color = new Color(appInfo.IconColor[0], appInfo.IconColor[1], appInfo.IconColor[2], 1);
+            if (appInfo.IconColor != null) Background.color = new Color(appInfo.IconColor[0], appInfo.IconColor[1], appInfo.IconColor[2], 1);
             DisplayName.text = AppName;
             FetchIcons(PathToApplication);
 

@@ -131,6 +131,18 @@ namespace Tests
             Assert.Equal(full, client.WaitFor("UpdateSettings", full ? 5 : 0.5f) != null);
         }
 
+        // A client of a foreign origin that gives the overlay's own name is not a system client:
+        // the commands another client sends to the overlay do not reach it.
+        [Fact]
+        public void ForeignClientWithOverlayNameGetsNoOverlayCommands()
+        {
+            using var foreign = new ApiClient(Scene, "xsoverlay", "https://example.com");
+            using var client = new ApiClient(Scene, "api-overlay-name");
+            client.Send("RequestLayoutModeState");
+            Assert.NotNull(client.WaitFor("UpdateLayoutModeState"));
+            Assert.Null(foreign.WaitFor("RequestLayoutModeState", 0.5f));
+        }
+
         // A misspelt tag reaches the error branch and subscribes to nothing.
         [Fact]
         public void MisspeltTagSubscribesToNothing()

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
@@ -69,6 +70,15 @@ namespace Tests
             Assert.Null(client.WaitFor("Notification", 0, m => Title(m) == "none"));
             Assert.Contains(log, line => line.Contains("| RECEIVE_EVENT_ERROR"));
             Assert.Contains(log, line => line.EndsWith("| RECEIVE_EVENT_NONE"));
+        }
+
+        // The listener binds 127.0.0.1 alone, so its port is still free on another address.
+        [Fact]
+        public void UdpListenerBindsLoopbackOnly()
+        {
+            int port = (int)Scene.Config["UdpPort"];
+            using var other = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), port));
+            Assert.Equal(port, ((IPEndPoint)other.Client.LocalEndPoint).Port);
         }
 
         // Job 6: OSC messages on the config's send port when layout mode toggles and when a window

@@ -109,6 +109,17 @@ namespace Tests
             Scene.Frames(5);
         }
 
+        // A local file URL fails the URL check in any case and with or without the double slash.
+        [Theory]
+        [InlineData("file:///tmp/page.html", false)]
+        [InlineData("FILE:///tmp/page.html", false)]
+        [InlineData("file:/tmp/page.html", false)]
+        [InlineData("http://localhost/apps/page.html", true)]
+        public void ValidateUrlRefusesLocalFiles(string url, bool valid)
+        {
+            Assert.Equal(valid, XSTools.ValidateURL(url));
+        }
+
         // A page the HTTP server does not have takes the FAILED path.
         [Fact]
         public void MissingPageTakesFailedPath()

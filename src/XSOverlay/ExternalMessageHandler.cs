@@ -46,15 +46,14 @@ namespace XSOverlay
 			XSTools.log("External Message Handler is not yet initialized, initializing now.");
 
 			LoadConfig();
+			// The queue is created before the listener thread starts, so an early message has a list to join.
+			NotificationQueue = new List<NotificationObject>();
 			// The listener thread starts after LoadConfig because it binds Config.UdpPort.
 			UDPListener = new Thread(ParseMesssages);
 			UDPListener.Name = "XSOverlay UDP Thread";
 			UDPListener.Start();
 
 			OscClient = GetComponent<uOscClient>();
-			// The queue is created after the thread starts, so a message that arrives very early
-			// could reach a null list.
-			NotificationQueue = new List<NotificationObject>();
 			OscClient.port = Config.OscSendPort;
 			XSTools.log("OSC Initialized!");
 
@@ -104,7 +103,7 @@ namespace XSOverlay
 	    {
 			XSTools.log("UDP Listener Initialized!");
 			// Receive blocks, so this thread only ends when quit closes the socket.
-			client = new UdpClient(Config.UdpPort);
+			client = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.1"), Config.UdpPort));
 			IPEndPoint endpoint = new IPEndPoint(IPAddress.Parse("127.0.0.1"), Config.UdpPort);
 
 			while (true)

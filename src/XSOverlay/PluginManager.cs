@@ -64,9 +64,8 @@ namespace XSOverlay
 
             for (int i = 0; i < KeyboardSoundPacksNames.Length; i++)
             {
-                // Splits only on '/'. If a returned path uses '\' separators, the whole path is
-                // kept as the pack name.
-                var name = KeyboardSoundPacksPaths[i].Split('/');
+                // Splits on both separators, as a returned path may use '\' before the pack folder.
+                var name = KeyboardSoundPacksPaths[i].Split('/', '\\');
                 KeyboardSoundPacksNames[i] = name[name.Length - 1];
             }
         }

@@ -104,7 +104,7 @@ namespace XSOverlay
 
         public static bool ValidateURL(string url)
         {
-                        return !url.StartsWith("file://");
+                        return !url.StartsWith("file:", System.StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>

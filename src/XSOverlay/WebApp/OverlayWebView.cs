@@ -78,7 +78,7 @@ namespace XSOverlay.WebApp
             _webView.WebView.LoadUrl(ParseURL());
             (_webView.GetComponentInChildren<Collider>()).gameObject.SetActive(false);
 
-            // These are static events and are not removed here. The handlers filter for this
+            // These are static events, removed in OnDestroy. The handlers filter for this
             // instance, because every webview receives every broadcast.
             XSOEventSystem.UpdateWebviewCollision += UpdateCollisionTexture;
             XSOEventSystem.OnSwitchHoveringOverlay += UpdateWebTexture;
@@ -102,13 +102,15 @@ namespace XSOverlay.WebApp
                 case ProgressChangeType.Finished:
                     XSTools.log("UI LOAD SUCCESS: " + CachedLoadString);
                     // Reparenting and DisableOnStart wait until the page has finished loading, so
-                    // the page loads while the object is still active.
+                    // the page loads while the object is still active. DisableOnStart acts on the
+                    // first load only, so a later load does not hide a shown overlay.
                     if (ReparentTarget != null)
                         transform.SetParent(ReparentTarget);
                     if (DisableOnStart)
                     {
 						_overlay.overlayRootObject.SetActive(false);
 						gameObject.SetActive(false);
+						DisableOnStart = false;
 					}
 						break;
                 case ProgressChangeType.Failed:
@@ -187,6 +189,11 @@ namespace XSOverlay.WebApp
                 _webView.WebView.SetRenderingEnabled(true);
                 XSTools.log("Webview rendering enabled : " + _webView.WebView.Url);
             }
+        }
+        private void OnDestroy()
+        {
+            XSOEventSystem.UpdateWebviewCollision -= UpdateCollisionTexture;
+            XSOEventSystem.OnSwitchHoveringOverlay -= UpdateWebTexture;
         }
         /// <summary>
         /// The native webview is disposed on quit so that its resources are released with the app.

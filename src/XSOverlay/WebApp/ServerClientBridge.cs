@@ -93,7 +93,9 @@ namespace XSOverlay.WebApp
             Client.OnError += (ws, e) => { ClientLog($"{e.Message}\n{e.Exception}", true); };
             Client.OnClose += (ws, e) =>
             {
-                if (Application.isPlaying)
+                // Reconnects only while the server listens: after a stop or a failed start a new
+                // client would only close again at once.
+                if (Application.isPlaying && Server.IsListening)
                 {
                     StartWebsocketClient(port);
                     ClientLog($"Client disconnected! Something is wrong or the application shut down!");

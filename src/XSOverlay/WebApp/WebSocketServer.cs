@@ -47,15 +47,17 @@ namespace XSOverlay.WebApp
 
                 Log($"New Client Connected: '{clientName}' from '{url}' with Command Level '{WebsocketCommandLevelMap[ws]}'");
 
-                if (clientName.ToLower().Equals("xsoverlay"))
+                /* Only a client with full command level joins the system clients; any other is an app client */
+                bool isFull = WebsocketCommandLevelMap[ws] == CommandLevel.Full;
+                if (isFull && clientName.ToLower().Equals("xsoverlay"))
                 {
                     AddToSystemClientList(clientName, ws);
                 }
-                else if (clientName.ToLower().Equals("xsoverlaymediamanager"))
+                else if (isFull && clientName.ToLower().Equals("xsoverlaymediamanager"))
                 {
                     AddToSystemClientList(clientName, ws);
                 }
-                else if (clientName.ToLower().StartsWith("systemui"))
+                else if (isFull && clientName.ToLower().StartsWith("systemui"))
                 {
                     AddToSystemClientList(clientName, ws);
                     AddToAppClientList(clientName, ws);

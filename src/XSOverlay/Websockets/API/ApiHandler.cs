@@ -383,7 +383,7 @@ namespace XSOverlay.Websockets.API
                     switch (subscriptionTag)
                     {
                         case SubscriptionTag.Performance:
-                            PerformanceSubscribers.Add(sender);
+                            if (!PerformanceSubscribers.Contains(sender)) PerformanceSubscribers.Add(sender);
                             CheckStartStopPerformanceMonitorLoop();
                             break;
                         case SubscriptionTag.ActiveOverlay:
@@ -639,7 +639,7 @@ namespace XSOverlay.Websockets.API
         private async void OnRequestSteamProfilePicture(string sender, SteamId id, string size)
         {
             Image? image = null;
-            switch (size.ToLower())
+            switch (size?.ToLower())
             {
                 default:
                     image = await SteamFriends.GetMediumAvatarAsync(id);
