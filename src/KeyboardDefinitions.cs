@@ -75,16 +75,18 @@ internal class LayoutConverter<T> : JsonConverter
     }
 
     /// <summary>
-    /// A layout group may be written in JSON either as an array of rows or as a single row object;
-    /// both read back as a list of rows.
+    /// A layout group may be written in JSON either as an array of rows or as a single row (an
+    /// array of keys); both read back as a list of rows, and null as no rows.
     /// </summary>
     public override object ReadJson(JsonReader reader, System.Type objectType, object existingValue,
         JsonSerializer serializer)
     {
         var token = Newtonsoft.Json.Linq.JToken.Load(reader);
-        // An array token is read as rows of keys; anything else is wrapped as a one-row layout, so
-        // a single row needs no outer brackets.
-        if (token.Type == Newtonsoft.Json.Linq.JTokenType.Array)
+        if (token.Type == Newtonsoft.Json.Linq.JTokenType.Null)
+            return null;
+        // An array of rows is read as rows of keys; an array whose items are keys is wrapped as a
+        // one-row layout, so a single row needs no outer brackets.
+        if (token.Type == Newtonsoft.Json.Linq.JTokenType.Array && token.First?.Type != Newtonsoft.Json.Linq.JTokenType.Object)
             return token.ToObject<List<List<T>>>();
         return new List<List<T>>() { token.ToObject<List<T>>() };
     }

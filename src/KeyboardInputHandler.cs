@@ -37,8 +37,9 @@ public class KeyboardInputHandler : MonoBehaviour
     private void SendKey(KeyboardKey.VirtualKeyEventData keyEventData)
     {
         // A normal key presses every code in order, e.g. a modifier then a letter, and then
-        // releases all held sticky keys.
-        if (!keyEventData.IsKeySticky)
+        // releases all held sticky keys. A key that a double tap hold-locks goes to the lock
+        // handling below; its next press lets it go.
+        if (!keyEventData.IsKeySticky && !keyEventData.IsKeyHoldLocked)
         {
             for (int i = 0; i < keyEventData.KeyCode.Count; i++)
             {

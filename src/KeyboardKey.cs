@@ -110,6 +110,7 @@ public class KeyboardKey : MonoBehaviour
     private Color OldButtonColor;
 
     private bool WaitingForDoubleTap;
+    private Coroutine DoubleTapWait;
     private bool IsKeyHoldLocked;
     private bool IsKeyHoldLockedVisualState;
 
@@ -164,6 +165,12 @@ public class KeyboardKey : MonoBehaviour
         // down in Windows.
         ReleaseStickyKeyEvent();
         RemoveButtonEvents();
+
+        // The configured values are put back, so the next OnEnable does not take a layout
+        // override for them.
+        IsKeySticky = OriginalIsKeySticky;
+        IsKeyToggle = OriginalIsKeyToggle;
+        Label = OriginalLabel;
 
         KeyboardLoader.KeyboardLayoutChanged -= UpdateKeyInputLayoutStates;
 
@@ -486,14 +493,14 @@ public class KeyboardKey : MonoBehaviour
             // and sends that lock with the event.
             if (!WaitingForDoubleTap)
             {
-                StartCoroutine(WaitDoubleTap());
+                DoubleTapWait = StartCoroutine(WaitDoubleTap());
                 WaitingForDoubleTap = true;
             }
             else
             {
                 IsKeyHoldLocked = true;
                 KeyEventData.IsKeyHoldLocked = true;
-                StopCoroutine(WaitDoubleTap());
+                StopCoroutine(DoubleTapWait);
                 WaitingForDoubleTap = false;
             }
         }
@@ -573,7 +580,7 @@ public class KeyboardKey : MonoBehaviour
             MainText.text = "";
             ShiftText.text = "";
             AltText.text = "";
-            name = Key.ToString();
+            name = string.Join(" ", Key);
             return;
         }
 
@@ -677,9 +684,9 @@ public class KeyboardKey : MonoBehaviour
             keyboardState[(int)VirtualKeyCode.MENU] = 0xff;
         }
 
-        // The buffer holds 256 characters, and flag 0 is passed. The call reads only this local
-        // key state, not the real keyboard.
-        int result = ToUnicodeEx((uint)key, scanCode, keyboardState, buf, buf.Capacity, 0, CurrentHKL);
+        // The buffer holds 256 characters, and flag 4 keeps the system's keyboard state (a dead
+        // key's pending accent) as it is, so each lookup reads only this local key state.
+        int result = ToUnicodeEx((uint)key, scanCode, keyboardState, buf, buf.Capacity, 4, CurrentHKL);
         // A result of 1 means exactly one character was produced, and 0 means the key produces no
         // character. Any other result, such as a dead key (-1) or several characters, falls
         // through to take the last character written.

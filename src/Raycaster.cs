@@ -329,6 +329,15 @@ public class Raycaster : MonoBehaviour
         AnimateCursorClick(false);
     }
 
+    // Start subscribes the first time; a pointer enabled again after OnDisable subscribes anew.
+    private void OnEnable()
+    {
+        if (VisualCursorElement != null)
+        {
+            SubscribeToEvents();
+        }
+    }
+
     private void OnDisable()
     {
         UnsubscribeFromEvents();
@@ -428,8 +437,6 @@ public class Raycaster : MonoBehaviour
         {
             if(Overlay_Manager.Instance.ShouldDoRaycasts)
             {
-                DetermineInterpolationFactor();
-
                 // The previous frame's values must be taken before the current ray is recomputed,
                 // because the interpolation factor compares the two.
                 OldRayDirection = CurrentRayDirection;
@@ -437,6 +444,7 @@ public class Raycaster : MonoBehaviour
 
                 CurrentRayDirection = Quaternion.AngleAxis(RayRotationOffset, transform.right) * transform.forward;
                 CurrentRayPosition = transform.position;
+                DetermineInterpolationFactor();
 
                 // The raw values are stored before smoothing. Grabbing uses these so a held window
                 // follows the real controller pose.
@@ -873,7 +881,7 @@ public class Raycaster : MonoBehaviour
                     // on the total hand travel, not on per-frame deltas.
                     WindowMovementManager.WMM_Inst.DoScaleWindowFixed(dot * XSettingsManager.Instance.Settings.ScaleSpeed, HeldOverlay, StartingWidth);
                 }
-                else
+                else if (HeldOverlay.IsBeingScaled)
                 {
                     // A grace period starts on release, and clicks are ignored while it runs.
                     InputDevice.StartScalingGracePeriod();
@@ -2216,10 +2224,13 @@ public class Raycaster : MonoBehaviour
         else
         {
             XSOEventSystem.OnUIClickDown -= OnGuiPressDown;
+            XSOEventSystem.OnUIClickUp -= OnGuiPressUp;
             XSOEventSystem.OnDesktopClick -= OnClick;
         }
 
+        XSOEventSystem.OnInputGrabDrop -= GrabDropOverlay;
         XSOEventSystem.OnUpdatedOverlay -= SyncedOverlayUpdate;
+        XSOEventSystem.OnSwitchInputMethod -= ReleasePointer;
         XSOverlay.XSTools.log($"Device {gameObject.name} unsubscribed to events for {idxName}! This is likely due to the device turning off!");
     }
     #region Simulation Mode

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Newtonsoft.Json;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -85,6 +86,43 @@ namespace Tests
             Assert.Equal(start + sent.Count, InputSimulator.Record.Count);
 
             client.ShowKeyboard(false);
+        }
+
+        // A key that is not sticky but double-tappable is locked down by a double tap, and its
+        // next tap lets it go.
+        [Fact]
+        public void DoubleTapLocksAKeyThatIsNotSticky()
+        {
+            using var client = new ApiClient(Scene, "keys-lock");
+            client.ShowKeyboard(true);
+            Key(VirtualKeyCode.VK_A).IsDoubleTappable = true;
+            try
+            {
+                Assert.Equal(new[] { "KeyDown VK_A", "KeyUp VK_A", "KeyDown VK_A" }, Click(VirtualKeyCode.VK_A, VirtualKeyCode.VK_A));
+                Assert.True(XInputManager.sim.InputDeviceState.IsKeyDown(VirtualKeyCode.VK_A));
+                Scene.Frames(20);
+                Assert.Equal(new[] { "KeyDown VK_A", "KeyUp VK_A" }, Click(VirtualKeyCode.VK_A));
+                Assert.False(XInputManager.sim.InputDeviceState.IsKeyDown(VirtualKeyCode.VK_A));
+            }
+            finally
+            {
+                Key(VirtualKeyCode.VK_A).IsDoubleTappable = false;
+                Scene.Frames(20);
+                client.ShowKeyboard(false);
+            }
+        }
+
+        // A layout group gives its rows, or a single row without the outer brackets, or null.
+        [Fact]
+        public void LayoutGroupReadsRowsOrASingleRow()
+        {
+            KeyboardGroups groups = JsonConvert.DeserializeObject<KeyboardDefinitions>(@"{ ""keyboardGroups"": {
+                ""mainGroup"": { ""rows"": [[{ ""keycode"": ""VK_A"" }, { ""keycode"": ""VK_B"" }], [{ ""keycode"": ""VK_C"" }]] },
+                ""numpadGroup"": { ""rows"": [{ ""keycode"": ""NUMPAD1"" }, { ""keycode"": ""NUMPAD2"" }], ""ansiRows"": null } } }").keyboardGroups;
+
+            Assert.Equal(new[] { 2, 1 }, groups.mainGroup.rows.Select(row => row.Count));
+            Assert.Equal(new[] { "NUMPAD1", "NUMPAD2" }, Assert.Single(groups.numpadGroup.rows).Select(key => key.keycode));
+            Assert.Null(groups.numpadGroup.ansiRows);
         }
 
         KeyboardKey Key(VirtualKeyCode code)

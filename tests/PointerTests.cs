@@ -304,6 +304,35 @@ namespace Tests
             }
         }
 
+        // A pointer component disabled takes no grab; enabled again, it grabs as before.
+        [Fact]
+        public void DisabledPointerTakesNoGrab()
+        {
+            Scene.SetLayoutMode(true);
+            Unity_Overlay window = Window(new Vector3(0f, 1.5f, 1.2f));
+            Aim(new Vector3(0.1f, 1.55f, 1.2f));
+            Assert.Equal(window, Pointer.HoveringOverlay);
+            try
+            {
+                Pointer.enabled = false;
+                Grip.SetState(SteamVR_Input_Sources.RightHand, true);
+                Scene.Frames(2);
+                Pointer.enabled = true;
+                Scene.Frames(2);
+                Assert.Null(Pointer.HeldOverlay);
+
+                Grip.SetState(SteamVR_Input_Sources.RightHand, false);
+                Scene.Frames(2);
+                Grip.SetState(SteamVR_Input_Sources.RightHand, true);
+                Scene.Frames(2);
+                Assert.Equal(window, Pointer.HeldOverlay);
+            }
+            finally
+            {
+                Pointer.enabled = true;
+            }
+        }
+
         // A pointer switched off (here by simulation mode) leaves the overlay it hovered and gives
         // up the desktop cursor, so that the pointers left on can take it. A pointer whose window
         // is deleted under it leaves it too, and no longer keeps the input priority.

@@ -119,16 +119,29 @@ namespace Tests
             }
         }
 
-        // A name that is not a key throws in the loader: the bindings before it are loaded, the
-        // ones after it are not, and the exception is logged.
+        // A name that is not a key is skipped: the bindings before and after it are loaded, and
+        // nothing throws.
         [Fact]
-        public void BindingThatIsNoKeyStopsTheLoading()
+        public void BindingThatIsNoKeyIsSkipped()
         {
             StartWithBindings(new { Sim_GrabWindow = "F10", Sim_PushWindow = "NOT_A_KEY", Sim_PullWindow = "F12" });
 
             Assert.True(Log.Has("Loaded a Simulation Mode Binding for Grab Window"));
-            Assert.True(Log.Has("ArgumentException: Requested value 'NOT_A_KEY' was not found."));
-            Assert.False(Log.Has("Loaded a Simulation Mode Binding for Pull Window"));
+            Assert.False(Log.Has("Loaded a Simulation Mode Binding for Push Window"));
+            Assert.True(Log.Has("Loaded a Simulation Mode Binding for Pull Window"));
+            Assert.False(Log.Has("Exception"));
+        }
+
+        // The input manager switched off and on again stays the one manager.
+        [Fact]
+        public void ManagerEnabledAgainStaysTheInstance()
+        {
+            XInputManager manager = XInputManager.Instance;
+            manager.enabled = false;
+            manager.enabled = true;
+            Scene.Frames(1);
+            Assert.True(manager != null && manager.enabled);
+            Assert.Same(manager, XInputManager.Instance);
         }
 
         // Job 24: with blocking on, layout mode (or a hovering pointer) takes the action set's

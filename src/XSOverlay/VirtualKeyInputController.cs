@@ -27,6 +27,12 @@ namespace XSOverlay
             {
                 GetComponent<Button>().onClick.RemoveAllListeners();
             }
+            // Disabling stops the repeat and the release handler, so a held key is let go here.
+            if (IsHeld)
+            {
+                XInputManager.sim.Keyboard.KeyUp(Keycode);
+                IsHeld = false;
+            }
             UnsubscribeEvents();
         }
 

@@ -64,10 +64,13 @@ namespace XSOverlay
 
         private void OnEnable()
         {
-            // Destroys only this component, but execution continues, so Instance is still
-            // reassigned to the destroyed duplicate.
-            if (Instance != null)
+            // A second manager destroys itself and stops here; the manager enabled again keeps
+            // its place.
+            if (Instance != null && Instance != this)
+            {
                 Destroy(this);
+                return;
+            }
 
             Instance = this;
         }
@@ -234,8 +237,9 @@ namespace XSOverlay
 
                 Dictionary<string, string> keys = XSettingsManager.Instance.Sim_Controls;
 
-                // A missing key leaves the name null, so that binding is skipped and keeps its
-                // previous value.
+                // A missing key leaves the name null and a name that is not a VirtualKeyCode
+                // member fails to parse; either way that binding is skipped and keeps its previous
+                // value, and the others still load.
                 keys.TryGetValue("Sim_EnterSimulationMode", out SimEnterSimModeName);
                 keys.TryGetValue("Sim_GrabWindow", out SimGrabWindowName);
                 keys.TryGetValue("Sim_PushWindow", out SimPushWindowName);
@@ -245,54 +249,51 @@ namespace XSOverlay
                 keys.TryGetValue("Sim_Interact", out SimInteractName);
                 keys.TryGetValue("Sim_CreateWindow", out SimCreateWindowName);
 
-                if (!string.IsNullOrEmpty(SimEnterSimModeName))
+                if (Enum.TryParse(SimEnterSimModeName, out VirtualKeyCode enterSimulationMode))
                 {
-                    // Enum.Parse throws on a name that is not a VirtualKeyCode member, which stops
-                    // loading the remaining bindings even though HasLoadedSimControls is already
-                    // set.
-                    Sim_EnterSimulationMode = (VirtualKeyCode)Enum.Parse(typeof(VirtualKeyCode), SimEnterSimModeName);
+                    Sim_EnterSimulationMode = enterSimulationMode;
                     XSTools.log("Loaded a Simulation Mode Binding for Enter Simulation Mode");
                 }
 
-                if (!string.IsNullOrEmpty(SimGrabWindowName))
+                if (Enum.TryParse(SimGrabWindowName, out VirtualKeyCode grabWindow))
                 {
-                    Sim_GrabWindow = (VirtualKeyCode)Enum.Parse(typeof(VirtualKeyCode), SimGrabWindowName);
+                    Sim_GrabWindow = grabWindow;
                     XSTools.log("Loaded a Simulation Mode Binding for Grab Window");
                 }
 
-                if (!string.IsNullOrEmpty(SimPushWindowName))
+                if (Enum.TryParse(SimPushWindowName, out VirtualKeyCode pushWindow))
                 {
-                    Sim_PushWindow = (VirtualKeyCode)Enum.Parse(typeof(VirtualKeyCode), SimPushWindowName);
+                    Sim_PushWindow = pushWindow;
                     XSTools.log("Loaded a Simulation Mode Binding for Push Window");
                 }
 
-                if (!string.IsNullOrEmpty(SimPullWindowName))
+                if (Enum.TryParse(SimPullWindowName, out VirtualKeyCode pullWindow))
                 {
-                    Sim_PullWindow = (VirtualKeyCode)Enum.Parse(typeof(VirtualKeyCode), SimPullWindowName);
+                    Sim_PullWindow = pullWindow;
                     XSTools.log("Loaded a Simulation Mode Binding for Pull Window");
                 }
 
-                if (!string.IsNullOrEmpty(SimScaleWindowUpName))
+                if (Enum.TryParse(SimScaleWindowUpName, out VirtualKeyCode scaleWindowUp))
                 {
-                    Sim_ScaleWindowUp = (VirtualKeyCode)Enum.Parse(typeof(VirtualKeyCode), SimScaleWindowUpName);
+                    Sim_ScaleWindowUp = scaleWindowUp;
                     XSTools.log("Loaded a Simulation Mode Binding for Scale Window Up");
                 }
 
-                if (!string.IsNullOrEmpty(SimScaleWindowDownName))
+                if (Enum.TryParse(SimScaleWindowDownName, out VirtualKeyCode scaleWindowDown))
                 {
-                    Sim_ScaleWindowDown = (VirtualKeyCode)Enum.Parse(typeof(VirtualKeyCode), SimScaleWindowDownName);
+                    Sim_ScaleWindowDown = scaleWindowDown;
                     XSTools.log("Loaded a Simulation Mode Binding for Scale Window Down");
                 }
 
-                if (!string.IsNullOrEmpty(SimInteractName))
+                if (Enum.TryParse(SimInteractName, out VirtualKeyCode interact))
                 {
-                    Sim_Interact = (VirtualKeyCode)Enum.Parse(typeof(VirtualKeyCode), SimInteractName);
+                    Sim_Interact = interact;
                     XSTools.log("Loaded a Simulation Mode Binding for Interact");
                 }
 
-                if (!string.IsNullOrEmpty(SimCreateWindowName))
+                if (Enum.TryParse(SimCreateWindowName, out VirtualKeyCode createWindow))
                 {
-                    Sim_CreateWindow = (VirtualKeyCode)Enum.Parse(typeof(VirtualKeyCode), SimCreateWindowName);
+                    Sim_CreateWindow = createWindow;
                     XSTools.log("Loaded a Simulation Mode Binding for Create Window");
                 }
             }

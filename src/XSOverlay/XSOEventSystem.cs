@@ -201,7 +201,10 @@ namespace XSOverlay
         /// </summary>
         public void Awake() {
             if (!(XSOEventSystem.Current == null))
+            {
                 Destroy(this);
+                return;
+            }
             XSOEventSystem.Current = this;
         }
     }
