@@ -130,10 +130,8 @@ public class BeeHandler : MonoBehaviour
 
             if (Time.time >= DirectionPickTimer)
             {
-                // The interval drifts by up to 0.1 s on each pick, wandering around its starting 1
-                // s.
-                DirectionPickOffset = DirectionPickOffset + (UnityEngine.Random.Range(-0.1f, 0.1f));
-                DirectionPickTimer = Time.time + DirectionPickOffset;
+                // Each interval varies by up to 0.1 s around the starting 1 s.
+                DirectionPickTimer = Time.time + DirectionPickOffset + (UnityEngine.Random.Range(-0.1f, 0.1f));
             }
 
             OldMovementTargetPos = MovementTargetPos;

@@ -20,6 +20,7 @@ public class EasterEggHandler : MonoBehaviour
         if (Instance != null)
         {
             Destroy(this);
+            return;
         }
 
         Instance = this;

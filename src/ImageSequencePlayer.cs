@@ -71,8 +71,10 @@ public class ImageSequencePlayer : MonoBehaviour
 
         yield return new WaitForSeconds(WaitTime);
 
-        // At the last index this wraps to 0 and marks the end. A non-looping player then shows the
-        // final sprite on its next call.
+        m_Image.sprite = Images[currentIndex];
+
+        // After showing the last index this wraps to 0 and marks the end. A non-looping player then
+        // keeps the final sprite on its next call.
         if (currentIndex >= (maxFrames - 1))
         {
             IsAtEndFrame = true;
@@ -81,10 +83,8 @@ public class ImageSequencePlayer : MonoBehaviour
         else
         {
             IsAtEndFrame = false;
+            currentIndex++;
         }
-
-        m_Image.sprite = Images[currentIndex];
-        currentIndex++;
 
         IsWaitingForNextFrame = true;
     }

@@ -15,6 +15,7 @@ public class ScrollTextLoop : MonoBehaviour
     [SerializeField] private float ScrollTime = 1f;
     [SerializeField] private float WaitTime = 1f;
     private bool IsWaiting;
+    private Tween ScrollTween;
 
     void Update()
     {
@@ -25,7 +26,7 @@ public class ScrollTextLoop : MonoBehaviour
             if(_ScrollRect.horizontalNormalizedPosition < 0.5 && !IsWaiting)
         {
             IsWaiting = true;
-            DOTween.To(() => _ScrollRect.horizontalNormalizedPosition, x => _ScrollRect.horizontalNormalizedPosition = x, 1f, GetNormalizedScrollTime())
+            ScrollTween = DOTween.To(() => _ScrollRect.horizontalNormalizedPosition, x => _ScrollRect.horizontalNormalizedPosition = x, 1f, GetNormalizedScrollTime())
             .SetEase(Ease.InOutSine)
             .OnComplete(() => { if (gameObject.activeSelf) StartCoroutine(Wait(1)); });
         }
@@ -34,11 +35,20 @@ public class ScrollTextLoop : MonoBehaviour
         if (_ScrollRect.horizontalNormalizedPosition > 0.5 && !IsWaiting)
         {
             IsWaiting = true;
-            DOTween.To(() => _ScrollRect.horizontalNormalizedPosition, x => _ScrollRect.horizontalNormalizedPosition = x, 0f, GetNormalizedScrollTime())
+            ScrollTween = DOTween.To(() => _ScrollRect.horizontalNormalizedPosition, x => _ScrollRect.horizontalNormalizedPosition = x, 0f, GetNormalizedScrollTime())
             .SetEase(Ease.InOutSine)
             .OnComplete(() => { if (gameObject.activeSelf) StartCoroutine(Wait(0)); });  
         }    
         }
+    }
+
+    void OnDisable()
+    {
+        // A tween or pause cut short by disabling would leave IsWaiting set for good; scrolling
+        // starts again from where it stopped once the object is enabled.
+        ScrollTween?.Kill();
+        StopAllCoroutines();
+        IsWaiting = false;
     }
 
     /// <summary>

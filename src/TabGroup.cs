@@ -141,9 +141,11 @@ public class TabGroup : MonoBehaviour
         Overlay.IsAnimating = true;
         yield return new WaitForSeconds(TransitionTime);
 
+        // A second tab change during the delay leaves that page to its own call.
+        if (group != Pages[ActiveTab].GetComponent<CanvasGroup>())
+            yield break;
+
         EnableOrDisableCanvasGroup(group, true);
-        // Uses ActiveTab as it is when the delay ends, so a quick second tab change moves that
-        // page rather than the one this call began with.
         Pages[ActiveTab].GetComponent<RectTransform>().DOAnchorPos(ActivePagePosition.anchoredPosition, TransitionTime).SetEase(Ease.OutBack);
         DOTween.To(() => group.alpha, x => group.alpha = x, 1f, TransitionTime)
             .SetEase(Ease.OutBack)

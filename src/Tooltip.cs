@@ -34,6 +34,13 @@ public class Tooltip : MonoBehaviour
         HideTooltip();
     }
 
+    private void OnDestroy()
+    {
+        XSOEventSystem.OnShowTooltip -= OnChangeTooltipVisibility;
+        XSOEventSystem.OnSetTooltipParent -= OnSetTooltipParent;
+        XSOEventSystem.OnToggleLayoutMode -= OnToggleLayoutMode;
+    }
+
     private void Update()
     {
         // With no parent set the tooltip stays where it last was.

@@ -23,6 +23,11 @@ public class TooltipParent : MonoBehaviour
         UpdateTooltipVisibility();
     }
 
+    void OnDestroy()
+    {
+        XSOEventSystem.UpdateTooltipVisibility -= UpdateTooltipVisibility;
+    }
+
     void UpdateTooltipVisibility()
     {
         var hideTooltips = XSettingsManager.Instance.Settings.HideTooltips;

@@ -14,8 +14,9 @@ public class UIAccentColor : MonoBehaviour
 
     public void SetButtonOptionalColor(Color optionalColor)
     {
-        // AccentColor is not updated first, so the colour passed in is not applied; the current
-        // AccentColor is used.
+        // AccentColor is updated first, as the settings event does, so the controls take the colour
+        // passed in.
+        UpdateAccentColor(optionalColor, true);
         UpdateButtonAccentColors(optionalColor, true);
     }
 

@@ -72,12 +72,13 @@ public class UIPageSwapper : MonoBehaviour
     public void SwapToPageIndex(int index)
     {
         // index must be within 0 to NumberOfPages-1. CurrentPage changes even while a swap is
-        // running, and that swap's SetActivePage reads it.
+        // running, and that swap's SetActivePage reads it; the page shown before moves out.
+        int previousPage = CurrentPage;
         CurrentPage = index;
 
         if (!PageIsSwapping)
         {
-            StartCoroutine(AnimatePageOut(CurrentPage));
+            StartCoroutine(AnimatePageOut(previousPage));
             StartCoroutine(AnimatePageIn(CurrentPage));
         }
 

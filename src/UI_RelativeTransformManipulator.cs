@@ -38,6 +38,11 @@ public class UI_RelativeTransformManipulator : MonoBehaviour
         }
     }
 
+    private void OnDestroy()
+    {
+        XSOEventSystem.OnSetPointerScale -= OnSetPointerScale;
+    }
+
     private void OnSetPointerScale(float scale)
     {
         scaleMultiplier = XSettingsManager.Instance.Settings.PointerScale;

@@ -34,7 +34,8 @@ namespace Tests
         // Job 15: the theme settings recompute the palette from the accent's hue (AdaptiveColor as
         // saturation, light values 1/0.93/0.84), recolour the keyboard's themed UI and push
         // UpdateTheme to Theme subscribers; a media theme set through the API is what
-        // RequestThemeUpdate answers, a colour without '#' falling back to the standard tone.
+        // RequestThemeUpdate answers, a colour without '#' falling back to the standard tone. A
+        // colour given to a button's accent colours that button.
         [Fact]
         public void ThemeSettingsRecolourUiAndPushTheme()
         {
@@ -62,6 +63,8 @@ namespace Tests
             TMP_Dropdown packs = Keyboard.GetComponentInChildren<TMP_Dropdown>();
             Assert.True(Near(packs.colors.normalColor, new Color(0.93f, 0.465f, 0.465f)) && packs.colors.highlightedColor == Color.red);
             Assert.Equal(Color.red, Part<Button>("PinButton").colors.highlightedColor);
+            Part<UIAccentColor>("PinButton").SetButtonOptionalColor(Color.green);
+            Assert.Equal(Color.green, Part<Button>("PinButton").colors.highlightedColor);
 
             other.Send("RequestSetTheme", JsonConvert.SerializeObject(new { ThemeType = 2, UseMediaTheme = true, Hi = "#102030", Mid = "405060", Accent = "#0F0" }));
             other.Send("RequestThemeUpdate");
@@ -216,6 +219,49 @@ namespace Tests
             Assert.True(Scene.FramesUntil(() => XSettingsManager.Instance.Settings.KeyboardSoundpackName == "Default" && plugins.KeyboardSounds.All(c => c != null), 2));
             Part<Button>("SettingsButton").onClick.Invoke();
             client.ShowKeyboard(false);
+        }
+
+        // A looping image sequence shows each of its sprites in turn; a scrolling label whose object
+        // is turned off mid-scroll scrolls again once turned back on.
+        [Fact]
+        public void ImageSequenceLoopsAllSpritesAndScrollResumes()
+        {
+            GameObject pieces = new GameObject("ThemeTestsPieces");
+            Image image = pieces.AddComponent<Image>();
+            Sprite[] sprites = Enumerable.Range(0, 3).Select(i => Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f))).ToArray();
+            Set(pieces.AddComponent<ImageSequencePlayer>(), "Images", sprites);
+            var shown = new System.Collections.Generic.List<Sprite>();
+            for (int i = 0; i < 12; i++)
+            {
+                EngineLoop.Frame(0.1f);
+                if (image.sprite != null && (shown.Count == 0 || shown[^1] != image.sprite)) shown.Add(image.sprite);
+            }
+            Assert.Equal(sprites.Concat(sprites), shown.Take(6));
+
+            GameObject view = new GameObject("ThemeTestsScroll", typeof(RectTransform));
+            ((RectTransform)view.transform).sizeDelta = new Vector2(100, 20);
+            ScrollRect scroll = view.AddComponent<ScrollRect>();
+            scroll.viewport = (RectTransform)view.transform;
+            scroll.content = new GameObject("Content", typeof(RectTransform)).GetComponent<RectTransform>();
+            scroll.content.SetParent(view.transform, false);
+            scroll.content.sizeDelta = new Vector2(300, 20);
+            scroll.horizontalNormalizedPosition = 0f;
+            GameObject label = new GameObject("ThemeTestsScrollLabel");
+            Set(label.AddComponent<ScrollTextLoop>(), "_ScrollRect", scroll);
+            Scene.Frames(30);
+            label.SetActive(false);
+            Scene.Frames(300);
+            label.SetActive(true);
+            float stopped = scroll.horizontalNormalizedPosition;
+            Assert.True(Scene.FramesUntil(() => Mathf.Abs(scroll.horizontalNormalizedPosition - stopped) > 0.1f, 2));
+            UnityEngine.Object.Destroy(pieces);
+            UnityEngine.Object.Destroy(view);
+            UnityEngine.Object.Destroy(label);
+        }
+
+        static void Set(object target, string field, object value)
+        {
+            target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(target, value);
         }
 
         // A pack folder with copies of the Default pack's sounds.

@@ -59,9 +59,10 @@ namespace XSOverlay
 
         void OnDisable()
         {
-            // Assumes the loader still exists; disabling during teardown after it is gone would
-            // throw here.
-            LocalizationLoader.Instance.LocalizedTexts.Remove(gameObject);
+            if (LocalizationLoader.Instance != null)
+            {
+                LocalizationLoader.Instance.LocalizedTexts.Remove(gameObject);
+            }
             LocalizationLoader.TextNeedsToBeLocalized -= ListenForSetTextEvent;
             // Cleared so the label is localized again when next enabled.
             TextLocalized = false;
@@ -95,9 +96,9 @@ namespace XSOverlay
                 }
                 else
                 {
-                    // Falls back to English when the key is missing; throws if English lacks it
-                    // too or no fallback was loaded.
-                    TMPText.text = LocalizationLoader.Instance.LocalizedFallbackEnglish[stringID];
+                    // Falls back to English when the key is missing; keeps the current text if English
+                    // lacks it too or no fallback was loaded.
+                    TMPText.text = LocalizationLoader.Instance.LocalizedFallbackEnglish?.GetValueOrDefault(stringID) ?? TMPText.text;
                 }
             }
 
@@ -109,7 +110,7 @@ namespace XSOverlay
                 }
                 else
                 {
-                    text.text = LocalizationLoader.Instance.LocalizedFallbackEnglish[stringID];
+                    text.text = LocalizationLoader.Instance.LocalizedFallbackEnglish?.GetValueOrDefault(stringID) ?? text.text;
                 }
             }
 

@@ -748,6 +748,8 @@ namespace XSOverlay
         public void UnsubscribeToEvents()
         {
             SteamVR.SteamVRInitialized -= OverrideSteamVRVrSettingsAutoRenderScale;
+            XSOEventSystem.OnToggleLayoutMode -= OnToggleLayoutMode;
+            XSOEventSystem.OnGrabbedOrDroppedOverlay -= OnGrabDropOverlay;
         }
 
         /// <summary>
