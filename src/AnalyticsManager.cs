@@ -117,8 +117,9 @@ public class AnalyticsManager : MonoBehaviour
 		    EventQueue[key_count] = exists ? (int) EventQueue[key_count] + 1 : 1;
 	    }
 
-	    // A forced send ignores the SendAnalytics opt-in check in PushAnalyticsEventQueue.
-	    if (forceSendNow) PushAnalyticsEventQueue(true);
+	    // A forced send ignores the SendAnalytics opt-in check in PushAnalyticsEventQueue. Before
+	    // SteamVR connects there are no Defaults, so the event waits in the queue for a heartbeat.
+	    if (forceSendNow && Defaults != null) PushAnalyticsEventQueue(true);
     }
     void PushAnalyticsEventQueue(bool force = false)
     {

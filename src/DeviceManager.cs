@@ -45,6 +45,7 @@ public class DeviceManager : MonoBehaviour
     /// </summary>
     public static float DevicePollRate = 5f; 
     Thread DevicePollThread;
+    volatile bool DevicePollActive = true;
 
     // Warning Pings
     XSOverlay.Websockets.API.Objects.NotificationObject lowBatteryNotificationMessage;
@@ -66,6 +67,7 @@ public class DeviceManager : MonoBehaviour
         // poll loop reads both.
         DevicePollThread = new Thread(PollDeviceInformation);
         DevicePollThread.Name = "XSO Device Poll Thread";
+        DevicePollThread.IsBackground = true;
     }
 
     private void Start()
@@ -87,94 +89,111 @@ public class DeviceManager : MonoBehaviour
         DevicePollThread.Start();
     }
 
+    /// <summary>
+    /// Removes the event handlers and ends the poll loop after its current sleep.
+    /// </summary>
+    private void OnDestroy()
+    {
+        XSOverlay.XSOEventSystem.OnVRDeviceAdded -= RegisterDevice;
+        XSOverlay.XSOEventSystem.OnVRDeviceRemoved -= RemoveDevice;
+        XSOverlay.XSOEventSystem.OnVRDeviceChanged -= ChangeDevice;
+        DevicePollActive = false;
+    }
+
     private void RegisterDevice(uint deviceId)
     {
-        if (!Devices.ContainsKey(deviceId))
+        lock (Devices)
         {
-            Device tmp = new Device();
-            ETrackedPropertyError error = new ETrackedPropertyError();
-
-            string deviceName = FetchDeviceName(deviceId);
-
-            DeviceType deviceType = FetchDeviceType(deviceName);
-
-            DeviceClass deviceClass = FetchDeviceClass(deviceId);
-
-            switch (deviceClass)
+            if (!Devices.ContainsKey(deviceId))
             {
-                case DeviceClass.Controller:
-                    // Any controller that is not at leftIndex is labelled as the right one.
-                    string sideLabel = deviceId == PoseHandler.leftIndex ? "_left" : "_right";
-                    tmp.label = Enum.GetName(typeof(DeviceType), deviceType)?.ToLower() + sideLabel;
-                    break;
+                Device tmp = new Device();
+                ETrackedPropertyError error = new ETrackedPropertyError();
 
-                case DeviceClass.Tracker:
-                    tmp.label = Enum.GetName(typeof(DeviceType), deviceType)?.ToLower() + "_tracker";
-                    break;
+                string deviceName = FetchDeviceName(deviceId);
 
-                case DeviceClass.HMD:
-                    tmp.label = "hmd";
-                    break;
-            }
+                DeviceType deviceType = FetchDeviceType(deviceName);
 
-            tmp.id = deviceId;
-            tmp.type = deviceType;
-            tmp.classification = deviceClass;
-            tmp.lastUpdated = DateTime.UtcNow;
-            tmp.lastBatteryUpdate = DateTime.UtcNow;
-            tmp.connection = OpenVR.System.IsTrackedDeviceConnected(deviceId) ? OpenVR.System.GetTrackedDeviceActivityLevel(deviceId) : EDeviceActivityLevel.k_EDeviceActivityLevel_Unknown;
-            tmp.charging = OpenVR.System.GetBoolTrackedDeviceProperty(deviceId, ETrackedDeviceProperty.Prop_DeviceIsCharging_Bool, ref error);
-            // OpenVR reports charge as 0 to 1; scaled to a percentage, so 0.42 becomes 42.
-            tmp.battery = OpenVR.System.GetFloatTrackedDeviceProperty(deviceId, ETrackedDeviceProperty.Prop_DeviceBatteryPercentage_Float, ref error) * 100;
-            tmp.name = deviceName;
-            // Must follow the battery read: it seeds the estimate from tmp.battery and allocates
-            // the buffer that CalculateTimeLeft writes into.
-            tmp.timeEstimate = FirstTimeLeftCalculation(ref tmp);
-            tmp.deviceDidPingLowBattery = false;
+                DeviceClass deviceClass = FetchDeviceClass(deviceId);
 
-            var serialNumberSB = new StringBuilder(64);
-            OpenVR.System.GetStringTrackedDeviceProperty(deviceId, ETrackedDeviceProperty.Prop_SerialNumber_String, serialNumberSB, 64, ref error);
-
-            // Class name plus serial, lowercased, for example "controller_<serial>".
-            tmp.fingerprint = string.Format("{0}_{1}", Enum.GetName(typeof(DeviceClass), tmp.classification), serialNumberSB).ToLower();
-
-            // A first reading of exactly 0 is treated as not yet real, so no low-battery warning
-            // fires until a reading above 0 arrives.
-            if (tmp.battery == 0)
-            {
-                tmp.waitingForFirstRealBatteryUpdate = true;
-
-                // A headset reading 0 is not added to Devices by this call.
-                if (tmp.classification == DeviceClass.HMD)
+                switch (deviceClass)
                 {
-                    return;
+                    case DeviceClass.Controller:
+                        // Any controller that is not at leftIndex is labelled as the right one.
+                        string sideLabel = deviceId == PoseHandler.leftIndex ? "_left" : "_right";
+                        tmp.label = Enum.GetName(typeof(DeviceType), deviceType)?.ToLower() + sideLabel;
+                        break;
+
+                    case DeviceClass.Tracker:
+                        tmp.label = Enum.GetName(typeof(DeviceType), deviceType)?.ToLower() + "_tracker";
+                        break;
+
+                    case DeviceClass.HMD:
+                        tmp.label = "hmd";
+                        break;
                 }
-            }
+
+                tmp.id = deviceId;
+                tmp.type = deviceType;
+                tmp.classification = deviceClass;
+                tmp.lastUpdated = DateTime.UtcNow;
+                tmp.lastBatteryUpdate = DateTime.UtcNow;
+                tmp.connection = OpenVR.System.IsTrackedDeviceConnected(deviceId) ? OpenVR.System.GetTrackedDeviceActivityLevel(deviceId) : EDeviceActivityLevel.k_EDeviceActivityLevel_Unknown;
+                tmp.charging = OpenVR.System.GetBoolTrackedDeviceProperty(deviceId, ETrackedDeviceProperty.Prop_DeviceIsCharging_Bool, ref error);
+                // OpenVR reports charge as 0 to 1; scaled to a percentage, so 0.42 becomes 42.
+                tmp.battery = OpenVR.System.GetFloatTrackedDeviceProperty(deviceId, ETrackedDeviceProperty.Prop_DeviceBatteryPercentage_Float, ref error) * 100;
+                tmp.name = deviceName;
+                // Must follow the battery read: it seeds the estimate from tmp.battery and allocates
+                // the buffer that CalculateTimeLeft writes into.
+                tmp.timeEstimate = FirstTimeLeftCalculation(ref tmp);
+                tmp.deviceDidPingLowBattery = false;
+
+                var serialNumberSB = new StringBuilder(64);
+                OpenVR.System.GetStringTrackedDeviceProperty(deviceId, ETrackedDeviceProperty.Prop_SerialNumber_String, serialNumberSB, 64, ref error);
+
+                // Class name plus serial, lowercased, for example "controller_<serial>".
+                tmp.fingerprint = string.Format("{0}_{1}", Enum.GetName(typeof(DeviceClass), tmp.classification), serialNumberSB).ToLower();
+
+                // A first reading of exactly 0 is treated as not yet real, so no low-battery warning
+                // fires until a reading above 0 arrives.
+                if (tmp.battery == 0)
+                {
+                    tmp.waitingForFirstRealBatteryUpdate = true;
+
+                    // A headset reading 0 is not added to Devices by this call.
+                    if (tmp.classification == DeviceClass.HMD)
+                    {
+                        return;
+                    }
+                }
             
-            Devices.Add(deviceId, tmp);
-            XSOverlay.XSTools.log(string.Format("[Device Manager] Registered Device: {0} | {1} | {2} | {3} | {4} | {5}",
-                tmp.classification,
-                tmp.type,
-                tmp.name,
-                tmp.battery,
-                tmp.charging,
-                tmp.connection
-            ));
+                Devices.Add(deviceId, tmp);
+                XSOverlay.XSTools.log(string.Format("[Device Manager] Registered Device: {0} | {1} | {2} | {3} | {4} | {5}",
+                    tmp.classification,
+                    tmp.type,
+                    tmp.name,
+                    tmp.battery,
+                    tmp.charging,
+                    tmp.connection
+                ));
+            }
         }
     }
 
     private void RemoveDevice(uint deviceId)
     {
-        if (Devices.ContainsKey(deviceId))
+        lock (Devices)
         {
-            Device tmp = Devices[deviceId];
-            XSOverlay.XSTools.log(string.Format("[Device Manager] Deregistered Device: {0} | {1} | {2} | {3}",
-            tmp.classification,
-            tmp.type,
-            tmp.name,
-            tmp.battery
-            ));
-            Devices.Remove(deviceId);
+            if (Devices.ContainsKey(deviceId))
+            {
+                Device tmp = Devices[deviceId];
+                XSOverlay.XSTools.log(string.Format("[Device Manager] Deregistered Device: {0} | {1} | {2} | {3}",
+                tmp.classification,
+                tmp.type,
+                tmp.name,
+                tmp.battery
+                ));
+                Devices.Remove(deviceId);
+            }
         }
     }
 
@@ -195,9 +214,12 @@ public class DeviceManager : MonoBehaviour
     /// </summary>
     public Device? LookupDeviceByID(uint deviceId)
     {
-        if (Devices.ContainsKey(deviceId))
+        lock (Devices)
         {
-            return Devices[deviceId];
+            if (Devices.ContainsKey(deviceId))
+            {
+                return Devices[deviceId];
+            }
         }
 
         return null;
@@ -205,7 +227,7 @@ public class DeviceManager : MonoBehaviour
 
     private void PollDeviceInformation()
     {
-        while (true)
+        while (DevicePollActive)
         {
             // While SteamVR is unavailable the loop does nothing but still sleeps a full interval.
             if (svr.isSteamVRConnected && OpenVR.System != null)
@@ -235,67 +257,72 @@ public class DeviceManager : MonoBehaviour
 
         // Device is a struct, so each record is copied out here and written back under the same
         // key at the end of the pass.
-        for (int i = 0; i < Devices.Count; i++)
+        // Add and remove events change Devices on the main thread, so the whole pass holds its
+        // lock.
+        lock (Devices)
         {
-            Device tmp = Devices.ElementAt(i).Value;
-
-            // Captured before the refresh so CalculateTimeLeft can compare the old and new charge.
-            float lastBattery = tmp.battery;
-            
-            ETrackedPropertyError error = new ETrackedPropertyError();
-
-            tmp.connection = OpenVR.System.IsTrackedDeviceConnected(tmp.id) ? OpenVR.System.GetTrackedDeviceActivityLevel(tmp.id) : EDeviceActivityLevel.k_EDeviceActivityLevel_Unknown;
-            tmp.charging = OpenVR.System.GetBoolTrackedDeviceProperty(tmp.id, ETrackedDeviceProperty.Prop_DeviceIsCharging_Bool, ref error);
-            // The override only applies when running in the editor.
-            tmp.battery = (UseBatteryOverride && Application.isEditor ? BatteryOverride : OpenVR.System.GetFloatTrackedDeviceProperty(tmp.id, ETrackedDeviceProperty.Prop_DeviceBatteryPercentage_Float, ref error) * 100);
-            tmp.timeEstimate = CalculateTimeLeft(ref tmp, lastBattery);
-            
-            tmp.lastUpdated = DateTime.UtcNow;
-
-            if (tmp.waitingForFirstRealBatteryUpdate && tmp.battery > 0)
+            for (int i = 0; i < Devices.Count; i++)
             {
-                tmp.waitingForFirstRealBatteryUpdate = false;
-            }
+                Device tmp = Devices.ElementAt(i).Value;
 
-            // Warns once per drop to the threshold or below; with a threshold of 20 it fires at 20
-            // and is re-armed only once the charge reads 21 or more.
-            if (tmp.battery <= XSOverlay.XSettingsManager.Instance.Settings.LowBatteryWarningPercent && !tmp.deviceDidPingLowBattery && !tmp.waitingForFirstRealBatteryUpdate)
-            {
-                switch (tmp.classification)
+                // Captured before the refresh so CalculateTimeLeft can compare the old and new charge.
+                float lastBattery = tmp.battery;
+            
+                ETrackedPropertyError error = new ETrackedPropertyError();
+
+                tmp.connection = OpenVR.System.IsTrackedDeviceConnected(tmp.id) ? OpenVR.System.GetTrackedDeviceActivityLevel(tmp.id) : EDeviceActivityLevel.k_EDeviceActivityLevel_Unknown;
+                tmp.charging = OpenVR.System.GetBoolTrackedDeviceProperty(tmp.id, ETrackedDeviceProperty.Prop_DeviceIsCharging_Bool, ref error);
+                // The override only applies when running in the editor.
+                tmp.battery = (UseBatteryOverride && Application.isEditor ? BatteryOverride : OpenVR.System.GetFloatTrackedDeviceProperty(tmp.id, ETrackedDeviceProperty.Prop_DeviceBatteryPercentage_Float, ref error) * 100);
+                tmp.timeEstimate = CalculateTimeLeft(ref tmp, lastBattery);
+            
+                tmp.lastUpdated = DateTime.UtcNow;
+
+                if (tmp.waitingForFirstRealBatteryUpdate && tmp.battery > 0)
                 {
-                    case DeviceClass.Controller:
-                        string side = tmp.id == PoseHandler.leftIndex ? XSOverlay.LocalizationLoader.Instance.LocalizedDictionary["Left"] : XSOverlay.LocalizationLoader.Instance.LocalizedDictionary["Right"];
-                        tmp.friendlyName = side + " " + XSOverlay.LocalizationLoader.Instance.LocalizedDictionary["Controller"];
-                        break;
-                    
-                    case DeviceClass.Tracker:
-                        tmp.friendlyName = string.Format("{0} {1}", XSOverlay.LocalizationLoader.Instance.LocalizedDictionary["Tracker"], tmp.id);
-                        break;
-                    
-                    case DeviceClass.HMD:
-                        tmp.friendlyName = "HMD";
-                        break;
+                    tmp.waitingForFirstRealBatteryUpdate = false;
                 }
-                
-                XSOverlay.Websockets.API.Objects.NotificationObject lowBatteryNotification = Newtonsoft.Json.JsonConvert.DeserializeObject<XSOverlay.Websockets.API.Objects.NotificationObject>(Newtonsoft.Json.JsonConvert.SerializeObject(lowBatteryNotificationMessage));
-                lowBatteryNotification.title = tmp.friendlyName + " battery is low!";
-                
-                tmp.deviceDidPingLowBattery = true;
-                
-                // The notification is queued from the Unity main thread, not from this poll
-                // thread.
-                XSOverlay.XSTools.ExecuteOnMainThread(() => 
-                {
-                    XSOverlay.XSOEventSystem.Current.EventQueueNotification(lowBatteryNotification);
-                });
-            }
 
-            if (tmp.battery > XSOverlay.XSettingsManager.Instance.Settings.LowBatteryWarningPercent && tmp.deviceDidPingLowBattery)
-            {
-                tmp.deviceDidPingLowBattery = false;
-            }
+                // Warns once per drop to the threshold or below; with a threshold of 20 it fires at 20
+                // and is re-armed only once the charge reads 21 or more.
+                if (tmp.battery <= XSOverlay.XSettingsManager.Instance.Settings.LowBatteryWarningPercent && !tmp.deviceDidPingLowBattery && !tmp.waitingForFirstRealBatteryUpdate)
+                {
+                    switch (tmp.classification)
+                    {
+                        case DeviceClass.Controller:
+                            string side = tmp.id == PoseHandler.leftIndex ? XSOverlay.LocalizationLoader.Instance.LocalizedDictionary["Left"] : XSOverlay.LocalizationLoader.Instance.LocalizedDictionary["Right"];
+                            tmp.friendlyName = side + " " + XSOverlay.LocalizationLoader.Instance.LocalizedDictionary["Controller"];
+                            break;
+                    
+                        case DeviceClass.Tracker:
+                            tmp.friendlyName = string.Format("{0} {1}", XSOverlay.LocalizationLoader.Instance.LocalizedDictionary["Tracker"], tmp.id);
+                            break;
+                    
+                        case DeviceClass.HMD:
+                            tmp.friendlyName = "HMD";
+                            break;
+                    }
+                
+                    XSOverlay.Websockets.API.Objects.NotificationObject lowBatteryNotification = Newtonsoft.Json.JsonConvert.DeserializeObject<XSOverlay.Websockets.API.Objects.NotificationObject>(Newtonsoft.Json.JsonConvert.SerializeObject(lowBatteryNotificationMessage));
+                    lowBatteryNotification.title = tmp.friendlyName + " battery is low!";
+                
+                    tmp.deviceDidPingLowBattery = true;
+                
+                    // The notification is queued from the Unity main thread, not from this poll
+                    // thread.
+                    XSOverlay.XSTools.ExecuteOnMainThread(() => 
+                    {
+                        XSOverlay.XSOEventSystem.Current.EventQueueNotification(lowBatteryNotification);
+                    });
+                }
+
+                if (tmp.battery > XSOverlay.XSettingsManager.Instance.Settings.LowBatteryWarningPercent && tmp.deviceDidPingLowBattery)
+                {
+                    tmp.deviceDidPingLowBattery = false;
+                }
             
-            Devices[tmp.id] = tmp;
+                Devices[tmp.id] = tmp;
+            }
         }
     }
 
@@ -581,12 +608,15 @@ public class DeviceManager : MonoBehaviour
     public float GetAverageTrackerBattery()
     {
         float num = 0, batteryTotal = 0;
-        foreach (var tracker in Devices)
+        lock (Devices)
         {
-            if (tracker.Value.classification == DeviceClass.Tracker)
+            foreach (var tracker in Devices)
             {
-                num += 1;
-                batteryTotal += tracker.Value.battery;
+                if (tracker.Value.classification == DeviceClass.Tracker)
+                {
+                    num += 1;
+                    batteryTotal += tracker.Value.battery;
+                }
             }
         }
 

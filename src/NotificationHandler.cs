@@ -95,6 +95,9 @@ public class NotificationHandler : MonoBehaviour
             // A null texture leaves the result empty rather than throwing.
             if (image != null)
                 retVal = Convert.ToBase64String(image.EncodeToPNG());
+            // A texture loaded from disk is needed only for this encoding.
+            if (image != null && image != NotificationImageDEFAULT && image != NotificationImageWARNING && image != NotificationImageERROR)
+                Destroy(image);
         }
         catch (Exception e)
         {

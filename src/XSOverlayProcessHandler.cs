@@ -118,6 +118,9 @@ public class XSOverlayProcessHandler : MonoBehaviour
                 XSTools.logErr("Failed to start XSOverlay Media Handler Process.");
                 return;
             }
+            // The redirected output is drained so the helper never blocks on a full pipe.
+            XSOMediaHandlerProcess.BeginOutputReadLine();
+            XSOMediaHandlerProcess.BeginErrorReadLine();
             XSTools.log("XSOverlay Media Handler Process Started.");
         }
     }

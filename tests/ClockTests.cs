@@ -20,7 +20,8 @@ namespace Tests
 
         // Job 18: a Performance subscriber gets this machine's CPU load and memory and the
         // compositor's frame timing about every 0.5 s; when it unsubscribes the thread ends, and
-        // RequestRuntimePerformance still answers at once.
+        // RequestRuntimePerformance still answers at once, with frame timing even when no frame has
+        // passed since the last snapshot.
         [Fact]
         public void PerformanceSubscriptionStartsAndStopsTheMonitor()
         {
@@ -38,6 +39,14 @@ namespace Tests
             client.Clear();
             client.Send("RequestRuntimePerformance");
             Assert.NotNull(client.WaitFor("UpdateRuntimePerformance", 0.3f));
+
+            // A snapshot right after another, mostly within the same compositor frame, keeps its
+            // frame timing.
+            for (int i = 0; i < 5; i++)
+            {
+                SystemMonitor.Instance.GetSnapshot();
+                Assert.InRange(SystemMonitor.Instance.GetSnapshot().TotalFrametime, 5f, 20f);
+            }
         }
 
         // Job 20, clock: DateAndTime subscribers get the time each second in the formats the

@@ -54,7 +54,7 @@ namespace XSOverlay
         public AudioClip LoadAudioClipFromStreamingAssets(string fileName)
         {
             string filePath = Path.Combine(Application.streamingAssetsPath, fileName);
-            WWW www = new WWW("file://" + filePath);
+            using WWW www = new WWW("file://" + filePath);
             // Wait for the load to complete
             while (!www.isDone) { }
             return www.GetAudioClip();

@@ -12,6 +12,7 @@ namespace XSOverlay
         private string ApplicationFilePath;
         private string LogName = "output_log";
         private string DateTime;
+        private readonly object LogLock = new object();
 
         [SerializeField] private int LogCount = 10;
 
@@ -55,12 +56,19 @@ namespace XSOverlay
             {
                 // Every type except a plain Log, including Warning, is written under the ERROR
                 // header and reported to analytics.
-                File.AppendAllText(logPath, "\n\n--- ERROR ENCOUNTERED ---\n " + logString + " " + stackTrace + " \n\n");
+                // The threaded callback can run on several threads at once, so appends take turns.
+                lock (LogLock)
+                {
+                    File.AppendAllText(logPath, "\n\n--- ERROR ENCOUNTERED ---\n " + logString + " " + stackTrace + " \n\n");
+                }
                 XSOEventSystem.Current.EventAnalyticsError(logString, stackTrace);
             }
             else
             {
-                File.AppendAllText(logPath, logString + "\n"); //Just log normal messages.
+                lock (LogLock)
+                {
+                    File.AppendAllText(logPath, logString + "\n"); //Just log normal messages.
+                }
             }
         }
 
@@ -69,6 +77,8 @@ namespace XSOverlay
         /// </summary>
         private void ClearOldLogs()
         {
+            // Nothing has been logged yet on a first run, so there is no folder to clear.
+            if (!Directory.Exists(ApplicationFilePath)) return;
             // GetFiles order is taken to be oldest first, which only holds if every file in the
             // folder sorts by name in date order.
             var dirFiles = System.IO.Directory.GetFiles(ApplicationFilePath);

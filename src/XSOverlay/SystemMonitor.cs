@@ -12,7 +12,7 @@ namespace XSOverlay
     /// <summary>
     /// Unity component that owns the hardware polling thread and the snapshot it publishes. The
     /// polling thread writes Information while GetSnapshot may also write it from the caller's
-    /// thread; no lock guards the struct.
+    /// thread, so both poll under snapshotLocker.
     /// </summary>
     public class SystemMonitor : MonoBehaviour
     {
@@ -113,6 +113,9 @@ namespace XSOverlay
 
         //Gets or sets the lock supporting arg for getting or setting the PerformanceThreadPollingActive variable
         private object performanceThreadPollingLocker = new object();
+
+        //Held for each poll of the hardware, the sensor dictionaries and Information
+        private object snapshotLocker = new object();
 
         /// <summary>
         /// Gets or sets the lock supporting arg for getting or setting the PerformanceThreadPollingActive variable
@@ -221,16 +224,23 @@ namespace XSOverlay
         {
             // Opening the computer must come before the first poll, or Hardware is empty and
             // nothing is gathered.
-            InitHardwareMonitor();
+            lock (snapshotLocker)
+            {
+                InitHardwareMonitor();
+            }
             // Runs until polling is switched off.
             while (PerformanceThreadPollingActive)
             {
-                ProfilerOpenHardwareMonitor();
-                SnapshotFrametime();
+                string payload;
+                lock (snapshotLocker)
+                {
+                    ProfilerOpenHardwareMonitor();
+                    SnapshotFrametime();
 
-                // Information is a struct, so serialising it here captures the values as they
-                // stand at this moment.
-                string payload = JsonConvert.SerializeObject(Information);
+                    // Information is a struct, so serialising it here captures the values as they
+                    // stand at this moment.
+                    payload = JsonConvert.SerializeObject(Information);
+                }
                 XSOEventSystem.Current.EventUpdateSystemRuntimeInformation(payload);
                 // The interval is a fixed sleep added after the work, so the real period is the
                 // poll time plus this delay.
@@ -259,11 +269,16 @@ namespace XSOverlay
         /// <returns></returns>
         public SysInfo GetSnapshot()
         {
-            // Runs a full poll on the caller's thread, in parallel with the background loop if
-            // that is running.
-            ProfilerOpenHardwareMonitor();
-            SnapshotFrametime();
-            return Information;
+            // Runs a full poll on the caller's thread, taking turns with the background loop if
+            // that is running. The computer is opened first, as the loop does, in case the loop
+            // has never run.
+            lock (snapshotLocker)
+            {
+                InitHardwareMonitor();
+                ProfilerOpenHardwareMonitor();
+                SnapshotFrametime();
+                return Information;
+            }
         }
 
         /// <summary>
@@ -543,8 +558,11 @@ namespace XSOverlay
                 // Now update our frame index value.
                 uint currentFrameIndex = frameTimingOld.m_nFrameIndex;
 
-                // Calculate how many frames passed since the last sample
-                uint frameStackSize = currentFrameIndex - LastFrameSampleIndex;
+                // Calculate how many frames passed since the last sample; the first sample takes
+                // only the latest frame.
+                uint frameStackSize = LastFrameSampleIndex == 0 ? 1 : currentFrameIndex - LastFrameSampleIndex;
+                // With no new frame since the last sample, the last frame values stay.
+                if (frameStackSize == 0) return;
 
                 // Accumulate the frametimes from all frames that passed since 
                 // the last update, and also the time since the last GetFrameTiming().

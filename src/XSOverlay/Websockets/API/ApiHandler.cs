@@ -710,10 +710,15 @@ namespace XSOverlay.Websockets.API
 
         private void OnRequestDeviceInformation(string sender, string data)
         {
-            string json = JsonConvert.SerializeObject(DeviceManager.Instance.Devices.Values.ToList()
-                .OrderBy(x => x.classification)
-                .ThenByDescending(x => x.id == OVR_Pose_Handler.instance.leftIndex)
-                .ThenBy(x => x.id));
+            string json;
+            // Device events and the poll thread change Devices, so it is read under its lock.
+            lock (DeviceManager.Instance.Devices)
+            {
+                json = JsonConvert.SerializeObject(DeviceManager.Instance.Devices.Values.ToList()
+                    .OrderBy(x => x.classification)
+                    .ThenByDescending(x => x.id == OVR_Pose_Handler.instance.leftIndex)
+                    .ThenBy(x => x.id));
+            }
 
             SendMessage("UpdateDeviceInformation", json, null, sender);
         }
