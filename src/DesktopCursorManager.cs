@@ -18,6 +18,12 @@ public class DesktopCursorManager : MonoBehaviour
         XSOverlay.XSOEventSystem.OnReleaseControlOfDesktopCursor += ReleaseControl;
     }
 
+    private void OnDestroy()
+    {
+        XSOverlay.XSOEventSystem.OnTakeControlOfDesktopCursor -= TakeControl;
+        XSOverlay.XSOEventSystem.OnReleaseControlOfDesktopCursor -= ReleaseControl;
+    }
+
     private void TakeControl(Raycaster raycaster)
     {
         // Revokes the previous holder first so only one device can click at once; a null holder is

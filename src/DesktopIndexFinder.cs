@@ -30,6 +30,12 @@ public class DesktopIndexFinder : MonoBehaviour
 
     }
 
+    void OnDestroy()
+    {
+        UwcManager.onDesktopAdded.RemoveListener(OnAddMonitor);
+        UwcManager.onDesktopRemoved.RemoveListener(OnRemovedMonitor);
+    }
+
     private void OnAddMonitor(UwcWindow window)
     {
         Debug.Log($"{window.title} {window.textureOffsetX}");

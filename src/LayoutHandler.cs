@@ -51,6 +51,7 @@ public class LayoutHandler : MonoBehaviour
         if (Instance != null)
         {
             Destroy(this);
+            return;
         }
 
         Instance = this;
@@ -215,12 +216,28 @@ public class LayoutHandler : MonoBehaviour
                     // -1 marks a window capture; LoadLayout branches on this value.
                     window.desktopIndex = -1;
                     window.title = tex.partialWindowTitle;
-                    Process app = Process.GetProcessById(tex.window.processId);
-                    // MainModule can throw for processes this one cannot inspect, which would
-                    // abort the whole save.
-                    if (app.MainModule != null)
+                    Process app;
+                    // A window whose process has exited cannot be found again by a load, so it
+                    // has no entry.
+                    try
                     {
-                        window.imageName = app.MainModule.FileName;
+                        app = Process.GetProcessById(tex.window.processId);
+                    }
+                    catch (ArgumentException)
+                    {
+                        continue;
+                    }
+                    // MainModule throws for processes this one cannot inspect (elevated or of
+                    // another bitness); their image name is left unset.
+                    try
+                    {
+                        if (app.MainModule != null)
+                        {
+                            window.imageName = app.MainModule.FileName;
+                        }
+                    }
+                    catch (System.ComponentModel.Win32Exception)
+                    {
                     }
                     window.className = tex.window.className;
                     window.processName = app.ProcessName;

@@ -219,7 +219,7 @@ public class OVR_SpawnDespawnOverlay : MonoBehaviour
             });
 
             // With no animation at all the overlay hides at once.
-            if (!Scale && !Opacity)
+            if (!Scale && (!Opacity || Overlay.IsVisionClipping))
             {
                 SetOutInactive();
             }
@@ -262,7 +262,7 @@ public class OVR_SpawnDespawnOverlay : MonoBehaviour
                 SetOutInactive();
             });
 
-            if (!Scale && !Opacity)
+            if (!Scale && (!Opacity || Overlay.IsVisionClipping))
             {
                 SetOutInactive();
             }

@@ -25,6 +25,10 @@ public class TextureScaler
 		//Must reinitialize render texture to prevent overwriting the texture.
 		result.Reinitialize(width, height);
 		result.ReadPixels(r, 0, 0, true); // Doing this without the reinintialize would replace the pixels of the source texture, allowing the possibility to rescale them automatically
+		result.Apply(true);
+		// Frees the render target _Gpu_Scale left active, now that its pixels are read back.
+		Object.Destroy(RenderTexture.active);
+		RenderTexture.active = null;
 		return result;
 	}
 
@@ -47,6 +51,8 @@ public class TextureScaler
 		tex.ReadPixels(r, 0, 0, true);
 		// Uploads the read-back pixels to the GPU and regenerates mipmaps.
 		tex.Apply(true);
+		Object.Destroy(RenderTexture.active);
+		RenderTexture.active = null;
 	}
 
 	// Internal unility that renders the source texture into the RTT - the scaling method itself.

@@ -6,6 +6,7 @@ public class WindowSpawnAnimator : MonoBehaviour {
 	[SerializeField] private bool overrideTargetOpacity;
 	[SerializeField] float targetOpacity;
 	float targetScale;
+	Tween fade;
 
 	/// <summary>
 	/// Fades opacity from 0 to the target over 0.5 s. The target comes from the settings unless it
@@ -21,13 +22,15 @@ public class WindowSpawnAnimator : MonoBehaviour {
 		
 		targetScale = overlay.UntouchedWidthInMeters;
 		overlay.opacity = 0f;
-		DOTween.To(() => overlay.opacity, x => overlay.opacity = x, targetOpacity, .5f).SetEase(Ease.InOutSine);
+		fade?.Kill();
+		fade = DOTween.To(() => overlay.opacity, x => overlay.opacity = x, targetOpacity, .5f).SetEase(Ease.InOutSine);
 	}
 
 	private void OnDisable()
 	{
-		// A near-instant tween to 0 is started just before the overlay is disabled.
-		DOTween.To(() => overlay.opacity, x => overlay.opacity = x, 0, 0.01f);
+		// A near-instant tween to 0 replaces the fade-in, just before the overlay is disabled.
+		fade?.Kill();
+		fade = DOTween.To(() => overlay.opacity, x => overlay.opacity = x, 0, 0.01f);
 		overlay.enabled = false;
 	}
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -175,6 +176,50 @@ namespace Tests
             Assert.False(log.Has("Exception"));
             Manager.AppDrawerOverlay.SetActive(false);
             Directory.Delete(folder, true);
+        }
+
+        // A window whose process has exited has no entry in the saved layout; the rest is saved.
+        [Fact]
+        public void SaveLeavesOutWindowsOfExitedProcesses()
+        {
+            using Process exited = Process.Start("true");
+            exited.WaitForExit();
+            UwcWindow closed = UwcManager.AddWindow("Closed", 100, 100, 800, 600, exited.Id);
+            try
+            {
+                Api.Send("Create");
+                Api.Send("Create");
+                Assert.True(Scene.FramesUntil(() => Manager.ActiveOverlayComponents.Count == 2));
+                Scene.Hover(Manager.ActiveOverlayComponents[1]);
+                Api.SetActiveOverlaySetting("CaptureSelect", closed.id);
+                Api.Send("SaveLayout", "", "3");
+                string path = Path.Combine(Folder, "Layout_3.json");
+                Assert.True(Scene.FramesUntil(() => File.Exists(path)));
+                JObject file = JObject.Parse(File.ReadAllText(path));
+                Assert.Equal((1, 0), ((int)file["count"], (int)file["windows"][0]["desktopIndex"]));
+            }
+            finally
+            {
+                UwcManager.Remove(closed);
+            }
+        }
+
+        // A second layout handler, as a reloaded scene makes, leaves the first as the one the API
+        // loads through, so a loaded layout still shows.
+        [Fact]
+        public void SecondHandlerLeavesTheFirst()
+        {
+            Api.Send("Create");
+            Assert.True(Scene.FramesUntil(() => Manager.ActiveOverlayComponents.Count == 1));
+            Api.Send("SaveLayout", "", "3");
+            Assert.True(Scene.FramesUntil(() => File.Exists(Path.Combine(Folder, "Layout_3.json"))));
+            GameObject second = new GameObject("SecondLayoutHandler");
+            second.AddComponent<LayoutHandler>();
+            Scene.Frames(2);
+            Api.DeleteAll();
+            Api.Send("LoadLayout", "", "3");
+            Assert.True(Scene.FramesUntil(() => Manager.ActiveOverlayComponents.Count == 1 && Manager.ActiveOverlayComponents[0].gameObject.activeInHierarchy));
+            UnityEngine.Object.Destroy(second);
         }
 
         // Load rules: saved entries whose display was unplugged or whose window was closed are

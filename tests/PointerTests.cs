@@ -153,6 +153,11 @@ namespace Tests
                 Assert.Equal("grab " + window.overlayKey + " RightHand True", events.Last());
                 Aim(aim + Vector3.right * 0.2f, Hand + Vector3.right * 0.2f);
                 Assert.True(Scene.FramesUntil(() => Vector3.Distance(window.transform.position, new Vector3(0.2f, 1.5f, 1.2f)) < 0.01f, 1));
+                // Smart aim (the default) turns the window, about 1 m from the hand, mostly toward
+                // the hand rather than the head (compared flat, as a curved window aims).
+                Vector3 flat = new Vector3(1f, 0f, 1f);
+                Func<Vector3, float> yawTo = p => Vector3.Angle(Vector3.Scale(-window.transform.forward, flat), Vector3.Scale(p - window.transform.position, flat));
+                Assert.True(Scene.FramesUntil(() => yawTo(Hand + Vector3.right * 0.2f) < yawTo(Manager.head.position), 1));
 
                 // Four frames of push move it along the ray by four push steps.
                 Vector3 pushed = window.transform.position + (aim - Hand).normalized * 4 * XSettingsManager.Instance.Settings.PushSpeed;

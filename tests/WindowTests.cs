@@ -168,6 +168,18 @@ namespace Tests
             Assert.True(Scene.FramesUntil(() => Manager.ActiveOverlayComponents.All(o => o.IsSwitcherGrab && VRRuntime.FindOverlay(o.overlayKey).Width < 0.5f)));
             Api.Send("WindowSwitcher");
             Assert.True(Scene.FramesUntil(() => Manager.ActiveOverlayComponents.All(o => !o.IsSwitcherGrab && VRRuntime.FindOverlay(o.overlayKey).Width == 1f)));
+
+            // A head rolled past SmartRollAngle turns smart roll on at one recenter and off at the
+            // next; recenters across the 0/360 yaw seam end at the head's yaw, in both directions.
+            bool smartRoll = Manager.IsSmartRollActive;
+            foreach ((float yaw, float roll) in new[] { (90f, 60f), (90f, 60f), (300f, 0f), (90f, 0f) })
+            {
+                VRRuntime.SetPose(0, new Vector3(1f, 1.6f, 1f), Quaternion.Euler(0, yaw, roll));
+                Scene.Frames(2);
+                Api.Send("Recenter");
+                smartRoll ^= roll != 0;
+                Assert.True(Scene.FramesUntil(() => Manager.IsSmartRollActive == smartRoll && !Manager.recentering && Quaternion.Angle(Quaternion.Euler(0, holder.eulerAngles.y, 0), Quaternion.Euler(0, yaw, 0)) < 0.5f));
+            }
         }
 
         // The sixteenth window is refused, with its log line.

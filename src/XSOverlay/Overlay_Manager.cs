@@ -119,11 +119,12 @@ namespace XSOverlay
         public void OnEnable()
         {
 
-            // A second enabled copy removes only this component, not its GameObject, and then
-            // still overwrites Instance on the next line, so the newest enabled copy wins.
-            if (Instance != null)
+            // A second enabled copy removes only this component, not its GameObject, and leaves
+            // Instance on the first; the first copy enabled again keeps it.
+            if (Instance != null && Instance != this)
             {
                 Destroy(this);
+                return;
             }
             Instance = this;
 

@@ -184,7 +184,7 @@ namespace XSOverlay {
                 // Speed times frame time is the fraction covered this frame; at speed 5 and 60 fps
                 // about 8% of the remaining gap closes, so the approach slows as it nears the end
                 // and stops on the distance threshold.
-                transform.position = Vector3.Slerp(transform.position, endingPosition, speed * Time.deltaTime);
+                transform.position = Vector3.Lerp(transform.position, endingPosition, speed * Time.deltaTime);
 
                 float distance = Vector3.Distance(transform.position, endingPosition);
 

@@ -15,11 +15,12 @@ namespace XSOverlay
 
         void Awake()
         {
-            // A second instance destroys only this component, but the static reference is still
-            // overwritten with it below, so the last Awake wins.
+            // A second instance destroys only this component and leaves the static reference on
+            // the first.
             if (WMM_Inst != null)
             {
                 Destroy(this);
+                return;
             }
             WMM_Inst = this;
         }
@@ -109,7 +110,7 @@ namespace XSOverlay
                             // e.g. 2 m gives 0.5, and 4 m or more gives 1, so the aim point lerps
                             // fully to the head.
                             float dist = Vector3.Distance(overlayTransform.position, positionToAim);
-                            dist = Mathf.SmoothStep(0f, 4f, dist);
+                            dist = Mathf.SmoothStep(0f, 1f, dist / 4f);
                             PointWindowTowardsTarget(Vector3.Lerp(positionToAim, Overlay_Manager.Instance.head.position, dist), overlayTransform, overlayToPoint, up);
                             return;
                         }
@@ -443,9 +444,9 @@ namespace XSOverlay
             WindowHolder.transform.rotation = Quaternion.Slerp(rotFrom, Overlay_Manager.Instance.cachedNewRotation, time);
 
             float distanceDiff = Vector3.Distance(new Vector3(WindowHolder.transform.position.x, 0, WindowHolder.transform.position.z), new Vector3(RecenterTarget.position.x, 0, RecenterTarget.position.z));
-            // yDiff is a signed euler difference with no wrap handling, so a holder angle lower
-            // than the target's also counts as done.
-            float yDiff = (WindowHolder.transform.eulerAngles.y - RecenterTarget.eulerAngles.y);
+            // yDiff is the size of the yaw difference wrapped to -180..180, so 359.9 and 0.1
+            // degrees are 0.2 apart.
+            float yDiff = Mathf.Abs((WindowHolder.transform.eulerAngles.y - RecenterTarget.eulerAngles.y + 540f) % 360f - 180f);
 
             // recentering is cleared once the holder is within 0.5 mm horizontally of the target
             // and the yaw check passes.
@@ -461,8 +462,9 @@ namespace XSOverlay
         /// <param name="target"></param>
         public static void CacheRotationAndPosition(Transform target)
         {
-            // Only yaw is kept by default. The two roll branches toggle IsSmartRollActive, so
-            // while the roll stays past the threshold, successive calls alternate between the two.
+            // Only yaw is kept by default. Only one of the two roll branches runs per call, each
+            // toggling IsSmartRollActive, so while the roll stays past the threshold, successive
+            // calls alternate between the two.
             Overlay_Manager.Instance.cachedPosition = target.position;
 
 
@@ -476,7 +478,7 @@ namespace XSOverlay
                 }
                 Overlay_Manager.Instance.IsSmartRollActive = false;
             }
-            if (Quaternion.Angle(Quaternion.Euler(0, 0, target.eulerAngles.z), Quaternion.Euler(0, 0, 0)) > XSettingsManager.Instance.Settings.SmartRollAngle && !Overlay_Manager.Instance.IsSmartRollActive)
+            else if (Quaternion.Angle(Quaternion.Euler(0, 0, target.eulerAngles.z), Quaternion.Euler(0, 0, 0)) > XSettingsManager.Instance.Settings.SmartRollAngle && !Overlay_Manager.Instance.IsSmartRollActive)
             {
                 newRotation = Quaternion.Euler(target.eulerAngles.x, target.eulerAngles.y, target.eulerAngles.z);
                 if (XSettingsManager.Instance.Settings.CurvedOverlays)
