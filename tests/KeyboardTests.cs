@@ -44,6 +44,26 @@ namespace Tests
             Assert.True(Scene.FramesUntil(() => !Keyboard.activeSelf));
         }
 
+        // The keyboard's pin button pins it, so it stays out when layout mode is left; a second
+        // press unpins it, and leaving layout mode hides it again.
+        [Fact]
+        public void PinButtonKeepsKeyboardOutOfLayoutMode()
+        {
+            using var client = new ApiClient(Scene, "keys-pin");
+            bool wasInLayoutMode = Overlay_Manager.Instance.editMode;
+            Button pin = Keyboard.GetComponentInChildren<PinWindowButton>(true).GetComponent<Button>();
+            foreach (bool pinned in new[] { true, false })
+            {
+                Scene.SetLayoutMode(true);
+                client.ShowKeyboard(true);
+                pin.onClick.Invoke();
+                Scene.SetLayoutMode(false);
+                Scene.Frames(30);
+                Assert.Equal(pinned, Keyboard.activeSelf);
+            }
+            Scene.SetLayoutMode(wasInLayoutMode);
+        }
+
         // A sticky key goes down and comes up after the next key; a double tap locks it down past
         // the next key until it is tapped again.
         [Fact]
