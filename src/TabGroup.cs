@@ -56,11 +56,11 @@ public class TabGroup : MonoBehaviour
         // Runs only on the first enable; later enables refresh the lists but keep the current tab.
         if (!Initialized)
         {
-            foreach(TabPage pages1 in  pages)
+            foreach(TabPage page in pages)
             {
                 // Activates every page first so each one gets its inactive styling and position in
                 // the pass below.
-                pages1.gameObject.SetActive(true);
+                page.gameObject.SetActive(true);
             }
             // Always opens page 0 at first; this also goes through DetermineOpenTabs and so can
             // show the window-settings root.
@@ -116,10 +116,10 @@ public class TabGroup : MonoBehaviour
     /// </summary>
     private void DetermineOpenTabs(int index)
     {
-        if ((bool)Overlay_Manager.Instance)
+        if (Overlay_Manager.Instance)
         {
             var RootObject = Overlay_Manager.Instance.WindowSettingsConfigurerRootObject;
-            bool hasTabIndexChanged = ActiveTab == index;
+            bool isSameTab = ActiveTab == index;
             bool IsAlreadyOpen = Overlay_Manager.Instance.WindowSettingsConfigurerRootObject.activeSelf;
 
             if (!RootObject.activeSelf)
@@ -128,7 +128,7 @@ public class TabGroup : MonoBehaviour
             }
 
             // if windows settings are open and pressing on the same tab again disable it
-            else if(RootObject.activeSelf && hasTabIndexChanged )
+            else if(RootObject.activeSelf && isSameTab)
             {
                 RootObject.GetComponent<OVR_SpawnDespawnOverlay>().SetOnDisable();
             }
