@@ -38,7 +38,7 @@ public class BeeHandler : MonoBehaviour
     /// In Start these values are copied into the offsets and become intervals. From then on the
     /// fields hold Time.time deadlines.
     /// </summary>
-    float AnimationUpdateRate = 0.01f;
+    float AnimationFrameTimer = 0.01f;
     float DirectionPickTimer = 1f;
     float TargetPickTimer = 5f;
 
@@ -60,7 +60,7 @@ public class BeeHandler : MonoBehaviour
         Frames[1] = BeeWingsOut;
         Frames[2] = BeeWingsOutApex;
         Frames[3] = BeeWingsOut;
-        AnimationRateOffset = AnimationUpdateRate;
+        AnimationRateOffset = AnimationFrameTimer;
         DirectionPickOffset = DirectionPickTimer;
         TargetPickOffset = TargetPickTimer;
     }
@@ -81,9 +81,9 @@ public class BeeHandler : MonoBehaviour
             DetermineTarget();
         }
 
-        if (Time.time >= AnimationUpdateRate)
+        if (Time.time >= AnimationFrameTimer)
         {
-            AnimationUpdateRate = Time.time + (AnimationRateOffset);
+            AnimationFrameTimer = Time.time + AnimationRateOffset;
 
             if (IsMoving)
             {
