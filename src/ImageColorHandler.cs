@@ -19,8 +19,7 @@ public class ImageColorHandler
         // When asyncReadback is set, this returns black without reading the texture.
         if (asyncReadback)
         {
-            Color color = Color.black;
-            return color;
+            return Color.black;
         }
         else
         {
