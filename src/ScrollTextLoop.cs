@@ -57,9 +57,8 @@ public class ScrollTextLoop : MonoBehaviour
     /// </summary>
     private float GetNormalizedScrollTime()
     {
-       float contRect = _ScrollRect.content.rect.width / _ScrollRect.viewport.rect.width;
-       float normalizedTime = ScrollTime * contRect;
-       return normalizedTime;
+        float widthRatio = _ScrollRect.content.rect.width / _ScrollRect.viewport.rect.width;
+        return ScrollTime * widthRatio;
     }
 
     private IEnumerator Wait(int value)
