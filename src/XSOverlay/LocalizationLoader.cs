@@ -152,11 +152,11 @@ namespace XSOverlay
         {
             string DISPLAY_NAME_KEY = "DisplayName";
             // Reads ui.json inside the folder; a folder without one makes this throw.
-            Dictionary<string, string> LocalizedDictionary = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(file + "/ui.json"));
+            Dictionary<string, string> languageDictionary = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(file + "/ui.json"));
 
-            if (LocalizedDictionary.ContainsKey(DISPLAY_NAME_KEY))
+            if (languageDictionary.ContainsKey(DISPLAY_NAME_KEY))
             {
-                return LocalizedDictionary[DISPLAY_NAME_KEY];
+                return languageDictionary[DISPLAY_NAME_KEY];
             }
 
             return null;
