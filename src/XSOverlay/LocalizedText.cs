@@ -92,7 +92,7 @@ namespace XSOverlay
             {
                 if (LocalizationLoader.Instance.LocalizedDictionary.TryGetValue(stringID, out string value))
                 { 
-                    TMPText.text = LocalizationLoader.Instance.LocalizedDictionary[stringID];
+                    TMPText.text = value;
                 }
                 else
                 {
@@ -106,7 +106,7 @@ namespace XSOverlay
             {
                 if (LocalizationLoader.Instance.LocalizedDictionary.TryGetValue(stringID, out string value))
                 {
-                    text.text = LocalizationLoader.Instance.LocalizedDictionary[stringID];
+                    text.text = value;
                 }
                 else
                 {
