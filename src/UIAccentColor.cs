@@ -26,7 +26,7 @@ public class UIAccentColor : MonoBehaviour
         // Inspector.
         if (!OverrideColor)
         {
-            // Reads the saved settings colour once at once, then subscribes for later changes; the
+            // Reads the saved settings colour at once, then subscribes for later changes; the
             // colour update is subscribed before the button update so AccentColor is current
             // before it is applied.
             UpdateAccentColor(Color.black, false);
@@ -69,19 +69,19 @@ public class UIAccentColor : MonoBehaviour
         if (GetComponent<Button>() != null) 
         {
             // Set Selected Color
-            ColorBlock _selectedcolor = GetComponent<Button>().colors;
-            _selectedcolor.highlightedColor = AccentColor;
-            _selectedcolor.selectedColor = AccentColor;
-            GetComponent<Button>().colors = _selectedcolor;
+            ColorBlock colorBlock = GetComponent<Button>().colors;
+            colorBlock.highlightedColor = AccentColor;
+            colorBlock.selectedColor = AccentColor;
+            GetComponent<Button>().colors = colorBlock;
         }
 
         // Set Dropdown Colors
         if (GetComponent<TMP_Dropdown>() != null && GetComponent<Button>() == null)
         {
-            ColorBlock _selectedcolor = GetComponent<TMP_Dropdown>().colors;
-            _selectedcolor.highlightedColor = AccentColor;
-            _selectedcolor.selectedColor = AccentColor;
-            GetComponent<TMP_Dropdown>().colors = _selectedcolor;
+            ColorBlock colorBlock = GetComponent<TMP_Dropdown>().colors;
+            colorBlock.highlightedColor = AccentColor;
+            colorBlock.selectedColor = AccentColor;
+            GetComponent<TMP_Dropdown>().colors = colorBlock;
         }
 
         // Set UI Colors
