@@ -55,9 +55,9 @@ public class Tooltip : MonoBehaviour
         HideTooltip();
     }
 
-    private void OnSetTooltipParent(Unity_Overlay obj)
+    private void OnSetTooltipParent(Unity_Overlay parent)
     {
-        TooltipParent = obj;
+        TooltipParent = parent;
     }
 
     public void OnChangeTooltipVisibility(bool show)
