@@ -20,8 +20,8 @@ public class UI_RescaleCameraToCanvas : MonoBehaviour
 
         // Corners 0 and 1 are bottom-left and top-left, so this is the canvas height. The
         // orthographic size is half the height.
-        var distance = Vector3.Distance(bounds[0], bounds[1]);
+        var height = Vector3.Distance(bounds[0], bounds[1]);
 
-        _Camera.orthographicSize = distance / 2;
+        _Camera.orthographicSize = height / 2;
     }
 }
