@@ -132,7 +132,7 @@ namespace XSOverlay
             XSTools.log("\n\n--- END SYSTEM SPECS ---\n\n");
         }
 
-        bool IsSaveFile(string path)
+        bool FolderExists(string path)
         {
             return System.IO.Directory.Exists(path);
         }
@@ -148,7 +148,7 @@ namespace XSOverlay
                 // Runs first so the wrist pose the user currently sees goes into the file; a pose
                 // that is too far from the default point is left out.
                 StoreWristOffsets();
-                if (!IsSaveFile(SaveDataPath))
+                if (!FolderExists(SaveDataPath))
                 {
                     Directory.CreateDirectory(SaveDataPath);
                 }
@@ -268,7 +268,7 @@ namespace XSOverlay
         {
             var etcFolder = Application.dataPath + "/StreamingAssets/Etc/";
             
-            if (!IsSaveFile(etcFolder))
+            if (!FolderExists(etcFolder))
             {
                 XSTools.log("No folder for Etc files found, creating it at " + etcFolder);
                 Directory.CreateDirectory(etcFolder);
@@ -542,7 +542,7 @@ namespace XSOverlay
                     Settings.ContinentalTimeFormat = bool.Parse(finalvalue);
                     break;
                 case "DateFormat":
-                    Settings.DateFormat = int.Parse((finalvalue));
+                    Settings.DateFormat = int.Parse(finalvalue);
                     break;
                 case "AlwaysShowDetailedInformation":
                     Settings.AlwaysShowDetailedInformation = bool.Parse(finalvalue);
@@ -772,8 +772,7 @@ namespace XSOverlay
         {
             if (overlay == SVR_WristOverlay)
             {
-                if(grabbed) { }
-                else
+                if (!grabbed)
                 {
                     SaveSettings();
                 }
@@ -867,8 +866,7 @@ namespace XSOverlay
             //Valve, provide a better API pls. 
             var baseKey = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Wow6432Node\\Valve\\Steam";
 
-            var InstallPath = Registry.GetValue(baseKey, "InstallPath", null) as string;
-            return InstallPath;
+            return Registry.GetValue(baseKey, "InstallPath", null) as string;
         }
 
         /// <summary>
@@ -877,11 +875,10 @@ namespace XSOverlay
         /// </summary>
         public string GetSteamVRSettings()
         {
-            var InstallPath = GetSteamInstallPath();
-            if (!String.IsNullOrEmpty(InstallPath))
+            var installPath = GetSteamInstallPath();
+            if (!String.IsNullOrEmpty(installPath))
             {
-                var steamvrSettings = File.ReadAllText(InstallPath + "/config/steamvr.vrsettings");
-                return steamvrSettings;
+                return File.ReadAllText(installPath + "/config/steamvr.vrsettings");
             }
 
             return null;
@@ -992,34 +989,26 @@ namespace XSOverlay
         /// </summary>
         string FilePath()
         {
-            string path;
             if (!Application.isEditor)
             {
-                path = SaveDataPath + "/overlaySettings.json";
-                return path;
+                return SaveDataPath + "/overlaySettings.json";
             }
             else
             {
-                path = SaveDataPath + "/overlaySettingsEditorClient.json";
+                return SaveDataPath + "/overlaySettingsEditorClient.json";
             }
-
-            return path;
         }
 
         string OldFilePath()
         {
-            string path;
             if (!Application.isEditor)
             {
-                path = SaveDataPath + "/overlaySettings.xs";
-                return path;
+                return SaveDataPath + "/overlaySettings.xs";
             }
             else
             {
-                path = SaveDataPath + "/overlaySettingsEditorClient.xs";
+                return SaveDataPath + "/overlaySettingsEditorClient.xs";
             }
-
-            return path;
         }
 
         void SendSessionQuitAnalytics()
