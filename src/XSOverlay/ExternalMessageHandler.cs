@@ -49,7 +49,7 @@ namespace XSOverlay
 			// The queue is created before the listener thread starts, so an early message has a list to join.
 			NotificationQueue = new List<NotificationObject>();
 			// The listener thread starts after LoadConfig because it binds Config.UdpPort.
-			UDPListener = new Thread(ParseMesssages);
+			UDPListener = new Thread(ReceiveMessages);
 			UDPListener.Name = "XSOverlay UDP Thread";
 			UDPListener.Start();
 
@@ -99,7 +99,7 @@ namespace XSOverlay
 			}
 	    }
 
-	    private void ParseMesssages()
+	    private void ReceiveMessages()
 	    {
 			XSTools.log("UDP Listener Initialized!");
 			// Receive blocks, so this thread only ends when quit closes the socket.
@@ -174,7 +174,6 @@ namespace XSOverlay
 
 	    void SendDeviceOSCEvents()
 	    {
-			var instance = DeviceManager.Instance;
 			// Battery readings are divided by 100 and clamped, so 85 is sent as 0.85 and anything
 			// over 100 as 1.
 			OscClient.Send(Config.OscOutputPath + "leftControllerBattery", Mathf.Clamp01(DeviceManager.Instance.GetLeftControllerBattery() / 100f));
