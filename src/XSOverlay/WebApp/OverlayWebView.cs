@@ -32,7 +32,7 @@ namespace XSOverlay.WebApp
         private string CachedLoadString = default;
 
         /// <summary>
-        /// Before ParseURL has built a path for a built-in page, this falls back to URL.
+        /// Before BuildURL has built a path for a built-in page, this falls back to URL.
         /// </summary>
         public string LoadedURL { get 
             {
@@ -42,7 +42,7 @@ namespace XSOverlay.WebApp
                     return URL;
     } }
 
-    private string ParseURL()
+    private string BuildURL()
         {
             if (UserInterfaceSelection == UserInterfacePaths.URL) return URL;
             string dir = System.Enum.GetName(typeof(UserInterfacePaths), UserInterfaceSelection);
@@ -75,8 +75,8 @@ namespace XSOverlay.WebApp
             _overlay.SyncUpdateRateToHMDRefreshRate = SyncOverlayFramerateToHmd;
             _webView.LogConsoleMessages = enableLogging;
 			_webView.RemoteDebuggingEnabled = enableDebugging;
-            _webView.WebView.LoadUrl(ParseURL());
-            (_webView.GetComponentInChildren<Collider>()).gameObject.SetActive(false);
+            _webView.WebView.LoadUrl(BuildURL());
+            _webView.GetComponentInChildren<Collider>().gameObject.SetActive(false);
 
             // These are static events, removed in OnDestroy. The handlers filter for this
             // instance, because every webview receives every broadcast.
@@ -142,8 +142,7 @@ namespace XSOverlay.WebApp
 
         public void UpdateResolution(Resolution resolution)
         {
-            var currentWidth = Width;
-            var currentHeight = Height;
+            var previousWidth = Width;
 
             Width = resolution.width;
             Height = resolution.height;
@@ -154,9 +153,7 @@ namespace XSOverlay.WebApp
             // Only width is rescaled in meters, by the ratio of new to old pixel width. For
             // example, going from 1000 to 2000 doubles widthInMeters. The height in meters follows
             // from the overlay's aspect.
-            float wChange = Width / currentWidth;
-
-            _overlay.widthInMeters *= wChange;
+            _overlay.widthInMeters *= Width / previousWidth;
 
             _webView.Resize(Width / (pixelDensity * 1300), Height / (pixelDensity * 1300));
 
