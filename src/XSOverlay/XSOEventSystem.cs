@@ -200,7 +200,7 @@ namespace XSOverlay
         /// run has no instance to use.
         /// </summary>
         public void Awake() {
-            if (!(XSOEventSystem.Current == null))
+            if (XSOEventSystem.Current != null)
             {
                 Destroy(this);
                 return;

@@ -63,7 +63,7 @@ namespace XSOverlay
         /// </summary>
         public static int LayermaskToInt(LayerMask layerMask) {
             int result = 0;
-            int val = (int)layerMask.value;
+            int val = layerMask.value;
 
             while (val > 0) {
                 val >>= 1;

@@ -135,7 +135,7 @@ namespace XSOverlay.Websockets.API
             Commands.Add("UnsubscribeToEvents", (sender, jsonData, data) => { OnUnsubscribeFromEvents(sender, jsonData, data); });
 
             //Runtime Performance
-            Commands.Add("RequestRuntimePerformance", (sender, jsonData, data) => { OnRequestRuntimePerformance(sender, (string)null); });
+            Commands.Add("RequestRuntimePerformance", (sender, jsonData, data) => { OnRequestRuntimePerformance(sender, null); });
 
             Commands.Add("RequestOverlayIDs", (sender, jsonData, data) => { OnRequestOverlayIDs(sender, jsonData, data); });
 
@@ -205,7 +205,7 @@ namespace XSOverlay.Websockets.API
         private void OnPlayDeviceHaptics(string sender, string jsonData, string data)
         {
             HapticsObject hapticsObject = JsonConvert.DeserializeObject<HapticsObject>(jsonData);
-            ushort pulseDuration = ((ushort)hapticsObject.duration);
+            ushort pulseDuration = (ushort)hapticsObject.duration;
             switch (hapticsObject.deviceId.ToLower())
             {
                 case "leftcontroller":
@@ -632,8 +632,7 @@ namespace XSOverlay.Websockets.API
         private void OnRequestSetSetting(string sender, string jsonData, string rawData)
         {
             RequestSetSettingObject data = JsonConvert.DeserializeObject<RequestSetSettingObject>(jsonData);
-            bool fullUpdate = data.fullUpdate;
-            XSettingsManager.Instance.SetSetting(data.internalName, data.value, rawData, fullUpdate);
+            XSettingsManager.Instance.SetSetting(data.internalName, data.value, rawData, data.fullUpdate);
         }
 
         private async void OnRequestSteamProfilePicture(string sender, SteamId id, string size)
