@@ -22,19 +22,19 @@ public class PopulateAppList : MonoBehaviour
         Applications = new List<PluginApp>();
 
         ApplicationList = Directory.GetDirectories(PathToApps);
-        foreach (string s in ApplicationList)
+        foreach (string appFolder in ApplicationList)
         {
             GameObject obj = Instantiate(ApplicationPrefab);
             obj.transform.SetParent(ApplicationContainer.transform);
             obj.transform.localScale = Vector3.one;
             // Each tile takes its parent's world rotation so it lies in the panel's plane.
             obj.transform.rotation = obj.transform.parent.rotation;
-            PluginApp appInfo = obj.gameObject.GetComponent<PluginApp>();
+            PluginApp app = obj.GetComponent<PluginApp>();
             // Only instances carrying PluginApp are tracked and built.
-            if (appInfo != null)
+            if (app != null)
             {
-                Applications.Add(appInfo);
-                appInfo.ConstructApp(s);
+                Applications.Add(app);
+                app.ConstructApp(appFolder);
             }
         }
     }

@@ -65,8 +65,8 @@ namespace XSOverlay
             for (int i = 0; i < KeyboardSoundPacksNames.Length; i++)
             {
                 // Splits on both separators, as a returned path may use '\' before the pack folder.
-                var name = KeyboardSoundPacksPaths[i].Split('/', '\\');
-                KeyboardSoundPacksNames[i] = name[name.Length - 1];
+                var pathParts = KeyboardSoundPacksPaths[i].Split('/', '\\');
+                KeyboardSoundPacksNames[i] = pathParts[pathParts.Length - 1];
             }
         }
 
