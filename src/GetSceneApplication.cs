@@ -118,18 +118,18 @@ public class GetSceneApplication : MonoBehaviour
                 {
                     // The ANSI length excludes the terminator, so the buffer passed below is one
                     // longer; a 9-character title reads with nMaxCount 10.
-                    int lenght = GetWindowTextLengthA(hWnd);  // get lenght of the char array to store the characters from the windowtitle into a StringBuilder
-                    StringBuilder windowTitle = new StringBuilder(lenght);  // new StringBuilder based on its length
-                    GetWindowTextA(hWnd, windowTitle, lenght + 1); // get windowtitle from title bar
+                    int length = GetWindowTextLengthA(hWnd);  // get length of the char array to store the characters from the windowtitle into a StringBuilder
+                    StringBuilder windowTitle = new StringBuilder(length);  // new StringBuilder based on its length
+                    GetWindowTextA(hWnd, windowTitle, length + 1); // get windowtitle from title bar
 
                     correcthWnd = hWnd; // get window handle for this window
 
-                    string tempString = windowTitle.ToString(); // get our title as a string from stringbuilder
+                    string title = windowTitle.ToString(); // get our title as a string from stringbuilder
                     // Logging and analytics fire only when the title really changes, not on every
                     // pid switch.
-                    if (RunningApplicationName != tempString) // check if it differs from our current runningapplication cached
+                    if (RunningApplicationName != title) // check if it differs from our current runningapplication cached
                     {
-                        RunningApplicationName = tempString; // set new running application name as our id is different to our previous one.
+                        RunningApplicationName = title; // set new running application name as our id is different to our previous one.
                         
                         XSTools.log("Currently Running Application in SteamVR: " + RunningApplicationName);
                         XSOEventSystem.Current.EventAnalytics(new Dictionary<string, object>() { ["Application"] = RunningApplicationName }, false);
