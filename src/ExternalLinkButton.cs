@@ -36,29 +36,29 @@ public class ExternalLinkButton : MonoBehaviour
     {
         string url = "";
 
-        var debugText = "";
+        var notificationTitle = "";
 
         switch (LinkToOpen)
         {
             case _Link.Discord:
                 url = "https://chat.example/invite/overlay";
-                debugText = "Discord Link opened in Desktop Browser!";
+                notificationTitle = "Discord Link opened in Desktop Browser!";
                 break;
             case _Link.Twitter:
                 url = "https://social.example/overlaydev";
-                debugText = "Twitter Link opened in Desktop Browser!";
+                notificationTitle = "Twitter Link opened in Desktop Browser!";
                 break;
             case _Link.Github:
                 url = "https://code.example/overlaydev/overlay-issue-tracker/issues/new/choose";
-                debugText = "Github Link opened in Desktop Browser!";
+                notificationTitle = "Github Link opened in Desktop Browser!";
                 break;
             case _Link.SteamCommunity:
                 url = "https://community.example/app/overlay/discussions/";
-                debugText = "Steam Community opened in Desktop Browser!";
+                notificationTitle = "Steam Community opened in Desktop Browser!";
                 break;
             case _Link.Documentation:
                 url = "https://docs.example/overlay/#/";
-                debugText = "Documentation opened in Desktop Browser!";
+                notificationTitle = "Documentation opened in Desktop Browser!";
                 break;
         }
 
@@ -69,7 +69,7 @@ public class ExternalLinkButton : MonoBehaviour
         NotificationObject msg = new NotificationObject();
 
         msg.messageType = 1;
-        msg.title = debugText;
+        msg.title = notificationTitle;
         msg.timeout = 5;
         msg.sourceApp = "XSOverlay Help Button";
         msg.audioPath = "default";

@@ -32,8 +32,6 @@ public class SettingsButton : MonoBehaviour
         var RootObject = Overlay_Manager.Instance.WindowSettingsConfigurerRootObject;
         bool IsTabTheSame = _TabGroup.ActiveTabIndex == ThisTabIndex;
 
-        bool IsAlreadyOpen = Overlay_Manager.Instance.WindowSettingsConfigurerRootObject.activeSelf;
-
         if (!RootObject.activeSelf)
         {
             RootObject.SetActive(true);

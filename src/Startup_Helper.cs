@@ -29,17 +29,17 @@ public class Startup_Helper : MonoBehaviour
             return;
 
         var playspaceHead = Overlay_Manager.Instance.head;
-        var WristPosition = WristOverlay.transform.position;
+        var wristPosition = WristOverlay.transform.position;
         // Uses the wrist's world-space impostor when present, as that is where the wrist is
         // actually drawn.
         if (WristOverlay.WorldSpaceSceneImpostor != null)
         {
-            WristPosition = WristOverlay.WorldSpaceSceneImpostor.transform.position;
+            wristPosition = WristOverlay.WorldSpaceSceneImpostor.transform.position;
         }
 
         var currentPosition = transform.position;
 
-        var distance = Vector3.Distance(currentPosition, WristPosition);
+        var distance = Vector3.Distance(currentPosition, wristPosition);
 
         if (!Initialized)
         {
@@ -49,7 +49,7 @@ public class Startup_Helper : MonoBehaviour
         }
         else if (!IsAtWrist)
         {
-            transform.position = Vector3.Lerp(currentPosition, WristPosition, Time.deltaTime * 8.0f);
+            transform.position = Vector3.Lerp(currentPosition, wristPosition, Time.deltaTime * 8.0f);
             Overlay.widthInMeters = Mathf.Lerp(Overlay.widthInMeters, 0.02f, Time.deltaTime * 8.0f);
         }
 

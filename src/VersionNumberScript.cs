@@ -2,17 +2,17 @@ using UnityEngine;
 
 public class VersionNumberScript : MonoBehaviour
 {
-    private UnityEngine.UI.Text VersionNumber;
+    private UnityEngine.UI.Text versionText;
 
     /// <summary>
     /// Shows Application.version only when a Text component sits on the same object.
     /// </summary>
     private void Start()
     {
-        VersionNumber = GetComponent<UnityEngine.UI.Text>();
-        if (VersionNumber != null)
+        versionText = GetComponent<UnityEngine.UI.Text>();
+        if (versionText != null)
         {
-            VersionNumber.text = Application.version;
+            versionText.text = Application.version;
         }
     }
 }
