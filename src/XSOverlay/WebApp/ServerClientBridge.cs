@@ -105,23 +105,22 @@ namespace XSOverlay.WebApp
             {
                 XSTools.ExecuteOnMainThread(() =>
                 {
-                    ApiObject dataBuffer = JsonConvert.DeserializeObject<ApiObject>(e.Data);
-                    ParseServerMessage(dataBuffer);
+                    ParseServerMessage(JsonConvert.DeserializeObject<ApiObject>(e.Data));
                 });
             };
             Client.Connect();
         }
 
-        public void ParseServerMessage(ApiObject dataBuffer)
+        public void ParseServerMessage(ApiObject message)
         {
-            string sender = dataBuffer.sender;
-            string command = dataBuffer.command;
-            string json = dataBuffer.jsonData;
-            string raw = dataBuffer.rawData;
-            CommandLevel commandLevel = dataBuffer.commandLevel;
+            string sender = message.sender;
+            string command = message.command;
+            string json = message.jsonData;
+            string raw = message.rawData;
+            CommandLevel commandLevel = message.commandLevel;
 
             /* Prevent WindowToolbar/GlobalToolbar from receiving commands (only they get sent to) */
-            if(dataBuffer.target.ToLower() == "xsoverlay")
+            if(message.target.ToLower() == "xsoverlay")
             {
                 switch (commandLevel)
                 {

@@ -102,20 +102,20 @@ namespace XSOverlay.WebApp
             WebSocket ws = Context.WebSocket;
             string clientName = Context.QueryString["client"];
             string data = e.IsBinary ? Encoding.UTF8.GetString(e.RawData) : e.Data;
-            ApiObject dataBuffer = JsonConvert.DeserializeObject<ApiObject>(data);
+            ApiObject message = JsonConvert.DeserializeObject<ApiObject>(data);
 
             XSTools.ExecuteOnMainThread(() =>
             {
                 /* We need to set the command level svaed for the current websocket as the data is already built (only one serialization call needed this way) */
-                dataBuffer.commandLevel = WebsocketCommandLevelMap[ws];
+                message.commandLevel = WebsocketCommandLevelMap[ws];
 
-                data = JsonConvert.SerializeObject(dataBuffer);
+                data = JsonConvert.SerializeObject(message);
 
-                bool isAppClient = ServerClientBridge.Instance.Api.AppClients.ContainsKey(dataBuffer.target);
-                bool isSystemClient = ServerClientBridge.Instance.Api.SystemClients.ContainsKey(dataBuffer.target);
-                bool isTargetedAtXSOverlay = dataBuffer.target.ToLower().Equals("xsoverlay");
-                bool isTargetedAtSystemUI = dataBuffer.target.ToLower().Equals("systemui");
-                bool isTargetedAtAll = dataBuffer.target.ToLower().Equals("all");
+                bool isAppClient = ServerClientBridge.Instance.Api.AppClients.ContainsKey(message.target);
+                bool isSystemClient = ServerClientBridge.Instance.Api.SystemClients.ContainsKey(message.target);
+                bool isTargetedAtXSOverlay = message.target.ToLower().Equals("xsoverlay");
+                bool isTargetedAtSystemUI = message.target.ToLower().Equals("systemui");
+                bool isTargetedAtAll = message.target.ToLower().Equals("all");
 
                 /* Handle targetted messages */
                 if (isTargetedAtXSOverlay)
@@ -159,21 +159,21 @@ namespace XSOverlay.WebApp
                 }
                 else if (isSystemClient)
                 {
-                    foreach (WebSocket websocket in ServerClientBridge.Instance.Api.SystemClients[dataBuffer.target])
+                    foreach (WebSocket websocket in ServerClientBridge.Instance.Api.SystemClients[message.target])
                     {
                         SendDataToTargetWebsocketClient(websocket, data);
                     }
                 }
                 else if (isAppClient)
                 {
-                    foreach (WebSocket websocket in ServerClientBridge.Instance.Api.AppClients[dataBuffer.target])
+                    foreach (WebSocket websocket in ServerClientBridge.Instance.Api.AppClients[message.target])
                     {
                         SendDataToTargetWebsocketClient(websocket, data);
                     }
                 }
                 else
                 {
-                    Log($"Websocket target {dataBuffer.target} does not exist!", true);
+                    Log($"Websocket target {message.target} does not exist!", true);
                 }
             });
         }
