@@ -108,10 +108,10 @@ namespace XSOverlay
 
 			while (true)
 			{
-				byte[] array;
+				byte[] datagram;
 				try
 				{
-					array = client.Receive(ref endpoint);
+					datagram = client.Receive(ref endpoint);
 				}
 				catch (Exception)
 				{
@@ -119,14 +119,14 @@ namespace XSOverlay
 				}
 
 				// Empty datagrams are skipped before parsing.
-				if (array.Length == 0)
+				if (datagram.Length == 0)
 				{
 					continue;
 				}
 
 				try
 				{
-					NotificationObject notificationMSG = JsonConvert.DeserializeObject<NotificationObject>(System.Text.Encoding.UTF8.GetString(array, 0, array.Length));
+					NotificationObject notificationMSG = JsonConvert.DeserializeObject<NotificationObject>(System.Text.Encoding.UTF8.GetString(datagram, 0, datagram.Length));
 
 					switch ((NotificationType)notificationMSG.messageType)
 					{
