@@ -49,7 +49,7 @@ namespace XSOverlay
 			// The queue is created before the listener thread starts, so an early message has a list to join.
 			NotificationQueue = new List<NotificationObject>();
 			// The listener thread starts after LoadConfig because it binds Config.UdpPort.
-			UDPListener = new Thread(ParseMesssages);
+			UDPListener = new Thread(ReceiveMessages);
 			UDPListener.Name = "XSOverlay UDP Thread";
 			UDPListener.Start();
 
@@ -99,7 +99,7 @@ namespace XSOverlay
 			}
 	    }
 
-	    private void ParseMesssages()
+	    private void ReceiveMessages()
 	    {
 			XSTools.log("UDP Listener Initialized!");
 			// Receive blocks, so this thread only ends when quit closes the socket.
@@ -108,10 +108,10 @@ namespace XSOverlay
 
 			while (true)
 			{
-				byte[] array;
+				byte[] datagram;
 				try
 				{
-					array = client.Receive(ref endpoint);
+					datagram = client.Receive(ref endpoint);
 				}
 				catch (Exception)
 				{
@@ -119,14 +119,14 @@ namespace XSOverlay
 				}
 
 				// Empty datagrams are skipped before parsing.
-				if (array.Length == 0)
+				if (datagram.Length == 0)
 				{
 					continue;
 				}
 
 				try
 				{
-					NotificationObject notificationMSG = JsonConvert.DeserializeObject<NotificationObject>(System.Text.Encoding.UTF8.GetString(array, 0, array.Length));
+					NotificationObject notificationMSG = JsonConvert.DeserializeObject<NotificationObject>(System.Text.Encoding.UTF8.GetString(datagram, 0, datagram.Length));
 
 					switch ((NotificationType)notificationMSG.messageType)
 					{
@@ -174,7 +174,6 @@ namespace XSOverlay
 
 	    void SendDeviceOSCEvents()
 	    {
-			var instance = DeviceManager.Instance;
 			// Battery readings are divided by 100 and clamped, so 85 is sent as 0.85 and anything
 			// over 100 as 1.
 			OscClient.Send(Config.OscOutputPath + "leftControllerBattery", Mathf.Clamp01(DeviceManager.Instance.GetLeftControllerBattery() / 100f));
