@@ -334,15 +334,13 @@ public class KeyboardKey : MonoBehaviour
 
     private void UpdateKeyTextPreview(bool isShiftHeld, bool isCapsLock, bool isAltGrHeld, bool forceUpdate)
     {
-        // These are true when the stored state already equals the incoming state, so true means
-        // nothing needs to move.
-        var isShiftBeingChanged = (IsShifted == isShiftHeld);
-        var isAltBeingChanged = (IsAlted == isAltGrHeld);
+        var isShiftUnchanged = (IsShifted == isShiftHeld);
+        var isAltUnchanged = (IsAlted == isAltGrHeld);
 
         // Keys with a fixed Label never re-layout their corner texts. Other keys skip the work
         // only when the stored shift and AltGr state already match the inputs, no force was asked
         // for, and one layout pass has already run.
-        if (isShiftBeingChanged && isAltBeingChanged && !forceUpdate && Initialized || !string.IsNullOrEmpty(Label))
+        if (isShiftUnchanged && isAltUnchanged && !forceUpdate && Initialized || !string.IsNullOrEmpty(Label))
         {
             return;
         }
@@ -351,11 +349,11 @@ public class KeyboardKey : MonoBehaviour
         {
             if (KeyboardLoader.Instance.CurrentKeyboardLayoutName.ToLower() == "korean")
             {
-                // Table 1 is used when Shift is held without Caps Lock, and table 0 otherwise.
-                // Only Key[0] is looked up.
-                if (KeyboardLookupTables.GetLookupTable((KeyboardLookupTables.Tables)(isShiftHeld && !isCapsLock ? 1 : 0)).ContainsKey(Key[0]))
+                // The shifted table is used when Shift is held without Caps Lock, and the plain
+                // one otherwise. Only Key[0] is looked up.
+                if (KeyboardLookupTables.GetLookupTable(isShiftHeld && !isCapsLock ? KeyboardLookupTables.Tables.KoreanS : KeyboardLookupTables.Tables.Korean).ContainsKey(Key[0]))
                 {
-                    SecondaryText.text = KeyboardLookupTables.GetLookupTable((KeyboardLookupTables.Tables)(isShiftHeld && !isCapsLock ? 1 : 0))[Key[0]];
+                    SecondaryText.text = KeyboardLookupTables.GetLookupTable(isShiftHeld && !isCapsLock ? KeyboardLookupTables.Tables.KoreanS : KeyboardLookupTables.Tables.Korean)[Key[0]];
                 }
 
                 IsHangul = true;
