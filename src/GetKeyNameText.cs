@@ -27,7 +27,7 @@ public class GetKeyNameText : MonoBehaviour
         var keyName = new StringBuilder(260); // 260U is a win32 max characters for name length
         // Map type 0 turns the virtual key into a scan code. GetKeyNameTextW reads the scan code
         // from bits 16–23 of lParam, hence the shift.
-        GetKeyNameTextW(MapVirtualKeyW((uint)(int)Key, 0) << 16, keyName, 260);
+        GetKeyNameTextW(MapVirtualKeyW((uint)Key, 0) << 16, keyName, 260);
 
         // Now that we have the name, we can just apply it to the UIText
         UIText.text = keyName.ToString();
