@@ -163,31 +163,31 @@ namespace XSOverlay
             {
                 // Keys are read from global keyboard state, so bindings work even when the Unity
                 // window has no focus.
-                var a = sim.InputDeviceState;
+                var inputState = sim.InputDeviceState;
 
                 // Grab Input
-                if (a.IsKeyDown(Sim_GrabWindow))
+                if (inputState.IsKeyDown(Sim_GrabWindow))
                     Sim_GrabbingWindow = true;
                 else
                     Sim_GrabbingWindow = false;
 
                 // Push/ Pull
-                if (a.IsKeyDown(Sim_PullWindow))
+                if (inputState.IsKeyDown(Sim_PullWindow))
                     SimMode_PushWindow(-1);
 
-                if (a.IsKeyDown(Sim_PushWindow))
+                if (inputState.IsKeyDown(Sim_PushWindow))
                     SimMode_PushWindow(1);
 
                 // Scale
-                if (a.IsKeyDown(Sim_ScaleWindowDown))
+                if (inputState.IsKeyDown(Sim_ScaleWindowDown))
                     SimMode_ScaleWindow(-1);
 
-                if (a.IsKeyDown(Sim_ScaleWindowUp))
+                if (inputState.IsKeyDown(Sim_ScaleWindowUp))
                     SimMode_ScaleWindow(1);
 
 
                 // We don't have a source for interactions
-                if (a.IsKeyDown(Sim_Interact))
+                if (inputState.IsKeyDown(Sim_Interact))
                 {
                     // Edge-triggered: the click event fires once per key press, and the matching
                     // up event fires once on release, because Update polls the key every frame.
@@ -205,7 +205,7 @@ namespace XSOverlay
 
 
                 // Window Creation
-                if (a.IsKeyDown(Sim_CreateWindow))
+                if (inputState.IsKeyDown(Sim_CreateWindow))
                 {
                     // Latched like the interact key so holding the key creates one window, not one
                     // per frame.
