@@ -8,7 +8,7 @@ using UnityEngine;
 public class KeyboardInputHandler : MonoBehaviour
 {
     public WPMTracker WPMTracker = new WPMTracker();
-    WindowsInput.InputSimulator Input;
+    WindowsInput.InputSimulator Simulator;
     public static KeyboardInputHandler Instance;
 
     private List<KeyboardKey> CurrentlyDownStickyKeys = new List<KeyboardKey>();
@@ -17,7 +17,7 @@ public class KeyboardInputHandler : MonoBehaviour
     {
         // The last instance to start replaces the static Instance.
         Instance = this;
-        Input = XSOverlay.XInputManager.sim;
+        Simulator = XSOverlay.XInputManager.sim;
     }
 
     private void OnEnable()
@@ -44,7 +44,7 @@ public class KeyboardInputHandler : MonoBehaviour
             for (int i = 0; i < keyEventData.KeyCode.Count; i++)
             {
                 WindowsInput.Native.VirtualKeyCode KeyToSend = keyEventData.KeyCode[i];
-                Input.Keyboard.KeyPress(KeyToSend);
+                Simulator.Keyboard.KeyPress(KeyToSend);
 
                 // Only non-sticky presses are counted for typing speed.
                 WPMTracker.RegisterTypingSessionInteraction(KeyToSend);
@@ -60,7 +60,7 @@ public class KeyboardInputHandler : MonoBehaviour
             {
                 for (int i = 0; i < keyEventData.KeyCode.Count; i++)
                 {
-                    Input.Keyboard.KeyDown(keyEventData.KeyCode[i]);
+                    Simulator.Keyboard.KeyDown(keyEventData.KeyCode[i]);
                 }
 
                 keyEventData.Sender.LockKeyDown(true);
@@ -78,7 +78,7 @@ public class KeyboardInputHandler : MonoBehaviour
                 {
                     for (int i = 0; i < keyEventData.KeyCode.Count; i++)
                     {
-                        Input.Keyboard.KeyUp(keyEventData.KeyCode[i]);
+                        Simulator.Keyboard.KeyUp(keyEventData.KeyCode[i]);
                     }
 
                     keyEventData.Sender.LockKeyDown(false);
@@ -89,7 +89,7 @@ public class KeyboardInputHandler : MonoBehaviour
                 {
                     for (int i = 0; i < keyEventData.KeyCode.Count; i++)
                     {
-                        Input.Keyboard.KeyUp(keyEventData.KeyCode[i]);
+                        Simulator.Keyboard.KeyUp(keyEventData.KeyCode[i]);
                     }
 
                     // Keys flagged DoNotModifyStickyKeys go down and up without joining the
@@ -103,7 +103,7 @@ public class KeyboardInputHandler : MonoBehaviour
                 {
                     for (int i = 0; i < keyEventData.KeyCode.Count; i++)
                     {
-                        Input.Keyboard.KeyDown(keyEventData.KeyCode[i]);
+                        Simulator.Keyboard.KeyDown(keyEventData.KeyCode[i]);
                     }
                     
                     if (keyEventData.IsKeySticky && !keyEventData.IsKeyHoldLocked && !keyEventData.DoNotModifyStickyKeys)
