@@ -1118,16 +1118,16 @@ public class Raycaster : MonoBehaviour
                 // For 90 and 270 degrees the axes swap, so each coordinate is rescaled by the
                 // aspect ratio to stay inside the rect. Example: 1920x1080, NewUV (480, 270) at 90
                 // degrees gives x = -270*1.78+1920 = 1440 and y = -480*0.5625+1080 = 810.
-                float heightToWidth = (float)cursorRectSize.y / (float)cursorRectSize.x;
-                float widthToHeight = (float)cursorRectSize.x / (float)cursorRectSize.y;
+                float heightToWidth = cursorRectSize.y / cursorRectSize.x;
+                float widthToHeight = cursorRectSize.x / cursorRectSize.y;
 
                 FinalUV.x = (-NewUV.y * widthToHeight) + cursorRectSize.x;
                 FinalUV.y = (-NewUV.x * heightToWidth) + cursorRectSize.y;
             }
             else if (overlay.IsRotated270)
             {
-                float heightToWidth = (float)cursorRectSize.y / (float)cursorRectSize.x;
-                float widthToHeight = (float)cursorRectSize.x / (float)cursorRectSize.y;
+                float heightToWidth = cursorRectSize.y / cursorRectSize.x;
+                float widthToHeight = cursorRectSize.x / cursorRectSize.y;
                 
                 FinalUV.x = NewUV.y * widthToHeight;
                 FinalUV.y = NewUV.x * heightToWidth;
@@ -1634,14 +1634,14 @@ public class Raycaster : MonoBehaviour
 
         // A short ray, from 2 cm behind the cursor to 3 cm in front of it, is cast into the
         // captured window to find a desktop coordinate.
-        Vector3 RayDir = Trans.position + Trans.forward * 0.03f;
+        Vector3 RayEnd = Trans.position + Trans.forward * 0.03f;
         Vector3 RayStart = Trans.position - (Trans.forward * 0.02f);
-        Vector3 RayDiff = RayDir - RayStart;
+        Vector3 RayDiff = RayEnd - RayStart;
 
         Vector3 DirectionNormalized = RayDiff.normalized;
-        float DistanceNormalized = RayDiff.magnitude;
+        float RayLength = RayDiff.magnitude;
 
-        return UwcWindowTexture.RayCast(RayStart, DirectionNormalized, DistanceNormalized, DesktopCursorCastMask);
+        return UwcWindowTexture.RayCast(RayStart, DirectionNormalized, RayLength, DesktopCursorCastMask);
     }
     #region Click Logic
     private void OnClick(ClickActions clickActions)
@@ -2128,8 +2128,8 @@ public class Raycaster : MonoBehaviour
     {
         float DeadZone = 0.2f;
 
-        float Sign = InputDevice.NormalizedScrollAxis.y;
-        float Axis = Mathf.Abs(Sign);
+        float SignedAxis = InputDevice.NormalizedScrollAxis.y;
+        float Axis = Mathf.Abs(SignedAxis);
 
         // Stick values up to 0.2 count as dead zone.
         if (Axis <= DeadZone || ScrollClicksPerSecond <= 0f)
@@ -2154,12 +2154,12 @@ public class Raycaster : MonoBehaviour
 
             if (HoveringOverlay.IsDesktopOrWindowCapture)
             {
-                MouseOperations.Scroll((Sign > 0 ? 1 : -1) * Clicks, XInputManager.sim);
+                MouseOperations.Scroll((SignedAxis > 0 ? 1 : -1) * Clicks, XInputManager.sim);
             }
         }
         else if(HoveringOverlay.IsPluginApplication)
         {
-            float Delta = Sign * XSettingsManager.Instance.Settings.ScrollSpeed * Time.deltaTime;
+            float Delta = SignedAxis * XSettingsManager.Instance.Settings.ScrollSpeed * Time.deltaTime;
 
             HoveringOverlay.WebViewHandler.WebView.Scroll(new Vector2(0, -Delta), CursorUVNormalized);
         }
