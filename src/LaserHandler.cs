@@ -41,9 +41,8 @@ public class LaserHandler : MonoBehaviour
 
         // The laser is laid flat by a fixed 90 degree X rotation and shifted sideways by
         // LaserOffset.
-        float xRotation = 90f;
         Vector3 currentRotation = Vector3.zero;
-        currentRotation.x = xRotation;
+        currentRotation.x = 90f;
         transform.localRotation = Quaternion.Euler(currentRotation);
         transform.position = Vector3.zero - transform.right * LaserOffset;
     }
