@@ -395,8 +395,8 @@ public class KeyboardKey : MonoBehaviour
         // glyph.
         float ternaryResultingFontScale = IsHangul ? 40 : CornerTextFontScale;
 
-        Vector2 quarternaryResultingPos = isAltGrHeld ? MainTextPosition : AltTextPosition;
-        float quarternaryResultingFontScale = isAltGrHeld ? DisplayTextFontScale : CornerTextFontScale;
+        Vector2 quaternaryResultingPos = isAltGrHeld ? MainTextPosition : AltTextPosition;
+        float quaternaryResultingFontScale = isAltGrHeld ? DisplayTextFontScale : CornerTextFontScale;
 
         Color brightestColor = UIThemeHandler.Instance.T_DarkTone;
         Color midColor = UIThemeHandler.Instance.T_ConstrastingTone;
@@ -411,8 +411,8 @@ public class KeyboardKey : MonoBehaviour
         Color secondaryResultingColor = isShiftHeld && HasShiftText ? accentColor : brightestColor;
         secondaryResultingColor = isAltGrHeld && HasAltText ? brightestColor : secondaryResultingColor;
 
-        Color ternaryResultingColor = isAltGrHeld ? accentColor : brightestColor;
-        Color quarternaryResultingColor = IsHangul && HasSecondaryText ? midColor : brightestColor;
+        Color quaternaryResultingColor = isAltGrHeld ? accentColor : brightestColor;
+        Color ternaryResultingColor = IsHangul && HasSecondaryText ? midColor : brightestColor;
 
         MoveMainText = MainTextRect.DOAnchorPos(mainResultingPos, TransitionTime).SetEase(Ease.OutBack);
         ScaleMainText = DOTween.To(() => MainText.fontSize, (x) => MainText.fontSize = x, mainResultingFontScale, TransitionTime);
@@ -422,13 +422,13 @@ public class KeyboardKey : MonoBehaviour
         ScaleShiftText = DOTween.To(() => ShiftText.fontSize, (x) => ShiftText.fontSize = x, secondaryResultingFontScale, TransitionTime);
         ChangeShiftTextColor = DOTween.To(() => ShiftText.color, (x) => ShiftText.color = x, secondaryResultingColor, TransitionTime);
 
-        MoveAltText = AltTextRect.DOAnchorPos(quarternaryResultingPos, TransitionTime).SetEase(Ease.OutBack);
-        ScaleAltText = DOTween.To(() => AltText.fontSize, (x) => AltText.fontSize = x, quarternaryResultingFontScale, TransitionTime);
-        ChangeAltTextColor = DOTween.To(() => AltText.color, (x) => AltText.color = x, ternaryResultingColor, TransitionTime);
+        MoveAltText = AltTextRect.DOAnchorPos(quaternaryResultingPos, TransitionTime).SetEase(Ease.OutBack);
+        ScaleAltText = DOTween.To(() => AltText.fontSize, (x) => AltText.fontSize = x, quaternaryResultingFontScale, TransitionTime);
+        ChangeAltTextColor = DOTween.To(() => AltText.color, (x) => AltText.color = x, quaternaryResultingColor, TransitionTime);
 
         MoveSecondaryText = SecondaryTextRect.DOAnchorPos(ternaryResultingPos, TransitionTime).SetEase(Ease.OutBack);
         ScaleSecondaryText = DOTween.To(() => SecondaryText.fontSize, (x) => SecondaryText.fontSize = x, ternaryResultingFontScale, TransitionTime);
-        ChangeSecondaryTextColor = DOTween.To(() => SecondaryText.color, (x) => SecondaryText.color = x, quarternaryResultingColor, TransitionTime);
+        ChangeSecondaryTextColor = DOTween.To(() => SecondaryText.color, (x) => SecondaryText.color = x, ternaryResultingColor, TransitionTime);
 
         // The letter case follows Shift, and after the Caps Lock inversion above, it also follows
         // Caps Lock.
