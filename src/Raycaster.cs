@@ -711,7 +711,7 @@ public class Raycaster : MonoBehaviour
                 float dist = Vector3.Distance(transform.position, HeldOverlay.transform.position);
 
                 // Aim-at-target is used only for free windows more than 0.15 m from the hand.
-                bool beaimedat = !HeldOverlay.IsAttachedToDevice && XSettingsManager.Instance.Settings.AimAtTarget && dist > 0.15f;
+                bool aimAtTarget = !HeldOverlay.IsAttachedToDevice && XSettingsManager.Instance.Settings.AimAtTarget && dist > 0.15f;
                 
                 if(!HeldOverlay.IsAttachedToDevice)
                 {
@@ -719,7 +719,7 @@ public class Raycaster : MonoBehaviour
                     // lands straight on the target.
                     HeldOverlay.transform.position = Vector3.Slerp(HeldOverlay.transform.position, grabbedPos, Time.deltaTime * XSettingsManager.Instance.Settings.PositionDampening);
 
-                    WindowMovementManager.HandleWindowRollAndRotation(transform, RawRayPosition, transform.rotation, GrabbedRotation, GrabbedHandRotation, HeldOverlay.transform, HeldOverlay, beaimedat);
+                    WindowMovementManager.HandleWindowRollAndRotation(transform, RawRayPosition, transform.rotation, GrabbedRotation, GrabbedHandRotation, HeldOverlay.transform, HeldOverlay, aimAtTarget);
                 }
                 else
                 {
@@ -733,11 +733,11 @@ public class Raycaster : MonoBehaviour
                     // overlays are positioned relative to their device.
                     HeldOverlay.transform.position = HeldOverlay.WorldSpaceSceneImpostor.transform.localPosition;
 
-                    WindowMovementManager.HandleWindowRollAndRotation(transform, RawRayPosition, transform.rotation, GrabbedRotation, GrabbedHandRotation, HeldOverlay.WorldSpaceSceneImpostor.transform, HeldOverlay, beaimedat);
+                    WindowMovementManager.HandleWindowRollAndRotation(transform, RawRayPosition, transform.rotation, GrabbedRotation, GrabbedHandRotation, HeldOverlay.WorldSpaceSceneImpostor.transform, HeldOverlay, aimAtTarget);
                     HeldOverlay.transform.rotation = HeldOverlay.WorldSpaceSceneImpostor.transform.localRotation;
                 }
 
-                WindowMovementManager.DetermineIfOverlayShouldBeCurved(HapticDeviceNameString, HeldOverlay, beaimedat);
+                WindowMovementManager.DetermineIfOverlayShouldBeCurved(HapticDeviceNameString, HeldOverlay, aimAtTarget);
             }
         }
     }
@@ -1020,8 +1020,8 @@ public class Raycaster : MonoBehaviour
                 eOrigin = OVR_Pose_Handler.instance.trackingSpace
             };
 
-            Unity_Overlay Result = null;
-            float LastResult = Mathf.Infinity;
+            Unity_Overlay NearestOverlay = null;
+            float NearestDistance = Mathf.Infinity;
 
             if(Overlay_Manager.Instance != null)
             {
@@ -1055,11 +1055,11 @@ public class Raycaster : MonoBehaviour
                         // Keeps the nearest hit across all overlays. Because of <=, when two
                         // overlays hit at the same distance the later one in AllSceneOverlays
                         // wins.
-                        if (TemporarySteamVRRaycastResults.fDistance <= LastResult && ov_isIntersected)
+                        if (TemporarySteamVRRaycastResults.fDistance <= NearestDistance && ov_isIntersected)
                         {
                             results = TemporarySteamVRRaycastResults;
-                            Result = current;
-                            LastResult = TemporarySteamVRRaycastResults.fDistance;
+                            NearestOverlay = current;
+                            NearestDistance = TemporarySteamVRRaycastResults.fDistance;
                         }
                     }
                 }
@@ -1067,7 +1067,7 @@ public class Raycaster : MonoBehaviour
             
             // HoveringOverlay is reassigned on every raycast, so it is null whenever no overlay
             // was hit this frame.
-            HoveringOverlay = Result;
+            HoveringOverlay = NearestOverlay;
 
             if (HoveringOverlay != null)
             {
