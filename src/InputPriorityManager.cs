@@ -26,11 +26,11 @@ public class InputPriorityManager : MonoBehaviour
         XSOEventSystem.OnSwitchHoveringOverlay += OnSwitchHoveringOverlay;
     }
 
-    private void OnSwitchHoveringOverlay(Raycaster raycaster, Unity_Overlay ol)
+    private void OnSwitchHoveringOverlay(Raycaster raycaster, Unity_Overlay overlay)
     {
         // A null overlay means the raycaster left all overlays; the Contains checks keep each
         // raycaster listed at most once.
-        if(ol != null) {
+        if(overlay != null) {
             if (!Raycasters.Contains(raycaster))
             {
                 Raycasters.Add(raycaster);
