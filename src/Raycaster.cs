@@ -654,13 +654,13 @@ public class Raycaster : MonoBehaviour
 
                 // The offset from the ray hit point to the window origin is stored, so the window
                 // keeps its position relative to the ray instead of snapping its centre onto it.
-                Vector3 Pos = RawRayPosition + (RawRayDirection * GrabbedDistance);
-                Transform T = HeldOverlay.IsAttachedToDevice ? HeldOverlay.WorldSpaceSceneImpostor.transform : HeldOverlay.transform;
+                Vector3 GrabPoint = RawRayPosition + (RawRayDirection * GrabbedDistance);
+                Transform GrabbedTransform = HeldOverlay.IsAttachedToDevice ? HeldOverlay.WorldSpaceSceneImpostor.transform : HeldOverlay.transform;
 
-                GrabbedRotationOffset = Quaternion.Inverse(T.localRotation);
-                GrabbedOffset = new Vector3(T.position.x - Pos.x, T.position.y - Pos.y, T.position.z - Pos.z);
+                GrabbedRotationOffset = Quaternion.Inverse(GrabbedTransform.localRotation);
+                GrabbedOffset = new Vector3(GrabbedTransform.position.x - GrabPoint.x, GrabbedTransform.position.y - GrabPoint.y, GrabbedTransform.position.z - GrabPoint.z);
 
-                GrabbedRotation = T.rotation;
+                GrabbedRotation = GrabbedTransform.rotation;
                 GrabbedHandRotation = transform.rotation; // This is used in the WindowMovementManager.cs class for the rolling rotation behavior.
 
                 // A grab that starts more than 6 m away unlocks an achievement.
@@ -1187,18 +1187,18 @@ public class Raycaster : MonoBehaviour
         // way to the vertical one.
         foreach (RaycastResult FinalResult in PointerResult)
         {
-            Button ButtonGO = FinalResult.gameObject.GetComponent<Button>();
+            Button HitButton = FinalResult.gameObject.GetComponent<Button>();
 
-            if (ButtonGO != null)
+            if (HitButton != null)
             {
-                if (ButtonGO.interactable == true)
+                if (HitButton.interactable == true)
                 {
-                    Result = ButtonGO.gameObject;
+                    Result = HitButton.gameObject;
 
-                    HoverHaptic Hover = ButtonGO.gameObject.GetComponent<HoverHaptic>();
+                    HoverHaptic Hover = HitButton.gameObject.GetComponent<HoverHaptic>();
                     if (Hover != null)
                     {
-                        HoverObject = ButtonGO.gameObject;
+                        HoverObject = HitButton.gameObject;
                         // Hover haptics play once for each new button under the cursor.
                         if (OldHoverObject != HoverObject)
                         {
