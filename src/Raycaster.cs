@@ -979,16 +979,16 @@ public class Raycaster : MonoBehaviour
         {
             var pose = allDevicePose[idx];
 
-            var trg = new SteamVR_Utils.RigidTransform(pose.mDeviceToAbsoluteTracking);
+            var deviceTransform = new SteamVR_Utils.RigidTransform(pose.mDeviceToAbsoluteTracking);
 
             // Update the old ray
             OldSteamVRRayVector = CurrentSteamVRRayVector;
             OldSteamVRRayPosition = CurrentSteamVRRayPosition;
 
-            CurrentSteamVRRayPosition = trg.pos;
+            CurrentSteamVRRayPosition = deviceTransform.pos;
             // The ray offset is applied about the device's local x axis, which matches the tilt
             // used for the Unity-side ray.
-            CurrentSteamVRRayVector = (trg.rot * Quaternion.AngleAxis(RayRotationOffset, Vector3.right) * Vector3.forward);
+            CurrentSteamVRRayVector = (deviceTransform.rot * Quaternion.AngleAxis(RayRotationOffset, Vector3.right) * Vector3.forward);
             
 
             // We're gonna apply the interpolation here, for whatever desktop capture jitters we have.
@@ -1009,14 +1009,14 @@ public class Raycaster : MonoBehaviour
         return false;
     }
 
-    private bool ComputeOverlayIntersections(Vector3 pos, Vector3 rotvect, ref VROverlayIntersectionResults_t results)
+    private bool ComputeOverlayIntersections(Vector3 pos, Vector3 direction, ref VROverlayIntersectionResults_t results)
     {
         if(OVR_Pose_Handler.instance != null)
         {
             VROverlayIntersectionParams_t rayparam = new VROverlayIntersectionParams_t
             {
                 vSource = new HmdVector3_t { v0 = pos.x, v1 = pos.y, v2 = -pos.z },
-                vDirection = new HmdVector3_t { v0 = rotvect.x, v1 = rotvect.y, v2 = -rotvect.z },
+                vDirection = new HmdVector3_t { v0 = direction.x, v1 = direction.y, v2 = -direction.z },
                 eOrigin = OVR_Pose_Handler.instance.trackingSpace
             };
 
