@@ -334,15 +334,13 @@ public class KeyboardKey : MonoBehaviour
 
     private void UpdateKeyTextPreview(bool isShiftHeld, bool isCapsLock, bool isAltGrHeld, bool forceUpdate)
     {
-        // These are true when the stored state already equals the incoming state, so true means
-        // nothing needs to move.
-        var isShiftBeingChanged = (IsShifted == isShiftHeld);
-        var isAltBeingChanged = (IsAlted == isAltGrHeld);
+        var isShiftUnchanged = (IsShifted == isShiftHeld);
+        var isAltUnchanged = (IsAlted == isAltGrHeld);
 
         // Keys with a fixed Label never re-layout their corner texts. Other keys skip the work
         // only when the stored shift and AltGr state already match the inputs, no force was asked
         // for, and one layout pass has already run.
-        if (isShiftBeingChanged && isAltBeingChanged && !forceUpdate && Initialized || !string.IsNullOrEmpty(Label))
+        if (isShiftUnchanged && isAltUnchanged && !forceUpdate && Initialized || !string.IsNullOrEmpty(Label))
         {
             return;
         }
@@ -351,11 +349,11 @@ public class KeyboardKey : MonoBehaviour
         {
             if (KeyboardLoader.Instance.CurrentKeyboardLayoutName.ToLower() == "korean")
             {
-                // Table 1 is used when Shift is held without Caps Lock, and table 0 otherwise.
-                // Only Key[0] is looked up.
-                if (KeyboardLookupTables.GetLookupTable((KeyboardLookupTables.Tables)(isShiftHeld && !isCapsLock ? 1 : 0)).ContainsKey(Key[0]))
+                // The shifted table is used when Shift is held without Caps Lock, and the plain
+                // one otherwise. Only Key[0] is looked up.
+                if (KeyboardLookupTables.GetLookupTable(isShiftHeld && !isCapsLock ? KeyboardLookupTables.Tables.KoreanS : KeyboardLookupTables.Tables.Korean).ContainsKey(Key[0]))
                 {
-                    SecondaryText.text = KeyboardLookupTables.GetLookupTable((KeyboardLookupTables.Tables)(isShiftHeld && !isCapsLock ? 1 : 0))[Key[0]];
+                    SecondaryText.text = KeyboardLookupTables.GetLookupTable(isShiftHeld && !isCapsLock ? KeyboardLookupTables.Tables.KoreanS : KeyboardLookupTables.Tables.Korean)[Key[0]];
                 }
 
                 IsHangul = true;
@@ -397,8 +395,8 @@ public class KeyboardKey : MonoBehaviour
         // glyph.
         float ternaryResultingFontScale = IsHangul ? 40 : CornerTextFontScale;
 
-        Vector2 quarternaryResultingPos = isAltGrHeld ? MainTextPosition : AltTextPosition;
-        float quarternaryResultingFontScale = isAltGrHeld ? DisplayTextFontScale : CornerTextFontScale;
+        Vector2 quaternaryResultingPos = isAltGrHeld ? MainTextPosition : AltTextPosition;
+        float quaternaryResultingFontScale = isAltGrHeld ? DisplayTextFontScale : CornerTextFontScale;
 
         Color brightestColor = UIThemeHandler.Instance.T_DarkTone;
         Color midColor = UIThemeHandler.Instance.T_ConstrastingTone;
@@ -413,8 +411,8 @@ public class KeyboardKey : MonoBehaviour
         Color secondaryResultingColor = isShiftHeld && HasShiftText ? accentColor : brightestColor;
         secondaryResultingColor = isAltGrHeld && HasAltText ? brightestColor : secondaryResultingColor;
 
-        Color ternaryResultingColor = isAltGrHeld ? accentColor : brightestColor;
-        Color quarternaryResultingColor = IsHangul && HasSecondaryText ? midColor : brightestColor;
+        Color quaternaryResultingColor = isAltGrHeld ? accentColor : brightestColor;
+        Color ternaryResultingColor = IsHangul && HasSecondaryText ? midColor : brightestColor;
 
         MoveMainText = MainTextRect.DOAnchorPos(mainResultingPos, TransitionTime).SetEase(Ease.OutBack);
         ScaleMainText = DOTween.To(() => MainText.fontSize, (x) => MainText.fontSize = x, mainResultingFontScale, TransitionTime);
@@ -424,13 +422,13 @@ public class KeyboardKey : MonoBehaviour
         ScaleShiftText = DOTween.To(() => ShiftText.fontSize, (x) => ShiftText.fontSize = x, secondaryResultingFontScale, TransitionTime);
         ChangeShiftTextColor = DOTween.To(() => ShiftText.color, (x) => ShiftText.color = x, secondaryResultingColor, TransitionTime);
 
-        MoveAltText = AltTextRect.DOAnchorPos(quarternaryResultingPos, TransitionTime).SetEase(Ease.OutBack);
-        ScaleAltText = DOTween.To(() => AltText.fontSize, (x) => AltText.fontSize = x, quarternaryResultingFontScale, TransitionTime);
-        ChangeAltTextColor = DOTween.To(() => AltText.color, (x) => AltText.color = x, ternaryResultingColor, TransitionTime);
+        MoveAltText = AltTextRect.DOAnchorPos(quaternaryResultingPos, TransitionTime).SetEase(Ease.OutBack);
+        ScaleAltText = DOTween.To(() => AltText.fontSize, (x) => AltText.fontSize = x, quaternaryResultingFontScale, TransitionTime);
+        ChangeAltTextColor = DOTween.To(() => AltText.color, (x) => AltText.color = x, quaternaryResultingColor, TransitionTime);
 
         MoveSecondaryText = SecondaryTextRect.DOAnchorPos(ternaryResultingPos, TransitionTime).SetEase(Ease.OutBack);
         ScaleSecondaryText = DOTween.To(() => SecondaryText.fontSize, (x) => SecondaryText.fontSize = x, ternaryResultingFontScale, TransitionTime);
-        ChangeSecondaryTextColor = DOTween.To(() => SecondaryText.color, (x) => SecondaryText.color = x, quarternaryResultingColor, TransitionTime);
+        ChangeSecondaryTextColor = DOTween.To(() => SecondaryText.color, (x) => SecondaryText.color = x, ternaryResultingColor, TransitionTime);
 
         // The letter case follows Shift, and after the Caps Lock inversion above, it also follows
         // Caps Lock.

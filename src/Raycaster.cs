@@ -654,13 +654,13 @@ public class Raycaster : MonoBehaviour
 
                 // The offset from the ray hit point to the window origin is stored, so the window
                 // keeps its position relative to the ray instead of snapping its centre onto it.
-                Vector3 Pos = RawRayPosition + (RawRayDirection * GrabbedDistance);
-                Transform T = HeldOverlay.IsAttachedToDevice ? HeldOverlay.WorldSpaceSceneImpostor.transform : HeldOverlay.transform;
+                Vector3 GrabPoint = RawRayPosition + (RawRayDirection * GrabbedDistance);
+                Transform GrabbedTransform = HeldOverlay.IsAttachedToDevice ? HeldOverlay.WorldSpaceSceneImpostor.transform : HeldOverlay.transform;
 
-                GrabbedRotationOffset = Quaternion.Inverse(T.localRotation);
-                GrabbedOffset = new Vector3(T.position.x - Pos.x, T.position.y - Pos.y, T.position.z - Pos.z);
+                GrabbedRotationOffset = Quaternion.Inverse(GrabbedTransform.localRotation);
+                GrabbedOffset = new Vector3(GrabbedTransform.position.x - GrabPoint.x, GrabbedTransform.position.y - GrabPoint.y, GrabbedTransform.position.z - GrabPoint.z);
 
-                GrabbedRotation = T.rotation;
+                GrabbedRotation = GrabbedTransform.rotation;
                 GrabbedHandRotation = transform.rotation; // This is used in the WindowMovementManager.cs class for the rolling rotation behavior.
 
                 // A grab that starts more than 6 m away unlocks an achievement.
@@ -711,7 +711,7 @@ public class Raycaster : MonoBehaviour
                 float dist = Vector3.Distance(transform.position, HeldOverlay.transform.position);
 
                 // Aim-at-target is used only for free windows more than 0.15 m from the hand.
-                bool beaimedat = !HeldOverlay.IsAttachedToDevice && XSettingsManager.Instance.Settings.AimAtTarget && dist > 0.15f;
+                bool aimAtTarget = !HeldOverlay.IsAttachedToDevice && XSettingsManager.Instance.Settings.AimAtTarget && dist > 0.15f;
                 
                 if(!HeldOverlay.IsAttachedToDevice)
                 {
@@ -719,7 +719,7 @@ public class Raycaster : MonoBehaviour
                     // lands straight on the target.
                     HeldOverlay.transform.position = Vector3.Slerp(HeldOverlay.transform.position, grabbedPos, Time.deltaTime * XSettingsManager.Instance.Settings.PositionDampening);
 
-                    WindowMovementManager.HandleWindowRollAndRotation(transform, RawRayPosition, transform.rotation, GrabbedRotation, GrabbedHandRotation, HeldOverlay.transform, HeldOverlay, beaimedat);
+                    WindowMovementManager.HandleWindowRollAndRotation(transform, RawRayPosition, transform.rotation, GrabbedRotation, GrabbedHandRotation, HeldOverlay.transform, HeldOverlay, aimAtTarget);
                 }
                 else
                 {
@@ -733,11 +733,11 @@ public class Raycaster : MonoBehaviour
                     // overlays are positioned relative to their device.
                     HeldOverlay.transform.position = HeldOverlay.WorldSpaceSceneImpostor.transform.localPosition;
 
-                    WindowMovementManager.HandleWindowRollAndRotation(transform, RawRayPosition, transform.rotation, GrabbedRotation, GrabbedHandRotation, HeldOverlay.WorldSpaceSceneImpostor.transform, HeldOverlay, beaimedat);
+                    WindowMovementManager.HandleWindowRollAndRotation(transform, RawRayPosition, transform.rotation, GrabbedRotation, GrabbedHandRotation, HeldOverlay.WorldSpaceSceneImpostor.transform, HeldOverlay, aimAtTarget);
                     HeldOverlay.transform.rotation = HeldOverlay.WorldSpaceSceneImpostor.transform.localRotation;
                 }
 
-                WindowMovementManager.DetermineIfOverlayShouldBeCurved(HapticDeviceNameString, HeldOverlay, beaimedat);
+                WindowMovementManager.DetermineIfOverlayShouldBeCurved(HapticDeviceNameString, HeldOverlay, aimAtTarget);
             }
         }
     }
@@ -979,16 +979,16 @@ public class Raycaster : MonoBehaviour
         {
             var pose = allDevicePose[idx];
 
-            var trg = new SteamVR_Utils.RigidTransform(pose.mDeviceToAbsoluteTracking);
+            var deviceTransform = new SteamVR_Utils.RigidTransform(pose.mDeviceToAbsoluteTracking);
 
             // Update the old ray
             OldSteamVRRayVector = CurrentSteamVRRayVector;
             OldSteamVRRayPosition = CurrentSteamVRRayPosition;
 
-            CurrentSteamVRRayPosition = trg.pos;
+            CurrentSteamVRRayPosition = deviceTransform.pos;
             // The ray offset is applied about the device's local x axis, which matches the tilt
             // used for the Unity-side ray.
-            CurrentSteamVRRayVector = (trg.rot * Quaternion.AngleAxis(RayRotationOffset, Vector3.right) * Vector3.forward);
+            CurrentSteamVRRayVector = (deviceTransform.rot * Quaternion.AngleAxis(RayRotationOffset, Vector3.right) * Vector3.forward);
             
 
             // We're gonna apply the interpolation here, for whatever desktop capture jitters we have.
@@ -1009,19 +1009,19 @@ public class Raycaster : MonoBehaviour
         return false;
     }
 
-    private bool ComputeOverlayIntersections(Vector3 pos, Vector3 rotvect, ref VROverlayIntersectionResults_t results)
+    private bool ComputeOverlayIntersections(Vector3 pos, Vector3 direction, ref VROverlayIntersectionResults_t results)
     {
         if(OVR_Pose_Handler.instance != null)
         {
             VROverlayIntersectionParams_t rayparam = new VROverlayIntersectionParams_t
             {
                 vSource = new HmdVector3_t { v0 = pos.x, v1 = pos.y, v2 = -pos.z },
-                vDirection = new HmdVector3_t { v0 = rotvect.x, v1 = rotvect.y, v2 = -rotvect.z },
+                vDirection = new HmdVector3_t { v0 = direction.x, v1 = direction.y, v2 = -direction.z },
                 eOrigin = OVR_Pose_Handler.instance.trackingSpace
             };
 
-            Unity_Overlay Result = null;
-            float LastResult = Mathf.Infinity;
+            Unity_Overlay NearestOverlay = null;
+            float NearestDistance = Mathf.Infinity;
 
             if(Overlay_Manager.Instance != null)
             {
@@ -1055,11 +1055,11 @@ public class Raycaster : MonoBehaviour
                         // Keeps the nearest hit across all overlays. Because of <=, when two
                         // overlays hit at the same distance the later one in AllSceneOverlays
                         // wins.
-                        if (TemporarySteamVRRaycastResults.fDistance <= LastResult && ov_isIntersected)
+                        if (TemporarySteamVRRaycastResults.fDistance <= NearestDistance && ov_isIntersected)
                         {
                             results = TemporarySteamVRRaycastResults;
-                            Result = current;
-                            LastResult = TemporarySteamVRRaycastResults.fDistance;
+                            NearestOverlay = current;
+                            NearestDistance = TemporarySteamVRRaycastResults.fDistance;
                         }
                     }
                 }
@@ -1067,7 +1067,7 @@ public class Raycaster : MonoBehaviour
             
             // HoveringOverlay is reassigned on every raycast, so it is null whenever no overlay
             // was hit this frame.
-            HoveringOverlay = Result;
+            HoveringOverlay = NearestOverlay;
 
             if (HoveringOverlay != null)
             {
@@ -1118,16 +1118,16 @@ public class Raycaster : MonoBehaviour
                 // For 90 and 270 degrees the axes swap, so each coordinate is rescaled by the
                 // aspect ratio to stay inside the rect. Example: 1920x1080, NewUV (480, 270) at 90
                 // degrees gives x = -270*1.78+1920 = 1440 and y = -480*0.5625+1080 = 810.
-                float heightToWidth = (float)cursorRectSize.y / (float)cursorRectSize.x;
-                float widthToHeight = (float)cursorRectSize.x / (float)cursorRectSize.y;
+                float heightToWidth = cursorRectSize.y / cursorRectSize.x;
+                float widthToHeight = cursorRectSize.x / cursorRectSize.y;
 
                 FinalUV.x = (-NewUV.y * widthToHeight) + cursorRectSize.x;
                 FinalUV.y = (-NewUV.x * heightToWidth) + cursorRectSize.y;
             }
             else if (overlay.IsRotated270)
             {
-                float heightToWidth = (float)cursorRectSize.y / (float)cursorRectSize.x;
-                float widthToHeight = (float)cursorRectSize.x / (float)cursorRectSize.y;
+                float heightToWidth = cursorRectSize.y / cursorRectSize.x;
+                float widthToHeight = cursorRectSize.x / cursorRectSize.y;
                 
                 FinalUV.x = NewUV.y * widthToHeight;
                 FinalUV.y = NewUV.x * heightToWidth;
@@ -1187,18 +1187,18 @@ public class Raycaster : MonoBehaviour
         // way to the vertical one.
         foreach (RaycastResult FinalResult in PointerResult)
         {
-            Button ButtonGO = FinalResult.gameObject.GetComponent<Button>();
+            Button HitButton = FinalResult.gameObject.GetComponent<Button>();
 
-            if (ButtonGO != null)
+            if (HitButton != null)
             {
-                if (ButtonGO.interactable == true)
+                if (HitButton.interactable == true)
                 {
-                    Result = ButtonGO.gameObject;
+                    Result = HitButton.gameObject;
 
-                    HoverHaptic Hover = ButtonGO.gameObject.GetComponent<HoverHaptic>();
+                    HoverHaptic Hover = HitButton.gameObject.GetComponent<HoverHaptic>();
                     if (Hover != null)
                     {
-                        HoverObject = ButtonGO.gameObject;
+                        HoverObject = HitButton.gameObject;
                         // Hover haptics play once for each new button under the cursor.
                         if (OldHoverObject != HoverObject)
                         {
@@ -1634,14 +1634,14 @@ public class Raycaster : MonoBehaviour
 
         // A short ray, from 2 cm behind the cursor to 3 cm in front of it, is cast into the
         // captured window to find a desktop coordinate.
-        Vector3 RayDir = Trans.position + Trans.forward * 0.03f;
+        Vector3 RayEnd = Trans.position + Trans.forward * 0.03f;
         Vector3 RayStart = Trans.position - (Trans.forward * 0.02f);
-        Vector3 RayDiff = RayDir - RayStart;
+        Vector3 RayDiff = RayEnd - RayStart;
 
         Vector3 DirectionNormalized = RayDiff.normalized;
-        float DistanceNormalized = RayDiff.magnitude;
+        float RayLength = RayDiff.magnitude;
 
-        return UwcWindowTexture.RayCast(RayStart, DirectionNormalized, DistanceNormalized, DesktopCursorCastMask);
+        return UwcWindowTexture.RayCast(RayStart, DirectionNormalized, RayLength, DesktopCursorCastMask);
     }
     #region Click Logic
     private void OnClick(ClickActions clickActions)
@@ -2128,8 +2128,8 @@ public class Raycaster : MonoBehaviour
     {
         float DeadZone = 0.2f;
 
-        float Sign = InputDevice.NormalizedScrollAxis.y;
-        float Axis = Mathf.Abs(Sign);
+        float SignedAxis = InputDevice.NormalizedScrollAxis.y;
+        float Axis = Mathf.Abs(SignedAxis);
 
         // Stick values up to 0.2 count as dead zone.
         if (Axis <= DeadZone || ScrollClicksPerSecond <= 0f)
@@ -2154,12 +2154,12 @@ public class Raycaster : MonoBehaviour
 
             if (HoveringOverlay.IsDesktopOrWindowCapture)
             {
-                MouseOperations.Scroll((Sign > 0 ? 1 : -1) * Clicks, XInputManager.sim);
+                MouseOperations.Scroll((SignedAxis > 0 ? 1 : -1) * Clicks, XInputManager.sim);
             }
         }
         else if(HoveringOverlay.IsPluginApplication)
         {
-            float Delta = Sign * XSettingsManager.Instance.Settings.ScrollSpeed * Time.deltaTime;
+            float Delta = SignedAxis * XSettingsManager.Instance.Settings.ScrollSpeed * Time.deltaTime;
 
             HoveringOverlay.WebViewHandler.WebView.Scroll(new Vector2(0, -Delta), CursorUVNormalized);
         }
