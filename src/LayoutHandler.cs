@@ -21,8 +21,8 @@ public class LayoutHandler : MonoBehaviour
 {
 
     /// <summary>
-    /// Set in Awake; a later instance destroys its own component but still overwrites this
-    /// reference.
+    /// Set in Awake; a later instance destroys its own component and leaves this reference on
+    /// the first.
     /// </summary>
     public static LayoutHandler Instance;
     private bool HasAttemptedAutoLayoutLoad = false;
@@ -147,9 +147,9 @@ public class LayoutHandler : MonoBehaviour
             Log("Saving layout "+SelectedLayout+" with "+overlays.Count+" windows.");
             // LayoutContainer is a struct, so this is a copy and must be stored back into the
             // slot.
-            var toLoadLayout = Layouts[SelectedLayout];
-            toLoadLayout.version = LayoutsVersion;
-            toLoadLayout.name = $"Layout {SelectedLayout}";
+            var layout = Layouts[SelectedLayout];
+            layout.version = LayoutsVersion;
+            layout.name = $"Layout {SelectedLayout}";
             var localList = new List<LayoutObject>();
             // Overlay components and windows are paired by index, so both lists must have the same
             // order and length.
@@ -246,15 +246,15 @@ public class LayoutHandler : MonoBehaviour
                 localList.Add(window);
             }
 
-            toLoadLayout.windows = localList;
-            toLoadLayout.count = localList.Count;
-            Layouts[SelectedLayout] = toLoadLayout;
+            layout.windows = localList;
+            layout.count = localList.Count;
+            Layouts[SelectedLayout] = layout;
 
             string layoutName = $"Layout_{SelectedLayout}.json";
             if (Application.isEditor)
                 layoutName = $"Editor_Layout_{SelectedLayout}.json";
 
-            File.WriteAllText(LayoutAssetPath + "/"+ layoutName, JsonConvert.SerializeObject(toLoadLayout, Formatting.Indented));
+            File.WriteAllText(LayoutAssetPath + "/"+ layoutName, JsonConvert.SerializeObject(layout, Formatting.Indented));
         }
     }
 
@@ -340,7 +340,7 @@ public class LayoutHandler : MonoBehaviour
                 LayoutObject window = toLoadLayout.windows[i];
                 Unity_Overlay ol = overlays[i];
                 UwcWindowTexture tex = windows[i].GetComponentInChildren<UwcWindowTexture>(true);
-                var monitorComponentManager = windows[i].GetComponentInChildren<WindowComponentManager>(true);
+                var componentManager = windows[i].GetComponentInChildren<WindowComponentManager>(true);
                 Overlay_TrackDevice tracker = overlays[i].GetComponentInChildren<Overlay_TrackDevice>(true);
 
                 LastLoadedLayoutOverlayComponents.Add(ol.gameObject);
@@ -424,7 +424,7 @@ public class LayoutHandler : MonoBehaviour
                     {
                         for (int j = 0;j < matchingProcesses.Length;j++) 
                         {
-                            var proc = matchingProcesses[j].Id;
+                            var processId = matchingProcesses[j].Id;
 
                             // The process id goes in as lParam and is compared with each window's
                             // owner id; returning true keeps the enumeration going.
@@ -442,39 +442,39 @@ public class LayoutHandler : MonoBehaviour
 
                                         if (win != null)
                                         {
-                                            monitorComponentManager.SetOverlayCaptureTarget(ol, win);
+                                            componentManager.SetOverlayCaptureTarget(ol, win);
                                             ol.LayoutFlaggedForDeletion = false;
                                         }
                                     }
                                 }
                                 return true;
-                            }, proc);
+                            }, processId);
                         }
                     }
                 } 
                 else 
                 {
-                    UwcWindow window1 = null;
+                    UwcWindow desktop = null;
                     // Tries the saved device path first; the monitor index is only a fallback.
                     if (!window.devicePath.IsNullOrEmpty())
                     {
-                        window1 = UwcManager.FindDesktop(window.devicePath);
+                        desktop = UwcManager.FindDesktop(window.devicePath);
                     }
 
-                    if (window1 == null)
+                    if (desktop == null)
                     {
-                        window1 = UwcManager.FindDesktop((int) window.desktopIndex);
+                        desktop = UwcManager.FindDesktop(window.desktopIndex);
                         Log("Failed to load monitor from EDID path, attempting to fall back to display index.");
                     }
 
-                    if (window1 == null)
+                    if (desktop == null)
                     {
                         // With no monitor found, the entry is deleted below like a missing window.
                         ol.LayoutFlaggedForDeletion = true;
                         continue;
                     }
 
-                    monitorComponentManager.SetOverlayCaptureTarget(ol, window1);
+                    componentManager.SetOverlayCaptureTarget(ol, desktop);
                     ol.LayoutFlaggedForDeletion = false;
                 }
             }
@@ -564,11 +564,11 @@ public class LayoutHandler : MonoBehaviour
     /// </summary>
     private string GetWindowTitle(IntPtr hWnd)
     {
-        bool flag = IsWindowUnicode(hWnd);
-        int nMaxCount = flag ? GetWindowTextLengthW(hWnd) : GetWindowTextLengthA(hWnd);
+        bool isUnicode = IsWindowUnicode(hWnd);
+        int nMaxCount = isUnicode ? GetWindowTextLengthW(hWnd) : GetWindowTextLengthA(hWnd);
         StringBuilder stringBuilder = new StringBuilder(nMaxCount);
 
-        if (flag) 
+        if (isUnicode)
         {
             GetWindowTextW(hWnd, stringBuilder, nMaxCount + 1);
         } 
