@@ -237,20 +237,20 @@ namespace XSOverlay
                     // CachedCurveRadii with i can run past its end.
                     for (int i = 0; i < ActiveOverlayComponents.Count; i++)
                     {
-                        Unity_Overlay currOverlay2 = ActiveOverlayComponents[i];
-                        if (currOverlay2 == null) continue;
-                        var yDif = Mathf.Abs(currOverlay2.transform.position.y - head.position.y);
+                        Unity_Overlay overlay = ActiveOverlayComponents[i];
+                        if (overlay == null) continue;
+                        var yDif = Mathf.Abs(overlay.transform.position.y - head.position.y);
                         // Vertical tolerance is 40% of the distance to the head, clamped to
                         // 0.1–0.3. For example, a window 0.5 m away allows a 0.2 m height
                         // difference, and one 2 m away is capped at 0.3 m.
-                        var maxDis = Mathf.Clamp(Vector3.Distance(currOverlay2.transform.position, head.position) * 0.4f, 0.1f, 0.3f);
+                        var maxDis = Mathf.Clamp(Vector3.Distance(overlay.transform.position, head.position) * 0.4f, 0.1f, 0.3f);
 
                         // Windows outside this height band stay flat, and their cached radius is
                         // discarded by the Clear below.
                         if (yDif < maxDis)
                         {
-                            currOverlay2.overlayCurveRadius = CachedCurveRadii[i];
-                            currOverlay2.OverlayIsWithinCurveRange = false;
+                            overlay.overlayCurveRadius = CachedCurveRadii[i];
+                            overlay.OverlayIsWithinCurveRange = false;
                         }
                         
                     }
@@ -426,7 +426,7 @@ namespace XSOverlay
                     // becomes 1/1.78 ≈ 0.56 of its unit width.
                     float aspectRatio = overlayToCheck.overlayTexture.width / (float)overlayToCheck.overlayTexture.height;
 
-                    BoxCollider bx = new BoxCollider();
+                    BoxCollider bx;
 
                     if (overlayToCheck.gameObject.GetComponent<BoxCollider>() == null)
                     {
@@ -526,7 +526,7 @@ namespace XSOverlay
         public void DeleteSpecificOverlayWindow(Unity_Overlay overlay, GameObject window)
         {
             // Clears pending entries before recording this window. Entries put in the dictionary
-            // are never passed to UnloadWindowTexture in the code shown.
+            // are never passed to UnloadWindowTexture.
             TexturesToBeDeleted?.Clear();
 
             ActiveOverlayWindows.Remove(window);
@@ -689,15 +689,15 @@ namespace XSOverlay
 
         public void PinKeyboard()
         {
-            bool prevIsPinned = Keyboard_Overlay.isPinned;
+            bool isPinned = !Keyboard_Overlay.isPinned;
 
 
-            Keyboard_Overlay.isPinned = prevIsPinned = !prevIsPinned;
+            Keyboard_Overlay.isPinned = isPinned;
             
             var button = Keyboard.GetComponentInChildren<PinWindowButton>(true).gameObject.GetComponent<Button>();
 
             var buttonColors = button.colors;
-            buttonColors.normalColor = prevIsPinned ? UIThemeHandler.Instance.T_MidTone : UIThemeHandler.Instance.T_DarkTone;
+            buttonColors.normalColor = isPinned ? UIThemeHandler.Instance.T_MidTone : UIThemeHandler.Instance.T_DarkTone;
             button.colors = buttonColors;
 
         }
