@@ -7,8 +7,6 @@ public class ScaleColliderToOverlay : MonoBehaviour
 {
     void OnEnable()
     {
-        BoxCollider _boxCollider = new BoxCollider();
-
         // Adds one only if none is present, so re-enabling never stacks duplicate colliders.
         if(gameObject.GetComponent<BoxCollider>() == null)
         {

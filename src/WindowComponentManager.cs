@@ -189,11 +189,11 @@ public class WindowComponentManager : MonoBehaviour
         if (WindowAPI.window == null) return;
         if (WindowAPI.window.texture == null) return;
 
-        int rih = WindowAPI.window.texture.width;
-        int riw = WindowAPI.window.texture.height; ;
+        int riw = WindowAPI.window.texture.width;
+        int rih = WindowAPI.window.texture.height;
         // Texture width is compared with the width override and height with the height override.
         // Any change triggers a rescale.
-        if (rih != ThisOverlay.renderTexWidthOverride || riw != ThisOverlay.renderTexHeightOverride)
+        if (riw != ThisOverlay.renderTexWidthOverride || rih != ThisOverlay.renderTexHeightOverride)
         {
             RecalcWindowScaling(WindowAPI.window.texture);
         }
@@ -229,9 +229,8 @@ public class WindowComponentManager : MonoBehaviour
     public void SetOverlayCaptureTarget(Unity_Overlay overlay, UwcWindow window)
     {
         if (ThisOverlay != overlay) return;
-        UwcWindow targetWindow = window;
 
-        SetupWindow(targetWindow);
+        SetupWindow(window);
     }
 
     public void SetOverlayCaptureTarget(UI_WindowListButton.WCOpts opts)
@@ -298,8 +297,8 @@ public class WindowComponentManager : MonoBehaviour
             if(WindowAPI.window.width <= 0 && WindowAPI.window.height <= 0 && string.IsNullOrEmpty(WindowAPI.window.title))
             {
                 // Nuke this window, I'm tired of these zombies
-                GameObject tlObj = GetComponentInParent<OverlayTopLevelObject>().gameObject;
-                Overlay_Manager.Instance.DeleteSpecificOverlayWindow(ThisOverlay, tlObj);
+                GameObject topLevelObject = GetComponentInParent<OverlayTopLevelObject>().gameObject;
+                Overlay_Manager.Instance.DeleteSpecificOverlayWindow(ThisOverlay, topLevelObject);
             }
         }
     }
@@ -353,16 +352,16 @@ public class WindowComponentManager : MonoBehaviour
     {
         float width = ThisOverlay.renderTexWidthOverride;
         float height = ThisOverlay.renderTexHeightOverride;
-        float inm = ThisOverlay.widthInMeters;
+        float meters = ThisOverlay.widthInMeters;
 
         if (height > width)
         {
             if (!WindowIsTall)
             {
                 WindowIsTall = true;
-                float colv = width / height;
+                float widthOverHeight = width / height;
                 NormalizationAspect = height / width;
-                inm = inm * colv;
+                meters = meters * widthOverHeight;
             }
         }
         else
@@ -370,11 +369,11 @@ public class WindowComponentManager : MonoBehaviour
             if (WindowIsTall)
             {
                 WindowIsTall = false;
-                inm = inm * NormalizationAspect;
+                meters = meters * NormalizationAspect;
             }
         }
 
-        ThisOverlay.widthInMeters = inm;
+        ThisOverlay.widthInMeters = meters;
     }
 
     private void SubscribeToEvents()
@@ -410,7 +409,6 @@ public class WindowComponentManager : MonoBehaviour
 
     private void AddOrChangeColliderOnUWCObject()
     {
-        BoxCollider collider = new BoxCollider();
         // A BoxCollider is added to the capture object only if it has none.
         if(WindowAPI.gameObject.GetComponent<BoxCollider>() == null)
         {

@@ -511,7 +511,7 @@ namespace XSOverlay
                 var MinWidthInMeters = .2f;
                 var MaxWidthInMeters = 8f;
                 // Width changes by 1 cm per unit of dist and is clamped to 0.2 to 8 m.
-                activeOverlay.widthInMeters = activeOverlay.widthInMeters += dist * .01f; ;
+                activeOverlay.widthInMeters += dist * .01f;
 
                 if (activeOverlay.widthInMeters >= MaxWidthInMeters)
                 {
