@@ -55,17 +55,17 @@ public class TextureScaler
 		RenderTexture.active = null;
 	}
 
-	// Internal unility that renders the source texture into the RTT - the scaling method itself.
+	// Internal utility that renders the source texture into the RTT - the scaling method itself.
 	static void _Gpu_Scale(Texture2D src, int width, int height, FilterMode fmode)
 	{
 		//We need the source texture in VRAM because we render with it
 		src.filterMode = fmode;
-		// Leaves the active render target set to the new texture, so both callers read from it
-		// right after this returns.
 		src.Apply(true);
 
 		//Using RTT for best quality and performance. Thanks, Unity 5
 		RenderTexture rtt = new RenderTexture(width, height, 32);
+		// Leaves the active render target set to the new texture, so both callers read from it
+		// right after this returns.
 		Graphics.SetRenderTarget(rtt);
 
 		//Set up the simplest possible renderer and event to generate final image

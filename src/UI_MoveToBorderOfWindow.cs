@@ -58,19 +58,19 @@ public class UI_MoveToBorderOfWindow : MonoBehaviour
 		if (!overlay.IsRotated90 && !overlay.IsRotated270)
 		{
             //Calculate Normalized ratios for the aspect ratios
-            float multipler = (float)overlay.renderTexHeightOverride / overlay.renderTexWidthOverride;
-            float multipler2 = (float)_Overlay.overlayTexture.height / (float)_Overlay.overlayTexture.width;
+            float parentHeightRatio = (float)overlay.renderTexHeightOverride / overlay.renderTexWidthOverride;
+            float heightRatio = (float)_Overlay.overlayTexture.height / (float)_Overlay.overlayTexture.width;
 
 			position = overlay.transform.position;
 
-            position -= ((_Overlay.widthInMeters * multipler2 * 0.5f) + (overlay.widthInMeters * multipler * 0.5f)) * transform.up;
+            position -= ((_Overlay.widthInMeters * heightRatio * 0.5f) + (overlay.widthInMeters * parentHeightRatio * 0.5f)) * transform.up;
             position -= VerticalOffset * _Overlay.widthInMeters * transform.up;
             position += HorizontalOffset * _Overlay.widthInMeters * transform.right;
         }
 		else
 		{
             //Calculate Normalized ratios for the aspect ratios
-            float multipler2 = (float)_Overlay.overlayTexture.height / (float)_Overlay.overlayTexture.width;
+            float heightRatio = (float)_Overlay.overlayTexture.height / (float)_Overlay.overlayTexture.width;
 
             position = overlay.transform.position;
 
@@ -78,14 +78,14 @@ public class UI_MoveToBorderOfWindow : MonoBehaviour
             // half its width is used with no ratio.
             if (overlay.IsRotated270)
             {
-                position -= ((_Overlay.widthInMeters * multipler2 * 0.5f) + (overlay.widthInMeters * 0.5f)) * transform.up;
+                position -= ((_Overlay.widthInMeters * heightRatio * 0.5f) + (overlay.widthInMeters * 0.5f)) * transform.up;
                 position -= VerticalOffset * _Overlay.widthInMeters * transform.up;
                 position += HorizontalOffset * _Overlay.widthInMeters * transform.right;
             }
             if (overlay.IsRotated90)
             {
                 // The 90-degree case applies the same offsets along the negated axes.
-                position += ((_Overlay.widthInMeters * multipler2 * 0.5f) + (overlay.widthInMeters * 0.5f)) * -transform.up;
+                position += ((_Overlay.widthInMeters * heightRatio * 0.5f) + (overlay.widthInMeters * 0.5f)) * -transform.up;
                 position += VerticalOffset * _Overlay.widthInMeters * -transform.up;
                 position += HorizontalOffset * _Overlay.widthInMeters * -transform.right;
             }
@@ -117,7 +117,7 @@ public class UI_MoveToBorderOfWindow : MonoBehaviour
     float CalculateRelativeCurvature(Unity_Overlay overlay)
     {
         // The radius scales with the width ratio, so an overlay half as wide gets half the radius.
-        var multipler = _Overlay.widthInMeters / overlay.widthInMeters;
-        return overlay.overlayCurveRadius * multipler;
+        var widthRatio = _Overlay.widthInMeters / overlay.widthInMeters;
+        return overlay.overlayCurveRadius * widthRatio;
     }
 }

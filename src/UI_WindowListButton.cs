@@ -148,11 +148,11 @@ public class UI_WindowListButton : MonoBehaviour
             {
                 // GetProcessById throws for processes it can't open, and the catch falls back to
                 // the window title. Split('.') keeps the name up to the first dot.
-                string[] ProcessName = System.IO.Path.GetFileName(System.Diagnostics.Process.GetProcessById(window.processId).ProcessName).Split('.');
+                string[] processNameParts = System.IO.Path.GetFileName(System.Diagnostics.Process.GetProcessById(window.processId).ProcessName).Split('.');
 
                 // Windows hosted by these processes use the window title as both title and app
                 // name and are flagged as system applications.
-                if (ProcessName[0] == "ApplicationFrameHost" || ProcessName[0] == "WindowsInternal")
+                if (processNameParts[0] == "ApplicationFrameHost" || processNameParts[0] == "WindowsInternal")
                 {
                     windowTitle = window.title;
                     windowApplicationName = window.title;
@@ -162,7 +162,7 @@ public class UI_WindowListButton : MonoBehaviour
                 {
                     // Hides this entry for these processes or this title. The title is still
                     // assigned below.
-                    if (ProcessName[0].ToLower() == "xsoverlay" || ProcessName[0].ToLower() == "textinputhost" || window.title.ToLower() == "pentablet")
+                    if (processNameParts[0].ToLower() == "xsoverlay" || processNameParts[0].ToLower() == "textinputhost" || window.title.ToLower() == "pentablet")
                         gameObject.SetActive(false);
 
                     windowApplicationName = window.title;
