@@ -161,9 +161,9 @@ namespace XSOverlay
                     // The head case places the window 1 m in front of the head in world space,
                     // under windowHolder, and allows curving again.
                     overlay.GetTransformLocationForSteamVRDevice(Unity_Overlay.OverlayTrackedDevice.None);
-                    var t = Overlay_Manager.Instance.head;
-                    var location = t.transform.position + (t.forward * 1F);
-                    var rotation = Quaternion.LookRotation(t.forward, t.up);
+                    var head = Overlay_Manager.Instance.head;
+                    var location = head.position + (head.forward * 1F);
+                    var rotation = Quaternion.LookRotation(head.forward, head.up);
 
                     StartCoroutine(DelayedTransformSetToTarget(overlay, Overlay_Manager.Instance.windowHolder.transform, deviceTracker, Unity_Overlay.OverlayTrackedDevice.None, location, rotation, overlay.widthInMeters, overlay.opacity));
 
@@ -369,15 +369,15 @@ namespace XSOverlay
         /// <param name="up"></param>
         public static void PointWindowTowardsTarget(Vector3 targetPos, Transform window, Unity_Overlay overlay, Vector3 up)
         {
-            var lookrot = targetPos - window.position;
+            var lookDirection = targetPos - window.position;
             
             // Curved windows stay upright, because pitch is dropped from the aim vector.
             if (overlay.overlayCurveRadius > 0)
             {
-                lookrot.y = 0;
+                lookDirection.y = 0;
             }
 
-            var targetRotation = Quaternion.LookRotation(-lookrot, up);
+            var targetRotation = Quaternion.LookRotation(-lookDirection, up);
 
             // The 90 and 270 flags add a ±90 degree roll each frame; the Was flags record that a
             // roll was applied so the opposite roll is added once on the first frame after
