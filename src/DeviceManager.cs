@@ -284,7 +284,7 @@ public class DeviceManager : MonoBehaviour
                 }
 
                 // Warns once per drop to the threshold or below; with a threshold of 20 it fires at 20
-                // and is re-armed only once the charge reads 21 or more.
+                // and is re-armed only once the charge rises above 20.
                 if (tmp.battery <= XSOverlay.XSettingsManager.Instance.Settings.LowBatteryWarningPercent && !tmp.deviceDidPingLowBattery && !tmp.waitingForFirstRealBatteryUpdate)
                 {
                     switch (tmp.classification)
@@ -331,11 +331,11 @@ public class DeviceManager : MonoBehaviour
     /// </summary>
     private DeviceClass FetchDeviceClass(uint deviceId)
     {
-        ETrackedDeviceClass tmp = OpenVR.System.GetTrackedDeviceClass(deviceId);
+        ETrackedDeviceClass trackedDeviceClass = OpenVR.System.GetTrackedDeviceClass(deviceId);
 
         DeviceClass deviceClass = DeviceClass.UNKOWN;
 
-        switch (tmp)
+        switch (trackedDeviceClass)
         {
             case ETrackedDeviceClass.Controller:
                 deviceClass = DeviceClass.Controller;
@@ -400,11 +400,10 @@ public class DeviceManager : MonoBehaviour
     public string FetchDeviceName(uint deviceId)
     {
         ETrackedPropertyError error = new ETrackedPropertyError();
-        var modelNumberBuilder = new StringBuilder(64);
+        var renderModelNameBuilder = new StringBuilder(64);
         // Lowercased so the substring checks in FetchDeviceType match.
-        OpenVR.System.GetStringTrackedDeviceProperty(deviceId, ETrackedDeviceProperty.Prop_RenderModelName_String, modelNumberBuilder, 64, ref error);
-        string tmp = modelNumberBuilder.ToString();
-        return tmp.ToLower();
+        OpenVR.System.GetStringTrackedDeviceProperty(deviceId, ETrackedDeviceProperty.Prop_RenderModelName_String, renderModelNameBuilder, 64, ref error);
+        return renderModelNameBuilder.ToString().ToLower();
     }
 
     /// <summary>
@@ -431,7 +430,7 @@ public class DeviceManager : MonoBehaviour
         // Changes under one percent count as one, so the rate is never divided by a fraction.
         float secondsPerPercent = (float)timeSinceLastBatteryUpdate / Mathf.Max(1, batteryChange);
         float average = 0;
-        float battery = 0;
+        float secondsLeft = 0;
 
         // Discharging rates go into a five-slot ring buffer; the estimate is charge times their
         // average, for example 50% at 252 s per percent gives 12600 s, shown as "3h 30m".
@@ -451,17 +450,17 @@ public class DeviceManager : MonoBehaviour
             }
             average /= device.runningBatterySecondsPerPercent.Length;
 
-            battery = device.battery * average;
+            secondsLeft = device.battery * average;
         }
         else 
         {
             device.lastBatteryUpdate = DateTime.UtcNow;
             // Charging uses only the latest rate: at 90% and 120 s per percent, 10 × 120 = 1200 s,
             // shown as "20m".
-            battery = (100 - device.battery) * secondsPerPercent;
+            secondsLeft = (100 - device.battery) * secondsPerPercent;
         }
 
-        TimeSpan ts = TimeSpan.FromSeconds(battery);
+        TimeSpan ts = TimeSpan.FromSeconds(secondsLeft);
 
         // Only the hours and minutes components of the TimeSpan are shown; under one minute both
         // are blank and the result is an empty string.
@@ -496,9 +495,9 @@ public class DeviceManager : MonoBehaviour
         float maxValue = 5 * 5040;
 
         // At 40%: 25200 × 0.4 = 10080 s, shown as "2h 48m".
-        float battery = maxValue * (device.battery / 100f);
+        float secondsLeft = maxValue * (device.battery / 100f);
 
-        TimeSpan ts = TimeSpan.FromSeconds(Mathf.Max(1, battery));
+        TimeSpan ts = TimeSpan.FromSeconds(Mathf.Max(1, secondsLeft));
         string hours = ts.ToString(@"%h");
         hours = hours == "0" ? "" : hours + "h ";
         string minutes = ts.ToString(@"%m");
@@ -607,26 +606,26 @@ public class DeviceManager : MonoBehaviour
 
     public float GetAverageTrackerBattery()
     {
-        float num = 0, batteryTotal = 0;
+        float trackerCount = 0, batteryTotal = 0;
         lock (Devices)
         {
-            foreach (var tracker in Devices)
+            foreach (var entry in Devices)
             {
-                if (tracker.Value.classification == DeviceClass.Tracker)
+                if (entry.Value.classification == DeviceClass.Tracker)
                 {
-                    num += 1;
-                    batteryTotal += tracker.Value.battery;
+                    trackerCount += 1;
+                    batteryTotal += entry.Value.battery;
                 }
             }
         }
 
         // With no trackers this returns 0.
-        if (num == 0)
+        if (trackerCount == 0)
         {
             return 0;
         }
 
-        return batteryTotal / num;
+        return batteryTotal / trackerCount;
     }
 
     public float GetLeftControllerBattery()
