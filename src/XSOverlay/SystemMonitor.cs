@@ -291,8 +291,7 @@ namespace XSOverlay
             // first pass, guarded by gatheredHardwareItems.
             for (var i = 0; i < _Computer.Hardware.Count; i++)
             {
-                var hardwareIndex = i;
-                var hardware = _Computer.Hardware[hardwareIndex];
+                var hardware = _Computer.Hardware[i];
                 var type = hardware.HardwareType;
 
                 hardware.Update();
@@ -335,8 +334,6 @@ namespace XSOverlay
                                 Information.GPU.Manufacturer = XSOHardwareManufacturer.Intel;
                             }
 
-                            var index = sensor.Index;
-                            var value = sensor.Value ?? 0;
                             switch (sensor.SensorType)
                             {
                                 case SensorType.Temperature:
@@ -377,12 +374,12 @@ namespace XSOverlay
                         foreach (ISensor sensor in hardware.Sensors)
                         {
 
-                            string s = hardware.Name.ToLower();
-                            if (s.Contains("amd"))
+                            string cpuName = hardware.Name.ToLower();
+                            if (cpuName.Contains("amd"))
                             {
                                 Information.CPU.Manufacturer = XSOHardwareManufacturer.Amd;
                             }
-                            else if (s.Contains("intel"))
+                            else if (cpuName.Contains("intel"))
                             {
                                 Information.CPU.Manufacturer = XSOHardwareManufacturer.Intel;
                             }
@@ -391,7 +388,6 @@ namespace XSOverlay
                                 Information.CPU.Manufacturer = XSOHardwareManufacturer.Generic;
                             }
 
-                            var value = sensor.Value ?? 0;
                             switch (sensor.SensorType)
                             {
                                 case SensorType.Temperature:
@@ -419,7 +415,6 @@ namespace XSOverlay
                     {
                         foreach (ISensor sensor in hardware.Sensors)
                         {
-                            var value = sensor.Value ?? 0;
                             if (sensor.SensorType == SensorType.Data)
                             {
 
@@ -545,18 +540,18 @@ namespace XSOverlay
                 float MaxFrametime = ((1.0f / RefreshRate) * 1000.0f);
 
                 // Snapshot and gather some useful VR specific information for viewers.
-                Compositor_FrameTiming frameTimingOld = new Compositor_FrameTiming();
-                Compositor_FrameTiming frameTiming = new Compositor_FrameTiming();
+                Compositor_FrameTiming newerFrameTiming = new Compositor_FrameTiming();
+                Compositor_FrameTiming olderFrameTiming = new Compositor_FrameTiming();
                 // Setup structs and fill out the correct sizes.
-                frameTimingOld.m_nSize = (uint)Marshal.SizeOf(typeof(Compositor_FrameTiming));
-                frameTiming.m_nSize = (uint)Marshal.SizeOf(typeof(Compositor_FrameTiming));
+                newerFrameTiming.m_nSize = (uint)Marshal.SizeOf(typeof(Compositor_FrameTiming));
+                olderFrameTiming.m_nSize = (uint)Marshal.SizeOf(typeof(Compositor_FrameTiming));
 
                 // Get latest frame timing.
-                OpenVR.Compositor.GetFrameTiming(ref frameTimingOld, 0);
-                OpenVR.Compositor.GetFrameTiming(ref frameTiming, 1);
+                OpenVR.Compositor.GetFrameTiming(ref newerFrameTiming, 0);
+                OpenVR.Compositor.GetFrameTiming(ref olderFrameTiming, 1);
 
                 // Now update our frame index value.
-                uint currentFrameIndex = frameTimingOld.m_nFrameIndex;
+                uint currentFrameIndex = newerFrameTiming.m_nFrameIndex;
 
                 // Calculate how many frames passed since the last sample; the first sample takes
                 // only the latest frame.
@@ -571,21 +566,21 @@ namespace XSOverlay
                 double totalCPU = 0.0;
                 double totalFrame = 0.0;
 
-                // Index i is the older frame and i+1 the frame before it, so each duration is the
-                // gap between two consecutive frames.
+                // Index i is the newer frame and i+1 the frame before it, so each duration is the
+                // time between two consecutive frames.
                 for (uint i = 0; i < frameStackSize; i++)
                 {
                     // Get this small stack's frame timings.
-                    OpenVR.Compositor.GetFrameTiming(ref frameTimingOld, i);
-                    OpenVR.Compositor.GetFrameTiming(ref frameTiming, i + 1);
+                    OpenVR.Compositor.GetFrameTiming(ref newerFrameTiming, i);
+                    OpenVR.Compositor.GetFrameTiming(ref olderFrameTiming, i + 1);
 
-                    totalGPU += frameTimingOld.m_flTotalRenderGpuMs;
+                    totalGPU += newerFrameTiming.m_flTotalRenderGpuMs;
                     // CPU time is the span from poses ready to new frame ready, plus the
                     // compositor's own CPU time.
-                    totalCPU += frameTimingOld.m_flNewFrameReadyMs - frameTimingOld.m_flNewPosesReadyMs + frameTimingOld.m_flCompositorRenderCpuMs;
+                    totalCPU += newerFrameTiming.m_flNewFrameReadyMs - newerFrameTiming.m_flNewPosesReadyMs + newerFrameTiming.m_flCompositorRenderCpuMs;
 
                     // Compute and convert frame duration into ms
-                    double duration = (frameTimingOld.m_flSystemTimeInSeconds - frameTiming.m_flSystemTimeInSeconds) * 1000.0;
+                    double duration = (newerFrameTiming.m_flSystemTimeInSeconds - olderFrameTiming.m_flSystemTimeInSeconds) * 1000.0;
                     totalFrame += duration;
                 }
                 // Do last divide to get the average.
