@@ -156,14 +156,14 @@ public class NotificationHandler : MonoBehaviour
     {
         // Range over ints excludes the upper bound, so the index stays within the title list; the
         // same index picks the matching content line, so both lists must keep the same length.
-        int randomIndex = Mathf.RoundToInt(UnityEngine.Random.Range(0, RandomTitle.Count));
+        int randomIndex = UnityEngine.Random.Range(0, RandomTitle.Count);
         var ev = new NotificationObject();
         ev.messageType = 1;
         ev.type = 0;
         ev.title = RandomTitle[randomIndex];
         ev.content = RandomContent[randomIndex];
         // Integer Range gives 90 to 139.
-        ev.height = Mathf.RoundToInt(UnityEngine.Random.Range(90, 140));
+        ev.height = UnityEngine.Random.Range(90, 140);
         ev.timeout = 5;
         ev.sourceApp = "XSOverlay Test";
         ev.audioPath = "default";
@@ -179,7 +179,7 @@ public class NotificationHandler : MonoBehaviour
     public void CreateSmallTestNotification()
     {
         // Picked but not used below, since the small test has a fixed title.
-        int randomIndex = Mathf.RoundToInt(UnityEngine.Random.Range(0, RandomTitle.Count));
+        int randomIndex = UnityEngine.Random.Range(0, RandomTitle.Count);
         var ev = new NotificationObject();
         ev.messageType = 1;
         ev.type = 0;
