@@ -111,10 +111,10 @@ public class AnalyticsManager : MonoBehaviour
 	    foreach (var obj in analyticsEvent)
 	    {
 		    var key = obj.Key;
-		    var key_count = $"{key}_Count";
+		    var countKey = $"{key}_Count";
 		    var exists = EventQueue.ContainsKey(obj.Key);
 		    EventQueue[key] = obj.Value;
-		    EventQueue[key_count] = exists ? (int) EventQueue[key_count] + 1 : 1;
+		    EventQueue[countKey] = exists ? (int) EventQueue[countKey] + 1 : 1;
 	    }
 
 	    // A forced send ignores the SendAnalytics opt-in check in PushAnalyticsEventQueue. Before
