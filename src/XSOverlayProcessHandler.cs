@@ -160,9 +160,9 @@ public class XSOverlayProcessHandler : MonoBehaviour
         {
             if (IsWindowVisible(hWnd))
             {
-                uint hwndId;
-                int threadId = GetWindowThreadProcessId(hWnd, out hwndId);
-                if (hwndId == lParam)
+                uint windowProcessId;
+                GetWindowThreadProcessId(hWnd, out windowProcessId);
+                if (windowProcessId == lParam)
                 {
                     correcthWnd = hWnd;
                 }
