@@ -11,7 +11,7 @@ namespace XSOverlay
     {
         private string ApplicationFilePath;
         private string LogName = "output_log";
-        private string DateTime;
+        private string SessionStartTime;
         private readonly object LogLock = new object();
 
         [SerializeField] private int LogCount = 10;
@@ -20,7 +20,7 @@ namespace XSOverlay
         {
             // One file per session, named by its start time; the format sorts by name in date
             // order.
-            DateTime = System.DateTime.Now.ToString("yyyy-MM-dd__HH.mm.ss");
+            SessionStartTime = System.DateTime.Now.ToString("yyyy-MM-dd__HH.mm.ss");
             ApplicationFilePath = Application.persistentDataPath + "/output_logs";
             // The threaded callback can run off the main thread.
             Application.logMessageReceivedThreaded += HandleLog;
@@ -49,7 +49,7 @@ namespace XSOverlay
                 Directory.CreateDirectory(ApplicationFilePath);
             }
 
-            string logPath = ApplicationFilePath + "/" + LogName + "_" + DateTime + ".txt";
+            string logPath = ApplicationFilePath + "/" + LogName + "_" + SessionStartTime + ".txt";
 
             // Only Log Warnings and above.
             if (type != LogType.Log) //Log everything above just a simple message
