@@ -127,15 +127,15 @@ namespace XSOverlay
                 {
                     if (www.isDone)
                     {
-                        AudioClip AC = DownloadHandlerAudioClip.GetContent(www);
-                        if (AC == null)
+                        AudioClip clip = DownloadHandlerAudioClip.GetContent(www);
+                        if (clip == null)
                         {
                             XSTools.log($"Failed to load audio clip from path: {path}");
                             yield break;
                         }
                         // Hands the decoded clip to the pooled PlaySound overload, so a full pool
                         // still drops it.
-                        PlaySound(AC, volume, spatialized, position, minDistance, maxDistance);
+                        PlaySound(clip, volume, spatialized, position, minDistance, maxDistance);
                     }
                 }
             }
