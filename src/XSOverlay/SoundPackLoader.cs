@@ -112,8 +112,8 @@ namespace XSOverlay
         public void CallLoadSoundPackFromSettings(string path)
         {
             StartCoroutine(LoadAudioFilesFromDirectPath(path));
-            // The coroutine's first request only starts after this call, so the settings file is
-            // parsed first.
+            // The coroutine runs only up to its first request here, so the settings file is parsed
+            // before any clip arrives.
             LoadParseKeyboardSoundpackSettings(path);
         }
 
@@ -139,14 +139,14 @@ namespace XSOverlay
             StartCoroutine(LoadAudioFile(index));
         }
 
-        private void LoadParseKeyboardSoundpackSettings(string s)
+        private void LoadParseKeyboardSoundpackSettings(string packPath)
         {
-            XSTools.log(s + "soundpackSettings.json");
+            XSTools.log(packPath + "soundpackSettings.json");
             //check if the path directory contains a soundpackSettings.json file
-            if (System.IO.File.Exists(s + "soundpackSettings.json"))
+            if (System.IO.File.Exists(packPath + "soundpackSettings.json"))
             {
                 //loads the settings from the soundpackSettings file 
-                settingContainer = JsonUtility.FromJson<SettingContainer>(System.IO.File.ReadAllText(s + "soundpackSettings.json"));
+                settingContainer = JsonUtility.FromJson<SettingContainer>(System.IO.File.ReadAllText(packPath + "soundpackSettings.json"));
                 //copies volume and pitch range of the first entry into the current settings
                 settings.volume = settingContainer.settings[0].volume;
                 settings.minimumPitchRange = settingContainer.settings[0].minimumPitchRange;
@@ -199,11 +199,11 @@ namespace XSOverlay
         }
 
         //loads the keyboard sounds from the given directory path
-        private IEnumerator LoadAudioFilesFromDirectPath(string Path)
+        private IEnumerator LoadAudioFilesFromDirectPath(string path)
         {
             for (int i = 0; i < PluginManager.pluginInstance.KeyboardSounds.Length; i++)
             {
-                using (UnityWebRequest www = UnityWebRequestMultimedia.GetAudioClip(Path + PluginManager.pluginInstance.KeyboardSoundNames[i], AudioType.OGGVORBIS))
+                using (UnityWebRequest www = UnityWebRequestMultimedia.GetAudioClip(path + PluginManager.pluginInstance.KeyboardSoundNames[i], AudioType.OGGVORBIS))
                 {
                     yield return www.SendWebRequest();
                     if (www.isNetworkError || www.isHttpError)
