@@ -1,7 +1,7 @@
 using UnityEngine;
 
 /// <summary>
-/// Haptic durations for hover and click, in units not shown here.
+/// Haptic durations for hover and click, in microseconds, as OpenVR's haptic pulse takes them.
 /// </summary>
 public class HapticButton : MonoBehaviour
 {

@@ -9,11 +9,11 @@ namespace XSOverlay
         {
             // Scales the duration by the strength clamped to 0..1, e.g. 0.5 × 2000 = 1000; a
             // result of 0 sends no pulse.
-            ushort adjDur = (ushort)(Mathf.Clamp01(XSettingsManager.Instance.Settings.HapticsStrength) * duration);
+            ushort adjustedDuration = (ushort)(Mathf.Clamp01(XSettingsManager.Instance.Settings.HapticsStrength) * duration);
 
-            if (adjDur != 0)
+            if (adjustedDuration != 0)
             {
-                OpenVR.System.TriggerHapticPulse(handIndex, axisID, adjDur);
+                OpenVR.System.TriggerHapticPulse(handIndex, axisID, adjustedDuration);
             }
         }
     }
