@@ -146,8 +146,8 @@ public class NightLight : MonoBehaviour
 
         // Intensity 0 gives white and 1 gives the full warm color; for example, 0.5 lands halfway
         // between.
-        Color RGBFromTemperature = Color.Lerp(Color.white, MaxColorShift, Settings.NightLightIntensity);
-        TargetColor = toNightLight == true ? RGBFromTemperature : Color.white;
+        Color nightLightColor = Color.Lerp(Color.white, MaxColorShift, Settings.NightLightIntensity);
+        TargetColor = toNightLight == true ? nightLightColor : Color.white;
 
         if (noTransition)
         {
@@ -155,7 +155,7 @@ public class NightLight : MonoBehaviour
             {
                 // Brightness is folded into the tint, so a later brightness change is not applied
                 // until the next shift.
-                Overlay.colorTint = RGBFromTemperature * Overlay.Brightness;
+                Overlay.colorTint = nightLightColor * Overlay.Brightness;
             }
             else
             {
@@ -170,7 +170,7 @@ public class NightLight : MonoBehaviour
             ColorShift = DOTween.To(
                 () => Overlay.colorTint,
                 x => Overlay.colorTint = x,
-                RGBFromTemperature * Overlay.Brightness,
+                nightLightColor * Overlay.Brightness,
                 1f);
         }
         else
