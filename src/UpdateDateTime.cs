@@ -97,43 +97,42 @@ public class UpdateDateTime : MonoBehaviour
     {
         string TimeString = "";
         string DateString = "";
-        System.DateTime Current = System.DateTime.Now;
-        System.TimeZoneInfo Local = System.TimeZoneInfo.Local;
+        System.DateTime now = System.DateTime.Now;
 
-        SystemTime24Hour = Current.Hour;
-        SystemTime24Minute = Current.Minute;
-        SystemTime24Second = Current.Second;
-        SystemTime24Milliseconds = Current.Millisecond;
+        SystemTime24Hour = now.Hour;
+        SystemTime24Minute = now.Minute;
+        SystemTime24Second = now.Second;
+        SystemTime24Milliseconds = now.Millisecond;
 
-        SystemDateDay = Current.Day;
-        SystemDateMonth = Current.Month;
-        SystemDateYear = Current.Year;
+        SystemDateDay = now.Day;
+        SystemDateMonth = now.Month;
+        SystemDateYear = now.Year;
         // BaseUtcOffset excludes daylight saving. UTC+1 gives 60.
-        SystemDateTimeZoneOffset = (int)Local.BaseUtcOffset.TotalMinutes;
+        SystemDateTimeZoneOffset = (int)System.TimeZoneInfo.Local.BaseUtcOffset.TotalMinutes;
 
 
         // A DateFormat outside 0 to 2 leaves the date empty.
         switch (XSettingsManager.Instance.Settings.DateFormat)
         {
-            case 0: DateString = Current.ToString("ddd dd/MM/yyyy"); break;
-            case 1: DateString = Current.ToString("ddd MM/dd/yyyy"); break;
-            case 2: DateString = Current.ToString("ddd yyyy/MM/dd"); break;
+            case 0: DateString = now.ToString("ddd dd/MM/yyyy"); break;
+            case 1: DateString = now.ToString("ddd MM/dd/yyyy"); break;
+            case 2: DateString = now.ToString("ddd yyyy/MM/dd"); break;
         }
 
         if (XSettingsManager.Instance.Settings.ContinentalTimeFormat == true)
         {
-            TimeString = Current.ToString("HH:mm");
+            TimeString = now.ToString("HH:mm");
         }
         else
         {
             // 12-hour time with the current culture's AM/PM designator.
-            TimeString = Current.ToString("hh:mm tt");
+            TimeString = now.ToString("hh:mm tt");
         }
 
         CurrentDate = DateString;
         CurrentTime = TimeString;
 
-        DoHourMinuteUpdates(Current);
+        DoHourMinuteUpdates(now);
         this.Current.Time = TimeString;
         this.Current.Date = DateString;
     }
