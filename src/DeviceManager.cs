@@ -106,7 +106,7 @@ public class DeviceManager : MonoBehaviour
         {
             if (!Devices.ContainsKey(deviceId))
             {
-                Device tmp = new Device();
+                Device device = new Device();
                 ETrackedPropertyError error = new ETrackedPropertyError();
 
                 string deviceName = FetchDeviceName(deviceId);
@@ -120,60 +120,60 @@ public class DeviceManager : MonoBehaviour
                     case DeviceClass.Controller:
                         // Any controller that is not at leftIndex is labelled as the right one.
                         string sideLabel = deviceId == PoseHandler.leftIndex ? "_left" : "_right";
-                        tmp.label = Enum.GetName(typeof(DeviceType), deviceType)?.ToLower() + sideLabel;
+                        device.label = Enum.GetName(typeof(DeviceType), deviceType)?.ToLower() + sideLabel;
                         break;
 
                     case DeviceClass.Tracker:
-                        tmp.label = Enum.GetName(typeof(DeviceType), deviceType)?.ToLower() + "_tracker";
+                        device.label = Enum.GetName(typeof(DeviceType), deviceType)?.ToLower() + "_tracker";
                         break;
 
                     case DeviceClass.HMD:
-                        tmp.label = "hmd";
+                        device.label = "hmd";
                         break;
                 }
 
-                tmp.id = deviceId;
-                tmp.type = deviceType;
-                tmp.classification = deviceClass;
-                tmp.lastUpdated = DateTime.UtcNow;
-                tmp.lastBatteryUpdate = DateTime.UtcNow;
-                tmp.connection = OpenVR.System.IsTrackedDeviceConnected(deviceId) ? OpenVR.System.GetTrackedDeviceActivityLevel(deviceId) : EDeviceActivityLevel.k_EDeviceActivityLevel_Unknown;
-                tmp.charging = OpenVR.System.GetBoolTrackedDeviceProperty(deviceId, ETrackedDeviceProperty.Prop_DeviceIsCharging_Bool, ref error);
+                device.id = deviceId;
+                device.type = deviceType;
+                device.classification = deviceClass;
+                device.lastUpdated = DateTime.UtcNow;
+                device.lastBatteryUpdate = DateTime.UtcNow;
+                device.connection = OpenVR.System.IsTrackedDeviceConnected(deviceId) ? OpenVR.System.GetTrackedDeviceActivityLevel(deviceId) : EDeviceActivityLevel.k_EDeviceActivityLevel_Unknown;
+                device.charging = OpenVR.System.GetBoolTrackedDeviceProperty(deviceId, ETrackedDeviceProperty.Prop_DeviceIsCharging_Bool, ref error);
                 // OpenVR reports charge as 0 to 1; scaled to a percentage, so 0.42 becomes 42.
-                tmp.battery = OpenVR.System.GetFloatTrackedDeviceProperty(deviceId, ETrackedDeviceProperty.Prop_DeviceBatteryPercentage_Float, ref error) * 100;
-                tmp.name = deviceName;
-                // Must follow the battery read: it seeds the estimate from tmp.battery and allocates
+                device.battery = OpenVR.System.GetFloatTrackedDeviceProperty(deviceId, ETrackedDeviceProperty.Prop_DeviceBatteryPercentage_Float, ref error) * 100;
+                device.name = deviceName;
+                // Must follow the battery read: it seeds the estimate from device.battery and allocates
                 // the buffer that CalculateTimeLeft writes into.
-                tmp.timeEstimate = FirstTimeLeftCalculation(ref tmp);
-                tmp.deviceDidPingLowBattery = false;
+                device.timeEstimate = FirstTimeLeftCalculation(ref device);
+                device.deviceDidPingLowBattery = false;
 
                 var serialNumberSB = new StringBuilder(64);
                 OpenVR.System.GetStringTrackedDeviceProperty(deviceId, ETrackedDeviceProperty.Prop_SerialNumber_String, serialNumberSB, 64, ref error);
 
                 // Class name plus serial, lowercased, for example "controller_<serial>".
-                tmp.fingerprint = string.Format("{0}_{1}", Enum.GetName(typeof(DeviceClass), tmp.classification), serialNumberSB).ToLower();
+                device.fingerprint = string.Format("{0}_{1}", Enum.GetName(typeof(DeviceClass), device.classification), serialNumberSB).ToLower();
 
                 // A first reading of exactly 0 is treated as not yet real, so no low-battery warning
                 // fires until a reading above 0 arrives.
-                if (tmp.battery == 0)
+                if (device.battery == 0)
                 {
-                    tmp.waitingForFirstRealBatteryUpdate = true;
+                    device.waitingForFirstRealBatteryUpdate = true;
 
                     // A headset reading 0 is not added to Devices by this call.
-                    if (tmp.classification == DeviceClass.HMD)
+                    if (device.classification == DeviceClass.HMD)
                     {
                         return;
                     }
                 }
             
-                Devices.Add(deviceId, tmp);
+                Devices.Add(deviceId, device);
                 XSOverlay.XSTools.log(string.Format("[Device Manager] Registered Device: {0} | {1} | {2} | {3} | {4} | {5}",
-                    tmp.classification,
-                    tmp.type,
-                    tmp.name,
-                    tmp.battery,
-                    tmp.charging,
-                    tmp.connection
+                    device.classification,
+                    device.type,
+                    device.name,
+                    device.battery,
+                    device.charging,
+                    device.connection
                 ));
             }
         }
@@ -185,12 +185,12 @@ public class DeviceManager : MonoBehaviour
         {
             if (Devices.ContainsKey(deviceId))
             {
-                Device tmp = Devices[deviceId];
+                Device device = Devices[deviceId];
                 XSOverlay.XSTools.log(string.Format("[Device Manager] Deregistered Device: {0} | {1} | {2} | {3}",
-                tmp.classification,
-                tmp.type,
-                tmp.name,
-                tmp.battery
+                device.classification,
+                device.type,
+                device.name,
+                device.battery
                 ));
                 Devices.Remove(deviceId);
             }
@@ -263,50 +263,50 @@ public class DeviceManager : MonoBehaviour
         {
             for (int i = 0; i < Devices.Count; i++)
             {
-                Device tmp = Devices.ElementAt(i).Value;
+                Device device = Devices.ElementAt(i).Value;
 
                 // Captured before the refresh so CalculateTimeLeft can compare the old and new charge.
-                float lastBattery = tmp.battery;
+                float lastBattery = device.battery;
             
                 ETrackedPropertyError error = new ETrackedPropertyError();
 
-                tmp.connection = OpenVR.System.IsTrackedDeviceConnected(tmp.id) ? OpenVR.System.GetTrackedDeviceActivityLevel(tmp.id) : EDeviceActivityLevel.k_EDeviceActivityLevel_Unknown;
-                tmp.charging = OpenVR.System.GetBoolTrackedDeviceProperty(tmp.id, ETrackedDeviceProperty.Prop_DeviceIsCharging_Bool, ref error);
+                device.connection = OpenVR.System.IsTrackedDeviceConnected(device.id) ? OpenVR.System.GetTrackedDeviceActivityLevel(device.id) : EDeviceActivityLevel.k_EDeviceActivityLevel_Unknown;
+                device.charging = OpenVR.System.GetBoolTrackedDeviceProperty(device.id, ETrackedDeviceProperty.Prop_DeviceIsCharging_Bool, ref error);
                 // The override only applies when running in the editor.
-                tmp.battery = (UseBatteryOverride && Application.isEditor ? BatteryOverride : OpenVR.System.GetFloatTrackedDeviceProperty(tmp.id, ETrackedDeviceProperty.Prop_DeviceBatteryPercentage_Float, ref error) * 100);
-                tmp.timeEstimate = CalculateTimeLeft(ref tmp, lastBattery);
+                device.battery = (UseBatteryOverride && Application.isEditor ? BatteryOverride : OpenVR.System.GetFloatTrackedDeviceProperty(device.id, ETrackedDeviceProperty.Prop_DeviceBatteryPercentage_Float, ref error) * 100);
+                device.timeEstimate = CalculateTimeLeft(ref device, lastBattery);
             
-                tmp.lastUpdated = DateTime.UtcNow;
+                device.lastUpdated = DateTime.UtcNow;
 
-                if (tmp.waitingForFirstRealBatteryUpdate && tmp.battery > 0)
+                if (device.waitingForFirstRealBatteryUpdate && device.battery > 0)
                 {
-                    tmp.waitingForFirstRealBatteryUpdate = false;
+                    device.waitingForFirstRealBatteryUpdate = false;
                 }
 
                 // Warns once per drop to the threshold or below; with a threshold of 20 it fires at 20
                 // and is re-armed only once the charge rises above 20.
-                if (tmp.battery <= XSOverlay.XSettingsManager.Instance.Settings.LowBatteryWarningPercent && !tmp.deviceDidPingLowBattery && !tmp.waitingForFirstRealBatteryUpdate)
+                if (device.battery <= XSOverlay.XSettingsManager.Instance.Settings.LowBatteryWarningPercent && !device.deviceDidPingLowBattery && !device.waitingForFirstRealBatteryUpdate)
                 {
-                    switch (tmp.classification)
+                    switch (device.classification)
                     {
                         case DeviceClass.Controller:
-                            string side = tmp.id == PoseHandler.leftIndex ? XSOverlay.LocalizationLoader.Instance.LocalizedDictionary["Left"] : XSOverlay.LocalizationLoader.Instance.LocalizedDictionary["Right"];
-                            tmp.friendlyName = side + " " + XSOverlay.LocalizationLoader.Instance.LocalizedDictionary["Controller"];
+                            string side = device.id == PoseHandler.leftIndex ? XSOverlay.LocalizationLoader.Instance.LocalizedDictionary["Left"] : XSOverlay.LocalizationLoader.Instance.LocalizedDictionary["Right"];
+                            device.friendlyName = side + " " + XSOverlay.LocalizationLoader.Instance.LocalizedDictionary["Controller"];
                             break;
                     
                         case DeviceClass.Tracker:
-                            tmp.friendlyName = string.Format("{0} {1}", XSOverlay.LocalizationLoader.Instance.LocalizedDictionary["Tracker"], tmp.id);
+                            device.friendlyName = string.Format("{0} {1}", XSOverlay.LocalizationLoader.Instance.LocalizedDictionary["Tracker"], device.id);
                             break;
                     
                         case DeviceClass.HMD:
-                            tmp.friendlyName = "HMD";
+                            device.friendlyName = "HMD";
                             break;
                     }
                 
                     XSOverlay.Websockets.API.Objects.NotificationObject lowBatteryNotification = Newtonsoft.Json.JsonConvert.DeserializeObject<XSOverlay.Websockets.API.Objects.NotificationObject>(Newtonsoft.Json.JsonConvert.SerializeObject(lowBatteryNotificationMessage));
-                    lowBatteryNotification.title = tmp.friendlyName + " battery is low!";
+                    lowBatteryNotification.title = device.friendlyName + " battery is low!";
                 
-                    tmp.deviceDidPingLowBattery = true;
+                    device.deviceDidPingLowBattery = true;
                 
                     // The notification is queued from the Unity main thread, not from this poll
                     // thread.
@@ -316,12 +316,12 @@ public class DeviceManager : MonoBehaviour
                     });
                 }
 
-                if (tmp.battery > XSOverlay.XSettingsManager.Instance.Settings.LowBatteryWarningPercent && tmp.deviceDidPingLowBattery)
+                if (device.battery > XSOverlay.XSettingsManager.Instance.Settings.LowBatteryWarningPercent && device.deviceDidPingLowBattery)
                 {
-                    tmp.deviceDidPingLowBattery = false;
+                    device.deviceDidPingLowBattery = false;
                 }
             
-                Devices[tmp.id] = tmp;
+                Devices[device.id] = device;
             }
         }
     }
@@ -630,10 +630,10 @@ public class DeviceManager : MonoBehaviour
 
     public float GetLeftControllerBattery()
     {
-        Device? tmp = LookupDeviceByID(PoseHandler.leftIndex);
-        if (tmp.HasValue)
+        Device? device = LookupDeviceByID(PoseHandler.leftIndex);
+        if (device.HasValue)
         {
-            return tmp.Value.battery;
+            return device.Value.battery;
         }
 
         return 0;
@@ -641,10 +641,10 @@ public class DeviceManager : MonoBehaviour
 
     public float GetRightControllerBattery()
     {
-        Device? tmp = LookupDeviceByID(PoseHandler.rightIndex);
-        if (tmp.HasValue)
+        Device? device = LookupDeviceByID(PoseHandler.rightIndex);
+        if (device.HasValue)
         {
-            return tmp.Value.battery;
+            return device.Value.battery;
         }
 
         return 0;
