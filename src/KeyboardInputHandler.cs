@@ -28,7 +28,7 @@ public class KeyboardInputHandler : MonoBehaviour
 
     private void OnDisable()
     {
-        // The session is ended before flushing, so the current session is included in the flush.
+        // Ends the current session, then clears the session list down to that one.
         WPMTracker.EndSession();
         WPMTracker.FlushSessions();
         UnsubscribeToEvents();
